@@ -1,0 +1,19 @@
+namespace dalreNor.Core
+{
+	/// <summary>
+	/// ќб€занность протокола - создать новый объект данного класса в случае возникновени€ ошибки сети.
+	/// ¬ поле ErrorString помещать текст ошибки, которую необходимо показать пользователю
+	/// </summary>
+	public class dalreNorNetworkErrorMessage
+	{
+		public dalreNorNetworkStatus status;
+		/// <summary>
+		/// Fields keep their defaults unless set: strings null, FatalError false, ErrorCode 0.
+		/// </summary>
+		public bool FatalError;
+		public int ErrorCode;
+		public string message;
+		public string ErrorString;
+		public string protocol;
+	}
+}

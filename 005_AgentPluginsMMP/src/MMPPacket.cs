@@ -1,0 +1,28 @@
+using System;
+
+namespace Agent.Plugins.MMP
+{
+	/// <summary>
+	/// Транспортный пакет 
+	/// </summary>
+	public class MMPPacket
+	{		
+		public UInt64 magic = 0xDEADBEEF;
+		public UInt64 proto = 0x10000 + 11;
+		public UInt64 seq = 0;
+		public UInt64 msg = 0x1001;
+		public UInt64 dlen = 0;
+		public UInt64 from;
+		public UInt64 fromport;
+		public Byte[] reserved = new Byte[16];
+		// полезные данные
+		public Byte[] packetdata;
+
+		// конструктор
+		public MMPPacket(UInt64 type)
+		{
+			this.msg = type;
+		}
+		public MMPPacket() { }
+	}
+}
