@@ -275,6 +275,10 @@ namespace Agent.Plugins.Chat
 
         public void ReadConfig()
         {
+            // A settings screen built for another plugin alone never opened this page.
+            if (opt_tree == null)
+                return;
+
             ProcessOptions(OptionsStage.Reading);
 
             ReadOption();

@@ -13,10 +13,7 @@ namespace Agent.Plugins.MMP
 
         const ulong MESSAGE_FLAG_NORECV = 0x00000004;
         const ulong MESSAGE_FLAG_NOTIFY = 0x00000400;
-        /// <summary>
-        /// Flag for SMS
-        /// </summary>
-        const ulong MESSAGE_FLAG_SMS = 0x00000008;
+        const ulong MESSAGE_FLAG_AUTHORIZE = 0x00000008;
 
         const ulong MRIM_CS_HELLO_ACK_CODE = 0x00001002;
         const ulong MRIM_CS_LOGIN_ACK_CODE = 0x00001004;
@@ -46,7 +43,7 @@ namespace Agent.Plugins.MMP
         const ulong MRIM_CS_UNREAD_MAIL_CODE = 0x00001048;
 
         const ulong StatusOnline = 0x00000001;
-        const ulong StatusDND = 0x00000002;
+        const ulong StatusAway = 0x00000002;
         const ulong StatusInvisible = 0x80000000;
 
         public int ka_offset;
@@ -108,6 +105,7 @@ namespace Agent.Plugins.MMP
 
             MMPClientRealServerGet RS = new MMPClientRealServerGet();
             RS.OnGetRealServer += new MMPEvent(MMPClientRealServerGet_OnGetRealServer);
+            RS.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
             RS.ConnectPort = ConnectPort;
             RS.ConnectServer = ConnectServer;
 
@@ -157,6 +155,7 @@ namespace Agent.Plugins.MMP
             MMPClientServerConnector MSC = new MMPClientServerConnector();
             MSC.RealAddr = (string)args;
             MSC.OnServerConnect += new MMPEvent(MMPClientServerConnector_OnServerConnect);
+            MSC.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
             Thread ST = new Thread(new ThreadStart(MSC.ConnectToServer));
             ST.Start();
         }
@@ -246,11 +245,17 @@ namespace Agent.Plugins.MMP
                 case MRIM_CS_OFFLINE_MESSAGE_ACK_CODE:
                     MRIM_CS_OFFLINE_MESSAGE_ACK(packet);
                     break;
+                case MMPConstants.MRIM_CS_ANKETA_INFO:
+                    MRIM_CS_ANKETA_INFO(packet);
+                    break;
             }
         }
 
         void ServerData_OnNetworkError(object Sender, object args)
         {
+            // After a disconnect asked for (_connected already false) the closed socket is no error;
+            // failing to reach the server at all is.
+            bool lost = _connected || Sender is MMPClientRealServerGet || Sender is MMPClientServerConnector;
             if (_connected)
                 SrvDisconnect(false);
             SendProtocolOnlineStatus(dalreNor.Core.dalreNorProtocolStatus.Offline, 0);
@@ -258,6 +263,8 @@ namespace Agent.Plugins.MMP
             nem.status = dalreNor.Core.dalreNorNetworkStatus.Error;
             nem.ErrorString = "network error";
             nem.protocol = "MMP";
+            if (lost)
+                dalreNor.Core.Global.NotifyQueue.onNetworkError(nem);
         }
 
         void MRIM_CS_HELLO_ACK(MMPPacket packet)
@@ -297,9 +304,9 @@ namespace Agent.Plugins.MMP
             ulong msg_flags = srvrecv.Read_ULONG(packet.packetdata, ref offset);
             bool need_confirm = ((msg_flags & MESSAGE_FLAG_NORECV) == 0);
             bool notify_message = ((msg_flags & MESSAGE_FLAG_NOTIFY) != 0);
-            bool is_sms = ((msg_flags & MESSAGE_FLAG_SMS) != 0);
+            bool is_auth = ((msg_flags & MESSAGE_FLAG_AUTHORIZE) != 0);
 
-            string from_email = srvrecv.Read_LPS(packet.packetdata, ref offset);
+            string from_email = srvrecv.Read_LPS(packet.packetdata, ref offset).ToLower();
             string msg = srvrecv.Read_LPS(packet.packetdata, ref offset);
             string msg_rtf = string.Empty;
             try
@@ -327,14 +334,14 @@ namespace Agent.Plugins.MMP
                     mess.frommsg = ci;
                     mess.msgtext = msg.Replace("\0", "");
                     mess.msgtime = DateTime.Now.ToShortTimeString();
-                    if (is_sms)
-                        mess.type = dalreNor.Core.dalreNorMessageType.SMS;
-                    mess.direction = dalreNor.Core.dalreNorMessageDirection.income;
+                    if (is_auth)
+                        mess.type = dalreNor.Core.dalreNorMessageType.AUTHORIZATION;
+                    mess.direction = dalreNor.Core.dalreNorMessageDirection.Incoming;
                     dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
                 } 
                 else 
                 {
-                    string caption = "mail.ru";
+                    string caption = "telderia";
                     dalreNor.Core.ContactItem ci =
                         dalreNor.Core.Global.Contacts.Find(caption, owner.GetProtocolID());
                     if (ci == null)
@@ -344,7 +351,7 @@ namespace Agent.Plugins.MMP
                     mess.frommsg = ci;
                     mess.msgtext = from_email + ". " + msg;
                     mess.msgtime = DateTime.Now.ToShortTimeString();
-                    mess.direction = dalreNor.Core.dalreNorMessageDirection.income;
+                    mess.direction = dalreNor.Core.dalreNorMessageDirection.Incoming;
                     dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
                 }
             }
@@ -408,7 +415,7 @@ namespace Agent.Plugins.MMP
                     !(fields2[1] is ulong) || !(fields2[2] is string) ||
                     !(fields2[3] is string) || !(fields2[5] is ulong))
                     break;
-                dalreNor.Core.ContactItem ci = dalreNor.Core.Global.Contacts.Find((string)fields2[2],owner.GetProtocolID());
+                dalreNor.Core.ContactItem ci = dalreNor.Core.Global.Contacts.Find(((string)fields2[2]).ToLower(),owner.GetProtocolID());
                 if (ci == null)
                 {
                     ci = dalreNor.Core.Global.Contacts.Add((string)fields2[2], (string)fields2[3], owner, false);
@@ -429,7 +436,7 @@ namespace Agent.Plugins.MMP
                 {
                     case 0: ci.status = dalreNor.Core.dalreNorProtocolStatus.Offline; break;
                     case 1: ci.status = dalreNor.Core.dalreNorProtocolStatus.Online; break;
-                    case 2: ci.status = dalreNor.Core.dalreNorProtocolStatus.DND; break;
+                    case 2: ci.status = dalreNor.Core.dalreNorProtocolStatus.Away; break;
                     case 0x80000000: ci.status = dalreNor.Core.dalreNorProtocolStatus.Invisible; break;
                     default: ci.status = dalreNor.Core.dalreNorProtocolStatus.Offline; break;
                 }
@@ -442,7 +449,7 @@ namespace Agent.Plugins.MMP
             {
                 dalreNor.Core.dalreNorProtocolStatusMessage msg = new dalreNor.Core.dalreNorProtocolStatusMessage();
                 msg.protocol = "MMP";
-                msg.status = dalreNor.Core.dalreNorProtocolState.ContactListChanged;
+                msg.status = dalreNor.Core.dalreNorProtocolState.ContactListUpdatedEvent;
                 dalreNor.Core.Global.NotifyQueue.onProtocolNotify(msg);
             }
             SendProtocolStatus("Контакты");
@@ -517,7 +524,7 @@ namespace Agent.Plugins.MMP
         {
             int offset = 0;
             ulong status = srvrecv.Read_ULONG(packet.packetdata, ref offset);
-            string from_name = srvrecv.Read_LPS(packet.packetdata, ref offset);
+            string from_name = srvrecv.Read_LPS(packet.packetdata, ref offset).ToLower();
 
             dalreNor.Core.ContactItem ci = 
                 dalreNor.Core.Global.Contacts.Find(from_name, owner);
@@ -537,7 +544,7 @@ namespace Agent.Plugins.MMP
                     ci.status = dalreNor.Core.dalreNorProtocolStatus.Invisible;
                     break;
                 case 2:
-                    ci.status = dalreNor.Core.dalreNorProtocolStatus.DND;
+                    ci.status = dalreNor.Core.dalreNorProtocolStatus.Away;
                     break;
                 default:
                     ci.status = dalreNor.Core.dalreNorProtocolStatus.Online;
@@ -569,7 +576,7 @@ namespace Agent.Plugins.MMP
             {
                 if (line.IndexOf("From: ") == 0)
                 {
-                    from = line.Substring(6);
+                    from = line.Substring(6).ToLower();
                     continue;
                 }
                 if (line.IndexOf("X-MRIM-Flags: ") == 0)
@@ -603,7 +610,7 @@ namespace Agent.Plugins.MMP
                     continue;
                 }
             }
-            bool is_sms = "89ABCDEF".IndexOf(msg_string_base64.Substring(7)) != -1;
+            bool is_auth = "89ABCDEF".IndexOf(msg_string_base64.Substring(7)) != -1;
 
             decoded = "";
             byte[] bytes = null;
@@ -627,9 +634,9 @@ namespace Agent.Plugins.MMP
                 mess.frommsg = ci;
                 mess.msgtext = attach_splitter[attach_splitter.Length - 1];
                 mess.msgtime = msg_date;
-                if (is_sms)
-                    mess.type = dalreNor.Core.dalreNorMessageType.SMS;
-                mess.direction = dalreNor.Core.dalreNorMessageDirection.income;
+                if (is_auth)
+                    mess.type = dalreNor.Core.dalreNorMessageType.AUTHORIZATION;
+                mess.direction = dalreNor.Core.dalreNorMessageDirection.Incoming;
                 dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
                 SendProtocolStatus("@");
             }
@@ -660,7 +667,7 @@ namespace Agent.Plugins.MMP
             if (key != "MESSAGES.TOTAL" || key1 != "MESSAGES.UNREAD")
                 return;
 
-            string caption = "mail.ru";
+            string caption = "telderia";
             dalreNor.Core.ContactItem ci =
                     dalreNor.Core.Global.Contacts.Find(caption, owner);
             if (ci == null)
@@ -708,7 +715,7 @@ namespace Agent.Plugins.MMP
             mess.frommsg = ci;
             mess.msgtext = mes;
             mess.msgtime = DateTime.Now.ToShortTimeString();
-            mess.direction = dalreNor.Core.dalreNorMessageDirection.income;
+            mess.direction = dalreNor.Core.dalreNorMessageDirection.Incoming;
             if (unread > 0)
                 dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
         }
@@ -723,7 +730,7 @@ namespace Agent.Plugins.MMP
             string subj = srvrecv.Read_LPS(packet.packetdata, ref offset);
             ulong unixdate = srvrecv.Read_ULONG(packet.packetdata, ref offset);
 
-            string caption = "mail.ru";
+            string caption = "telderia";
             dalreNor.Core.ContactItem ci = 
                     dalreNor.Core.Global.Contacts.Find(caption, owner);
             if ( ci == null )
@@ -747,7 +754,7 @@ namespace Agent.Plugins.MMP
             mess.frommsg = ci;
             mess.msgtext = mes;
             mess.msgtime = DateTime.Now.ToShortTimeString();
-            mess.direction = dalreNor.Core.dalreNorMessageDirection.income;
+            mess.direction = dalreNor.Core.dalreNorMessageDirection.Incoming;
             if (messages_unread > 0)
                 dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
         }
@@ -759,7 +766,7 @@ namespace Agent.Plugins.MMP
 
             ulong messages_unread = srvrecv.Read_ULONG(packet.packetdata, 0);
 
-            string caption = "mail.ru";
+            string caption = "telderia";
             dalreNor.Core.ContactItem ci =
                     dalreNor.Core.Global.Contacts.Find(caption, owner);
             if (ci == null)
@@ -788,7 +795,7 @@ namespace Agent.Plugins.MMP
             mess.frommsg = ci;
             mess.msgtext = mes;
             mess.msgtime = DateTime.Now.ToShortTimeString();
-            mess.direction = dalreNor.Core.dalreNorMessageDirection.income;
+            mess.direction = dalreNor.Core.dalreNorMessageDirection.Incoming;
             dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
         }
         
@@ -851,7 +858,7 @@ namespace Agent.Plugins.MMP
             }
             else
             {
-                if (email == "mail.ru")
+                if (email == "telderia")
                     return;
                 msg1 = new MMPClientPacketBuilder(MRIM_CS_MESSAGE, sequence);
                 msg1.AddUL(0);
@@ -896,7 +903,8 @@ namespace Agent.Plugins.MMP
 
         public void SendAuthMessage(string email, bool auth, string reason)
         {
-            MRIM_CS_AUTHORIZE(email);
+            if (auth)
+                MRIM_CS_AUTHORIZE(email);
         }
 
         public void SendStatus(dalreNor.Core.dalreNorProtocolStatus stat)
@@ -906,8 +914,8 @@ namespace Agent.Plugins.MMP
             MMPClientPacketBuilder pbld = new MMPClientPacketBuilder(MRIM_CS_CHANGE_STATUS, sequence);
             switch (stat)
             {
-                case dalreNor.Core.dalreNorProtocolStatus.DND:
-                    pbld.AddUL(StatusDND);
+                case dalreNor.Core.dalreNorProtocolStatus.Away:
+                    pbld.AddUL(StatusAway);
                     break;
                 case dalreNor.Core.dalreNorProtocolStatus.Invisible:
                     pbld.AddUL(StatusInvisible);
@@ -924,12 +932,86 @@ namespace Agent.Plugins.MMP
 
         public void RequestAuth(string email, string reason)
         {
+            MMPClientPacketBuilder msg = new MMPClientPacketBuilder(MMPConstants.MRIM_CS_MESSAGE, sequence);
+            msg.AddUL(MMPConstants.MESSAGE_FLAG_AUTHORIZE);
+            msg.AddLPS(email);
+            msg.AddLPS(reason);
+            msg.AddLPS(" ");
+            srvsend.SendPacket(msg);
+        }
+
+        public void RequestInfo(string email)
+        {
+            string[] user_domain = email.Split('@');
+            if (user_domain.Length != 2)
+                return;
+            MMPClientPacketBuilder req = new MMPClientPacketBuilder(MMPConstants.MRIM_CS_WP_REQUEST, sequence);
+            req.AddUL((ulong)MMPWhitePagesRequest.MRIM_CS_WP_REQUEST_PARAM_USER);
+            req.AddLPS(user_domain[0]);
+            req.AddUL((ulong)MMPWhitePagesRequest.MRIM_CS_WP_REQUEST_PARAM_DOMAIN);
+            req.AddLPS(user_domain[1]);
+            srvsend.SendPacket(req);
+        }
+
+        public void RemoveContactFromList(dalreNor.Core.ContactItem ci)
+        {
+            MMPClientPacketBuilder pbld = new MMPClientPacketBuilder(MMPConstants.MRIM_CS_MODIFY_CONTACT, sequence);
+            ulong id = 0;
+            ulong.TryParse(ci.options["ServerID"], out id);
+            pbld.AddUL(id);
+            pbld.AddUL(MMPConstants.CONTACT_FLAG_REMOVED);
+            pbld.AddUL(0);
+            pbld.AddLPS(ci.ID);
+            pbld.AddLPS(ci.DisplayName);
+            pbld.AddLPS("");
+            srvsend.SendPacket(pbld);
+        }
+
+        void MRIM_CS_ANKETA_INFO(MMPPacket packet)
+        {
+            int offset = 0;
+            ulong status = srvrecv.Read_ULONG(packet.packetdata, ref offset);
+            int fields_num = (int)srvrecv.Read_ULONG(packet.packetdata, ref offset);
+            srvrecv.Read_ULONG(packet.packetdata, ref offset);
+            srvrecv.Read_ULONG(packet.packetdata, ref offset);
+            if (status != MMPConstants.MRIM_ANKETA_INFO_STATUS_OK)
+                return;
+            string[] names = new string[fields_num];
+            for (int i = 0; i < fields_num; i++)
+                names[i] = srvrecv.Read_LPS(packet.packetdata, ref offset);
+            dalreNor.Core.dalreNorContactInfo info = new dalreNor.Core.dalreNorContactInfo();
+            string user = string.Empty, domain = string.Empty;
+            for (int i = 0; i < fields_num; i++)
+            {
+                string val = srvrecv.Read_LPS(packet.packetdata, ref offset);
+                switch (names[i])
+                {
+                    case "Username": user = val; break;
+                    case "Domain": domain = val; break;
+                    case "Nickname": info.nickname = val; break;
+                    case "FirstName": info.first = val; break;
+                    case "LastName": info.last = val; break;
+                    case "Phone": info.phone = val; break;
+                }
+            }
+            info.email = (user + "@" + domain).ToLower();
+            info.ci = dalreNor.Core.Global.Contacts.Find(info.email, owner.GetProtocolID());
+            if (info.ci == null)
+                return;
+            dalreNor.Core.dalreNorMessage mess = new dalreNor.Core.dalreNorMessage();
+            mess.frommsg = info.ci;
+            mess.type = dalreNor.Core.dalreNorMessageType.ICQInfo;
+            mess.info = info;
+            mess.msgtext = info.nickname != string.Empty ? info.nickname : info.ci.ID;
+            mess.msgtime = DateTime.Now.ToShortTimeString();
+            mess.DenyWriteToHistory = true;
+            dalreNor.Core.Global.NotifyQueue.onIncomingMessage(mess);
         }
 
         void SendProtocolOnlineStatus(dalreNor.Core.dalreNorProtocolStatus status, int code)
         {
             dalreNor.Core.dalreNorProtocolStatusMessage msg = new dalreNor.Core.dalreNorProtocolStatusMessage();
-            msg.status = dalreNor.Core.dalreNorProtocolState.ConnectionStatus;
+            msg.status = dalreNor.Core.dalreNorProtocolState.ChangeLocalStatus;
             msg.data = status;
             msg.idata[0] = (int)sequence;
             msg.protocol = "MMP";

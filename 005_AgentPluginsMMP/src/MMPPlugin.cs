@@ -110,7 +110,7 @@ namespace Agent.Plugins.MMP
             if (mGlobal.RunningDevice != "MSP")
             {
                 fenlerenToolbarButton tb_status = new fenlerenToolbarButton();
-                tb_status.ButtonType = dalreNorToolBarButtonType.PullDown;
+                tb_status.ButtonType = dalreNorToolBarButtonType.Protocol;
                 tb_status.SectionName = "protocols";
                 tb_status.FunctionName = GetProtocolID();
                 tb_status.ImageIndex = mGlobal.GetStatusImageIndex(GetProtocolID(), GetProtocolID(), dalreNorProtocolStatus.Offline);
@@ -177,14 +177,14 @@ namespace Agent.Plugins.MMP
             {
                 ContextMenu menu_status = new ContextMenu();
                 fenlerenToolbarButton tb_mail = new fenlerenToolbarButton();
-                tb_mail.ButtonType = dalreNorToolBarButtonType.PullDown;
+                tb_mail.ButtonType = dalreNorToolBarButtonType.Protocol;
                 tb_mail.SectionName = "protocols";
                 tb_mail.FunctionName = "INTF_POSTMAN";
                 tb_mail.ImageIndex = mGlobal.Images["INTF_POSTMAN"];
                 tb_mail.OnClick += new System.EventHandler(this.Postman_Click);
                 mGlobal.MainToolBar.Insert(0, tb_mail);
                 tb_mail = new fenlerenToolbarButton();
-                tb_mail.ButtonType = dalreNorToolBarButtonType.PullDown;
+                tb_mail.ButtonType = dalreNorToolBarButtonType.Protocol;
                 tb_mail.SectionName = "custom";
                 tb_mail.FunctionName = "INTF_POSTMANNEWMSG";
                 tb_mail.ImageIndex = mGlobal.Images["INTF_POSTMANNEWMSG"];
@@ -193,7 +193,7 @@ namespace Agent.Plugins.MMP
                 mGlobal.MainToolBar.Insert(0, tb_mail);
                 new_mail = tb_mail;
                 tb_mail = new fenlerenToolbarButton();
-                tb_mail.ButtonType = dalreNorToolBarButtonType.PullDown;
+                tb_mail.ButtonType = dalreNorToolBarButtonType.Protocol;
                 tb_mail.SectionName = "custom";
                 tb_mail.FunctionName = "INTF_POSTMANREFRESH";
                 tb_mail.ImageIndex = mGlobal.Images["INTF_POSTMANREFRESH"];
@@ -327,10 +327,12 @@ namespace Agent.Plugins.MMP
 
         public void RequestInfo(ContactItem ci)
         {
+            mc.RequestInfo(ci.ID);
         }
 
         public void RequestAuth(ContactItem ci, String reason)
         {
+            mc.RequestAuth(ci.ID, reason);
         }
 
         public void SendAuthReply(ContactItem ci, string reason, bool val)
@@ -351,6 +353,7 @@ namespace Agent.Plugins.MMP
 
         public void RemoveContact(ContactItem ci)
         {
+            mc.RemoveContactFromList(ci);
         }
 
         public fenlerenViewTreeSettings_Section StartConfig(fenlerenTab tabControl)
@@ -363,14 +366,14 @@ namespace Agent.Plugins.MMP
 
             string[] items = 
                 {
-                mGlobal.Config.ConstructCItem("01","07",sect,"mmp_ka_offset","[plug.mmp]ka_offset",30,fenlerenView.fenlerenViewControlTypes.Textbox,mc.ka_offset.ToString()),
+                mGlobal.Config.ConstructCItem("01","07",sect,"mmp_ka_offset","[plug.mmp]ka_offset",30,fenlerenViewControlTypes.Textbox,mc.ka_offset.ToString()),
 				
-				mGlobal.Config.ConstructCItem("01","06",sect,"mmp_serverport","[plug.mmp]loginport",30,fenlerenView.fenlerenViewControlTypes.Textbox,mc.ConnectPort.ToString()),
-                mGlobal.Config.ConstructCItem("01","05",sect,"mmp_server","[plug.mmp]loginserver",30,fenlerenView.fenlerenViewControlTypes.Textbox,mc.ConnectServer),
-    			mGlobal.Config.ConstructCItem("01","04",sect,"mmp_disable_mail_notify","[plug.mmp]disable_mail_notify",10,fenlerenView.fenlerenViewControlTypes.Checkbox,(mc.DisableMailNotify).ToString()),
-				mGlobal.Config.ConstructCItem("01","03",sect,"mmp_autoconnect","[plug.mmp]autoconnect",10,fenlerenView.fenlerenViewControlTypes.Checkbox,"False"),
-				mGlobal.Config.ConstructCItem("01","02",sect,"mmp_password","[plug.icq]loginpass",30,fenlerenView.fenlerenViewControlTypes.Password,mc._userpass),
-                mGlobal.Config.ConstructCItem("01","01",sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenView.fenlerenViewControlTypes.Textbox,mc._username),
+				mGlobal.Config.ConstructCItem("01","06",sect,"mmp_serverport","[plug.mmp]loginport",30,fenlerenViewControlTypes.Textbox,mc.ConnectPort.ToString()),
+                mGlobal.Config.ConstructCItem("01","05",sect,"mmp_server","[plug.mmp]loginserver",30,fenlerenViewControlTypes.Textbox,mc.ConnectServer),
+    			mGlobal.Config.ConstructCItem("01","04",sect,"mmp_disable_mail_notify","[plug.mmp]disable_mail_notify",10,fenlerenViewControlTypes.Checkbox,(mc.DisableMailNotify).ToString()),
+				mGlobal.Config.ConstructCItem("01","03",sect,"mmp_autoconnect","[plug.mmp]autoconnect",10,fenlerenViewControlTypes.Checkbox,"False"),
+				mGlobal.Config.ConstructCItem("01","02",sect,"mmp_password","[plug.icq]loginpass",30,fenlerenViewControlTypes.PasswordText,mc._userpass),
+                mGlobal.Config.ConstructCItem("01","01",sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenViewControlTypes.Textbox,mc._username),
 				};
 
             sect1.value = items;
@@ -388,8 +391,8 @@ namespace Agent.Plugins.MMP
 
             string[] items = 
 				{
-				mGlobal.Config.ConstructCItem(sect,"mmp_password","[plug.icq]loginpass",30,fenlerenView.fenlerenViewControlTypes.Password,mc._userpass),
-                mGlobal.Config.ConstructCItem(sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenView.fenlerenViewControlTypes.Textbox,mc._username),
+				mGlobal.Config.ConstructCItem(sect,"mmp_password","[plug.icq]loginpass",30,fenlerenViewControlTypes.PasswordText,mc._userpass),
+                mGlobal.Config.ConstructCItem(sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenViewControlTypes.Textbox,mc._username),
 				};
 
             sect1.value = items;
@@ -728,7 +731,7 @@ namespace Agent.Plugins.MMP
             // cb_pages_SelectedValueChanged, which does the actual load.
             int page_id = int.Parse(cbpage.Text);
             page_id--;
-            if (page_id < 0) return;
+            if (page_id < 1) return;
 
             cbpage.Text = page_id.ToString();
         }

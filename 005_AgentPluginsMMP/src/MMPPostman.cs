@@ -95,7 +95,7 @@ namespace Agent.Plugins.MMP
 
             string response = string.Empty;
 
-            url = String.Format(url, username, password, cli_ver);
+            url = String.Format(url, HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password), cli_ver);
             WebRequest request = WebRequest.Create(url);
 
             try
@@ -553,12 +553,12 @@ namespace Agent.Plugins.MMP
 
         public bool SendMessage(string from, string to, string subj, string body, string fwd)
         {
-            string body_escaped = body;
+            string body_escaped = HttpUtility.UrlEncode(body);
 
             string message_send_mod = message_send;
-            message_send_mod = message_send_mod.Replace("{0}", from);
-            message_send_mod = message_send_mod.Replace("{1}", to);
-            message_send_mod = message_send_mod.Replace("{2}", subj);
+            message_send_mod = message_send_mod.Replace("{0}", HttpUtility.UrlEncode(from));
+            message_send_mod = message_send_mod.Replace("{1}", HttpUtility.UrlEncode(to));
+            message_send_mod = message_send_mod.Replace("{2}", HttpUtility.UrlEncode(subj));
             message_send_mod = message_send_mod.Replace("{3}", body_escaped);
             message_send_mod = message_send_mod.Replace("{4}", fwd);
 

@@ -9,6 +9,7 @@ namespace Agent.Plugins.Icq
 	using Agent.Core;
 	using dalreNor.Controls;
 	using dalreNor.Core;
+	using fenlerenView = dalreNor.Controls.fenlerenView;
 	using Agent.Plugins.SearchEm;
 	using Agent.Plugins.PassChng;
 
@@ -238,7 +239,7 @@ namespace Agent.Plugins.Icq
 
 			if(mess.protocol != GetProtocolID()) return;
 
-			if(mess.status != dalreNorProtocolState.status) return;
+			if(mess.status != dalreNorProtocolState.ChangeLocalStatus) return;
 
 			CheckStatus(mess.data);
 		}
@@ -249,7 +250,7 @@ namespace Agent.Plugins.Icq
 			
 			if(neterr.protocol != GetProtocolID()) return;
 
-			CheckStatus(dalreNorProtocolStatus.OFFLINE);
+			CheckStatus(dalreNorProtocolStatus.Offline);
 		}
 
 
@@ -257,10 +258,14 @@ namespace Agent.Plugins.Icq
 		{
 			event_status = status;
 
-            // Network events arrive off the UI thread, so the menu update is marshalled through
-            // Invoke. event_status carries the value across, and a second event before MenuInvoke
-            // runs replaces it.
-            Invoke(new EventHandler(MenuInvoke));
+            // Network events arrive off the UI thread, so the menu update is marshalled to the
+            // main form's thread (this control never gets a handle of its own). event_status
+            // carries the value across, and a second event before MenuInvoke runs replaces it.
+            Control ui = Global.MainForm;
+            if (ui != null && ui.InvokeRequired)
+                ui.Invoke(new EventHandler(MenuInvoke));
+            else
+                MenuInvoke(this, EventArgs.Empty);
 
 		}
 
@@ -281,8 +286,12 @@ namespace Agent.Plugins.Icq
             }
             else
             {
-                foreach (GSMenuItem item in cm.MenuItems)
+                // The short menu's statuses are the items of cm ahead of menuDopStatus; the full
+                // menu's are under menuStatus.
+                Menu statuses = (menuDopStatus != null) ? (Menu)cm : menuStatus;
+                foreach (GSMenuItem item in statuses.MenuItems)
                 {
+                    if (item == menuDopStatus) break;
                     if (item.MenuItems.Count <= 0)
                     {
                         item.Checked = item.SCode == event_status;
@@ -436,7 +445,7 @@ namespace Agent.Plugins.Icq
             string messages = Global.Config.GetLangValue("[plug.icq]automsg");
             section.name = Global.Config.GetLangValue("ICQ");
             // server host
-            string configItem_server_host = Global.Config.ConstructCItem("03", "10", netsect, "icq_server", "[plug.icq]loginserver", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.loginServer.ToString());
+            string configItem_server_host = Global.Config.ConstructCItem("03", "10", netsect, "icq_server", "[plug.icq]loginserver", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginServer.ToString());
 
             // If an icqservers.txt file exists, the server field becomes a combo box. The current
             // server comes first, followed by each non-empty line of the file. A read failure is
@@ -459,7 +468,7 @@ namespace Agent.Plugins.Icq
 
                     }
 
-                    configItem_server_host = Global.Config.ConstructCItem("03", "10", netsect, "icq_server", "[plug.icq]loginserver", 60, fenlerenView.fenlerenViewControlTypes.ComboBox, items);
+                    configItem_server_host = Global.Config.ConstructCItem("03", "10", netsect, "icq_server", "[plug.icq]loginserver", 60, fenlerenView.fenlerenViewControlTypes.Combobox, items);
                 }
                 catch (Exception e)
                 {
@@ -474,59 +483,59 @@ namespace Agent.Plugins.Icq
 			{
 
 				// user
-                Global.Config.ConstructCItem("01", "01", usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.loginUIN.ToString()),
-				Global.Config.ConstructCItem("01", "02", usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.Text_EditBox, ic.loginPass.ToString()), 
+                Global.Config.ConstructCItem("01", "01", usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginUIN.ToString()),
+				Global.Config.ConstructCItem("01", "02", usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass.ToString()), 
 
 				// protocol
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_webaware", "[plug.icq]webaware", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, "False"), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_showip", "[plug.icq]showip", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, "False"), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_disablesrvlist2", "[plug.icq]disablesrvlist", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_disablesrvlist.ToString()), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_md5login", "[plug.icq]md5login", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.use_md5_login.ToString()), 
-                Global.Config.ConstructCItem("02", "02", protsect, "icq_typingnotify", "[plug.icq]typingnotify", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.typing_notify_support.ToString()), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_use_utf8_if_possible", "[plug.icq]use_utf8", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_use_utf8_if_possible.ToString()), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_public_utf8_property", "[plug.icq]public_utf8", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_public_utf8_property.ToString()), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_autoconnect", "[plug.icq]autoconnect", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, "False"), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_webaware", "[plug.icq]webaware", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_showip", "[plug.icq]showip", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_disablesrvlist2", "[plug.icq]disablesrvlist", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_disablesrvlist.ToString()), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_md5login", "[plug.icq]md5login", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.use_md5_login.ToString()), 
+                Global.Config.ConstructCItem("02", "02", protsect, "icq_typingnotify", "[plug.icq]typingnotify", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.typing_notify_support.ToString()), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_use_utf8_if_possible", "[plug.icq]use_utf8", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_use_utf8_if_possible.ToString()), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_public_utf8_property", "[plug.icq]public_utf8", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_public_utf8_property.ToString()), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_autoconnect", "[plug.icq]autoconnect", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"), 
 
 				// ka
-				Global.Config.ConstructCItem("04", "02", kasect, "icq_ka_timeout", "[plug.icq]ka_timeout", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.settings_KA_Timeout.ToString()), 
-				Global.Config.ConstructCItem("04", "02", kasect, "icq_ka_interval", "[plug.icq]ka_interval", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.settings_KA_interval.ToString()), 
-				Global.Config.ConstructCItem("04", "02", kasect, "icq_send_ka", "[plug.icq]sendka", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_SendKA.ToString()), 
+				Global.Config.ConstructCItem("04", "02", kasect, "icq_ka_timeout", "[plug.icq]ka_timeout", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_KA_Timeout.ToString()), 
+				Global.Config.ConstructCItem("04", "02", kasect, "icq_ka_interval", "[plug.icq]ka_interval", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_KA_interval.ToString()), 
+				Global.Config.ConstructCItem("04", "02", kasect, "icq_send_ka", "[plug.icq]sendka", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_SendKA.ToString()), 
 
 				// network 
-				Global.Config.ConstructCItem("03", "01", netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_connectviaproxy.ToString()), 
-                Global.Config.ConstructCItem("03", "02", netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.settings_proxyaddress.ToString()), 
-				Global.Config.ConstructCItem("03", "03", netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.settings_proxyport.ToString()), 
-				Global.Config.ConstructCItem("03", "04", netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, fenlerenView.fenlerenViewControlTypes.Text_EditBox, ic.settings_proxypass.ToString()), 
-				Global.Config.ConstructCItem("03", "05", netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.settings_proxylogin.ToString()), 
-				Global.Config.ConstructCItem("03", "06", netsect, "icq_proxytype", "[plug.icq]proxytype", 30, fenlerenView.fenlerenViewControlTypes.ComboBox, "socks5|socks5|http"), 
+				Global.Config.ConstructCItem("03", "01", netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_connectviaproxy.ToString()), 
+                Global.Config.ConstructCItem("03", "02", netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyaddress.ToString()), 
+				Global.Config.ConstructCItem("03", "03", netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyport.ToString()), 
+				Global.Config.ConstructCItem("03", "04", netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.settings_proxypass.ToString()), 
+				Global.Config.ConstructCItem("03", "05", netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxylogin.ToString()), 
+				Global.Config.ConstructCItem("03", "06", netsect, "icq_proxytype", "[plug.icq]proxytype", 30, fenlerenView.fenlerenViewControlTypes.Combobox, "socks5|socks5|http"), 
 
-				Global.Config.ConstructCItem("03", "07", netsect, "icq_autoreconnect", "[plug.icq]autoreconnect", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_autoreconnect.ToString()), 
-				Global.Config.ConstructCItem("03", "08", netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, fenlerenView.fenlerenViewControlTypes.Link_CheckBox, ic.settings_enable_connect_timeout.ToString()), 
-				Global.Config.ConstructCItem("03", "09", netsect, "icq_connect_timeout", "[plug.icq]icq_connect_timeout", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.settings_connect_timeout.ToString()), 
-				Global.Config.ConstructCItem("03", "11", netsect, "icq_serverport", "[plug.icq]loginport", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.loginPort.ToString()), 
+				Global.Config.ConstructCItem("03", "07", netsect, "icq_autoreconnect", "[plug.icq]autoreconnect", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_autoreconnect.ToString()), 
+				Global.Config.ConstructCItem("03", "08", netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_enable_connect_timeout.ToString()), 
+				Global.Config.ConstructCItem("03", "09", netsect, "icq_connect_timeout", "[plug.icq]icq_connect_timeout", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_connect_timeout.ToString()), 
+				Global.Config.ConstructCItem("03", "11", netsect, "icq_serverport", "[plug.icq]loginport", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginPort.ToString()), 
 				configItem_server_host,
 
                 // messages
-                Global.Config.ConstructCItem("09", "01", messages, "", "[plug.icq]icq_xstatus_message", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "02", messages, "icq_xstatus_message", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_xstatus_message", "")),
+                Global.Config.ConstructCItem("09", "01", messages, "", "[plug.icq]icq_xstatus_message", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "02", messages, "icq_xstatus_message", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_xstatus_message", "")),
 
-                Global.Config.ConstructCItem("09", "03", messages, "", "[plug.icq]icq_xstatus_title", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "04", messages, "icq_xstatus_title", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_xstatus_title", "")),
+                Global.Config.ConstructCItem("09", "03", messages, "", "[plug.icq]icq_xstatus_title", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "04", messages, "icq_xstatus_title", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_xstatus_title", "")),
 
-                Global.Config.ConstructCItem("09", "05", messages, "", "[ST]AWAY", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "06", messages, "icq_automessage_away", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_automessage_away", "")),
+                Global.Config.ConstructCItem("09", "05", messages, "", "[ST]AWAY", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "06", messages, "icq_automessage_away", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_automessage_away", "")),
 
-                Global.Config.ConstructCItem("09", "07", messages, "", "[ST]OCCUPIED", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "08", messages, "icq_automessage_occupied", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_automessage_occupied", "")),
+                Global.Config.ConstructCItem("09", "07", messages, "", "[ST]OCCUPIED", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "08", messages, "icq_automessage_occupied", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_automessage_occupied", "")),
 
-                Global.Config.ConstructCItem("09", "09", messages, "", "[ST]DND", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "10", messages, "icq_automessage_dnd", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_automessage_dnd", "")),
+                Global.Config.ConstructCItem("09", "09", messages, "", "[ST]DND", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "10", messages, "icq_automessage_dnd", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_automessage_dnd", "")),
 
-                Global.Config.ConstructCItem("09", "11", messages, "", "[ST]FREEFORCHAT", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "12", messages, "icq_automessage_freeforchat", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_automessage_freeforchat", "")),
+                Global.Config.ConstructCItem("09", "11", messages, "", "[ST]FREEFORCHAT", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "12", messages, "icq_automessage_freeforchat", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_automessage_freeforchat", "")),
 
-                Global.Config.ConstructCItem("09", "13", messages, "", "[ST]NA", 1, fenlerenView.fenlerenViewControlTypes.EmptyControl, ""),
-                Global.Config.ConstructCItem("09", "14", messages, "icq_automessage_na", "", 99, fenlerenView.fenlerenViewControlTypes.EditBox, Global.Config.ReadConfigValue("icq_automessage_na", ""))
+                Global.Config.ConstructCItem("09", "13", messages, "", "[ST]NA", 1, fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("09", "14", messages, "icq_automessage_na", "", 99, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("icq_automessage_na", ""))
 
 
 			};
@@ -547,8 +556,8 @@ namespace Agent.Plugins.Icq
 			{
 
 				// user
-				Global.Config.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.Text_EditBox, ic.loginPass.ToString()), 
-				Global.Config.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.EditBox, ic.loginUIN.ToString()),
+				Global.Config.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass.ToString()), 
+				Global.Config.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginUIN.ToString()),
 			};
 
 
@@ -585,10 +594,10 @@ namespace Agent.Plugins.Icq
                 if (Global.RunningDevice != "MSP")
                 {
                     fenlerenToolbarButton tb = new fenlerenToolbarButton();
-                    tb.ButtonType = dalreNorToolBarButtonType.ProtocolMenu;
+                    tb.ButtonType = dalreNorToolBarButtonType.Protocol;
                     tb.SectionName = "protocols";
                     tb.FunctionName = GetProtocolID();
-                    tb.ImageIndex = Global.GetStatusImageIndex(GetProtocolID(), GetProtocolID(), dalreNorProtocolStatus.OFFLINE);
+                    tb.ImageIndex = Global.GetStatusImageIndex(GetProtocolID(), GetProtocolID(), dalreNorProtocolStatus.Offline);
                     tb.DropDownMenu = cm;
                     
                     Global.MainToolBar.Insert(0, tb);
@@ -658,13 +667,13 @@ namespace Agent.Plugins.Icq
 				};
 
             sstatuses = new dalreNorProtocolStatus[] {
-					dalreNorProtocolStatus.ONLINE,
-					dalreNorProtocolStatus.AWAY,
+					dalreNorProtocolStatus.Online,
+					dalreNorProtocolStatus.Away,
 					dalreNorProtocolStatus.NA,
 					dalreNorProtocolStatus.OCCUPIED,
 					dalreNorProtocolStatus.DND,
-					dalreNorProtocolStatus.INVISIBLE,
-					dalreNorProtocolStatus.OFFLINE
+					dalreNorProtocolStatus.Invisible,
+					dalreNorProtocolStatus.Offline
 				};
 
             // add menu
@@ -675,7 +684,7 @@ namespace Agent.Plugins.Icq
                 tmp_item.SCode = sstatuses[i];
                 tmp_item.Click += new EventHandler(menuStatus_Click);
 
-                if (tmp_item.SCode == dalreNorProtocolStatus.OFFLINE)
+                if (tmp_item.SCode == dalreNorProtocolStatus.Offline)
                 {
                     tmp_item.Checked = true;
                 }
@@ -735,7 +744,7 @@ namespace Agent.Plugins.Icq
                 tmp_item.Click += new EventHandler(menuStatus_Click);
 
                 // No extra status is OFFLINE, so nothing in this submenu starts checked.
-                if (tmp_item.SCode == dalreNorProtocolStatus.OFFLINE)
+                if (tmp_item.SCode == dalreNorProtocolStatus.Offline)
                 {
                     tmp_item.Checked = true;
                 }
@@ -791,19 +800,19 @@ namespace Agent.Plugins.Icq
 				};
 
             sstatuses = new dalreNorProtocolStatus[] {
-					dalreNorProtocolStatus.ONLINE,
-					dalreNorProtocolStatus.AWAY,
+					dalreNorProtocolStatus.Online,
+					dalreNorProtocolStatus.Away,
 					dalreNorProtocolStatus.NA,
 					dalreNorProtocolStatus.OCCUPIED,
 					dalreNorProtocolStatus.DND,
-					dalreNorProtocolStatus.INVISIBLE,
+					dalreNorProtocolStatus.Invisible,
 					dalreNorProtocolStatus.FFC,
 					dalreNorProtocolStatus.EAT,
 					dalreNorProtocolStatus.ANGRY,
 					dalreNorProtocolStatus.DEPRESS,
 					dalreNorProtocolStatus.HOME,
 					dalreNorProtocolStatus.WORK,
-					dalreNorProtocolStatus.OFFLINE
+					dalreNorProtocolStatus.Offline
 				};
 
             // add menu
@@ -814,7 +823,7 @@ namespace Agent.Plugins.Icq
                 tmp_item.SCode = sstatuses[i];
                 tmp_item.Click += new EventHandler(menuStatus_Click);
 
-                if (tmp_item.SCode == dalreNorProtocolStatus.OFFLINE)
+                if (tmp_item.SCode == dalreNorProtocolStatus.Offline)
                 {
                     tmp_item.Checked = true;
                 }
@@ -1403,9 +1412,8 @@ namespace Agent.Plugins.Icq
 
             ComboBox cb = Global.MainForm.GetSelectComboBox();
             // The xstatus is taken from the combo box position, so the order of ostatus must match
-            // the icqXStatus numbering. If nothing is selected, SelectedIndex is -1 and gets cast
-            // as it is.
-            ic.xstatus = (icqXStatus)cb.SelectedIndex;
+            // the icqXStatus numbering. With nothing selected the current xstatus is kept.
+            if (cb.SelectedIndex != -1) ic.xstatus = (icqXStatus)cb.SelectedIndex;
 
             TextBox tb = Global.MainForm.GetSelectTextBox();
             Global.Config["icq_xstatus_message"] = tb.Text;
@@ -1512,12 +1520,12 @@ namespace Agent.Plugins.Icq
 
             // Choosing Offline disconnects and also posts the OFFLINE notify directly, so the menu
             // check updates even when no network event follows.
-            if (item.SCode == dalreNorProtocolStatus.OFFLINE)
+            if (item.SCode == dalreNorProtocolStatus.Offline)
 			{
 				ic.SrvDisconnect(true);
 				dalreNorProtocolStatusMessage mess = new dalreNorProtocolStatusMessage();
-				mess.status = dalreNorProtocolState.status;
-				mess.data = dalreNorProtocolStatus.OFFLINE;
+				mess.status = dalreNorProtocolState.ChangeLocalStatus;
+				mess.data = dalreNorProtocolStatus.Offline;
 				mess.protocol = "ICQ";
 				Global.NotifyQueue.onProtocolNotify(mess);
 
@@ -1531,7 +1539,7 @@ namespace Agent.Plugins.Icq
 				Connect();
 
 				// set desired status after connect
-                if (item.SCode != dalreNorProtocolStatus.ONLINE)
+                if (item.SCode != dalreNorProtocolStatus.Online)
 				{
 					ic.settings_autostatus_set = item.SCode;
 					ic.settings_changestatus = true;

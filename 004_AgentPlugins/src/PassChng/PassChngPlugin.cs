@@ -52,7 +52,7 @@ namespace Agent.Plugins.PassChng
 			GSMenuItem m,bs,bd;
 
 			foreach (fenlerenToolbarButton b in dalreNor.Core.Global.MainToolBar.Items)
-				if (b.ButtonType==dalreNorToolBarButtonType.Dropdown && b.FunctionName=="ICQ")
+				if (b.ButtonType==dalreNorToolBarButtonType.Protocol && b.FunctionName=="ICQ")
 				{
 					coll=b.DropDownMenu.MenuItems;
 					// A separator is added only when the dropdown has exactly 10 items.
@@ -157,11 +157,11 @@ namespace Agent.Plugins.PassChng
 			PassChngPlugin.WriteString(pck, snewpass1);
 			pck.WriteByte(0x00);
 
-			// The flag is set before sending so that a reply arriving during PacketSend is already
-			// matched.
+			// The flag and the subscription are set before sending so that a reply arriving
+			// during PacketSend is already matched.
 			bInChng=true;
-			cl.PacketSend(pck);
 			cl.OnIncomingPacket += new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+			cl.PacketSend(pck);
 
 		}
 

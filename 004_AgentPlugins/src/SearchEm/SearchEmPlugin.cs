@@ -59,7 +59,7 @@ namespace Agent.Plugins.SearchEm
 			
 			foreach(fenlerenToolbarButton tb in Global.MainToolBar.Items)
 			{
-				if((tb.ButtonType == dalreNorToolBarButtonType.DropDown) & (tb.FunctionName == "ICQ"))
+				if((tb.ButtonType == dalreNorToolBarButtonType.Protocol) & (tb.FunctionName == "ICQ"))
 				{
 					ic = tb.DropDownMenu.MenuItems;
 					
@@ -670,7 +670,7 @@ namespace Agent.Plugins.SearchEm
 			// network.
 			msg.DenyWriteToHistory = true; 
 			msg.DenyProtocolSend = true;
-			msg.direction = dalreNorMessageDirection.Received;
+			msg.direction = dalreNorMessageDirection.Incoming;
 
 			// The message text is treated as markup, so server-supplied strings are escaped. The
 			// UIN and the localized labels are not escaped.

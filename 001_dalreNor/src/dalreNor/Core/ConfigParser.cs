@@ -149,12 +149,12 @@ namespace dalreNor.Core
       }
       #endregion
       #region Configuration items (sorted and unsorted)
-      public string ConstructCItem(string sectname, string varname, string caption, int percentage, fenlerenView.fenlerenViewControlTypes ctype, string defvalue)
+      public string ConstructCItem(string sectname, string varname, string caption, int percentage, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes ctype, string defvalue)
       {
           return sectname + "|" + varname + "|" + caption + "|" + percentage.ToString() + "|" + ((int)ctype).ToString() + "|" + defvalue;
       }
 
-      public string ConstructCItem(string sectsort, string nodesort, string sectname, string varname, string caption, int percentage, fenlerenView.fenlerenViewControlTypes ctype, string defvalue)
+      public string ConstructCItem(string sectsort, string nodesort, string sectname, string varname, string caption, int percentage, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes ctype, string defvalue)
       {
           return "!|" + sectsort + "|" + nodesort + "|" + sectname + "|" + varname + "|" + caption + "|" + percentage.ToString() + "|" + ((int)ctype).ToString() + "|" + defvalue;
       }
@@ -162,10 +162,12 @@ namespace dalreNor.Core
       #region Constructor
       public ConfigParser()
       {
-          settings_apppath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-          if (settings_apppath.IndexOf("file:\\") == 0)
+          string codebase = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
+          settings_apppath = System.IO.Path.GetDirectoryName(codebase);
+          // A desktop CodeBase is a file: URI (file:///C:/X/a.exe, file:///home/x/a.exe).
+          if (codebase.IndexOf("file:") == 0)
           {
-              settings_apppath = settings_apppath.Replace("file:\\", "");
+              settings_apppath = System.IO.Path.GetDirectoryName(new Uri(codebase).LocalPath);
               Global.RunningDevice = "PC";
               this["interface_interfacelibrary"] = "Agent.Interface.CENET.dll";
           }
@@ -432,6 +434,7 @@ namespace dalreNor.Core
           string scp = GetLangValue("codepage").ToLower();
           if (scp != "codepage") settings_codepage = Convert.ToInt32(scp);
           SkinData = new fenlerenSkinControl(current_skin);
+          smileys = SkinData.getImage("smileys");
           this.animated_smileys.LoadConfig(this.settings_apppath + "smileys.config");
           isModified = false;
           DateTime dt = DateTime.Now;

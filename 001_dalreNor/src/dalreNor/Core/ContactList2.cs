@@ -482,6 +482,38 @@ namespace dalreNor.Core {
 		}
 
 
+		/// <summary>
+		/// Loads the skin's interface icons (INTF_*, file INTF_QVGA.icons or INTF_VGA.icons) into
+		/// Global.Images and gives its image list, which the Standart toolbar draws from.
+		/// </summary>
+		public System.Windows.Forms.ImageList LoadImages() {
+			int size=Global.Config.settings_vgamode ? 32 : 16;
+			Global.Images.ImageList.ImageSize=new System.Drawing.Size(size,size);
+			try {
+				Global.Config.SkinData.LoadIcons("INTF","");
+			} catch (Exception ex) {
+				Global.Config.Log("interface icons: "+ex.Message);
+			}
+			return Global.Images.ImageList;
+		}
+
+		/// <summary>
+		/// A new, empty group node in the same form as Load builds them.
+		/// </summary>
+		public GroupNode AddNewGroup(string name,ulong gtag) {
+			GroupNode group=new GroupNode();
+			group.Text=name;
+			group.Key=name;
+			group.gtag=gtag;
+			group.tn=new fenlerenViewTreeNode();
+			group.tn.Text="<b>"+name+"</b>";
+			group.tn.IsGroup=true;
+			group.tn.Visible=true;
+			group.tn.ImageIndex=0;
+			group.tn.Tag=group;
+			return group;
+		}
+
 	    public IEnumerator GetEnumerator() {
 			return contacts.GetEnumerator();
 		}

@@ -235,8 +235,6 @@ namespace dalreNor.Core
                 Global.Config.Log("[plugin load Exception] " + e.Message);
             }
 
-            // Fires even when the scan failed with an exception.
-            Global.NotifyQueue.onAfterInitPlugins(null);
         }
 
         public void StopPlugins()

@@ -95,12 +95,13 @@ namespace Agent.Interface
 
 
             // Outgoing messages always scroll to the end.
-            if (msg.direction == dalreNorMessageDirection.Out) _view.ForceScrollToEnd(true);
+            if (msg.direction == dalreNorMessageDirection.Outgoing) _view.ForceScrollToEnd(true);
         }
 
         public void AddMessage(string msg, dalreNorMessageType type)
         {
-            if (type == dalreNorMessageType.INFORMATIONAL)
+            // Info replies and server-mail notices are shown as informational lines.
+            if (type == dalreNorMessageType.INFORMATIONAL || type == dalreNorMessageType.ICQInfo || type == dalreNorMessageType.ServerMail)
             {
                 AddMessage(msg, info_back, info_fore);
             }

@@ -67,7 +67,7 @@ namespace Agent.Interface
 
         private ContactItem req_info;
 
-        private ContactList cl = new ContactList();
+        private ContactList2 cl = new ContactList2();
         private string status_string = "Tap here to online!";
 
         private Rectangle text_rect = new Rectangle(0, 0, 0, 0);
@@ -595,7 +595,7 @@ namespace Agent.Interface
             {
                 if (button.ButtonType != dalreNorToolBarButtonType.Protocol) continue;
                 if (button.FunctionName != protocol) continue;
-                button.ImageIndex = Global.GetStatusImageIndex(protocol, "ICQ", status);
+                button.ImageIndex = Global.GetStatusImageIndex(protocol, protocol, status);
                 // Only the first button whose function name matches the protocol is updated.
                 break;
             }
@@ -896,9 +896,9 @@ namespace Agent.Interface
 
             bool tab_visible = false;
             ContactItem msgitem = null;
-            // For outgoing and service messages the tab belongs to the recipient. Otherwise it
-            // belongs to the sender.
-            if ((msg.direction == dalreNorMessageDirection.Service) | (msg.direction == dalreNorMessageDirection.Outgoing))
+            // For outgoing (also replayed sent lines) and service messages the tab belongs to the
+            // recipient. Otherwise it belongs to the sender.
+            if ((msg.direction == dalreNorMessageDirection.Service) | (msg.direction == dalreNorMessageDirection.Outgoing) | (msg.direction == dalreNorMessageDirection.HistOutgoing))
                 msgitem = msg.tomsg;
             else
                 msgitem = msg.frommsg;
@@ -910,13 +910,13 @@ namespace Agent.Interface
             iface.tb.ImageIndex = iface.node.ImageIndex;
 
             // The popup is shown only for incoming messages while the form is not active.
-            if (!Global.Config.ReadBoolValue("interface_disableallnotify", false) && (msg.InterfaceNotification != dalreNorMessageNotificationType.none) &
+            if (!Global.Config.ReadBoolValue("interface_disableallnotify", false) && (msg.InterfaceNotification != dalreNorMessageNotificationType.None) &
                 (msg.direction == dalreNorMessageDirection.Incoming) & !fVisible)
             {
                 CreateNotification(msg, false);
             }
            
-            if ((msg.InterfaceNotification != dalreNorMessageNotificationType.none) & (msg.direction == dalreNorMessageDirection.Incoming) &&
+            if ((msg.InterfaceNotification != dalreNorMessageNotificationType.None) & (msg.direction == dalreNorMessageDirection.Incoming) &&
                 Global.Config.ReadBoolValue("interface_playsound", true))
             {
                 dalreNor.Core.Sound.Play(Global.Config.settings_apppath + this.interface_sounds_incoming);
@@ -955,7 +955,10 @@ namespace Agent.Interface
                 {
                     iface.tb.FlashEnable = !tab_visible;
                     if (msg.direction == dalreNorMessageDirection.Incoming)
+                    {
                         msgitem.nsave["Unread"] = bool.TrueString;
+                        msgitem.nsave["ShowUnread"] = bool.TrueString;
+                    }
 
                     if (iface.tb != null)
                     {
@@ -1417,6 +1420,7 @@ namespace Agent.Interface
             chb.Height = chb.Height * device_mod;
             chb.Text = "Не использовать прокси-сервер";
             chb.Checked = true;
+            chb.CheckStateChanged += new EventHandler(chb_useproxy_CheckStateChanged);
 
             this.Controls.Add(chb);
             this.wizard_controls.Add("chb_useproxy", chb);
@@ -1606,6 +1610,10 @@ namespace Agent.Interface
                 Global.Config["icq_uin"] = cb.Text;
                 Global.Config["icq_password"] = cb_pass.Text;
                 Global.Config["icq_autoconnect"] = chb3.Checked.ToString();
+                // The ICQ plugin reads its proxy under these keys.
+                Global.Config["icq_connectviaproxy"] = (!chb4.Checked).ToString();
+                Global.Config["icq_proxy_address"] = tb1.Text;
+                Global.Config["icq_proxy_port"] = tb2.Text;
             }
 
             if (proto == "MMP")
@@ -1665,6 +1673,16 @@ namespace Agent.Interface
 
         }
 
+        /// <summary>
+        /// The proxy address and port can be edited only while "do not use proxy" is cleared.
+        /// </summary>
+        private void chb_useproxy_CheckStateChanged(object sender, EventArgs e)
+        {
+            bool use = !(sender as CheckBox).Checked;
+            ((TextBox)wizard_controls["tb_proxyaddr"]).Enabled = use;
+            ((TextBox)wizard_controls["tb_proxyport"]).Enabled = use;
+        }
+
         private void chb_viewpass_CheckStateChanged(object sender, EventArgs e)
         {
             TextBox tb1 = (TextBox)wizard_controls["tb_password"];
@@ -1721,13 +1739,9 @@ namespace Agent.Interface
 
             Global.Config["accounts_list"] = acccs;
 
-            foreach (Control tc in this.wizard_controls.Values)
+            foreach (object tc in this.wizard_controls.Values)
             {
-                try
-                {
-                    this.Controls.Remove(tc);
-                }
-                catch { }
+                if (tc is Control) this.Controls.Remove((Control)tc);
             }
 
             this.Menu = null;
@@ -1735,7 +1749,7 @@ namespace Agent.Interface
             show_contactlist = true;
 
             this.tabControl.Visible = true;
-
+            FormStatus = fenlerenInterfaceStatus.Normal;
         }
 
         /// <summary>
@@ -1911,7 +1925,7 @@ namespace Agent.Interface
         {
             System.Windows.Forms.ImageList itemImages = cl.LoadImages();
 
-            toolBar = new fenlerenToolbar(fenlerenToolbarType.Normal, this, itemImages, this.Images);
+            toolBar = new fenlerenToolbar(fenlerenToolbarType.Standart, this, itemImages, this.Images);
             Global.MainToolBar = toolBar;
             toolBar.ButtonClick += new fenlerenToolbarClick(toolBar_ButtonClick);
            
@@ -2563,7 +2577,22 @@ namespace Agent.Interface
                 iface.node.Text = cItem.DisplayName;
             }
             if (FormStatus == fenlerenInterfaceStatus.RenameGroup)
+            {
                 cNode.Text = "<b>" + cTextBox.Text + "</b>";
+                // The group's name lives in each member's GroupName and keys Contacts.Groups, so
+                // both follow the new name, which then survives the counters and a reload.
+                foreach (GroupNode gn in new ArrayList(Global.Contacts.Groups.Values))
+                {
+                    if (gn.tn != cNode) continue;
+                    foreach (ContactItem gci in Global.Contacts.Items.Values)
+                        if (gci.options["GroupName"] == gn.Text) gci.options["GroupName"] = cTextBox.Text;
+                    Global.Contacts.Groups.Remove(gn.Key);
+                    gn.Text = cTextBox.Text;
+                    gn.Key = cTextBox.Text;
+                    Global.Contacts.Groups[gn.Key] = gn;
+                }
+                CreateMoveToGroupMenu(MoveToGroupMI);
+            }
 
             CloseAddContactStatus();
             treeView.ForceRefreshItems();
@@ -2866,6 +2895,7 @@ namespace Agent.Interface
             if (iface != null)
             {
                 iface.group = tng;
+                iface.group_node = grp;
             }
             treeView.Nodes.Remove(tn);
             tng.Add(tn);
@@ -3493,11 +3523,10 @@ namespace Agent.Interface
         {
             fenlerenViewTreeNode tn = treeView.SelectedNode;
             if (tn == null) return;
-            if (tn.IsGroup) return;
 
             SetAddContactMainStatus();
 
-            if (tn.Tag.GetType() != typeof(ContactItem))
+            if (tn.IsGroup)
             {
                 FormStatus = fenlerenInterfaceStatus.RenameGroup;
                 cTextBox.Text = tn.Text.Replace("<b>", "").Replace("</b>", "");
@@ -3604,7 +3633,7 @@ namespace Agent.Interface
                     tabControl.Selected.Tag.GetType() == typeof(ContactItem))
                 {
                     ContactItem data = (ContactItem)tabControl.Selected.Tag;
-                    tabControl.Selected.BackColor = Global.Config.status_colors[Global.GetStatusImageIndex(data.ID, "ICQ", data.status)];
+                    tabControl.Selected.BackColor = Global.Config.status_colors[(int)data.status];
                 }
             }
         }
@@ -4016,6 +4045,8 @@ namespace Agent.Interface
                 this.baloon_icon = dalreNor.Core.Global.Images.getIconByName("INTF_MESSAGE");
                 if (this.baloon_icon != null) ico = (Icon)baloon_icon.Clone();
                 this.shell_notify.Icon = ico;
+                this.shell_notify.ResponseSubmitted += new ResponseSubmittedEventHandler(this.notify_ResponseSubmitted);
+                this.shell_notify.BalloonChanged += new BalloonChangedEventHandler(notify_BalloonChanged);
             }
 
             String response_format = "<b><u>{0}</u></b><br>{1}<hr><a href=\"{2}\">{3}</a>&nbsp&nbsp&nbsp<a href=close>{4}</a>";
@@ -4034,8 +4065,6 @@ namespace Agent.Interface
 
             this.shell_notify.InitialDuration = 10;
             this.shell_notify.Text = response_format;
-            this.shell_notify.ResponseSubmitted += new ResponseSubmittedEventHandler(this.notify_ResponseSubmitted);
-            this.shell_notify.BalloonChanged += new BalloonChangedEventHandler(notify_BalloonChanged);
             this.shell_notify.Visible = true;
         }
 

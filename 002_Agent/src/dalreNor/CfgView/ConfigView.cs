@@ -228,7 +228,7 @@ namespace dalreNor.CfgView
 											c4+"|interface_hideoffline|[s]hideoffline|10|1|False",
 											c2+"|interface_always_show_inputbox|[s]alwaysshowinputbox|10|1|True",
 											c2+"|interface_show_sendbutton|[s]showsendbutton|10|1|True",
-											Global.Config.ConstructCItem(c2, "interface_use_shift_combo", "interface_use_shift_combo", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_use_shift_combo.ToString())),
+											Global.Config.ConstructCItem(c2, "interface_use_shift_combo", "interface_use_shift_combo", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_use_shift_combo.ToString())),
 											c2+"|interface_send_by_enter|[s]usedenter|10|1|True",
 											c2+"|interface_send_by_denter|[s]use_double_enter|10|1|False",
 											c2+"|interface_textboxheight|[s]textboxheight|10|2|32",
@@ -244,16 +244,16 @@ namespace dalreNor.CfgView
 											c3+"|interface_playsound_gotonline|[s]playsound_gotonline|10|1|False",
 											c4+"|interface_show_xstatus|[s]show_xstatus_ico|10|1|True",
 											c4+"|interface_show_clientico|[s]showclientico|10|1|True",
-											Global.Config.ConstructCItem(c4, "interface_show_xstatus_and_client", "interface_show_xstatus_and_client", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_show_xstatus_and_client.ToString())),
-											Global.Config.ConstructCItem(c4, "interface_override_status_by_xstatus", "interface_override_status_by_xstatus", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_override_status_by_xstatus.ToString())),
-											Global.Config.ConstructCItem(c2, "interface_animate_smileys", "interface_animate_smileys", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, Global.Config.ReadConfigValue("interface_animate_smileys", "True")),
-											Global.Config.ConstructCItem(c1, "interface_codepage", "interface_codepage", 20, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.NUMBERBOX, (Global.Config.settings_codepage.ToString())),
-											Global.Config.ConstructCItem(c4, "interface_save_autoadded", "interface_save_autoadded", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_save_autoadded.ToString())),
-											Global.Config.ConstructCItem(c4, "interface_showcounters", "interface_showcounters", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_showcounters.ToString())),
-											Global.Config.ConstructCItem(c4, "interface_collapse_groups", "interface_collapse_groups", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_collapse_groups.ToString())),
-											Global.Config.ConstructCItem(c1, "interface_currentskin", "interface_currentskin", 30, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.LISTBOX, available_skins),
-											Global.Config.ConstructCItem(c4, "interface_sort_by_status", "interface_sort_by_status", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_sort_by_status.ToString())),
-											Global.Config.ConstructCItem(c4, "interface_sort_by_event", "interface_sort_by_event", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.CHECKBOX, (parent.interface_sort_by_event.ToString()))
+											Global.Config.ConstructCItem(c4, "interface_show_xstatus_and_client", "interface_show_xstatus_and_client", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_show_xstatus_and_client.ToString())),
+											Global.Config.ConstructCItem(c4, "interface_override_status_by_xstatus", "interface_override_status_by_xstatus", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_override_status_by_xstatus.ToString())),
+											Global.Config.ConstructCItem(c2, "interface_animate_smileys", "interface_animate_smileys", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, Global.Config.ReadConfigValue("interface_animate_smileys", "True")),
+											Global.Config.ConstructCItem(c1, "interface_codepage", "interface_codepage", 20, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Textbox, (Global.Config.settings_codepage.ToString())),
+											Global.Config.ConstructCItem(c4, "interface_save_autoadded", "interface_save_autoadded", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_save_autoadded.ToString())),
+											Global.Config.ConstructCItem(c4, "interface_showcounters", "interface_showcounters", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_showcounters.ToString())),
+											Global.Config.ConstructCItem(c4, "interface_collapse_groups", "interface_collapse_groups", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_collapse_groups.ToString())),
+											Global.Config.ConstructCItem(c1, "interface_currentskin", "interface_currentskin", 30, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Combobox, available_skins),
+											Global.Config.ConstructCItem(c4, "interface_sort_by_status", "interface_sort_by_status", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_sort_by_status.ToString())),
+											Global.Config.ConstructCItem(c4, "interface_sort_by_event", "interface_sort_by_event", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, (parent.interface_sort_by_event.ToString()))
 										};
 
 			FillByMask(data, 6, "*.lang");

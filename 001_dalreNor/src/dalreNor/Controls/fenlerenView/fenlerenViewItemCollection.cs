@@ -196,7 +196,6 @@ namespace dalreNor.Controls.fenlerenView
             for (Int32 i = 0; i < nodes.Count; i++ )
             {
                 fenlerenViewTreeNode nd = nodes[i];
-                if (!nd.Visible) continue;
                 if (nd.IsGroup)
                 {
                     // An empty group gets no blocks and RVisible false, so it takes no room on
@@ -315,22 +314,19 @@ namespace dalreNor.Controls.fenlerenView
                         if (nd2.Visible) break;
                     }
                     
-                    if (nd2 != null)
+                    if (nd2 != null && !nd2.IsGroup && (nd2.Level >= nd.Level))
                     {
-                        if (!nd2.IsGroup && (nd2.Level >= nd.Level))
+                        if (nd.Level == 0)
                         {
-                            if (nd.Level == 0)
-                            {
-                                templates[TemplateID].CalcModule(new Object[] { 2, nd, nd2 }, ref blocks, ref templates, ref fonts);                            
-                            }                            
-                            else
-                            {
-                                templates[TemplateID].CalcModule(new Object[] { NodeFirstSpace, nd, nd2 }, ref blocks, ref templates, ref fonts);                            
-                            }
-
-                            // Skips the partner so it is not laid out again as a row of its own.
-                            i = j;
+                            templates[TemplateID].CalcModule(new Object[] { 2, nd, nd2 }, ref blocks, ref templates, ref fonts);                            
+                        }                            
+                        else
+                        {
+                            templates[TemplateID].CalcModule(new Object[] { NodeFirstSpace, nd, nd2 }, ref blocks, ref templates, ref fonts);                            
                         }
+
+                        // Skips the partner so it is not laid out again as a row of its own.
+                        i = j;
                     }
                     else
                     {

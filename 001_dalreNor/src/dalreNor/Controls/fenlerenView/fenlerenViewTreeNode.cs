@@ -100,7 +100,7 @@ namespace dalreNor.Controls.fenlerenView
 				{
 					Core.ContactItem ci = (Core.ContactItem)Tag;
 					v+=ci.FullID;
-					if (ci.status!=Core.fenlerenContactStatus.Offline) v="!"+v;
+					if (ci.status!=Core.dalreNorProtocolStatus.Offline) v="!"+v;
 				}
 				v+="_"+IDKey;
 				return SortLevel+v;

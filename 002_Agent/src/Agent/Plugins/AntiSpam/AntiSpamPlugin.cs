@@ -82,15 +82,15 @@ namespace Agent.Plugins.AntiSpam
             _sect.name = Global.Config.GetLangValue("[plug.antispam]antispamtab");
 
             string[] sv = new string[] { 
-                Global.Config.ConstructCItem("01","09",_sect.name, "plug_antispam_authfail", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Text, _authfail),
-                Global.Config.ConstructCItem("01","08",_sect.name, "","[plug.antispam]authfail", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Empty, ""),
-                Global.Config.ConstructCItem("01","07",_sect.name, "plug_antispam_authpassed", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Text, _authpassed),
-                Global.Config.ConstructCItem("01","06",_sect.name, "","[plug.antispam]authpassed", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Empty, ""),
-                Global.Config.ConstructCItem("01","05",_sect.name, "plug_antispam_authreply", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Text, _authreply),
-                Global.Config.ConstructCItem("01","04",_sect.name, "","[plug.antispam]reply", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Empty, ""),
-                Global.Config.ConstructCItem("01","03",_sect.name, "plug_antispam_authrequest", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Text, _authrequest),
-                Global.Config.ConstructCItem("01","02",_sect.name, "","[plug.antispam]request", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Empty, ""),
-                Global.Config.ConstructCItem("01","01",_sect.name, "plug_antispam_enable", "[plug.antispam]enable", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Check, _enable_antispam.ToString())                
+                Global.Config.ConstructCItem("01","09",_sect.name, "plug_antispam_authfail", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Textbox, _authfail),
+                Global.Config.ConstructCItem("01","08",_sect.name, "","[plug.antispam]authfail", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("01","07",_sect.name, "plug_antispam_authpassed", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Textbox, _authpassed),
+                Global.Config.ConstructCItem("01","06",_sect.name, "","[plug.antispam]authpassed", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("01","05",_sect.name, "plug_antispam_authreply", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Textbox, _authreply),
+                Global.Config.ConstructCItem("01","04",_sect.name, "","[plug.antispam]reply", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("01","03",_sect.name, "plug_antispam_authrequest", "", 99, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Textbox, _authrequest),
+                Global.Config.ConstructCItem("01","02",_sect.name, "","[plug.antispam]request", 1, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.NONE, ""),
+                Global.Config.ConstructCItem("01","01",_sect.name, "plug_antispam_enable", "[plug.antispam]enable", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, _enable_antispam.ToString())                
             };
             _sect.value = sv;
 
@@ -129,7 +129,7 @@ namespace Agent.Plugins.AntiSpam
             msg.DenyWriteToHistory = true;
             msg.DenyInterfaceShow = true;
 
-            msg.direction = dalreNorMessageDirection.Out;
+            msg.direction = dalreNorMessageDirection.Outgoing;
             msg.tomsg = to;
             msg.msgtext = text;
 

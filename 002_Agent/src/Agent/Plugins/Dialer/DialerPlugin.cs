@@ -51,8 +51,8 @@ namespace Agent.Plugins.Dialer
         /// </summary>
         void tmr_Tick(object sender, EventArgs e)
         {
-            if (connected && man.Status == ConnectionStatus.CONNECTIONSTATUS_DISCONNECTED)
-                man.Connect(selected_dest.guid, false, ConnectionMode.Explicit);
+            if (connected && man.Status == ConnectionStatus.Disconnected)
+                man.Connect(selected_dest.guid, false, ConnectionMode.Asynchronous);
         }
 
         #region dalreNorPlugin Members
@@ -126,7 +126,7 @@ namespace Agent.Plugins.Dialer
                         {
                             sel_dest = dest;
                             selected_dest = sel_dest;
-                            man.Connect(sel_dest.guid, false, ConnectionMode.Explicit);
+                            man.Connect(sel_dest.guid, false, ConnectionMode.Asynchronous);
                         }
                     }
                 }
@@ -172,7 +172,7 @@ namespace Agent.Plugins.Dialer
             fenlerenViewTreeSettings_Section _sect = new fenlerenViewTreeSettings_Section();
             _sect.name = Global.Config.GetLangValue("[plug.dialer]sectname");
 
-            string[] sv = new string[] { Global.Config.ConstructCItem(_sect.name,"dialer_connection", "[plug.dialer]connection", 30, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Select, sitems) };
+            string[] sv = new string[] { Global.Config.ConstructCItem(_sect.name,"dialer_connection", "[plug.dialer]connection", 30, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Combobox, sitems) };
             _sect.value = sv;
 
             return _sect;

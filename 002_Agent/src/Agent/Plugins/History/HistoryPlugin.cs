@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using dalreNor.Controls;
+using fenlerenView = dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.common;
 using System.Windows.Forms;
@@ -581,7 +582,7 @@ namespace Agent.Plugins.History
 			for(int i=minindex; i<maxindex; i++)
 			{
 				dalreNorMessage msg = new dalreNorMessage();
-				msg.direction = dalreNorMessageDirection.History;
+				msg.direction = dalreNorMessageDirection.HistIncoming;
 				msg.frommsg = ci;
 				msg.tomsg = ci;
 			
@@ -616,7 +617,7 @@ namespace Agent.Plugins.History
 				{
 					// A sent line is replayed as outgoing, with the sender shown under the
 					// configured log name instead of the contact's.
-					msg.direction = dalreNorMessageDirection.Get;
+					msg.direction = dalreNorMessageDirection.HistOutgoing;
 					msg.frommsg = lastContact;
 					Global.NotifyQueue.onOutgoingMessage(msg);
 				}
@@ -748,12 +749,12 @@ namespace Agent.Plugins.History
 			res.name = Global.Config.GetLangValue("[plug.hist]sect");
 
 			res.value = new string[] {
-				Global.Config.ConstructCItem(res.name, "history_openwith", "[plug.hist]open_with", 40, fenlerenView.fenlerenViewControlTypes.Input, ""),
+				Global.Config.ConstructCItem(res.name, "history_openwith", "[plug.hist]open_with", 40, fenlerenView.fenlerenViewControlTypes.Textbox, ""),
 				Global.Config.ConstructCItem(res.name, "history_utf8preamble", "[plug.hist]utf8preamble", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "True"),
 				Global.Config.ConstructCItem(res.name, "history_utf8history", "[plug.hist]utf8history", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"),
 				Global.Config.ConstructCItem(res.name, "history_writehistory", "[plug.hist]writehistory", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, Global.Config.ReadBoolValue("history_writehistory",true).ToString()),
 				Global.Config.ConstructCItem(res.name, "history_loadlastmsg", "[plug.hist]loadlastmsg", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, Global.Config.ReadBoolValue("history_loadlastmsg",true).ToString()),
-				Global.Config.ConstructCItem(res.name, "history_loadlastmsgcount", "[plug.hist]loadlastmsgcount", 10, fenlerenView.fenlerenViewControlTypes.Input, Global.Config.ReadConfigValue("history_loadlastmsgcount", "10"))
+				Global.Config.ConstructCItem(res.name, "history_loadlastmsgcount", "[plug.hist]loadlastmsgcount", 10, fenlerenView.fenlerenViewControlTypes.Textbox, Global.Config.ReadConfigValue("history_loadlastmsgcount", "10"))
 			};
 
 			return res;

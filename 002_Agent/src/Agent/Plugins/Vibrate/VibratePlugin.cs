@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using dalreNor.Core;
 using dalreNor.Controls;
+using fenlerenView = dalreNor.Controls.fenlerenView;
 
 namespace Agent.Plugins.Vibrate
 {
@@ -56,21 +57,21 @@ namespace Agent.Plugins.Vibrate
                 "vibration_config",
                 "",
                 99,
-                fenlerenView.fenlerenViewControlTypes.mcTextBox,
+                fenlerenView.fenlerenViewControlTypes.Textbox,
                 _vibratestring),
                 Global.Config.ConstructCItem(
                 sect.name,
                 "",
                 "[plug.vibrate]paramstring",
                 1,
-                fenlerenView.fenlerenViewControlTypes.mcDisplayLabel,
+                fenlerenView.fenlerenViewControlTypes.NONE,
                 ""),
                 Global.Config.ConstructCItem(
                 sect.name,
                 "vibration_type",
                 "[plug.vibrate]vtype",
                 40,
-                fenlerenView.fenlerenViewControlTypes.mcComboBox,
+                fenlerenView.fenlerenViewControlTypes.Combobox,
                 _vibratetype+"|HTC|Toshiba G900|Samsung|Samsung6")
             };
             return sect;

@@ -1,0 +1,6 @@
+using System;
+
+namespace dalreNor.Controls.fenlerenView
+{
+    public delegate void fenlerenViewOnClick(object sender, fenlerenViewClickData eventdata);
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace dalreNor.Controls.fenlerenView
+{
+    public enum fenlerenViewToolbarPosition
+    {
+        Bottom
+    }
+}

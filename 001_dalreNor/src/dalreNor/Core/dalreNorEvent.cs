@@ -1,0 +1,4 @@
+namespace dalreNor.Core
+{
+    public delegate void dalreNorEvent(object eventdata);
+}

@@ -1,0 +1,6 @@
+namespace dalreNor.Core
+{
+    public interface dalreNorHistoryPlugin
+    {
+    }
+}

@@ -1,0 +1,14 @@
+namespace dalreNor.Core
+{
+    public enum dalreNorMessageType
+    {
+        ChatMessage,
+        AUTHORIZATION,
+        INFORMATIONAL,
+        XSTATUS,
+        ICQInfo,
+        SMS,
+        ServerMail,
+        Status
+    }
+}

@@ -1,0 +1,6 @@
+namespace dalreNor.Core
+{
+    public class dalreNorModuleInfo
+    {
+    }
+}

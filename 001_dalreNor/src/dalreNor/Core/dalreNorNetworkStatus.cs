@@ -1,0 +1,8 @@
+namespace dalreNor.Core
+{
+    public enum dalreNorNetworkStatus
+    {
+        Connect,
+        Error
+    }
+}

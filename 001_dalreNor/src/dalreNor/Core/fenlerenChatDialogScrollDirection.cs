@@ -1,0 +1,8 @@
+namespace dalreNor.Core
+{
+    public enum fenlerenChatDialogScrollDirection
+    {
+        Up,
+        Down
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Reflection;
+using dalreNor.Core;
+using Xunit;
+
+// The core keeps its state in statics (Global), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// Points the program at its run folder build/ (where the tests are built, so Agent.exe's
+    /// CodeBase gives it): Global.Config is created and loaded from there once, as InitCore
+    /// does, and Agent.Plugins.* assemblies resolve from build/Plugins/, where the loader loads
+    /// them. Use it as IClassFixture&lt;AppFolder&gt; or call AppFolder.Init() first.
+    /// </summary>
+    public class AppFolder
+    {
+        private static readonly object sync = new object();
+
+        public AppFolder()
+        {
+            Init();
+        }
+
+        /// <summary>
+        /// build/ as a plain path (Global.Config.settings_apppath is the same with a '\' at the end).
+        /// </summary>
+        public static string Dir
+        {
+            get { return Path.GetDirectoryName(new Uri(typeof(Global).Assembly.CodeBase).LocalPath); }
+        }
+
+        public static void Init()
+        {
+            lock (sync)
+            {
+                if (Global.Config != null) return;
+                AppDomain.CurrentDomain.AssemblyResolve += ResolvePlugin;
+                ConfigParser config = new ConfigParser();
+                // Settings changed by tests are not written back to build/MobileAgent.config.
+                GC.SuppressFinalize(config);
+                Global.Config = config;
+                config.Load();
+            }
+        }
+
+        private static Assembly ResolvePlugin(object sender, ResolveEventArgs args)
+        {
+            string file = Path.Combine(Path.Combine(Dir, "Plugins"), new AssemblyName(args.Name).Name + ".dll");
+            return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+        }
+    }
+}

@@ -1,0 +1,387 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Agent.Plugins.Icq;
+using dalreNor.Controls;
+using dalreNor.Core;
+using StandInServers;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// The ICQ plugin as the loader starts it (account 1001), against the ICQ stand-in on
+    /// loopback ports; a second client of the plugin's own kind plays account 1002. Plugin
+    /// types stay out of fields and signatures: they resolve only after the fixture is up.
+    /// </summary>
+    public class IcqTests : IClassFixture<AppFolder>, IDisposable
+    {
+        private readonly string accountsFile = Path.GetTempFileName();
+        private readonly IcqServer server;
+        private readonly int authPort;
+        private readonly dalreNorProtocolPlugin plugin;
+        private object peer;
+        private readonly ArrayList received = ArrayList.Synchronized(new ArrayList());
+        private readonly ArrayList peerReceived = ArrayList.Synchronized(new ArrayList());
+        private readonly ArrayList errors = ArrayList.Synchronized(new ArrayList());
+        private readonly ArrayList presence = ArrayList.Synchronized(new ArrayList());
+
+        public IcqTests()
+        {
+            File.WriteAllText(accountsFile, "icq 1001 pass1\nicq 1002 pass2\n");
+            authPort = FreePort();
+            server = new IcqServer(new Accounts(accountsFile), authPort, FreePort());
+            server.Start();
+
+            Global.Config["icq_server"] = "127.0.0.1";
+            Global.Config["icq_serverport"] = authPort.ToString();
+            Global.Config["icq_uin"] = "1001";
+            Global.Config["icq_password"] = "pass1";
+            Global.Config["icq_autoconnect"] = "False";
+            Global.Config["icq_privacy_status"] = "1";
+
+            if (Global.InstalledProtocols["ICQ"] == null)
+            {
+                if (Global.MainToolBar == null)
+                    Global.MainToolBar = new fenlerenToolbar(fenlerenToolbarType.Standart, new Panel(), new ImageList(), null);
+                Global.Plugins.LoadPlugins();
+                Global.NotifyQueue.onAfterInitPlugins(null);
+            }
+            plugin = (dalreNorProtocolPlugin)Global.InstalledProtocols["ICQ"];
+            ((dalreNorConfigControlPlugin)plugin).ReadConfig();
+
+            Global.NotifyQueue.OnIncomingMessage += OnIncoming;
+            Global.NotifyQueue.OnNetworkError += OnError;
+            Global.NotifyQueue.OnContactChangeStatus += OnPresence;
+        }
+
+        public void Dispose()
+        {
+            Global.NotifyQueue.OnIncomingMessage -= OnIncoming;
+            Global.NotifyQueue.OnNetworkError -= OnError;
+            Global.NotifyQueue.OnContactChangeStatus -= OnPresence;
+            if (peer != null) ((icqClient)peer).SrvDisconnect(true);
+            plugin.SrvDisconnect(true, string.Empty);
+            ((IcqPlugin)plugin).ic.settings_changestatus = false;
+            server.Stop();
+            foreach (ContactItem ci in new ArrayList(Global.Contacts.Items.Values))
+                if (ci.options["Proto"] == "ICQ") Global.Contacts.Remove(ci);
+            File.Delete(accountsFile);
+        }
+
+        private void OnIncoming(object e) { received.Add(e); }
+        private void OnError(object e) { if (((dalreNorNetworkErrorMessage)e).protocol == "ICQ") errors.Add(e); }
+        private void OnPresence(object e) { presence.Add(((ContactItem)e).ID + " " + ((ContactItem)e).status); }
+
+        private static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static bool Wait(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(20);
+            return done();
+        }
+
+        private static Menu IcqMenu()
+        {
+            return Global.MainToolBar.Items.Find(b => b.FunctionName == "ICQ" && b.ButtonType == dalreNorToolBarButtonType.Protocol).DropDownMenu;
+        }
+
+        /// <summary>The first leaf of the ICQ menu that selects the status (the statuses come
+        /// first, so Offline is the status item, not a later item left at its default).</summary>
+        private static GSMenuItem StatusItem(Menu menu, dalreNorProtocolStatus status)
+        {
+            foreach (MenuItem m in menu.MenuItems)
+            {
+                if (m.MenuItems.Count > 0)
+                {
+                    GSMenuItem found = StatusItem(m, status);
+                    if (found != null) return found;
+                }
+                else if (m is GSMenuItem && ((GSMenuItem)m).SCode == status) return (GSMenuItem)m;
+            }
+            return null;
+        }
+
+        private static GSMenuItem PrivacyItem(int code)
+        {
+            foreach (MenuItem m in IcqMenu().MenuItems)
+                if (m.Text == Global.Config.GetLangValue("[plug.icq]privacy"))
+                    return (GSMenuItem)m.MenuItems[code - 1];
+            return null;
+        }
+
+        private bool Online()
+        {
+            return plugin.Connected();
+        }
+
+        private void Click(dalreNorProtocolStatus status)
+        {
+            StatusItem(IcqMenu(), status).PerformClick();
+        }
+
+        private void ConnectPlugin()
+        {
+            Click(dalreNorProtocolStatus.Online);
+            Assert.True(Wait(Online));
+        }
+
+        private ContactItem Contact(string uin)
+        {
+            ContactItem ci = Global.Contacts.Find(uin, "ICQ");
+            return ci ?? Global.Contacts.Add(uin, uin, plugin, false);
+        }
+
+        /// <summary>Account 1002, watching 1001, once the server has it online.</summary>
+        private void StartPeer()
+        {
+            icqClient p = new icqClient();
+            p.parent = plugin;
+            p.loginUIN = "1002";
+            p.loginPass = "pass2";
+            p.loginServer = "127.0.0.1";
+            p.loginPort = authPort.ToString();
+            p.OnIncomingMessage += e => peerReceived.Add(e);
+            peer = p;
+            Contact("1001");
+            p.Connect();
+            Assert.True(Wait(() => p.isOnline));
+            p.SendAddedcontact("1001");
+            // A reply on the same connection: the server has taken the client as ready.
+            p.RequestInfo(Contact("1001"));
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.ICQInfo, "1001")));
+        }
+
+        private static dalreNorMessage Find(ArrayList list, dalreNorMessageType type, string text)
+        {
+            foreach (dalreNorMessage m in list.ToArray())
+                if (m.type == type && m.msgtext.Contains(text)) return m;
+            return null;
+        }
+
+        private bool PeerGot(dalreNorMessageType type, string text)
+        {
+            return Find(peerReceived, type, text) != null;
+        }
+
+        private bool Got(dalreNorMessageType type, string text)
+        {
+            return Find(received, type, text) != null;
+        }
+
+        private bool Sees(string uin, dalreNorProtocolStatus status)
+        {
+            ContactItem ci = Global.Contacts.Find(uin, "ICQ");
+            return ci != null && ci.status == status;
+        }
+
+        [Fact]
+        public void LoaderStartsIcqWithItsToolbarMenu()
+        {
+            Assert.IsType<IcqPlugin>(plugin);
+            Menu menu = IcqMenu();
+            Assert.NotNull(StatusItem(menu, dalreNorProtocolStatus.Away));
+            Assert.NotNull(StatusItem(menu, dalreNorProtocolStatus.WORK));
+            Assert.NotNull(PrivacyItem(5));
+            System.Collections.Generic.List<string> texts = new System.Collections.Generic.List<string>();
+            foreach (MenuItem m in menu.MenuItems) texts.Add(m.Text);
+            Assert.Contains(Global.Config.GetLangValue("[plug.SearchEm]menu1"), texts);
+            Assert.Contains(Global.Config.GetLangValue("[plug.PassChng]menu1"), texts);
+        }
+
+        [Fact]
+        public void AutoconnectLogsInAfterPluginsInit()
+        {
+            Global.Config["icq_autoconnect"] = "True";
+            Global.NotifyQueue.onAfterInitPlugins(null);
+            Global.Config["icq_autoconnect"] = "False";
+            Assert.True(Wait(Online));
+            Assert.True(Wait(() => StatusItem(IcqMenu(), dalreNorProtocolStatus.Online).Checked));
+        }
+
+        [Fact]
+        public void StatusChosenWhileOfflineIsTakenAtLogin()
+        {
+            StartPeer();
+            Click(dalreNorProtocolStatus.Away);
+            Assert.True(Wait(Online));
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Away)));
+            Assert.True(Wait(() => StatusItem(IcqMenu(), dalreNorProtocolStatus.Away).Checked));
+            Assert.False(StatusItem(IcqMenu(), dalreNorProtocolStatus.Online).Checked);
+        }
+
+        [Fact]
+        public void StatusChangeChecksOnlyThatStatus()
+        {
+            ConnectPlugin();
+            StartPeer();
+            Click(dalreNorProtocolStatus.DND);
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.DND)));
+            Assert.True(Wait(() => StatusItem(IcqMenu(), dalreNorProtocolStatus.DND).Checked));
+            foreach (MenuItem m in IcqMenu().MenuItems)
+                if (m.MenuItems.Count == 0 && m.Checked)
+                    Assert.Equal(dalreNorProtocolStatus.DND, ((GSMenuItem)m).SCode);
+        }
+
+        [Fact]
+        public void OfflineItemDisconnects()
+        {
+            ConnectPlugin();
+            StartPeer();
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Online)));
+            Click(dalreNorProtocolStatus.Offline);
+            Assert.False(Online());
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Offline)));
+            Assert.True(StatusItem(IcqMenu(), dalreNorProtocolStatus.Offline).Checked);
+        }
+
+        [Fact]
+        public void WrongPasswordReportsErrorAndStaysOffline()
+        {
+            Global.Config["icq_password"] = "wrong";
+            ((dalreNorConfigControlPlugin)plugin).ReadConfig();
+            plugin.Connect();
+            Assert.True(Wait(() => errors.Count > 0));
+            dalreNorNetworkErrorMessage e = (dalreNorNetworkErrorMessage)errors[0];
+            Assert.Equal(dalreNorNetworkStatus.Error, e.status);
+            Assert.Equal("icq_badpassword", e.ErrorString);
+            Assert.False(Online());
+        }
+
+        [Fact]
+        public void ContactListComesFromTheServer()
+        {
+            ConnectPlugin();
+            ContactItem ci = Contact("1002");
+            ci.options["GroupName"] = "Friends";
+            plugin.SaveContact(ci);
+            Assert.True(Wait(() => ((IcqPlugin)plugin).ic.ssi_items.Find("1002", icqSSIType.Buddy) != null));
+            plugin.SrvDisconnect(true, string.Empty);
+            Global.Contacts.Remove(ci);
+
+            ConnectPlugin();
+            ContactItem loaded = Global.Contacts.Find("1002", "ICQ");
+            Assert.NotNull(loaded);
+            Assert.Equal("Friends", loaded.options["GroupName"]);
+            Assert.Equal(bool.FalseString, loaded.options["AutoAdded"]);
+        }
+
+        [Fact]
+        public void ContactPresenceShows()
+        {
+            Contact("1002");
+            ConnectPlugin();
+            StartPeer();
+            Assert.True(Wait(() => presence.Contains("1002 Online")));
+            ((icqClient)peer).SendStatus(dalreNorProtocolStatus.NA);
+            Assert.True(Wait(() => presence.Contains("1002 NA")));
+            ((icqClient)peer).SrvDisconnect(true);
+            Assert.True(Wait(() => Sees("1002", dalreNorProtocolStatus.Offline)));
+        }
+
+        [Fact]
+        public void MessagesGoBothWaysUtf8ByCapability()
+        {
+            ContactItem ci = Contact("1002");
+            ConnectPlugin();
+            StartPeer();
+            Assert.True(Wait(() => ci.nsave["CapsList"].Contains(((IcqPlugin)plugin).ic.capabilities_def[11])));
+
+            dalreNorMessage msg = new dalreNorMessage();
+            msg.tomsg = ci;
+            msg.msgtext = "日本 hello";
+            msg.direction = dalreNorMessageDirection.Outgoing;
+            Global.NotifyQueue.onSendingMessage(msg);
+            Assert.True(Wait(() => PeerGot(default(dalreNorMessageType), "日本 hello")));
+
+            ((icqClient)peer).SendMessage("1001", "back", false);
+            Assert.True(Wait(() => Got(default(dalreNorMessageType), "back")));
+            Assert.Equal("1002", Find(received, default(dalreNorMessageType), "back").frommsg.ID);
+        }
+
+        [Fact]
+        public void MessageToOfflineAccountWaitsForItsLogin()
+        {
+            ConnectPlugin();
+            dalreNorMessage msg = new dalreNorMessage();
+            msg.tomsg = Contact("1002");
+            msg.msgtext = "while you were out";
+            Global.NotifyQueue.onSendingMessage(msg);
+            Thread.Sleep(200);
+            StartPeer();
+            Assert.True(Wait(() => PeerGot(default(dalreNorMessageType), "while you were out")));
+        }
+
+        [Fact]
+        public void InfoRequestAnswersAsIcqInfo()
+        {
+            ConnectPlugin();
+            plugin.RequestInfo(Contact("1002"));
+            Assert.True(Wait(() => Got(dalreNorMessageType.ICQInfo, "1002")));
+            dalreNorMessage m = Find(received, dalreNorMessageType.ICQInfo, "1002");
+            Assert.Equal("1002", m.info.nickname);
+            Assert.Same(m.frommsg, m.info.ci);
+        }
+
+        [Fact]
+        public void AuthorizationIsAskedGrantedAndDenied()
+        {
+            ConnectPlugin();
+            StartPeer();
+            ContactItem ci = Contact("1002");
+            plugin.RequestAuth(ci, "let me in");
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.AUTHORIZATION, "let me in")));
+            plugin.SendAuthReply(ci, "welcome", true);
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.AUTHORIZATION, Global.Config.GetLangValue("[plug.icq]authgranted") + " welcome")));
+            plugin.SendAuthReply(ci, "go away", false);
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.AUTHORIZATION, Global.Config.GetLangValue("[plug.icq]authdenied") + " go away")));
+        }
+
+        [Fact]
+        public void SavedContactWaitsForAuthorizationThenDeleteLeavesServerList()
+        {
+            ConnectPlugin();
+            StartPeer();
+            ContactItem ci = Contact("1002");
+            plugin.SaveContact(ci);
+            icqClient ic = ((IcqPlugin)plugin).ic;
+            Assert.True(Wait(() => ic.ssi_items.Find("1002", icqSSIType.Buddy) != null));
+            Assert.Equal(bool.TrueString, ci.options["AuthRequired"]);
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.AUTHORIZATION, Global.Config.GetLangValue("[plug.icq]youwereadded"))));
+
+            ((icqClient)peer).SendAuthReply(Contact("1001"), string.Empty, true);
+            Assert.True(Wait(() => ci.options["AuthRequired"] == bool.FalseString));
+
+            plugin.RemoveContact(ci);
+            Assert.Null(ic.ssi_items.Find("1002", icqSSIType.Buddy));
+            Thread.Sleep(200);
+            plugin.SrvDisconnect(true, string.Empty);
+            ConnectPlugin();
+            Assert.Null(ic.ssi_items.Find("1002", icqSSIType.Buddy));
+        }
+
+        [Fact]
+        public void PrivacyModeHidesFromOthers()
+        {
+            ConnectPlugin();
+            StartPeer();
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Online)));
+            PrivacyItem(2).PerformClick();
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Offline)));
+            Assert.Equal("2", Global.Config["icq_privacy_status"]);
+            PrivacyItem(1).PerformClick();
+            Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Online)));
+        }
+    }
+}

@@ -1,0 +1,431 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Agent.Core;
+using Agent.Plugins.MMP;
+using dalreNor.Controls;
+using dalreNor.Core;
+using StandInServers;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// MMP jobs through MMPPlugin as the plugin loader creates it (logged in as "me"), with the
+    /// program's own MMPClient for the other accounts, against the MMP and HTTP stand-ins on
+    /// loopback ports. The postman and the usage ping / link store go through fenlerenPostman and
+    /// fenlerenEvtetoConnector as the program creates them.
+    /// </summary>
+    public class MmpTests : IClassFixture<AppFolder>
+    {
+        const string Domain = "@mail.test";
+        private static readonly object sync = new object();
+        private static MMPPlugin plugin;
+        private static MmpServer mmp;
+        private static HttpServer http;
+        private static int addrPort, httpPort;
+        private static ArrayList incoming = ArrayList.Synchronized(new ArrayList());
+        private static ArrayList notices = ArrayList.Synchronized(new ArrayList());
+
+        public MmpTests()
+        {
+            lock (sync)
+            {
+                if (plugin != null) return;
+                string accounts = Path.GetTempFileName();
+                string lines = "mmp me" + Domain + " secret\n";
+                foreach (string peer in new string[] { "p1", "p2", "p3", "p4", "p5", "p6", "p7", "p8", "p9", "p10", "m1", "m2", "m3", "m4", "m5", "m6" })
+                    lines += "mmp " + peer + Domain + " pw\n";
+                File.WriteAllText(accounts, lines + "mmp amp" + Domain + " se cret&x+#\n");
+                Accounts acc = new Accounts(accounts);
+                addrPort = FreePort();
+                mmp = new MmpServer(acc, addrPort, FreePort());
+                httpPort = FreePort();
+                http = new HttpServer(acc, httpPort);
+                mmp.Mail = http;
+                http.Mmp = mmp;
+                mmp.Start();
+                http.Start();
+                // As the program run with http_proxy=http://127.0.0.1:<port>.
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + httpPort + "/");
+
+                Global.Config["mmp_uin"] = "me" + Domain;
+                Global.Config["mmp_password"] = "secret";
+                Global.Config["mmp_server"] = "127.0.0.1";
+                Global.Config["mmp_serverport"] = addrPort.ToString();
+                Global.Config["mmp_autoconnect"] = "True";
+                Global.NotifyQueue.OnIncomingMessage += delegate (object m) { incoming.Add(m); };
+                Global.NotifyQueue.OnProtocolNotify += delegate (object m) { notices.Add(m); };
+
+                // No main form here, so no toolbar or status menu: the loader starts the plugin
+                // with only the MMP plugin enabled, then the interface's after-init event runs.
+                Hashtable menu = Global.ConnectMenu;
+                string disabled = Global.Config.settings_disabledplugins;
+                Global.ConnectMenu = null;
+                Global.InstalledProtocols.Remove("MMP");
+                Global.Config.settings_disabledplugins = disabled + " Agent.Plugins.Icq.dll Agent.Plugins.Chat.dll";
+                dalreNorPluginLoader loader = new dalreNorPluginLoader();
+                loader.LoadPlugins();
+                Global.ConnectMenu = menu;
+                Global.Config.settings_disabledplugins = disabled;
+                plugin = (MMPPlugin)loader._plugins["Agent.Plugins.MMP.MMPPlugin"];
+                Global.NotifyQueue.onAfterInitPlugins("interface");
+                Until(() => plugin.Connected());
+            }
+        }
+
+        [Fact]
+        public void AutoconnectLogsInAndReportsOnline()
+        {
+            Assert.True(plugin.Connected());
+            Assert.Same(plugin, Global.InstalledProtocols["MMP"]);
+            Assert.NotNull(Find(notices, o => ((dalreNorProtocolStatusMessage)o).status == dalreNorProtocolState.ChangeLocalStatus &&
+                ((dalreNorProtocolStatusMessage)o).data == dalreNorProtocolStatus.Online));
+        }
+
+        [Fact]
+        public void DisconnectAndConnectAgainSendsUsagePing()
+        {
+            Disconnect();
+            int pings = http.Pings.Count;
+            plugin.Connect();
+            Until(() => plugin.Connected());
+            Until(() => http.Pings.Count > pings);
+            Hashtable ping = (Hashtable)http.Pings[http.Pings.Count - 1];
+            Assert.Equal("me" + Domain, ping["g"]);
+            Assert.Equal("0", ping["f"]);
+            Assert.Equal(Global.CurrentVersion, ping["b"]);
+        }
+
+        [Fact]
+        public void StatusAwayChosenInMenuReachesWatcherAsAway()
+        {
+            MMPClient p2 = Peer("p2");
+            p2.AddContactToList(Contact("me"));
+            plugin.SendAuthReply(Contact("p2"), "", true);
+            Until(() => Contact("me").status == dalreNorProtocolStatus.Online);
+
+            GSMenuItem away = new GSMenuItem();
+            away.SCode = dalreNorProtocolStatus.Away;
+            typeof(MMPPlugin).GetMethod("menuStatus_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, new object[] { away, EventArgs.Empty });
+            Until(() => Contact("me").status == dalreNorProtocolStatus.Away);
+
+            away.SCode = dalreNorProtocolStatus.Online;
+            typeof(MMPPlugin).GetMethod("menuStatus_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, new object[] { away, EventArgs.Empty });
+            Until(() => Contact("me").status == dalreNorProtocolStatus.Online);
+            p2.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void SavedContactComesBackInServerListAfterLogin()
+        {
+            MMPClient p10 = Peer("p10");
+            plugin.SaveContact(Contact("p10"));
+            p10.SendAuthMessage("me" + Domain, true, "");
+            Until(() => Contact("p10").status == dalreNorProtocolStatus.Online);
+
+            Disconnect();
+            Global.Contacts.Remove(Contact("p10"));
+            plugin.Connect();
+            Until(() => Global.Contacts.Find("p10" + Domain, "MMP") != null);
+            ContactItem ci = Global.Contacts.Find("p10" + Domain, "MMP");
+            Assert.Equal(dalreNorProtocolStatus.Online, ci.status);
+            Assert.Equal("Group 2", ci.options["GroupName"]);
+            Assert.NotEqual("", ci.options["ServerID"]);
+            Assert.NotNull(Find(notices, o => ((dalreNorProtocolStatusMessage)o).status == dalreNorProtocolState.ContactListUpdatedEvent));
+            p10.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void PresenceOfContactGoingOfflineIsRelayed()
+        {
+            MMPClient p5 = Peer("p5");
+            plugin.SaveContact(Contact("p5"));
+            p5.SendAuthMessage("me" + Domain, true, "");
+            Until(() => Contact("p5").status == dalreNorProtocolStatus.Online);
+            p5.SrvDisconnect(true);
+            Until(() => Contact("p5").status == dalreNorProtocolStatus.Offline);
+        }
+
+        [Fact]
+        public void MessagesGoBothWaysBetweenTwoAccounts()
+        {
+            MMPClient p1 = Peer("p1");
+            Send(Contact("p1"), "привет, p1");
+            Assert.NotNull(WaitMessage("me", "привет, p1"));
+
+            p1.SendMessage("me" + Domain, "hello & welcome");
+            dalreNorMessage m = WaitMessage("p1", "hello & welcome");
+            Assert.Equal(dalreNorMessageDirection.Incoming, m.direction);
+            Assert.Equal(dalreNorMessageType.ChatMessage, m.type);
+            p1.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void MessageToAccountNotLoggedInArrivesAsOfflineMessageAtLogin()
+        {
+            Send(Contact("p6"), "пока тебя не было");
+            Thread.Sleep(300);
+            MMPClient p6 = Peer("p6");
+            dalreNorMessage m = WaitMessage("me", "пока тебя не было");
+            Assert.NotEqual(DateTime.Now.ToShortTimeString(), m.msgtime);
+            p6.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void AuthorizationRequestArrivesAndGrantShowsStatus()
+        {
+            MMPClient p4 = Peer("p4");
+            plugin.SaveContact(Contact("p4"));
+            plugin.RequestAuth(Contact("p4"), "add me please");
+            dalreNorMessage request = WaitMessage("me", "add me please");
+            Assert.Equal(dalreNorMessageType.AUTHORIZATION, request.type);
+
+            p4.SendAuthMessage("me" + Domain, true, "");
+            Until(() => Contact("p4").status == dalreNorProtocolStatus.Online);
+            p4.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void DeniedAuthorizationSendsNoGrant()
+        {
+            MMPClient p3 = Peer("p3");
+            plugin.SaveContact(Contact("p3"));
+            p3.SendAuthMessage("me" + Domain, false, "no");
+            // The server keeps the order of one connection's packets: once this message is in,
+            // a grant sent before it would have been relayed already.
+            p3.SendMessage("me" + Domain, "after deny");
+            WaitMessage("p3", "after deny");
+            Assert.NotEqual(dalreNorProtocolStatus.Online, Contact("p3").status);
+            p3.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void RemovedContactNoLongerGetsPresence()
+        {
+            MMPClient p9 = Peer("p9");
+            plugin.SaveContact(Contact("p9"));
+            plugin.RemoveContact(Contact("p9"));
+            p9.SendAuthMessage("me" + Domain, true, "");
+            p9.SendMessage("me" + Domain, "after remove");
+            WaitMessage("p9", "after remove");
+            Assert.NotEqual(dalreNorProtocolStatus.Online, Contact("p9").status);
+            p9.SrvDisconnect(true);
+        }
+
+        [Fact]
+        public void RequestInfoShowsContactInfo()
+        {
+            plugin.RequestInfo(Contact("p8"));
+            dalreNorMessage m = (dalreNorMessage)WaitFor(() => Find(incoming, o => ((dalreNorMessage)o).type == dalreNorMessageType.ICQInfo &&
+                ((dalreNorMessage)o).frommsg == Contact("p8")));
+            Assert.Equal("p8", m.info.nickname);
+            Assert.Equal("p8" + Domain, m.info.email);
+        }
+
+        [Fact]
+        public void SmsIsHandedToServerAndAcknowledged()
+        {
+            int count = mmp.SentSms.Count;
+            Send(Contact("p7"), "sms:+79001234567 see you at 5");
+            Until(() => mmp.SentSms.Count > count);
+            Assert.Equal("+79001234567 see you at 5", mmp.SentSms[count]);
+            // The acknowledgement is shown in a message box.
+            Form box = (Form)WaitFor(() => Find(new ArrayList(Application.OpenForms), o => ((Form)o).Text == "mail.ru"));
+            box.Invoke(new MethodInvoker(box.Close));
+        }
+
+        [Fact]
+        public void NewMailGivesMailCounterNotice()
+        {
+            fenlerenPostman m5 = Mailbox("m5");
+            Assert.True(m5.SendMessage("m5" + Domain, "me" + Domain, "Counter check", "body", "0"));
+            dalreNorMessage notice = WaitMessage("telderia", "Counter check");
+            Assert.Contains("m5" + Domain, notice.msgtext);
+        }
+
+        [Fact]
+        public void PostmanSendsMailThatRecipientOpensAndReads()
+        {
+            fenlerenPostman m1 = Mailbox("m1");
+            Assert.True(m1.SendMessage("m1" + Domain, "m2" + Domain, "Re: \"plans\" & #1", "line one & more\r\nline 2 + 2", "0"));
+
+            fenlerenPostman m2 = Mailbox("m2");
+            fenlerenPostmanFolder inbox = m2.folders.Find(f => f.Name == "Входящие");
+            Assert.Equal(1, inbox.Messages);
+            Hashtable header = m2.ParseResponse(m2.RequestMessages(inbox, 10, 0)[0]);
+            Assert.Equal("&quot;plans&quot; & #1", ((string)header["Subject"]).Substring(4));
+            Assert.Equal("m1" + Domain, header["FromEmail"]);
+            Assert.Equal("1", header["FlagUnread"]);
+            Assert.Equal("line one & more\r\nline 2 + 2", m2.LoadMessage(header)["Body_Text_TEXT"]);
+
+            Assert.True(m2.MarkMessageAsRead(header));
+            m2.UpdateFoldersData(true);
+            Assert.Equal(0, m2.folders.Find(f => f.Name == "Входящие").Unread);
+            Assert.Equal(1, m1.UpdateFoldersData(true) ? m1.folders.Find(f => f.Name == "Отправленные").Messages : -1);
+        }
+
+        [Fact]
+        public void PostmanPagesHeadersAndKeepsPagesCachedUntilRefresh()
+        {
+            fenlerenPostman m3 = Mailbox("m3");
+            for (int i = 1; i <= 12; i++)
+                Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n" + i, "b", "0"));
+            fenlerenPostman m4 = Mailbox("m4");
+            fenlerenPostmanFolder inbox = m4.folders.Find(f => f.Name == "Входящие");
+            Assert.Equal(12, inbox.Messages);
+
+            Assert.Equal(10, m4.RequestMessages(inbox, 10, 0).Count);
+            m4.Load_Headers(inbox, 10, 1);
+            Assert.Equal(1, inbox.PageLoaded);
+            Assert.Equal("", inbox.rList);
+            Assert.Equal(2, m4.RequestMessages(inbox, 10, 1).Count);
+            Assert.Equal("n12", m4.ParseResponse(m4.RequestMessages(inbox, 10, 0)[0])["Subject"]);
+
+            Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n13", "b", "0"));
+            m4.UpdateFoldersData(false);
+            Assert.Equal(12, m4.folders.Find(f => f.Name == "Входящие").Messages);
+            m4.UpdateFoldersData(true);
+            Assert.Equal(13, m4.folders.Find(f => f.Name == "Входящие").Messages);
+        }
+
+        [Fact]
+        public void PostmanDeletesToTrashAndMovesToFolder()
+        {
+            fenlerenPostman m1 = Mailbox("m6");
+            Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to delete", "x", "0"));
+            Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to move", "y", "0"));
+            m1.UpdateFoldersData(true);
+            fenlerenPostmanFolder inbox = m1.folders.Find(f => f.Name == "Входящие");
+            int before = inbox.Messages;
+            ArrayList headers = new ArrayList();
+            foreach (string row in m1.RequestMessages(inbox, 10, 0))
+                headers.Add(m1.ParseResponse(row));
+
+            m1.RemoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to delete"));
+            Assert.True(m1.MoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to move"), m1.folders.Find(f => f.Name == "Отправленные")));
+            m1.UpdateFoldersData(true);
+            Assert.Equal(before - 2, m1.folders.Find(f => f.Name == "Входящие").Messages);
+            Assert.Equal(1, m1.folders.Find(f => f.Name == "Корзина").Messages);
+            Assert.Equal(3, m1.folders.Find(f => f.Name == "Отправленные").Messages);
+        }
+
+        [Fact]
+        public void PostmanLogsInWithPasswordThatNeedsEncoding()
+        {
+            Assert.NotNull(Mailbox("amp", "se cret&x+#").folders);
+        }
+
+        [Fact]
+        public void StoreUrlChecksAccountAndKeepsLink()
+        {
+            bool result = false;
+            fenlerenEvtetoConnector store = new fenlerenEvtetoConnector("me" + Domain, "secret");
+            store.OnEvteto += delegate (object r) { result = (bool)r; };
+            store.StoreURL("http://example.org/a?b=1&c=2", Contact("p1"));
+            Assert.True(result);
+            string[] link = (string[])http.Links[http.Links.Count - 1];
+            Assert.Equal(new string[] { "me" + Domain, "http://example.org/a?b=1&c=2", "mra", "p1" + Domain }, link);
+
+            fenlerenEvtetoConnector wrong = new fenlerenEvtetoConnector("me" + Domain, "nope");
+            wrong.OnEvteto += delegate (object r) { result = (bool)r; };
+            wrong.StoreURL("http://example.org/x", Contact("p1"));
+            Assert.False(result);
+        }
+
+        /// <summary>Offline chosen in the status menu; its receiver has ended before the test goes on.</summary>
+        private static void Disconnect()
+        {
+            plugin.SrvDisconnect(true, "");
+            Assert.False(plugin.Connected());
+            Thread.Sleep(300);
+        }
+
+        private static ContactItem Contact(string user)
+        {
+            ContactItem ci = Global.Contacts.Find(user + Domain, "MMP");
+            return ci ?? Global.Contacts.Add(user + Domain, user + Domain, plugin, false);
+        }
+
+        /// <summary>Another account, logged in with the program's own MMP client.</summary>
+        private static MMPClient Peer(string user)
+        {
+            MMPClient c = new MMPClient();
+            c.owner = plugin;
+            c._username = user + Domain;
+            c._userpass = "pw";
+            c.ConnectServer = "127.0.0.1";
+            c.ConnectPort = addrPort;
+            c.Connect();
+            Until(() => c.Authentificated);
+            return c;
+        }
+
+        /// <summary>A message typed into the chat tab of the contact, handed on as the main form does.</summary>
+        private static void Send(ContactItem to, string text)
+        {
+            dalreNorMessage m = new dalreNorMessage();
+            m.tomsg = to;
+            m.msgtext = text;
+            m.direction = dalreNorMessageDirection.Outgoing;
+            Global.NotifyQueue.onSendingMessage(m);
+        }
+
+        private static dalreNorMessage WaitMessage(string from, string text)
+        {
+            return (dalreNorMessage)WaitFor(() => Find(incoming, o => ((dalreNorMessage)o).frommsg.ID == (from == "telderia" ? from : from + Domain) &&
+                ((dalreNorMessage)o).msgtext.Contains(text)));
+        }
+
+        private static fenlerenPostman Mailbox(string user, string password = "pw")
+        {
+            string uin = Global.Config["mmp_uin"];
+            Global.Config["mmp_uin"] = user + Domain;
+            MMPMailCache cache = new MMPMailCache();
+            Global.Config["mmp_uin"] = uin;
+            cache.ClearCache();
+            fenlerenPostman p = new fenlerenPostman(user + Domain, password, cache);
+            Until(() => p.Connected);
+            return p;
+        }
+
+        private static object Find(ArrayList list, Predicate<object> match)
+        {
+            lock (list.SyncRoot)
+                foreach (object o in list)
+                    if (match(o)) return o;
+            return null;
+        }
+
+        private static void Until(Func<bool> done)
+        {
+            WaitFor(() => done() ? (object)true : null);
+        }
+
+        private static object WaitFor(Func<object> result)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (true)
+            {
+                object r = result();
+                if (r != null) return r;
+                Assert.True(DateTime.Now < end, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        private static int FreePort()
+        {
+            System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}

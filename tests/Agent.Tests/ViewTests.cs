@@ -1,0 +1,179 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using dalreNor.Controls;
+using dalreNor.Controls.fenlerenView;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// The list/tree engine: layout into rows, scrolling, and which block a click lands on.
+    /// </summary>
+    public class ViewTests
+    {
+        private static MouseEventArgs Tap(int x, int y)
+        {
+            return new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+        }
+
+        private class TapTree : fenlerenViewTree
+        {
+            public TapTree(Rectangle size, int icons) : base(size, icons)
+            {
+            }
+
+            public void Tap(int x, int y)
+            {
+                OnMouseDown(ViewTests.Tap(x, y));
+            }
+        }
+
+        private class TapView : fenlerenView
+        {
+            public TapView(Rectangle size) : base(size, true)
+            {
+            }
+
+            public void Tap(int x, int y)
+            {
+                OnMouseDown(ViewTests.Tap(x, y));
+            }
+        }
+
+        private class TapSettings : fenlerenViewTreeSettings
+        {
+            public TapSettings(Rectangle size, int icons) : base(size, icons)
+            {
+            }
+
+            public void Tap(int x, int y)
+            {
+                OnMouseDown(ViewTests.Tap(x, y));
+            }
+        }
+
+        private static fenlerenViewTreeNode Node(string text, bool group)
+        {
+            fenlerenViewTreeNode node = new fenlerenViewTreeNode();
+            node.IsGroup = group;
+            node.Text = text;
+            node.ImageIndex = group ? 1 : 17;
+            return node;
+        }
+
+        [Fact]
+        public void TwoColumnTreePairsContactsAndTapSelectsTheNodeUnderIt()
+        {
+            TapTree tree = new TapTree(new Rectangle(0, 0, 200, 300), 16);
+            tree.Images = new Bitmap(256, 256);
+            tree.LockRefresh = true;
+            fenlerenViewTreeNode top = Node("A top", false);
+            tree.Nodes.Add(top);
+            fenlerenViewTreeNode group = Node("G", true);
+            tree.Nodes.Add(group);
+            fenlerenViewTreeNode a1 = Node("a1", false);
+            fenlerenViewTreeNode a2 = Node("a2", false);
+            fenlerenViewTreeNode a3 = Node("a3", false);
+            group.Add(a1);
+            group.Add(a2);
+            group.Add(a3);
+            tree.LockRefresh = false;
+            tree.ForceRefreshItems();
+
+            // Rows in display order: the top-level contact (followed by a group, so alone), the
+            // group, a1|a2 side by side, a3.
+            Assert.NotEqual(0, top.blocks.Count);
+            Assert.True(top.blocks[0].AbsTop < group.blocks[0].AbsTop);
+            Assert.True(group.blocks[0].AbsTop < a1.blocks[0].AbsTop);
+            Assert.Equal(a1.blocks[0].AbsTop, a2.blocks[0].AbsTop);
+            Assert.True(a2.blocks[0].ClientRectangle.Left >= 100);
+            Assert.True(a3.blocks[0].AbsTop > a1.blocks[0].AbsTop);
+
+            tree.Tap(150, a1.blocks[0].AbsTop + 2);
+            Assert.Same(a2, tree.SelectedNode);
+            tree.Tap(50, a1.blocks[0].AbsTop + 2);
+            Assert.Same(a1, tree.SelectedNode);
+            tree.Tap(50, top.blocks[0].AbsTop + 2);
+            Assert.Same(top, tree.SelectedNode);
+            tree.Tap(50, 290);
+            Assert.Null(tree.SelectedNode);
+        }
+
+        [Fact]
+        public void ViewScrolledToEndShowsAndTapsTheLastItem()
+        {
+            TapView view = new TapView(new Rectangle(0, 0, 200, 100));
+            int clicked = -1;
+            view.BlockClick += delegate(object sender, fenlerenViewClickData data) { clicked = data.block == null ? -1 : data.block.ItemNo; };
+            for (int i = 0; i < 30; i++)
+                view.AddItem("message " + i, 0, Color.Black, Color.White);
+
+            Assert.True(view.ScrollBar.Visible || view.ScrollBar.Maximum > 0);
+            Assert.NotEqual(view.ScrollBar.Maximum, view.ScrollBar.Value);
+            view.ForceScrollToEnd(true);
+            Assert.Equal(view.ScrollBar.Maximum, view.ScrollBar.Value);
+            Assert.False(view.ChangePositionAfterLastScroll);
+            Assert.True(view.items[29].IsPainted);
+            Assert.False(view.items[0].IsPainted);
+
+            // Rows are scrolled whole, so the lowest block on screen is the last item's.
+            for (int y = 99; y > 0 && clicked == -1; y--)
+                view.Tap(5, y);
+            Assert.Equal(29, clicked);
+            Assert.Equal("message 29", view.SelectedText);
+            view.SelectedText = string.Empty;
+            Assert.Null(view.SelectedText);
+
+            view.ScrollBar.Value = 0;
+            view.Tap(5, 2);
+            Assert.Equal(0, clicked);
+        }
+
+        [Fact]
+        public void LongTextWrapsAtTheViewWidth()
+        {
+            const string text = "one two three four five six seven eight nine ten eleven twelve";
+            TapView view = new TapView(new Rectangle(0, 0, 120, 400));
+            view.AddItem(text, 0, Color.Black, Color.White);
+            view.AddItem("next", 0, Color.Black, Color.White);
+
+            // The third row still belongs to the first item; its lines rejoin to the whole text.
+            view.Tap(2, 40);
+            Assert.Equal(text, view.SelectedText.Replace("\r\n", ""));
+            Assert.False(view.ScrollBar.Visible);
+            view.Tap(2, 399);
+            Assert.Null(view.SelectedText);
+        }
+
+        [Fact]
+        public void TapOnSettingsCheckboxTogglesItsValue()
+        {
+            TapSettings tree = new TapSettings(new Rectangle(0, 0, 200, 300), 16);
+            tree.Images = new Bitmap(256, 256);
+            fenlerenViewTreeNode group = Node("Main", true);
+            tree.Nodes.Add(group);
+            fenlerenViewTreeNode row = Node("Show packets", false);
+            fenlerenViewTreeSettingsData data = new fenlerenViewTreeSettingsData();
+            data.ControlStyle = fenlerenViewControlTypes.Checkbox;
+            data.percent = 10;
+            data.selected_value = "False";
+            data.value = new string[] { "Main", "interface_view_pck_stat", "Show packets", "10", "1", "False" };
+            data.node = row;
+            row.Tag = data;
+            tree.Add(group, row);
+            tree.ForceRefreshItems();
+
+            Rectangle box = data.control_block.ClientRectangle;
+            Assert.Equal(200, box.Right);
+            Assert.Equal(15 * 16, data.control_block.ImageRectangle.X);
+
+            tree.Tap(box.X + box.Width / 2, data.control_block.AbsTop + 2);
+            Assert.Equal("True", data.selected_value);
+            Assert.Equal(14 * 16, data.control_block.ImageRectangle.X);
+            tree.Tap(30, data.control_block.AbsTop + 2);
+            Assert.Equal("True", data.selected_value);
+            Assert.Same(row, tree.SelectedNode);
+        }
+    }
+}
