@@ -489,6 +489,8 @@ namespace Agent.Plugins.Chat
 
             cbx_preset.SelectedIndexChanged +=new EventHandler(cbxPreset_SelectedIndexChanged);
             tab_item.ItemResized +=new fenlerenTabItem.ItemResizedHandler(TabItemResized);
+            // The page already has its size, so the tree is stretched once now.
+            TabItemResized(tab_item, EventArgs.Empty);
 
             return new fenlerenViewTreeSettings_Section();
         }

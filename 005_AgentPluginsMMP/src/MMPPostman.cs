@@ -115,6 +115,8 @@ namespace Agent.Plugins.MMP
                             break;
                         }
                     }
+                    // Closed so the login does not keep one of the host's few connections.
+                    readresponse.Close();
 
                     if (auth_cookie != string.Empty)
                     {

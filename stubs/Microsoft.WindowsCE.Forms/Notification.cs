@@ -68,7 +68,7 @@ namespace Microsoft.WindowsCE.Forms
         {
             CloseBalloonForm();
             balloon = new Form();
-            balloon.FormBorderStyle = FormBorderStyle.FixedToolWindow;
+            balloon.FormBorderStyle = FormBorderStyle.None;
             balloon.ControlBox = false;
             balloon.ShowInTaskbar = false;
             balloon.TopMost = true;
@@ -115,7 +115,7 @@ namespace Microsoft.WindowsCE.Forms
                 left += link.Width + 8;
             }
 
-            balloon.ClientSize = new Size(width, top + 30);
+            balloon.ClientSize = new Size(width, top + 32);
             balloon.Location = new Point(area.Left + 4, area.Top + 4);
             balloon.Show();
 

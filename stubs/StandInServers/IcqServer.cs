@@ -42,6 +42,9 @@ namespace StandInServers
         private readonly HashSet<string> granted = new HashSet<string>();
         private readonly List<IcqServerSession> all = new List<IcqServerSession>();
 
+        /// <summary>The text of the last captcha image handed out, as a person reads it off the image.</summary>
+        public string LastCaptcha { get; private set; }
+
         public IcqServer(Accounts accounts, int authPort, int mainPort)
         {
             this.accounts = accounts;
@@ -142,6 +145,7 @@ namespace StandInServers
                         }
                     case 0x0C:
                         c.Captcha = random.Next(10000, 99999).ToString();
+                        LastCaptcha = c.Captcha;
                         c.SendSnac(0x17, 0x0D, 0, reqid, new IcqBuffer().Tlv(1, "image/jpeg").Tlv(2, CaptchaImage(c.Captcha)).ToArray());
                         break;
                     case 0x04:

@@ -159,6 +159,7 @@ namespace StandInServers
             if (accounts.GetPassword("mmp", email) == null || accounts.GetPassword("mmp", email) != password)
             {
                 Send(s, LOGIN_REJ, seq, Body("Invalid login"));
+                Console.WriteLine("MMP: login of " + email + " rejected");
                 return null;
             }
             // A second login of the account takes over its messages; the first connection stays open.
@@ -168,6 +169,7 @@ namespace StandInServers
                 statuses[email] = status;
             }
             Send(s, LOGIN_ACK, seq, new byte[0]);
+            Console.WriteLine("MMP: " + email + " logged in");
             Send(s, CONTACT_LIST2, 0, ContactList(email));
             ArrayList pending;
             lock (sync)
@@ -194,6 +196,7 @@ namespace StandInServers
                 sessions.Remove(email);
                 statuses.Remove(email);
             }
+            Console.WriteLine("MMP: " + email + " logged out");
             NotifyWatchers(email);
         }
 
@@ -208,11 +211,13 @@ namespace StandInServers
                         string text = ReadLPS(r);
                         string rtf = ReadLPS(r);
                         Send(s, MESSAGE_STATUS, seq, Body(Deliver(email, to, flags, text, rtf)));
+                        Console.WriteLine("MMP: message 0x" + flags.ToString("X") + " " + email + " -> " + to + ": " + text);
                         break;
                     }
                 case CHANGE_STATUS:
                     lock (sync)
                         statuses[email] = r.ReadUInt32();
+                    Console.WriteLine("MMP: " + email + " status 0x" + ((uint)statuses[email]).ToString("X"));
                     NotifyWatchers(email);
                     break;
                 case ADD_CONTACT:
@@ -238,6 +243,7 @@ namespace StandInServers
                             }
                         }
                         Send(s, ADD_CONTACT_ACK, seq, Body(0u, (uint)(20 + id)));
+                        Console.WriteLine("MMP: " + email + " added " + contact);
                         SendStatus(email, contact);
                         break;
                     }
@@ -268,6 +274,7 @@ namespace StandInServers
                         string watcher = ReadLPS(r).ToLower();
                         lock (sync)
                             authorized[email + " " + watcher] = true;
+                        Console.WriteLine("MMP: " + email + " authorized " + watcher);
                         Socket ws;
                         lock (sync)
                             ws = (Socket)sessions[watcher];

@@ -13,11 +13,13 @@ namespace Agent.Tests
     /// Points the program at its run folder build/ (where the tests are built, so Agent.exe's
     /// CodeBase gives it): Global.Config is created and loaded from there once, as InitCore
     /// does, and Agent.Plugins.* assemblies resolve from build/Plugins/, where the loader loads
-    /// them. Use it as IClassFixture&lt;AppFolder&gt; or call AppFolder.Init() first.
+    /// them; build/MobileAgent.config is restored after each test class. Use it as
+    /// IClassFixture&lt;AppFolder&gt; or call AppFolder.Init() first.
     /// </summary>
-    public class AppFolder
+    public class AppFolder : IDisposable
     {
         private static readonly object sync = new object();
+        private static byte[] before;
 
         public AppFolder()
         {
@@ -32,14 +34,30 @@ namespace Agent.Tests
             get { return Path.GetDirectoryName(new Uri(typeof(Global).Assembly.CodeBase).LocalPath); }
         }
 
+        private static string ConfigFile
+        {
+            get { return Path.Combine(Dir, "MobileAgent.config"); }
+        }
+
+        /// <summary>
+        /// Puts build/MobileAgent.config back as it was before the tests (the interface saves
+        /// its settings there).
+        /// </summary>
+        public void Dispose()
+        {
+            if (before != null) File.WriteAllBytes(ConfigFile, before);
+            else File.Delete(ConfigFile);
+        }
+
         public static void Init()
         {
             lock (sync)
             {
                 if (Global.Config != null) return;
                 AppDomain.CurrentDomain.AssemblyResolve += ResolvePlugin;
+                before = File.Exists(ConfigFile) ? File.ReadAllBytes(ConfigFile) : null;
                 ConfigParser config = new ConfigParser();
-                // Settings changed by tests are not written back to build/MobileAgent.config.
+                // No save from the finalizer.
                 GC.SuppressFinalize(config);
                 Global.Config = config;
                 config.Load();

@@ -20,7 +20,8 @@ namespace Agent.Tests
     {
         private static readonly string[] keys = {
             "interface_viewstyle_current", "interface_animate_smileys", "newchat_font_size", "newchat_show_nick",
-            "newchat_show_time", "newchat_concat_mess", "newchat_use_smiles", "newchat_inc_back_color2"
+            "newchat_show_time", "newchat_concat_mess", "newchat_use_smiles", "newchat_inc_back_color2",
+            "history_loadlastmsg", "history_writehistory"
         };
         private readonly string dir = Path.Combine(Path.GetTempPath(), "agent-chat-" + Guid.NewGuid().ToString("N"));
         private readonly Hashtable saved = new Hashtable();
@@ -42,6 +43,9 @@ namespace Agent.Tests
                 saved[key] = Global.Config[key];
             Global.Config["icq_uin"] = "999";
             Global.Config["icq_password"] = "pw";
+            // Only this test's messages in the chat.
+            Global.Config["history_loadlastmsg"] = "False";
+            Global.Config["history_writehistory"] = "False";
             Global.Config["interface_viewstyle_current"] = "New Chat";
             Global.Config["interface_animate_smileys"] = "False";
             Global.Config["newchat_font_size"] = "9";
@@ -74,9 +78,11 @@ namespace Agent.Tests
             get { return (ContactIFace)Alice["interface"]; }
         }
 
-        private static ChatPlugin Plugin
+        // Plugin types stay out of member signatures: the fixture resolves their assembly only
+        // after the tests are discovered.
+        private static object Plugin
         {
-            get { return (ChatPlugin)Global.Plugins._plugins["Agent.Plugins.Chat.ChatPlugin"]; }
+            get { return Global.Plugins._plugins["Agent.Plugins.Chat.ChatPlugin"]; }
         }
 
         private void Receive(string text)
@@ -89,9 +95,9 @@ namespace Agent.Tests
             w.Call("receiveMessage", msg);
         }
 
-        private static ChatFragment Fragment(ChatItem it, bool smile)
+        private static object Fragment(object item, bool smile)
         {
-            foreach (ChatFragment f in it.Fragments)
+            foreach (ChatFragment f in ((ChatItem)item).Fragments)
                 if (smile ? f.Smile >= 0 : f.Link != null) return f;
             return null;
         }
@@ -105,10 +111,14 @@ namespace Agent.Tests
         public void NewChatShowsReceivedAndSentMessagesWithNickTimeAndSmileys()
         {
             Start();
-            Assert.Contains("New Chat", (ICollection)Global.RegisteredDialogs.Values.Keys);
+            Assert.True(Global.RegisteredDialogs.Values.ContainsKey("New Chat"));
             Receive("hi :-) there");
             Receive("again");
-            w.Run(delegate { Iface.stb.Text = "hello"; });
+            w.Run(delegate
+            {
+                w.Form.tabControl.Selected = Iface.tb;
+                Iface.stb.Text = "hello";
+            });
             w.Call("sendMsgTabButton_Click", null, EventArgs.Empty);
 
             NewChatDialog log = Assert.IsType<NewChatDialog>(Iface.dialog.messagelog);
@@ -117,7 +127,7 @@ namespace Agent.Tests
             ChatItem first = (ChatItem)log.Items[0];
             Assert.Equal("Alice (12:00)", first.Header);
             Assert.Equal(Argb("newchat_inc_back_color2"), first.BackColor.ToArgb());
-            ChatFragment smile = Fragment(first, true);
+            ChatFragment smile = (ChatFragment)Fragment(first, true);
             Assert.Equal(3, smile.Start);
             Assert.Equal(Global.Config.smileys.Height, smile.Height);
             // The next message from Alice continues her block.
@@ -137,7 +147,7 @@ namespace Agent.Tests
             Receive(":-)");
 
             NewChatDialog log = (NewChatDialog)Iface.dialog.messagelog;
-            ChatFragment smile = Fragment((ChatItem)log.Items[0], true);
+            ChatFragment smile = (ChatFragment)Fragment(log.Items[0], true);
             fenlerenAnimatedSmile anim = Global.Config.animated_smileys[1];
             Assert.Equal(anim.Height, smile.Height);
             Assert.True(log.Smiles.Animated);
@@ -157,7 +167,7 @@ namespace Agent.Tests
             Menu menu = log.ContextMenu;
             Assert.Equal(Global.Config.GetLangValue("[plug.newchat]copy_link"), menu.MenuItems[2].Text);
 
-            ChatFragment link = Fragment((ChatItem)log.Items[0], false);
+            ChatFragment link = (ChatFragment)Fragment(log.Items[0], false);
             w.Run(delegate
             {
                 typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -195,6 +205,7 @@ namespace Agent.Tests
                 if (c is ComboBox) preset = (ComboBox)c;
                 if (c is PropertyTree) tree = (PropertyTree)c;
             }
+            Assert.Equal(page.tabsheet.ClientRectangle.Height - tree.Top, tree.Height);
             // "Hacker": black backs, nick shown.
             w.Run(delegate
             {
@@ -212,12 +223,30 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void TurningAnimationOnInSettingsRebuildsTheSmileysOfOpenChats()
+        {
+            Start();
+            Receive(":-)");
+            NewChatDialog log = (NewChatDialog)Iface.dialog.messagelog;
+            Assert.False(log.Smiles.Animated);
+
+            // The main page's box shows the stored value and writes it back on OK.
+            Global.Config["interface_animate_smileys"] = "True";
+            w.Call("ShowSettings");
+            w.Button("INTF_OK");
+
+            Assert.True(log.Smiles.Animated);
+            ChatFragment smile = (ChatFragment)Fragment(log.Items[0], true);
+            Assert.Equal(Global.Config.animated_smileys[1].Height, smile.Height);
+        }
+
+        [Fact]
         public void ReadConfigWithoutItsPageLeavesTheOptions()
         {
             Start();
             Global.Config["newchat_show_nick"] = "False";
             // As when the settings screen of another plugin alone is closed with OK.
-            w.Run(delegate { Plugin.ReadConfig(); });
+            w.Run(delegate { ((ChatPlugin)Plugin).ReadConfig(); });
             Assert.True(ChatPlugin.optShowNick);
         }
     }

@@ -3,9 +3,11 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Agent.Plugins.Icq;
+using Agent.Plugins.SearchEm;
 using dalreNor.Controls;
 using dalreNor.Core;
 using StandInServers;
@@ -43,6 +45,7 @@ namespace Agent.Tests
             Global.Config["icq_password"] = "pass1";
             Global.Config["icq_autoconnect"] = "False";
             Global.Config["icq_privacy_status"] = "1";
+            Global.Config["icq_xstatus_value"] = "0";
 
             if (Global.InstalledProtocols["ICQ"] == null)
             {
@@ -61,6 +64,7 @@ namespace Agent.Tests
 
         public void Dispose()
         {
+            Global.MainForm = null;
             Global.NotifyQueue.OnIncomingMessage -= OnIncoming;
             Global.NotifyQueue.OnNetworkError -= OnError;
             Global.NotifyQueue.OnContactChangeStatus -= OnPresence;
@@ -71,6 +75,85 @@ namespace Agent.Tests
             foreach (ContactItem ci in new ArrayList(Global.Contacts.Items.Values))
                 if (ci.options["Proto"] == "ICQ") Global.Contacts.Remove(ci);
             File.Delete(accountsFile);
+        }
+
+        /// <summary>The main form's user areas and select-by-images dialog, as the plugins reach them.</summary>
+        private class AreaForm : fenlerenMainForm
+        {
+            public Panel Area;
+            public ComboBox Select = new ComboBox();
+            public TextBox SelectText = new TextBox();
+            public ContactItem Current;
+
+            public override ContactItem CurrentContact { get { return Current; } }
+            public override Control CreateUserArea(string areaName) { Area = new Panel(); Area.Size = new System.Drawing.Size(240, 200); return Area; }
+            public override ComboBox GetSelectComboBox() { return Select; }
+            public override TextBox GetSelectTextBox() { return SelectText; }
+            public override void SetSelectByImagesMainStatus(string[] values, string pretext, string imgtext)
+            {
+                Select.Items.Clear();
+                Select.Items.AddRange(values);
+                SelectText.Text = pretext;
+            }
+            public void PickImage(int code) { onSelectImage(code); }
+            public void CloseSelect(bool saved) { onCloseSelectDialog(saved); }
+        }
+
+        private AreaForm UseAreaForm()
+        {
+            AreaForm form = new AreaForm();
+            Global.MainForm = form;
+            return form;
+        }
+
+        private static T Find<T>(Control area) where T : Control
+        {
+            foreach (Control c in area.Controls) if (c is T) return (T)c;
+            return null;
+        }
+
+        /// <summary>Presses the message box the plugins show, as the user would; returns its text.</summary>
+        private static string PressMessageBox()
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                foreach (Form f in new ArrayList(Application.OpenForms))
+                    if (f.GetType().Name == "MessageBoxForm")
+                    {
+                        FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                        string shown = text != null ? (string)text.GetValue(f) : f.Text;
+                        f.Invoke((MethodInvoker)f.Close);
+                        return shown;
+                    }
+                Thread.Sleep(20);
+            }
+            return null;
+        }
+
+        private static object Registered(string name)
+        {
+            return Global.Plugins._plugins[name];
+        }
+
+        /// <summary>Runs a plugin's private step on its own thread, as a click would (it may show a message box).</summary>
+        private static void InBackground(object target, string method, params object[] args)
+        {
+            MethodInfo m = target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
+            Thread t = new Thread(() => m.Invoke(target, args));
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
+        private static MenuItem IcqMenuItem(string langKey)
+        {
+            foreach (MenuItem m in IcqMenu().MenuItems)
+                if (m.Text == Global.Config.GetLangValue(langKey)) return m;
+            return null;
         }
 
         private void OnIncoming(object e) { received.Add(e); }
@@ -243,7 +326,9 @@ namespace Agent.Tests
             Click(dalreNorProtocolStatus.Offline);
             Assert.False(Online());
             Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Offline)));
-            Assert.True(StatusItem(IcqMenu(), dalreNorProtocolStatus.Offline).Checked);
+            // Only the Offline status is checked, not the other items left at their default.
+            foreach (MenuItem m in IcqMenu().MenuItems)
+                if (m.MenuItems.Count == 0) Assert.Equal(m == StatusItem(IcqMenu(), dalreNorProtocolStatus.Offline), m.Checked);
         }
 
         [Fact]
@@ -288,6 +373,16 @@ namespace Agent.Tests
             Assert.True(Wait(() => presence.Contains("1002 NA")));
             ((icqClient)peer).SrvDisconnect(true);
             Assert.True(Wait(() => Sees("1002", dalreNorProtocolStatus.Offline)));
+        }
+
+        [Fact]
+        public void AddedContactIsToldAndWatched()
+        {
+            ConnectPlugin();
+            StartPeer();
+            Global.NotifyQueue.onAddContact(Contact("1002"));
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.AUTHORIZATION, Global.Config.GetLangValue("[plug.icq]youwereadded"))));
+            Assert.True(Wait(() => presence.Contains("1002 Online")));
         }
 
         [Fact]
@@ -382,6 +477,163 @@ namespace Agent.Tests
             Assert.Equal("2", Global.Config["icq_privacy_status"]);
             PrivacyItem(1).PerformClick();
             Assert.True(Wait(() => Sees("1001", dalreNorProtocolStatus.Online)));
+        }
+        [Fact]
+        public void RegistrationShowsCaptchaThenSavesNewUin()
+        {
+            AreaForm form = UseAreaForm();
+            IcqMenuItem("[plug.icq]extras").MenuItems[0].PerformClick();
+            TextBox tb = Find<TextBox>(form.Area);
+            Button btn = Find<Button>(form.Area);
+            PictureBox pb = Find<PictureBox>(form.Area);
+            tb.Text = "secret1";
+            btn.PerformClick();
+            Assert.True(Wait(() => pb.Image != null));
+            Assert.Equal(string.Empty, tb.Text);
+
+            string captcha = server.LastCaptcha;
+            tb.Text = captcha;
+            btn.PerformClick();
+            Assert.True(Wait(() => tb.Text != captcha));
+            string uin = tb.Text;
+            btn.PerformClick();
+            Assert.Equal(uin, Global.Config["icq_uin"]);
+            Assert.Equal("secret1", Global.Config["icq_password"]);
+            Assert.Equal("secret1", new Accounts(accountsFile).GetPassword("icq", uin));
+        }
+
+        [Fact]
+        public void RegistrationWithWrongCaptchaSaysSo()
+        {
+            AreaForm form = UseAreaForm();
+            IcqMenuItem("[plug.icq]extras").MenuItems[0].PerformClick();
+            TextBox tb = Find<TextBox>(form.Area);
+            Button btn = Find<Button>(form.Area);
+            btn.PerformClick();
+            Assert.True(Wait(() => Find<PictureBox>(form.Area).Image != null));
+            tb.Text = "wrong";
+            btn.PerformClick();
+            Label label = Find<Label>(form.Area);
+            Wait(() => label.Text == Global.Config.GetLangValue("icq_get_uin_error"));
+            Assert.Equal(Global.Config.GetLangValue("icq_get_uin_error"), label.Text);
+        }
+
+        [Fact]
+        public void SearchShowsHitsThenNotFound()
+        {
+            ConnectPlugin();
+            ArrayList results = ArrayList.Synchronized(new ArrayList());
+            dalreNorEvent onResult = e => results.Add(((dalreNorMessage)e).msgtext);
+            Global.NotifyQueue.OnReceiveMessage += onResult;
+            try
+            {
+                object search = Registered("Agent.Plugins.SearchEm.SearchEmPlugin");
+                ICQ_Search_Params p = new ICQ_Search_Params();
+                p.snickname = "1002";
+                InBackground(search, "StartSearch", p);
+                Assert.Equal(Global.Config.GetLangValue("[plug.SearchEm]searchcomplete"), PressMessageBox());
+                Assert.Single(results);
+                Assert.Contains("<b>UIN:</b> 1002", (string)results[0]);
+
+                p = new ICQ_Search_Params();
+                p.snickname = "nobody";
+                InBackground(search, "StartSearch", p);
+                Assert.Equal(Global.Config.GetLangValue("[plug.SearchEm]notfound"), PressMessageBox());
+            }
+            finally
+            {
+                Global.NotifyQueue.OnReceiveMessage -= onResult;
+            }
+        }
+
+        [Fact]
+        public void PasswordChangeChecksThenSavesTheNewOne()
+        {
+            ConnectPlugin();
+            object chng = Registered("Agent.Plugins.PassChng.PassChngPlugin");
+            SetField(chng, "soldpass", "nope");
+            SetField(chng, "snewpass1", "newpw1");
+            SetField(chng, "snewpass2", "newpw1");
+            InBackground(chng, "StartChng");
+            Assert.Equal(Global.Config.GetLangValue("[plug.PassChng]wrongoldpass"), PressMessageBox());
+
+            SetField(chng, "soldpass", "pass1");
+            SetField(chng, "snewpass2", "other");
+            InBackground(chng, "StartChng");
+            Assert.Equal(Global.Config.GetLangValue("[plug.PassChng]diffpass"), PressMessageBox());
+
+            SetField(chng, "snewpass2", "newpw1");
+            InBackground(chng, "StartChng");
+            Assert.Equal(Global.Config.GetLangValue("[plug.PassChng]Chngcomplete"), PressMessageBox());
+            Assert.True(Wait(() => Global.Config["icq_password"] == "newpw1"));
+            Assert.Equal("newpw1", new Accounts(accountsFile).GetPassword("icq", "1001"));
+            Assert.Equal("newpw1", ((IcqPlugin)plugin).ic.loginPass);
+        }
+
+        [Fact]
+        public void IgnoreListDropsMessagesUntilItemDeleted()
+        {
+            AreaForm form = UseAreaForm();
+            ConnectPlugin();
+            StartPeer();
+            IcqMenuItem("[plug.icq]privacylists").PerformClick();
+            ComboBox cb = Find<ComboBox>(form.Area);
+            ListBox lb = Find<ListBox>(form.Area);
+            cb.SelectedIndex = 2;
+            Find<TextBox>(form.Area).Text = "1002";
+            Find<Button>(form.Area).PerformClick();
+            icqClient ic = ((IcqPlugin)plugin).ic;
+            Assert.True(Wait(() => ic.ssi_items.Find("1002", icqSSIType.IgnoreListRecord) != null));
+
+            ((icqClient)peer).SendMessage("1001", "ignored one", false);
+            Thread.Sleep(300);
+            Assert.False(Got(default(dalreNorMessageType), "ignored one"));
+
+            cb.SelectedIndex = 0;
+            cb.SelectedIndex = 2;
+            Assert.Equal(1, lb.Items.Count);
+            lb.SelectedIndex = 0;
+            lb.ContextMenu.MenuItems[0].PerformClick();
+            Assert.Equal(0, lb.Items.Count);
+            Thread.Sleep(200);
+            ((icqClient)peer).SendMessage("1001", "heard one", false);
+            Assert.True(Wait(() => Got(default(dalreNorMessageType), "heard one")));
+        }
+
+        [Fact]
+        public void XStatusSavedWithNothingSelectedKeepsTheOldOne()
+        {
+            AreaForm form = UseAreaForm();
+            Global.Config["icq_xstatus_value"] = "3";
+            ((dalreNorConfigControlPlugin)plugin).ReadConfig();
+            IcqMenuItem("[plug.icq]xstatus").PerformClick();
+            form.Select.SelectedIndex = -1;
+            form.CloseSelect(true);
+            Assert.Equal("3", Global.Config["icq_xstatus_value"]);
+            IcqMenuItem("[plug.icq]xstatus").PerformClick();
+            form.CloseSelect(false);
+        }
+
+        [Fact]
+        public void XStatusPickedReachesContactsWithItsText()
+        {
+            AreaForm form = UseAreaForm();
+            ConnectPlugin();
+            StartPeer();
+            IcqMenuItem("[plug.icq]xstatus").PerformClick();
+            form.PickImage(63 + 5);
+            form.SelectText.Text = "cold one";
+            form.CloseSelect(true);
+            Assert.Equal("5", Global.Config["icq_xstatus_value"]);
+            Assert.True(Wait(() => Global.Contacts.Find("1001", "ICQ").nsave["xStatus"] == "5;"));
+
+            ((icqClient)peer).Send_XS_Text_Request("1001");
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.XSTATUS, "cold one")));
+
+            ContactItem ci = Contact("1002");
+            form.Current = ci;
+            InBackground(plugin, "request_xtext_Click", null, EventArgs.Empty);
+            Assert.True(Wait(() => Got(dalreNorMessageType.XSTATUS, "cold one")));
         }
     }
 }

@@ -35,6 +35,8 @@ namespace Agent.Tests
             store.Save(cdb, true);
 
             AppFolder.Init();
+            // History files go to the test's folder ("\tmp\..." is taken as absolute).
+            Global.Config.settings_HistoryPath = dir.Replace('/', '\\');
             Global.Config["icq_uin"] = "999";
             Global.Config["icq_password"] = "pw";
             Global.Config["interface_disablegroups"] = "False";
@@ -100,6 +102,18 @@ namespace Agent.Tests
         private fenlerenTabItem TabOf(string name)
         {
             return ((ContactIFace)Find(name)["interface"]).tb;
+        }
+
+        /// <summary>
+        /// The ICQ plugin reports its own status Online, as it does after logging in.
+        /// </summary>
+        private void GoOnline()
+        {
+            dalreNorProtocolStatusMessage online = new dalreNorProtocolStatusMessage();
+            online.status = dalreNorProtocolState.ChangeLocalStatus;
+            online.data = dalreNorProtocolStatus.Online;
+            online.protocol = "ICQ";
+            Global.NotifyQueue.onProtocolNotify(online);
         }
 
         private dalreNorMessage Incoming(string name, string text)
@@ -175,10 +189,10 @@ namespace Agent.Tests
             Hashtable c = (Hashtable)w.Field("wizard_controls");
             w.Run(delegate
             {
+                ((ComboBox)c["cb_accounts"]).Text = "123456";
                 ((CheckBox)c["chb_useproxy"]).Checked = false;
                 ((TextBox)c["tb_proxyaddr"]).Text = "127.0.0.1";
                 ((TextBox)c["tb_proxyport"]).Text = "1080";
-                ((ComboBox)c["cb_accounts"]).Text = "123456";
             });
             Assert.True(((TextBox)c["tb_proxyaddr"]).Enabled);
             w.Call("item_wizard_next_Click", c["menu_prev"], EventArgs.Empty);
@@ -357,6 +371,7 @@ namespace Agent.Tests
         public void IncomingMessageOpensAndMarksItsTabAndShowsTheNotification()
         {
             Start();
+            GoOnline();
             w.Call("gsForm_Deactivate", w.Form, EventArgs.Empty);
             dalreNorMessage msg = Incoming("Bob", "hi there");
             // A protocol thread delivers it.
@@ -380,6 +395,7 @@ namespace Agent.Tests
         public void NotificationReplyLinkBringsTheContactsTabForward()
         {
             Start();
+            GoOnline();
             w.Call("gsForm_Deactivate", w.Form, EventArgs.Empty);
             w.Call("receiveMessage", Incoming("Bob", "one"));
             w.Call("receiveMessage", Incoming("Bob", "two"));
@@ -389,9 +405,11 @@ namespace Agent.Tests
             // The balloon's link for the sender (its FullID) is clicked.
             w.Run(delegate
             {
+                Button reply = null;
                 foreach (Form f in Application.OpenForms)
                     foreach (Control c in f.Controls)
-                        if (c is Button && (string)c.Tag == Find("Bob").FullID) ((Button)c).PerformClick();
+                        if (c is Button && (string)c.Tag == Find("Bob").FullID) reply = (Button)c;
+                reply.PerformClick();
             });
 
             Assert.Same(TabOf("Bob"), w.Form.tabControl.Selected);

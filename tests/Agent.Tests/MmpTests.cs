@@ -24,7 +24,7 @@ namespace Agent.Tests
     {
         const string Domain = "@mail.test";
         private static readonly object sync = new object();
-        private static MMPPlugin plugin;
+        private static dalreNorProtocolPlugin plugin;
         private static MmpServer mmp;
         private static HttpServer http;
         private static int addrPort, httpPort;
@@ -40,7 +40,7 @@ namespace Agent.Tests
                 string lines = "mmp me" + Domain + " secret\n";
                 foreach (string peer in new string[] { "p1", "p2", "p3", "p4", "p5", "p6", "p7", "p8", "p9", "p10", "m1", "m2", "m3", "m4", "m5", "m6" })
                     lines += "mmp " + peer + Domain + " pw\n";
-                File.WriteAllText(accounts, lines + "mmp amp" + Domain + " se cret&x+#\n");
+                File.WriteAllText(accounts, lines + "mmp amp" + Domain + " se&cr+t#x%\n");
                 Accounts acc = new Accounts(accounts);
                 addrPort = FreePort();
                 mmp = new MmpServer(acc, addrPort, FreePort());
@@ -58,6 +58,9 @@ namespace Agent.Tests
                 Global.Config["mmp_server"] = "127.0.0.1";
                 Global.Config["mmp_serverport"] = addrPort.ToString();
                 Global.Config["mmp_autoconnect"] = "True";
+                // A fresh event queue and protocol table, as at the program's start.
+                Global.NotifyQueue = new dalreNorNotifyQueue();
+                Global.InstalledProtocols = new Hashtable();
                 Global.NotifyQueue.OnIncomingMessage += delegate (object m) { incoming.Add(m); };
                 Global.NotifyQueue.OnProtocolNotify += delegate (object m) { notices.Add(m); };
 
@@ -66,15 +69,15 @@ namespace Agent.Tests
                 Hashtable menu = Global.ConnectMenu;
                 string disabled = Global.Config.settings_disabledplugins;
                 Global.ConnectMenu = null;
-                Global.InstalledProtocols.Remove("MMP");
                 Global.Config.settings_disabledplugins = disabled + " Agent.Plugins.Icq.dll Agent.Plugins.Chat.dll";
                 dalreNorPluginLoader loader = new dalreNorPluginLoader();
                 loader.LoadPlugins();
                 Global.ConnectMenu = menu;
                 Global.Config.settings_disabledplugins = disabled;
-                plugin = (MMPPlugin)loader._plugins["Agent.Plugins.MMP.MMPPlugin"];
+                plugin = (dalreNorProtocolPlugin)loader._plugins["Agent.Plugins.MMP.MMPPlugin"];
                 Global.NotifyQueue.onAfterInitPlugins("interface");
                 Until(() => plugin.Connected());
+                Global.Config["mmp_autoconnect"] = "False";
             }
         }
 
@@ -104,7 +107,7 @@ namespace Agent.Tests
         [Fact]
         public void StatusAwayChosenInMenuReachesWatcherAsAway()
         {
-            MMPClient p2 = Peer("p2");
+            MMPClient p2 = (MMPClient)Peer("p2");
             p2.AddContactToList(Contact("me"));
             plugin.SendAuthReply(Contact("p2"), "", true);
             Until(() => Contact("me").status == dalreNorProtocolStatus.Online);
@@ -123,7 +126,7 @@ namespace Agent.Tests
         [Fact]
         public void SavedContactComesBackInServerListAfterLogin()
         {
-            MMPClient p10 = Peer("p10");
+            MMPClient p10 = (MMPClient)Peer("p10");
             plugin.SaveContact(Contact("p10"));
             p10.SendAuthMessage("me" + Domain, true, "");
             Until(() => Contact("p10").status == dalreNorProtocolStatus.Online);
@@ -143,7 +146,7 @@ namespace Agent.Tests
         [Fact]
         public void PresenceOfContactGoingOfflineIsRelayed()
         {
-            MMPClient p5 = Peer("p5");
+            MMPClient p5 = (MMPClient)Peer("p5");
             plugin.SaveContact(Contact("p5"));
             p5.SendAuthMessage("me" + Domain, true, "");
             Until(() => Contact("p5").status == dalreNorProtocolStatus.Online);
@@ -154,7 +157,7 @@ namespace Agent.Tests
         [Fact]
         public void MessagesGoBothWaysBetweenTwoAccounts()
         {
-            MMPClient p1 = Peer("p1");
+            MMPClient p1 = (MMPClient)Peer("p1");
             Send(Contact("p1"), "привет, p1");
             Assert.NotNull(WaitMessage("me", "привет, p1"));
 
@@ -170,7 +173,7 @@ namespace Agent.Tests
         {
             Send(Contact("p6"), "пока тебя не было");
             Thread.Sleep(300);
-            MMPClient p6 = Peer("p6");
+            MMPClient p6 = (MMPClient)Peer("p6");
             dalreNorMessage m = WaitMessage("me", "пока тебя не было");
             Assert.NotEqual(DateTime.Now.ToShortTimeString(), m.msgtime);
             p6.SrvDisconnect(true);
@@ -179,7 +182,7 @@ namespace Agent.Tests
         [Fact]
         public void AuthorizationRequestArrivesAndGrantShowsStatus()
         {
-            MMPClient p4 = Peer("p4");
+            MMPClient p4 = (MMPClient)Peer("p4");
             plugin.SaveContact(Contact("p4"));
             plugin.RequestAuth(Contact("p4"), "add me please");
             dalreNorMessage request = WaitMessage("me", "add me please");
@@ -193,7 +196,7 @@ namespace Agent.Tests
         [Fact]
         public void DeniedAuthorizationSendsNoGrant()
         {
-            MMPClient p3 = Peer("p3");
+            MMPClient p3 = (MMPClient)Peer("p3");
             plugin.SaveContact(Contact("p3"));
             p3.SendAuthMessage("me" + Domain, false, "no");
             // The server keeps the order of one connection's packets: once this message is in,
@@ -207,7 +210,7 @@ namespace Agent.Tests
         [Fact]
         public void RemovedContactNoLongerGetsPresence()
         {
-            MMPClient p9 = Peer("p9");
+            MMPClient p9 = (MMPClient)Peer("p9");
             plugin.SaveContact(Contact("p9"));
             plugin.RemoveContact(Contact("p9"));
             p9.SendAuthMessage("me" + Domain, true, "");
@@ -242,7 +245,7 @@ namespace Agent.Tests
         [Fact]
         public void NewMailGivesMailCounterNotice()
         {
-            fenlerenPostman m5 = Mailbox("m5");
+            fenlerenPostman m5 = (fenlerenPostman)Mailbox("m5");
             Assert.True(m5.SendMessage("m5" + Domain, "me" + Domain, "Counter check", "body", "0"));
             dalreNorMessage notice = WaitMessage("telderia", "Counter check");
             Assert.Contains("m5" + Domain, notice.msgtext);
@@ -251,11 +254,11 @@ namespace Agent.Tests
         [Fact]
         public void PostmanSendsMailThatRecipientOpensAndReads()
         {
-            fenlerenPostman m1 = Mailbox("m1");
+            fenlerenPostman m1 = (fenlerenPostman)Mailbox("m1");
             Assert.True(m1.SendMessage("m1" + Domain, "m2" + Domain, "Re: \"plans\" & #1", "line one & more\r\nline 2 + 2", "0"));
 
-            fenlerenPostman m2 = Mailbox("m2");
-            fenlerenPostmanFolder inbox = m2.folders.Find(f => f.Name == "Входящие");
+            fenlerenPostman m2 = (fenlerenPostman)Mailbox("m2");
+            fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m2, "Входящие"));
             Assert.Equal(1, inbox.Messages);
             Hashtable header = m2.ParseResponse(m2.RequestMessages(inbox, 10, 0)[0]);
             Assert.Equal("&quot;plans&quot; & #1", ((string)header["Subject"]).Substring(4));
@@ -265,18 +268,18 @@ namespace Agent.Tests
 
             Assert.True(m2.MarkMessageAsRead(header));
             m2.UpdateFoldersData(true);
-            Assert.Equal(0, m2.folders.Find(f => f.Name == "Входящие").Unread);
-            Assert.Equal(1, m1.UpdateFoldersData(true) ? m1.folders.Find(f => f.Name == "Отправленные").Messages : -1);
+            Assert.Equal(0, ((fenlerenPostmanFolder)Folder(m2, "Входящие")).Unread);
+            Assert.Equal(1, m1.UpdateFoldersData(true) ? ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages : -1);
         }
 
         [Fact]
         public void PostmanPagesHeadersAndKeepsPagesCachedUntilRefresh()
         {
-            fenlerenPostman m3 = Mailbox("m3");
+            fenlerenPostman m3 = (fenlerenPostman)Mailbox("m3");
             for (int i = 1; i <= 12; i++)
                 Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n" + i, "b", "0"));
-            fenlerenPostman m4 = Mailbox("m4");
-            fenlerenPostmanFolder inbox = m4.folders.Find(f => f.Name == "Входящие");
+            fenlerenPostman m4 = (fenlerenPostman)Mailbox("m4");
+            fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m4, "Входящие"));
             Assert.Equal(12, inbox.Messages);
 
             Assert.Equal(10, m4.RequestMessages(inbox, 10, 0).Count);
@@ -288,36 +291,36 @@ namespace Agent.Tests
 
             Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n13", "b", "0"));
             m4.UpdateFoldersData(false);
-            Assert.Equal(12, m4.folders.Find(f => f.Name == "Входящие").Messages);
+            Assert.Equal(12, ((fenlerenPostmanFolder)Folder(m4, "Входящие")).Messages);
             m4.UpdateFoldersData(true);
-            Assert.Equal(13, m4.folders.Find(f => f.Name == "Входящие").Messages);
+            Assert.Equal(13, ((fenlerenPostmanFolder)Folder(m4, "Входящие")).Messages);
         }
 
         [Fact]
         public void PostmanDeletesToTrashAndMovesToFolder()
         {
-            fenlerenPostman m1 = Mailbox("m6");
+            fenlerenPostman m1 = (fenlerenPostman)Mailbox("m6");
             Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to delete", "x", "0"));
             Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to move", "y", "0"));
             m1.UpdateFoldersData(true);
-            fenlerenPostmanFolder inbox = m1.folders.Find(f => f.Name == "Входящие");
+            fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m1, "Входящие"));
             int before = inbox.Messages;
             ArrayList headers = new ArrayList();
             foreach (string row in m1.RequestMessages(inbox, 10, 0))
                 headers.Add(m1.ParseResponse(row));
 
             m1.RemoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to delete"));
-            Assert.True(m1.MoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to move"), m1.folders.Find(f => f.Name == "Отправленные")));
+            Assert.True(m1.MoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to move"), ((fenlerenPostmanFolder)Folder(m1, "Отправленные"))));
             m1.UpdateFoldersData(true);
-            Assert.Equal(before - 2, m1.folders.Find(f => f.Name == "Входящие").Messages);
-            Assert.Equal(1, m1.folders.Find(f => f.Name == "Корзина").Messages);
-            Assert.Equal(3, m1.folders.Find(f => f.Name == "Отправленные").Messages);
+            Assert.Equal(before - 2, ((fenlerenPostmanFolder)Folder(m1, "Входящие")).Messages);
+            Assert.Equal(1, ((fenlerenPostmanFolder)Folder(m1, "Корзина")).Messages);
+            Assert.Equal(3, ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages);
         }
 
         [Fact]
         public void PostmanLogsInWithPasswordThatNeedsEncoding()
         {
-            Assert.NotNull(Mailbox("amp", "se cret&x+#").folders);
+            Assert.NotNull(((fenlerenPostman)Mailbox("amp", "se&cr+t#x%")).folders);
         }
 
         [Fact]
@@ -352,7 +355,7 @@ namespace Agent.Tests
         }
 
         /// <summary>Another account, logged in with the program's own MMP client.</summary>
-        private static MMPClient Peer(string user)
+        private static object Peer(string user)
         {
             MMPClient c = new MMPClient();
             c.owner = plugin;
@@ -381,7 +384,7 @@ namespace Agent.Tests
                 ((dalreNorMessage)o).msgtext.Contains(text)));
         }
 
-        private static fenlerenPostman Mailbox(string user, string password = "pw")
+        private static object Mailbox(string user, string password = "pw")
         {
             string uin = Global.Config["mmp_uin"];
             Global.Config["mmp_uin"] = user + Domain;
@@ -391,6 +394,13 @@ namespace Agent.Tests
             fenlerenPostman p = new fenlerenPostman(user + Domain, password, cache);
             Until(() => p.Connected);
             return p;
+        }
+
+        private static object Folder(object postman, string name)
+        {
+            foreach (fenlerenPostmanFolder f in ((fenlerenPostman)postman).folders)
+                if (f.Name == name) return f;
+            return null;
         }
 
         private static object Find(ArrayList list, Predicate<object> match)
@@ -414,7 +424,6 @@ namespace Agent.Tests
                 object r = result();
                 if (r != null) return r;
                 Assert.True(DateTime.Now < end, "timed out");
-                Application.DoEvents();
                 Thread.Sleep(20);
             }
         }

@@ -39,6 +39,12 @@ namespace Agent.Tests
             {
                 OnMouseDown(ViewTests.Tap(x, y));
             }
+
+            public void DragTo(int x, int y)
+            {
+                OnMouseMove(ViewTests.Tap(x, y));
+                OnMouseUp(ViewTests.Tap(x, y));
+            }
         }
 
         private class TapSettings : fenlerenViewTreeSettings
@@ -60,6 +66,15 @@ namespace Agent.Tests
             node.Text = text;
             node.ImageIndex = group ? 1 : 17;
             return node;
+        }
+
+        private static bool Highlighted(fenlerenViewTreeNode node)
+        {
+            for (int i = 0; i < node.blocks.Count; i++)
+            {
+                if (node.blocks[i].Selected) return true;
+            }
+            return false;
         }
 
         [Fact]
@@ -92,8 +107,13 @@ namespace Agent.Tests
 
             tree.Tap(150, a1.blocks[0].AbsTop + 2);
             Assert.Same(a2, tree.SelectedNode);
-            tree.Tap(50, a1.blocks[0].AbsTop + 2);
+            Assert.True(Highlighted(a2));
+            // A tap on a1's icon moves the highlight too.
+            Assert.Equal(fenlerenViewBlockType.Image, a1.blocks[0].Type);
+            tree.Tap(a1.blocks[0].ClientRectangle.X + 2, a1.blocks[0].AbsTop + 2);
             Assert.Same(a1, tree.SelectedNode);
+            Assert.True(Highlighted(a1));
+            Assert.False(Highlighted(a2));
             tree.Tap(50, top.blocks[0].AbsTop + 2);
             Assert.Same(top, tree.SelectedNode);
             tree.Tap(50, 290);
@@ -131,16 +151,50 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void LongTextWrapsAtTheViewWidth()
+        public void ItemSelectionStepsByMessageAndScrollsAlong()
+        {
+            // As the mail list: three rows per message, the first message selected (modes 3, 4, 4).
+            TapView view = new TapView(new Rectangle(0, 0, 200, 60));
+            view.LockRefresh = true;
+            for (int i = 0; i < 30; i++)
+            {
+                fenlerenViewItem item = view.AddItem("row " + i, 0, Color.Black, Color.White);
+                if (i < 3) item.SelectMode = (i == 0) ? 3 : 4;
+            }
+            view.LockRefresh = false;
+            view.ForceRefreshItems();
+            Assert.Equal(0, view.SelectedBlock.ItemNo);
+
+            for (int k = 1; k < 10; k++)
+            {
+                view.items.SelStep(3);
+                Assert.Equal(3 * k, view.SelectedBlock.ItemNo);
+                Assert.True(view.items[3 * k + 2].IsPainted);
+            }
+            Assert.False(view.items[0].IsPainted);
+        }
+
+        [Fact]
+        public void LongTextWrapsAtTheViewWidthAndDragSelectsItsLines()
         {
             const string text = "one two three four five six seven eight nine ten eleven twelve";
             TapView view = new TapView(new Rectangle(0, 0, 120, 400));
             view.AddItem(text, 0, Color.Black, Color.White);
             view.AddItem("next", 0, Color.Black, Color.White);
 
-            // The third row still belongs to the first item; its lines rejoin to the whole text.
-            view.Tap(2, 40);
-            Assert.Equal(text, view.SelectedText.Replace("\r\n", ""));
+            int next = 2;
+            do
+            {
+                next++;
+                view.Tap(2, next);
+            }
+            while (view.SelectedText != "next" && next < 399);
+            Assert.True(next > 40);
+
+            // A drag from the first line onto "next" selects the wrapped lines between.
+            view.Tap(2, 2);
+            view.DragTo(2, next);
+            Assert.Equal(text + "\r\nnext", view.SelectedText);
             Assert.False(view.ScrollBar.Visible);
             view.Tap(2, 399);
             Assert.Null(view.SelectedText);

@@ -51,7 +51,6 @@ namespace ExtControls
         public Color SelColor = Color.Aqua;
 
         private Font bold_font;
-        private Font link_font;
         private int font_h = 0;
         private int space_w = 0;
         private int pad = 2;
@@ -109,7 +108,6 @@ namespace ExtControls
         {
             Font = font;
             bold_font = new Font(font.Name, font.Size, FontStyle.Bold);
-            link_font = new Font(font.Name, font.Size, FontStyle.Underline);
         }
 
         #region Layout
@@ -138,6 +136,7 @@ namespace ExtControls
         /// </summary>
         public void ReLayout()
         {
+            bool at_end = AtEnd;
             int top = 0;
 
             if (items.Count > 0)
@@ -154,6 +153,8 @@ namespace ExtControls
             }
             total_height = top;
             UpdateScrollBar();
+            if (at_end)
+                ScrollToEnd();
             anim_timer.Enabled = UseSmiles && Smiles != null && Smiles.Animated;
             Invalidate();
         }
@@ -244,7 +245,6 @@ namespace ExtControls
                 else
                 {
                     bool link = IsLinkAt(s, i);
-                    Font font = link ? link_font : Font;
                     int j = i + 1;
 
                     // A link runs to the next space; other words also stop where a smiley starts.
@@ -253,7 +253,7 @@ namespace ExtControls
                     if (link)
                         f.Link = s.Substring(i, j - i);
 
-                    word_w = Measure(g, s.Substring(i, j - i), font);
+                    word_w = Measure(g, s.Substring(i, j - i), Font);
                     if (word_w > right - left)
                     {
                         int lo = 1;
@@ -261,13 +261,13 @@ namespace ExtControls
                         while (lo < hi)
                         {
                             int mid = (lo + hi + 1) / 2;
-                            if (Measure(g, s.Substring(i, mid), font) <= right - left)
+                            if (Measure(g, s.Substring(i, mid), Font) <= right - left)
                                 lo = mid;
                             else
                                 hi = mid - 1;
                         }
                         j = i + lo;
-                        word_w = Measure(g, s.Substring(i, lo), font);
+                        word_w = Measure(g, s.Substring(i, lo), Font);
                     }
 
                     int k = j;
@@ -325,11 +325,10 @@ namespace ExtControls
                 return f.Width;
 
             string word = it.Text.Substring(f.Start, f.Length).TrimEnd(' ');
-            Font font = f.Link != null ? link_font : Font;
 
             if (k <= word.Length)
-                return Measure(g, word.Substring(0, k), font);
-            return Measure(g, word, font) + (k - word.Length) * space_w;
+                return Measure(g, word.Substring(0, k), Font);
+            return Measure(g, word, Font) + (k - word.Length) * space_w;
         }
         #endregion
 
@@ -468,7 +467,16 @@ namespace ExtControls
                         painted_smile = true;
                     }
                     else
-                        g.DrawString(it.Text.Substring(f.Start, f.Length).TrimEnd(' '), f.Link != null ? link_font : Font, fore, f.X, fy);
+                    {
+                        g.DrawString(it.Text.Substring(f.Start, f.Length).TrimEnd(' '), Font, fore, f.X, fy);
+                        // Links are underlined.
+                        if (f.Link != null)
+                        {
+                            Pen pen = new Pen(it.TextColor);
+                            g.DrawLine(pen, f.X + 2, fy + f.Height - 2, f.X + PrefixWidth(g, it, f, f.Link.Length) - 2, fy + f.Height - 2);
+                            pen.Dispose();
+                        }
+                    }
                 }
                 back.Dispose();
                 fore.Dispose();

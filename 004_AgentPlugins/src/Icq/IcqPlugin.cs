@@ -258,16 +258,25 @@ namespace Agent.Plugins.Icq
 		{
 			event_status = status;
 
-            // Network events arrive off the UI thread, so the menu update is marshalled to the
-            // main form's thread (this control never gets a handle of its own). event_status
-            // carries the value across, and a second event before MenuInvoke runs replaces it.
-            Control ui = Global.MainForm;
-            if (ui != null && ui.InvokeRequired)
-                ui.Invoke(new EventHandler(MenuInvoke));
-            else
-                MenuInvoke(this, EventArgs.Empty);
+            // Network events arrive off the UI thread, so the menu update is marshalled through
+            // UIInvoke. event_status carries the value across, and a second event before
+            // MenuInvoke runs replaces it.
+            UIInvoke(new EventHandler(MenuInvoke));
 
 		}
+
+        /// <summary>
+        /// Runs the handler on the main form's thread; this control never gets a window handle
+        /// of its own to Invoke on.
+        /// </summary>
+        void UIInvoke(EventHandler handler)
+        {
+            Control ui = Global.MainForm;
+            if (ui != null && ui.InvokeRequired)
+                ui.Invoke(handler);
+            else
+                handler(this, EventArgs.Empty);
+        }
 
         private void MenuInvoke(object sender, EventArgs args)
 		{
@@ -621,6 +630,7 @@ namespace Agent.Plugins.Icq
 
             number = CreateXStatusMenu(number);
             number = CreatePrivacyListsMenu(number);
+            number = CreateExtrasMenu(number);
 
             
             // Runs after the toolbar button has been inserted and does nothing on MSP.
@@ -912,10 +922,6 @@ namespace Agent.Plugins.Icq
 				tmp_item = new GSMenuItem();
 				tmp_item.Text = s_names[i];
 				tmp_item.Code = i + 1;
-				if (tmp_item.Code == (int)ic.privacy_status)
-				{
-					tmp_item.Checked = true;
-				}
 				tmp_item.Click += new EventHandler(menuExtras_Click);
 				r.MenuItems.Add(tmp_item);
 			}
@@ -927,7 +933,7 @@ namespace Agent.Plugins.Icq
         void menuExtras_Click(object sender, EventArgs e)
 		{
 			// connect to modem
-			dalreNorPlugin plug1 = (dalreNorPlugin)dalreNor.Core.Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
+			dalreNorPlugin plug1 = (dalreNorPlugin)dalreNor.Core.Global.Plugins._plugins["Agent.Plugins.Dialer.DialerPlugin"];
 			if(plug1 != null)
 				plug1.ProcessCommand("CONNECT");
 
@@ -1041,7 +1047,7 @@ namespace Agent.Plugins.Icq
 		void _OnErrorGetUINImage(object eventdata)
 		{
 			// error, show message
-			this.Invoke(new EventHandler(_OnErrorGetUINImage_Invoke));
+			UIInvoke(new EventHandler(_OnErrorGetUINImage_Invoke));
 		}
 
 
@@ -1094,7 +1100,7 @@ namespace Agent.Plugins.Icq
 			// The payload is kept in a field because the Invoke delegate takes no event data. It
 			// must be set before the Invoke.
 			OnGetUINImage_eventdata = eventdata;
-			this.Invoke(new EventHandler(_OnGetUINImage_Invoke));
+			UIInvoke(new EventHandler(_OnGetUINImage_Invoke));
 
 			
 		}

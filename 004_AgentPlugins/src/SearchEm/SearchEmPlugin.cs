@@ -345,6 +345,7 @@ namespace Agent.Plugins.SearchEm
 				// The flag and the subscription are set before sending, so a reply that arrives
 				// quickly is not missed.
 				bInSearch = true;
+				bFirst = true;
 				cl.OnIncomingPacket += new dalreNorEvent(Aht_OnIncomingPacket);
 
 				cl.PacketSend(ms);
@@ -401,7 +402,7 @@ namespace Agent.Plugins.SearchEm
 
 			// Packets that are not meant for this plugin are rewound to the start before
 			// returning, so later handlers of the same event read them from the beginning.
-			if(!(Fam == 0x15) & !(Typ == 0x03))
+			if(!(Fam == 0x15) | !(Typ == 0x03))
 			  {
 				ms.Seek(0, SeekOrigin.Begin);
 				return;
@@ -557,8 +558,6 @@ namespace Agent.Plugins.SearchEm
 				if((ms.GetBuffer())[26] != 0x0A)
 				{
 					MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]cancelerror"));					
-					// Reset so the next search starts with bFirst set again.
-					bFirst = true;
 					return;
 				}
 

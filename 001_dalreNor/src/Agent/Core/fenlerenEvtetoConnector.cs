@@ -64,7 +64,14 @@ namespace Agent.Core
                 {
                     ressmape = true;
                 }
-
+                // Closed so that stored links do not use up the host's few connections.
+                resp.Close();
+            }
+            catch (WebException e)
+            {
+                if (e.Response != null)
+                    e.Response.Close();
+                ressmape = false;
             }
             catch
             {

@@ -52,6 +52,8 @@ namespace dalreNor.Controls
             {
                 case fenlerenToolbarType.Standart:
                     toolbar = new ToolBar();
+                    // The device shows it in the soft-key bar below the form's content.
+                    (toolbar as ToolBar).Dock = DockStyle.Bottom;
                     (toolbar as ToolBar).ImageList = il;
                     (toolbar as ToolBar).ButtonClick += fenlerenToolbar_ButtonClickStandart;
                     owner.Controls.Add(toolbar);
@@ -76,7 +78,8 @@ namespace dalreNor.Controls
                     _btn.Tag = button;
                     _btn.ImageIndex = button.ImageIndex;
                     
-                    _btn.DropDownMenu = (Menu)button.DropDownMenu;
+                    // Mono's ToolBarButton refuses a null menu.
+                    if (button.DropDownMenu != null) _btn.DropDownMenu = (Menu)button.DropDownMenu;
                     _btn.ToolTipText = button.ToolTipText;
                     button.owner = _btn;
                     (toolbar as ToolBar).Buttons.Add(_btn);
@@ -115,11 +118,23 @@ namespace dalreNor.Controls
                     _btn.Tag = button;
                     _btn.ImageIndex = button.ImageIndex;
                     
-                    _btn.DropDownMenu = (Menu)button.DropDownMenu;
+                    // Mono's ToolBarButton refuses a null menu.
+                    if (button.DropDownMenu != null) _btn.DropDownMenu = (Menu)button.DropDownMenu;
                     
                     _btn.Visible = button.Visible;
                     button.owner = _btn;
-                    (toolbar as ToolBar).Buttons.Insert(position,_btn);
+                    // Mono's Buttons.Insert leaves the button without its toolbar (never laid
+                    // out), so the buttons from position on are added again after it.
+                    ToolBar.ToolBarButtonCollection all = (toolbar as ToolBar).Buttons;
+                    System.Collections.ArrayList after = new System.Collections.ArrayList();
+                    while (all.Count > position)
+                    {
+                        after.Add(all[position]);
+                        all.RemoveAt(position);
+                    }
+                    all.Add(_btn);
+                    foreach (ToolBarButton b in after)
+                        all.Add(b);
                     return;
                 case fenlerenToolbarType.Custom:
                     fenlerenViewToolbarButton _vbtn = new fenlerenViewToolbarButton();

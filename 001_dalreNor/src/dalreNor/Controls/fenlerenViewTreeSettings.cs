@@ -103,9 +103,8 @@ public class fenlerenViewTreeSettings: fenlerenViewTree {
 				Focus();
 				Invalidate();
 				break;
-			case fenlerenViewControlTypes.Color:
-				break;
 			default:
+				// A color row is edited as its text ("#RRGGBB"), like a text row.
 				fenlerenViewTreeSettings_TextBox tb=new fenlerenViewTreeSettings_TextBox();
 				if (dt.ControlStyle==fenlerenViewControlTypes.Combobox) {
 					// A combobox row ends with the control block, so the text block is second from
@@ -236,7 +235,7 @@ class fenlerenViewTreeSettings_TextBox {
 	private Control tb;
 
 	public void StartEdit(fenlerenViewControlTypes type) {
-		if (type==fenlerenViewControlTypes.Textbox) {
+		if (type==fenlerenViewControlTypes.Textbox || type==fenlerenViewControlTypes.Color) {
 			tb=new TextBox();
 		    ((TextBox)tb).KeyDown+=new KeyEventHandler(tb_KeyDown);
 			// On "MSP" devices LostFocus is not hooked; the tree's TabStop is turned off instead,

@@ -24,7 +24,7 @@ namespace dalreNor.Core
         public void LoadConfig(string path)
         {
             if (!File.Exists(path)) return;
-            string folder = Path.GetDirectoryName(path) + "\\";
+            string folder = path.Substring(0, path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
             Hashtable bitmaps = new Hashtable();
             StreamReader sr = new StreamReader(path);
             try
@@ -39,7 +39,7 @@ namespace dalreNor.Core
                         Bitmap bmp = (Bitmap)bitmaps[p[1]];
                         if (bmp == null)
                         {
-                            bmp = new Bitmap(folder + p[1]);
+                            bmp = new Bitmap((folder + p[1]).Replace('\\', Path.DirectorySeparatorChar));
                             bitmaps[p[1]] = bmp;
                         }
                         fenlerenAnimatedSmile s = new fenlerenAnimatedSmile();

@@ -40,7 +40,9 @@ namespace dalreNor.Core
             {
                 // colors.png is read as a palette. getColor(int) takes pixels from its top row. If
                 // the file fails to load, _colors stays null.
-                _colors = new Bitmap(skin_folder + "\\" + "colors.png");
+                // Bitmap files are opened by the native GDI+ library, which takes the host's own
+                // path separator only.
+                _colors = new Bitmap((skin_folder + "\\" + "colors.png").Replace('\\', Path.DirectorySeparatorChar));
             }
             catch
             {
@@ -244,7 +246,7 @@ namespace dalreNor.Core
                 return null;
 
             if (File.Exists(value))
-                return new Bitmap(value);
+                return new Bitmap(value.Replace('\\', Path.DirectorySeparatorChar));
             else
                 return null;
         }

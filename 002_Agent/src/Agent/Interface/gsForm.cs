@@ -325,10 +325,12 @@ namespace Agent.Interface
 
         /// <summary>
         /// Plugins are keyed by full type name. A Hashtable rejects a duplicate key, so registering
-        /// the same type twice throws before the second Start runs.
+        /// the same type twice throws before the second Start runs. A built-in disabled under its
+        /// Agent.Plugins.<X>.dll name (settings_disabledplugins) is not registered.
         /// </summary>
         private void RegisterPlugin(dalreNorPlugin plug)
         {
+            if (Global.Config.settings_disabledplugins.IndexOf(plug.GetType().Namespace + ".dll") != -1) return;
             Global.Plugins._plugins.Add(plug.GetType().FullName, plug);
             plug.Start();
         }
@@ -467,6 +469,13 @@ namespace Agent.Interface
             Global.NotifyQueue.onAfterInitPlugins("interface");
             
             Global.CloseSplash();
+
+            // The device's shell keeps a top-level form on the whole screen. A desktop host does
+            // not, so the form takes the working area here, as its client size, which the host
+            // keeps when a menu is set or removed.
+            Rectangle wa = Screen.PrimaryScreen.WorkingArea;
+            ClientSize = new Size(wa.Width - (Width - ClientSize.Width), wa.Height - (Height - ClientSize.Height));
+            ResizeControls();
             
             // The wizard is shown only when both the ICQ and the MMP credentials are incomplete. A
             // login without a password counts as incomplete. For example, a set ICQ uin and
@@ -492,6 +501,10 @@ namespace Agent.Interface
                 FormStatus = fenlerenInterfaceStatus.Normal;
                 show_contactlist = true;
             }
+            // The host applies a size to a shown window only, so it is set again once the form
+            // is up.
+            Size full = ClientSize;
+            BeginInvoke(new MethodInvoker(delegate { ClientSize = full; Location = wa.Location; }));
             
        }
        
@@ -1420,7 +1433,7 @@ namespace Agent.Interface
             chb.Height = chb.Height * device_mod;
             chb.Text = "Не использовать прокси-сервер";
             chb.Checked = true;
-            chb.CheckStateChanged += new EventHandler(chb_useproxy_CheckStateChanged);
+            chb.CheckedChanged += new EventHandler(chb_useproxy_CheckedChanged);
 
             this.Controls.Add(chb);
             this.wizard_controls.Add("chb_useproxy", chb);
@@ -1676,7 +1689,7 @@ namespace Agent.Interface
         /// <summary>
         /// The proxy address and port can be edited only while "do not use proxy" is cleared.
         /// </summary>
-        private void chb_useproxy_CheckStateChanged(object sender, EventArgs e)
+        private void chb_useproxy_CheckedChanged(object sender, EventArgs e)
         {
             bool use = !(sender as CheckBox).Checked;
             ((TextBox)wizard_controls["tb_proxyaddr"]).Enabled = use;
@@ -1802,7 +1815,7 @@ namespace Agent.Interface
                 asmin.FramesCount = 2;
                 asmin.MaxWorkCycles = 20;
                 asmin.FramesTiming = new byte[2] {3,3};
-                asmin.smiley = new Bitmap(apath);
+                asmin.smiley = new Bitmap(apath.Replace('\\', Path.DirectorySeparatorChar));
                 asmin.Height = asmin.smiley.Height;
                 // The strip holds the frames side by side. For example, a 32-pixel-wide strip with
                 // 2 frames gives 16-pixel frames.
@@ -2655,7 +2668,8 @@ namespace Agent.Interface
                 h = 0;
 
                 top = 0;
-                if (this.toolBar.ToolbarType == fenlerenToolbarType.Top)
+                // A system toolbar (Standart) sits in the form's client area on this host.
+                if (this.toolBar.ToolbarType == fenlerenToolbarType.Top | this.toolBar.ToolbarType == fenlerenToolbarType.Standart)
                     top = toolBar.Height;
 
                 if (settings_ipanel_status)

@@ -56,7 +56,8 @@ namespace dalreNor.Controls.fenlerenView
         public int Measure(string text, bool bold)
         {
             if (text.Length == 0) return 0;
-            return (int)Math.Ceiling(_g.MeasureString(text, bold ? Bold : Normal, 10000, _format).Width);
+            // One pixel more: the last glyph may reach into the pixel after the measured width.
+            return (int)Math.Ceiling(_g.MeasureString(text, bold ? Bold : Normal, 10000, _format).Width) + 1;
         }
     }
 }

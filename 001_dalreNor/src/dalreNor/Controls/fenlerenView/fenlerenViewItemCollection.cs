@@ -140,9 +140,9 @@ namespace dalreNor.Controls.fenlerenView
                 }
 
                 // The view scrolls by |step| only when the leading end of the moved range is not
-                // painted.
-                if (step > 0) { if (!_SelEnd.IsPainted) owner.ScrollBar.Value = owner.ScrollBar.Value + Math.Abs(step); }
-                else { if (!_SelStart.IsPainted) owner.ScrollBar.Value = owner.ScrollBar.Value - Math.Abs(step); }
+                // painted, and not beyond either end of the scroll range.
+                if (step > 0) { if (!_SelEnd.IsPainted) owner.ScrollBar.Value = Math.Min(owner.ScrollBar.Maximum, owner.ScrollBar.Value + Math.Abs(step)); }
+                else { if (!_SelStart.IsPainted) owner.ScrollBar.Value = Math.Max(owner.ScrollBar.Minimum, owner.ScrollBar.Value - Math.Abs(step)); }
 			}
 			catch
 			{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 
 namespace dalreNor.Controls.fenlerenView
@@ -36,10 +37,16 @@ namespace dalreNor.Controls.fenlerenView
             return coll;
         }
 
-        /// <summary>
-        /// A node whose text was highlighted keeps the highlight on its new text blocks.
-        /// </summary>
         private void AddNode(fenlerenViewTreeNode node, int left, int right, int hoffset, ImgsViewBlockCollection coll, fenlerenViewFontCollection fonts)
+        {
+            SetNodeBlocks(node, LayoutText(node.FullText, left, right, false, node, fonts, hoffset), coll);
+        }
+
+        /// <summary>
+        /// Makes row the node's blocks and adds them to coll. A node whose text was highlighted
+        /// keeps the highlight on its new text blocks.
+        /// </summary>
+        protected void SetNodeBlocks(fenlerenViewTreeNode node, ArrayList row, ImgsViewBlockCollection coll)
         {
             bool selected = false;
             for (int i = 0; i < node.blocks.Count; i++)
@@ -47,9 +54,9 @@ namespace dalreNor.Controls.fenlerenView
                 if (node.blocks[i].Selected) selected = true;
             }
             node.blocks.Clear();
-            foreach (fenlerenViewBlock b in LayoutText(node.FullText, left, right, false, node, fonts, hoffset))
+            foreach (fenlerenViewBlock b in row)
             {
-                if (b.Type == fenlerenViewBlockType.Text) b.Selected = selected;
+                if (b.Type == fenlerenViewBlockType.Text && b.owner == node) b.Selected = selected;
                 node.blocks.Add(b);
                 coll.Add(b);
             }

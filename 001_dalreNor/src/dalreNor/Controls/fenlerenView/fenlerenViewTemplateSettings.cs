@@ -5,11 +5,11 @@ using System.Drawing;
 namespace dalreNor.Controls.fenlerenView
 {
     /// <summary>
-    /// Settings row: the caption on the left and, over the last percent of the width, the value
-    /// editor of the node's fenlerenViewTreeSettingsData: a checkbox icon (cell 14 of the strip's
-    /// first row when "True", 15 otherwise), a value text, or a value text followed by a drop-down
-    /// mark for a combobox. The editor blocks are owned by the data; control_block is the one a
-    /// click opens. Group rows are laid out as tree rows.
+    /// Settings row: the caption on the left and, over the last percent of the width (at least
+    /// two icons wide), the value editor of the node's fenlerenViewTreeSettingsData: a checkbox
+    /// icon (cell 14 of the strip's first row when "True", 15 otherwise), a value text, or a value
+    /// text followed by a drop-down mark for a combobox. The editor blocks are owned by the data;
+    /// control_block is the one a click opens. Group rows are laid out as tree rows.
     /// </summary>
     public class fenlerenViewTemplateSettings : fenlerenViewTemplateColumn
     {
@@ -24,8 +24,8 @@ namespace dalreNor.Controls.fenlerenView
                 return base.CalcModule(values, ref coll, ref templ, ref fonts);
 
             fenlerenViewTreeSettingsData dt = (fenlerenViewTreeSettingsData)node.Tag;
-            int vx = _width - _width * dt.percent / 100;
             int s = IconSize(fonts);
+            int vx = Math.Min(_width - _width * dt.percent / 100, _width - 2 * s);
             ArrayList row = LayoutText(node.FullText, (int)values[0], vx, false, node, fonts, 0);
             int h = Math.Max(((fenlerenViewBlock)row[0]).ClientRectangle.Height, s + 2);
 
@@ -68,16 +68,14 @@ namespace dalreNor.Controls.fenlerenView
             dt.control_block = control;
             if (value != null) value.Text = dt.selected_value;
 
-            node.blocks.Clear();
             foreach (fenlerenViewBlock b in row)
             {
                 b.font = fonts.Normal;
                 b.ClientRectangle.Height = h;
                 if (b.Type == fenlerenViewBlockType.Image)
                     b.OffsetTop = (h - b.ImageRectangle.Height) / 2;
-                node.blocks.Add(b);
-                coll.Add(b);
             }
+            SetNodeBlocks(node, row, coll);
             return coll;
         }
     }

@@ -189,12 +189,10 @@ namespace dalreNor.Controls.fenlerenView
         private void AddText(string piece)
         {
             int w = _fonts.Measure(piece, _bold);
-            if (_wrap && _x + w > _right && _x > _left)
-            {
-                NewLine();
-                if (piece == " ") return;
-            }
-            if (_x >= _right) return;
+            bool space = piece == " ";
+            // A space never wraps: at the end of a line it stays in the line's text, cut off.
+            if (_wrap && _x + w > _right && _x > _left && !space) NewLine();
+            if (_x >= _right && !space) return;
             if (_x + w > _right)
             {
                 if (_wrap && piece.Length > 1)
@@ -207,7 +205,7 @@ namespace dalreNor.Controls.fenlerenView
                     AddText(piece.Substring(k));
                     return;
                 }
-                w = _right - _x;
+                w = Math.Max(0, _right - _x);
             }
             if (_run == null || _run.font != (_bold ? _fonts.Bold : _fonts.Normal))
             {

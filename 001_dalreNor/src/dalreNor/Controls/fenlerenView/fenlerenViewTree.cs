@@ -208,9 +208,9 @@ namespace dalreNor.Controls.fenlerenView
 
 			bool raise_event = false;
 			if (this.SelectedNode!=nd) raise_event = true;
-			// Assigned to the field, so the setter's unselecting is skipped. UnSelectBlocks below
-			// covers text-block clicks.
-			this._SelectedNode = nd;
+			// The setter moves the highlight to the new node's text; a text-block click then
+			// narrows it to that block below.
+			this.SelectedNode = nd;
 			_SelectedIndex = Nodes.GetIndex(nd);
 			// Selection-changed fires only for a different node. Node-click fires on every click.
 			if (raise_event & ae!=null) ae(this,new EventArgs());

@@ -59,7 +59,7 @@ namespace Agent.Plugins.AntiSpam
 
             foreach (ContactItem item in Global.Contacts.Items.Values)
             {
-                if (item.nsave.AsBool("AntiSpamBlock"))
+                if (item.options.AsBool("AntiSpamBlock"))
                 {
                     ld.Add(item, item);
                 }
@@ -138,12 +138,14 @@ namespace Agent.Plugins.AntiSpam
 
         void NotifyQueue_OnIncomingMessage(object eventdata)
         {
+            // Checked on every incoming message, so turning the switch off in settings stops both
+            // new challenges and the handling of pending answers.
             if (!_enable_antispam) return;
 
             dalreNorMessage msg = (dalreNorMessage)eventdata;
 
-            // Informational messages never go through the filter.
-            if (msg.type == dalreNorMessageType.INFORMATIONAL) return;
+            // Informational and status messages never go through the filter.
+            if (msg.type == dalreNorMessageType.INFORMATIONAL || msg.type == dalreNorMessageType.Status) return;
 
             bool autoadd = msg.frommsg.options.AsBool("AutoAdded");
             bool wasblock = msg.frommsg.options.AsBool("AntiSpamBlock");
@@ -153,7 +155,8 @@ namespace Agent.Plugins.AntiSpam
             if (wasauth) return;
 
             // First message from an auto-added, not yet blocked contact: mark it blocked, hold the
-            // message, drop it from normal delivery and send the question.
+            // message, drop it from normal delivery and send the question. The flag is set before
+            // the question goes out, so the next message from this contact is taken as the answer.
             if (autoadd && !wasblock)
             {
                 msg.frommsg.options["AntiSpamBlock"] = bool.TrueString;

@@ -46,13 +46,18 @@ namespace Agent.Plugins.Dialer
 
         /// <summary>
         /// Once per second: if the link was up and the manager now reports it down, redial the
-        /// remembered destination. connected stays true until OnDisconnect or OnConnectionFailed
-        /// clears it.
+        /// remembered destination, or any link when none was chosen. connected stays true until
+        /// OnDisconnect or OnConnectionFailed clears it.
         /// </summary>
         void tmr_Tick(object sender, EventArgs e)
         {
             if (connected && man.Status == ConnectionStatus.Disconnected)
-                man.Connect(selected_dest.guid, false, ConnectionMode.Asynchronous);
+            {
+                if (selected_dest == null)
+                    man.Connect();
+                else
+                    man.Connect(selected_dest.guid, false, ConnectionMode.Asynchronous);
+            }
         }
 
         #region dalreNorPlugin Members
@@ -161,7 +166,8 @@ namespace Agent.Plugins.Dialer
         public fenlerenViewTreeSettings_Section StartConfig(fenlerenTab tabControl)
         {
             // Builds a "|"-separated list of descriptions for the Select control, e.g.
-            // "GPRS|WiFi". It is empty when there are no destinations.
+            // "GPRS|WiFi". It is empty when there are no destinations. The current value goes
+            // first, since the combo box takes its choices from the field after it.
             DestinationInfoCollection dests = man.EnumDestinations();
             string sitems = string.Empty;
             foreach (DestinationInfo dest in dests)
@@ -172,7 +178,7 @@ namespace Agent.Plugins.Dialer
             fenlerenViewTreeSettings_Section _sect = new fenlerenViewTreeSettings_Section();
             _sect.name = Global.Config.GetLangValue("[plug.dialer]sectname");
 
-            string[] sv = new string[] { Global.Config.ConstructCItem(_sect.name,"dialer_connection", "[plug.dialer]connection", 30, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Combobox, sitems) };
+            string[] sv = new string[] { Global.Config.ConstructCItem(_sect.name,"dialer_connection", "[plug.dialer]connection", 30, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Combobox, _connection + "|" + sitems) };
             _sect.value = sv;
 
             return _sect;

@@ -233,8 +233,9 @@ namespace Agent.Plugins.History
 						}
 					}
 					// The history path is quoted so that paths containing spaces reach the viewer
-					// as one argument.
-					System.Diagnostics.Process.Start(itemtext,"\""+fname+"\"");
+					// as one argument, and written with the host's separator, since the viewer
+					// opens it itself.
+					System.Diagnostics.Process.Start(itemtext,"\""+fname.Replace('\\', Path.DirectorySeparatorChar)+"\"");
 				}
 			}
 			catch
@@ -323,8 +324,8 @@ namespace Agent.Plugins.History
 				bool somefileexists = false;
 				long fndelsize = 0;
 				long fntotalsize = 0;
-				// Names are compared in lowercase, so matching ignores case. The dialog shows the
-				// bytes to delete against the total of all history files.
+				// File names are compared in lowercase, so matching ignores case. The dialog shows
+				// the bytes to delete against the total of all history files.
 				string[] fnames = Directory.GetFiles(HistoryPath);
 				foreach(string fn in fnames)
 				{
@@ -332,7 +333,7 @@ namespace Agent.Plugins.History
 					{
 						FileInfo fi = new FileInfo(fn);
 						fntotalsize += fi.Length;
-						if (fn.ToLower() != fname.ToLower() && fn.ToLower() != mname.ToLower())
+						if (Path.GetFileName(fn).ToLower() != (ciIDx+".txt").ToLower() && Path.GetFileName(fn).ToLower() != (ciIDx+".idx").ToLower())
 						{
 							somefileexists = true;
 							fndelsize += fi.Length;
@@ -359,7 +360,7 @@ namespace Agent.Plugins.History
 							foreach(string fn in fnames)
 							{
 								if ((fn.ToLower().EndsWith(".txt") || fn.ToLower().EndsWith(".idx"))
-									&& fn.ToLower() != fname.ToLower() && fn.ToLower() != mname.ToLower())
+									&& Path.GetFileName(fn).ToLower() != (ciIDx+".txt").ToLower() && Path.GetFileName(fn).ToLower() != (ciIDx+".idx").ToLower())
 								{
 									// Each delete has its own try block, so one locked file does
 									// not stop the rest. The list comes from the first scan, so
@@ -440,9 +441,10 @@ namespace Agent.Plugins.History
 			{
 				string ciIDx = ReplaceProhibitedSymbols(ci.ID);
 				string HistoryPath = Global.Config.GetAbsolutePath(Global.Config.settings_HistoryPath);
-				// This is a prefix match on the escaped ID. It also covers other contacts whose
-				// escaped ID starts with this one, as well as both the ".txt" and ".idx" files.
-				string sname = (HistoryPath+ciIDx).ToLower();
+				// This is a prefix match of the file names on the escaped ID. It also covers other
+				// contacts whose escaped ID starts with this one, as well as both the ".txt" and
+				// ".idx" files.
+				string sname = ciIDx.ToLower();
 				bool somefileexists = false;
 				long fndelsize = 0;
 				long fntotalsize = 0;
@@ -453,7 +455,7 @@ namespace Agent.Plugins.History
 					{
 						FileInfo fi = new FileInfo(fn);
 						fntotalsize += fi.Length;
-						if (fn.ToLower().StartsWith(sname))
+						if (Path.GetFileName(fn).ToLower().StartsWith(sname))
 						{
 							somefileexists = true;
 							fndelsize += fi.Length;
@@ -480,7 +482,7 @@ namespace Agent.Plugins.History
 							foreach(string fn in fnames)
 							{
 								if ((fn.ToLower().EndsWith(".txt") || fn.ToLower().EndsWith(".idx"))
-									&& fn.ToLower().StartsWith(sname))
+									&& Path.GetFileName(fn).ToLower().StartsWith(sname))
 								{
 									try
 									{
@@ -506,7 +508,7 @@ namespace Agent.Plugins.History
 			{
 				string ciIDx = ReplaceProhibitedSymbols(ci.ID);
 				string HistoryPath = Global.Config.GetAbsolutePath(Global.Config.settings_HistoryPath);
-				string sname = (HistoryPath+ciIDx).ToLower();
+				string sname = ciIDx.ToLower();
 				bool somefileexists = false;
 				long fndelsize = 0;
 				long fntotalsize = 0;
@@ -517,7 +519,7 @@ namespace Agent.Plugins.History
 					{
 						FileInfo fi = new FileInfo(fn);
 						fntotalsize += fi.Length;
-						if (!fn.ToLower().StartsWith(sname))
+						if (!Path.GetFileName(fn).ToLower().StartsWith(sname))
 						{
 							somefileexists = true;
 							fndelsize += fi.Length;
@@ -544,7 +546,7 @@ namespace Agent.Plugins.History
 							foreach(string fn in fnames)
 							{
 								if ((fn.ToLower().EndsWith(".txt") || fn.ToLower().EndsWith(".idx"))
-									&& !fn.ToLower().StartsWith(sname))
+									&& !Path.GetFileName(fn).ToLower().StartsWith(sname))
 								{
 									try
 									{

@@ -37,9 +37,8 @@ namespace Agent.Plugins.NotifyControl
                                 CreateAndInitInterface(menuItem);
                         
                     }
-
-                Global.NotifyQueue.OnReloadConfig += new dalreNor.Core.dalreNorEvent(ReloadConfig);
                 }
+                Global.NotifyQueue.OnReloadConfig += new dalreNor.Core.dalreNorEvent(ReloadConfig);
                 _firstrun = false;
             }
             else
@@ -58,7 +57,8 @@ namespace Agent.Plugins.NotifyControl
             // The tag picks the config key in item_Click: 1 notifications, 2 sound, 3 vibration.
             notify.Tag = 1;
             notify.Click += new EventHandler(item_Click);
-            // The stored key means "disabled", so the check mark shows its negation.
+            // The stored keys of notifications and sound mean "disabled", so the check mark shows
+            // their negation.
             notify.Checked = !Global.Config.ReadBoolValue("interface_disableallnotify",false);
             parent.MenuItems.Add(notify);
 
@@ -66,7 +66,7 @@ namespace Agent.Plugins.NotifyControl
             sounds.Text = Global.Config.GetLangValue("[plug.ntfcontrol]sound");
             sounds.Tag = 2;
             sounds.Click += new EventHandler(item_Click);
-            sounds.Checked = Global.Config.ReadBoolValue("interface_disable_all_sound", false);
+            sounds.Checked = !Global.Config.ReadBoolValue("interface_disable_all_sound", false);
             parent.MenuItems.Add(sounds);
 
             vibrate = new GSMenuItem();
@@ -92,18 +92,18 @@ namespace Agent.Plugins.NotifyControl
         private void ReloadConfig(object eventdata)
         {
             notify.Checked = !Global.Config.ReadBoolValue("interface_disableallnotify", false);
-            sounds.Checked = Global.Config.ReadBoolValue("interface_disable_all_sound", false);
+            sounds.Checked = !Global.Config.ReadBoolValue("interface_disable_all_sound", false);
             vibrate.Checked = Global.Config.ReadBoolValue("vibration_enabled", true);
         }
 
         private void item_Click(object sender, EventArgs e)
         {
             GSMenuItem item = (GSMenuItem)sender;
-            // The item is toggled first and its new state is then persisted; tag 1 stores the
-            // inverse because its key means disabled.
+            // The item is toggled first and its new state is then persisted; tags 1 and 2 store the
+            // inverse because their keys mean disabled.
             item.Checked = !item.Checked;
             if ((int)item.Tag == 1) { Global.Config["interface_disableallnotify"] = (!item.Checked).ToString(); }
-            if ((int)item.Tag == 2) { Global.Config["interface_disable_all_sound"] = item.Checked.ToString(); }
+            if ((int)item.Tag == 2) { Global.Config["interface_disable_all_sound"] = (!item.Checked).ToString(); }
             if ((int)item.Tag == 3) { Global.Config["vibration_enabled"] = item.Checked.ToString(); }
         }
     }

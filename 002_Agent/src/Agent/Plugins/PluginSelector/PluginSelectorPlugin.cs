@@ -173,10 +173,11 @@ namespace Agent.Plugins.PluginSelector
                 {
                     // Loaded plugins are listed checked and the disabled ones unchecked.
                     // DefaultChecked keeps this starting state, and Module.Name is the module file
-                    // name.
+                    // name. A built-in of this library goes by the name its own module would have,
+                    // Agent.Plugins.<X>.dll, which gsForm checks before registering it.
                     MyListViewItem it = new MyListViewItem();
                     it.Text = pl.Name();
-                    it.PluginDLLName=pl.GetType().Module.Name;
+                    it.PluginDLLName = (pl.GetType().Module == GetType().Module) ? pl.GetType().Namespace + ".dll" : pl.GetType().Module.Name;
                     it.DefaultChecked = true;
                     it.Checked = true;
                     _list.Items.Add(it);

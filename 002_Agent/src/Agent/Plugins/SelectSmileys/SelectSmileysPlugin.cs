@@ -35,7 +35,7 @@ namespace Agent.Plugins.SelectSmileys
         }
         /// <summary>
         /// Toggles the picker: a second press closes it. It opens only when the selected tab's Tag
-        /// is exactly a ContactItem; a null Tag throws here and is reported in a message box.
+        /// is a ContactItem.
         /// </summary>
         private void ShowSmilesWindow()
         {
@@ -44,8 +44,7 @@ namespace Agent.Plugins.SelectSmileys
                 if (!_isShown)
                 {
                     fenlerenTabItem sItem = _mainForm.tabControl.Selected;
-                    Type tp = sItem.Tag.GetType();
-                    if (tp != typeof(ContactItem))
+                    if (!(sItem.Tag is ContactItem))
                         return;
                     ContactItem c = sItem.Tag as ContactItem;
                     SmilesForm fm = new SmilesForm();
@@ -86,7 +85,7 @@ namespace Agent.Plugins.SelectSmileys
         }
         /// <summary>
         /// Also runs when a tab change closes the picker, so it focuses the input of whichever tab
-        /// is selected by then. The caret goes to the end of the text.
+        /// is selected by then, if that is a contact's. The caret goes to the end of the text.
         /// </summary>
         private void frm_Closed(object sender, EventArgs e)
         {
@@ -94,15 +93,18 @@ namespace Agent.Plugins.SelectSmileys
             _smilesForm = null;
             fenlerenTabItem sItem=_mainForm.tabControl.Selected;
             ContactItem c = sItem.Tag as ContactItem;
-            ContactIFace f = (ContactIFace)c["interface"];
-            f.stb.Focus();
-            f.stb.SelectionLength = 0;
-            if (f.stb.Text.Length > 0)
+            if (c != null)
             {
-                f.stb.SelectionStart = f.stb.Text.Length;
+                ContactIFace f = (ContactIFace)c["interface"];
+                f.stb.Focus();
+                f.stb.SelectionLength = 0;
+                if (f.stb.Text.Length > 0)
+                {
+                    f.stb.SelectionStart = f.stb.Text.Length;
+                }
+                else
+                    f.stb.SelectionStart = 0;
             }
-            else
-                f.stb.SelectionStart = 0;
 
             // This may also run after frm_LostFocus; both apply the same saved value.
             if (_iPanel != null)

@@ -50,8 +50,8 @@ namespace Agent.Plugins.Vibrate
             if (_vdata.Length > 0)
             {
                 trd = new Thread(new ThreadStart(StartVibration));
-                trd.Start();
                 _vibrating = true;
+                trd.Start();
             }
         }
         /// <summary>
