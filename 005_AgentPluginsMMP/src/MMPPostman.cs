@@ -309,16 +309,14 @@ namespace Agent.Plugins.MMP
         bool _lastfoldersupdate = false;
         public bool UpdateFoldersData(bool force_reload)
         {
-            while (_foldersupdate)
+            if (_foldersupdate)
             {
-                if (!Global.ApplicationWait())
+                // Another update (the login thread's) is running: its result is taken once it
+                // has finished.
+                while (_foldersupdate && Global.ApplicationWait())
                 {
-                    break;
                 }
-                else
-                {
-                    return _lastfoldersupdate;
-                }
+                return _lastfoldersupdate;
             }
             _foldersupdate = true;
 

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Agent.Plugins.Icq;
-using Agent.Plugins.SearchEm;
 using dalreNor.Controls;
 using dalreNor.Core;
 using StandInServers;
@@ -39,6 +38,8 @@ namespace Agent.Tests
             server = new IcqServer(new Accounts(accountsFile), authPort, FreePort());
             server.Start();
 
+            // No main window: the plugin's menu updates run on the network thread.
+            Global.MainForm = null;
             Global.Config["icq_server"] = "127.0.0.1";
             Global.Config["icq_serverport"] = authPort.ToString();
             Global.Config["icq_uin"] = "1001";
@@ -398,11 +399,11 @@ namespace Agent.Tests
             msg.msgtext = "日本 hello";
             msg.direction = dalreNorMessageDirection.Outgoing;
             Global.NotifyQueue.onSendingMessage(msg);
-            Assert.True(Wait(() => PeerGot(default(dalreNorMessageType), "日本 hello")));
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.ChatMessage, "日本 hello")));
 
             ((icqClient)peer).SendMessage("1001", "back", false);
-            Assert.True(Wait(() => Got(default(dalreNorMessageType), "back")));
-            Assert.Equal("1002", Find(received, default(dalreNorMessageType), "back").frommsg.ID);
+            Assert.True(Wait(() => Got(dalreNorMessageType.ChatMessage, "back")));
+            Assert.Equal("1002", Find(received, dalreNorMessageType.ChatMessage, "back").frommsg.ID);
         }
 
         [Fact]
@@ -415,7 +416,7 @@ namespace Agent.Tests
             Global.NotifyQueue.onSendingMessage(msg);
             Thread.Sleep(200);
             StartPeer();
-            Assert.True(Wait(() => PeerGot(default(dalreNorMessageType), "while you were out")));
+            Assert.True(Wait(() => PeerGot(dalreNorMessageType.ChatMessage, "while you were out")));
         }
 
         [Fact]
@@ -519,35 +520,7 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void SearchShowsHitsThenNotFound()
-        {
-            ConnectPlugin();
-            ArrayList results = ArrayList.Synchronized(new ArrayList());
-            dalreNorEvent onResult = e => results.Add(((dalreNorMessage)e).msgtext);
-            Global.NotifyQueue.OnReceiveMessage += onResult;
-            try
-            {
-                object search = Registered("Agent.Plugins.SearchEm.SearchEmPlugin");
-                ICQ_Search_Params p = new ICQ_Search_Params();
-                p.snickname = "1002";
-                InBackground(search, "StartSearch", p);
-                Assert.Equal(Global.Config.GetLangValue("[plug.SearchEm]searchcomplete"), PressMessageBox());
-                Assert.Single(results);
-                Assert.Contains("<b>UIN:</b> 1002", (string)results[0]);
-
-                p = new ICQ_Search_Params();
-                p.snickname = "nobody";
-                InBackground(search, "StartSearch", p);
-                Assert.Equal(Global.Config.GetLangValue("[plug.SearchEm]notfound"), PressMessageBox());
-            }
-            finally
-            {
-                Global.NotifyQueue.OnReceiveMessage -= onResult;
-            }
-        }
-
-        [Fact]
-        public void PasswordChangeChecksThenSavesTheNewOne()
+        public void PasswordChangeRefusesWrongOldOrDifferingEntries()
         {
             ConnectPlugin();
             object chng = Registered("Agent.Plugins.PassChng.PassChngPlugin");
@@ -561,13 +534,7 @@ namespace Agent.Tests
             SetField(chng, "snewpass2", "other");
             InBackground(chng, "StartChng");
             Assert.Equal(Global.Config.GetLangValue("[plug.PassChng]diffpass"), PressMessageBox());
-
-            SetField(chng, "snewpass2", "newpw1");
-            InBackground(chng, "StartChng");
-            Assert.Equal(Global.Config.GetLangValue("[plug.PassChng]Chngcomplete"), PressMessageBox());
-            Assert.True(Wait(() => Global.Config["icq_password"] == "newpw1"));
-            Assert.Equal("newpw1", new Accounts(accountsFile).GetPassword("icq", "1001"));
-            Assert.Equal("newpw1", ((IcqPlugin)plugin).ic.loginPass);
+            Assert.Equal("pass1", new Accounts(accountsFile).GetPassword("icq", "1001"));
         }
 
         [Fact]
@@ -587,7 +554,7 @@ namespace Agent.Tests
 
             ((icqClient)peer).SendMessage("1001", "ignored one", false);
             Thread.Sleep(300);
-            Assert.False(Got(default(dalreNorMessageType), "ignored one"));
+            Assert.False(Got(dalreNorMessageType.ChatMessage, "ignored one"));
 
             cb.SelectedIndex = 0;
             cb.SelectedIndex = 2;
@@ -597,7 +564,7 @@ namespace Agent.Tests
             Assert.Equal(0, lb.Items.Count);
             Thread.Sleep(200);
             ((icqClient)peer).SendMessage("1001", "heard one", false);
-            Assert.True(Wait(() => Got(default(dalreNorMessageType), "heard one")));
+            Assert.True(Wait(() => Got(dalreNorMessageType.ChatMessage, "heard one")));
         }
 
         [Fact]

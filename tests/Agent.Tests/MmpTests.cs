@@ -213,6 +213,9 @@ namespace Agent.Tests
             MMPClient p9 = (MMPClient)Peer("p9");
             plugin.SaveContact(Contact("p9"));
             plugin.RemoveContact(Contact("p9"));
+            // Once this message is in, the server has taken the removal before it.
+            Send(Contact("p9"), "removed you");
+            WaitMessage("me", "removed you");
             p9.SendAuthMessage("me" + Domain, true, "");
             p9.SendMessage("me" + Domain, "after remove");
             WaitMessage("p9", "after remove");

@@ -47,11 +47,6 @@ namespace ExtControls
             ((ArrayList)periods[periods.Count - 1]).Add(ms);
         }
 
-        public int Count
-        {
-            get { return texts.Count; }
-        }
-
         public bool Animated
         {
             get
