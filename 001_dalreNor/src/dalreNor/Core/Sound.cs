@@ -14,6 +14,8 @@ namespace dalreNor.Core
         {
             if (Global.Config.ReadBoolValue("interface_disable_all_sound", false)) return;
             if (!File.Exists(wavPath)) return;
+            // Mono's player spins for ever on a host with no sound device.
+            if (Environment.OSVersion.Platform == PlatformID.Unix && !Directory.Exists("/dev/snd")) return;
             try
             {
                 SoundPlayer player = new SoundPlayer(wavPath);
