@@ -52,6 +52,8 @@ namespace Agent.Tests
             {
                 if (Global.MainToolBar == null)
                     Global.MainToolBar = new fenlerenToolbar(fenlerenToolbarType.Standart, new Panel(), new ImageList(), null);
+                // A fresh loader, as at the program's start (an earlier class may hold a stopped one).
+                Global.Plugins = new dalreNorPluginLoader();
                 Global.Plugins.LoadPlugins();
                 Global.NotifyQueue.onAfterInitPlugins(null);
             }

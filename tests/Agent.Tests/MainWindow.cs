@@ -21,6 +21,7 @@ namespace Agent.Tests
         private static Control pump;
         private static DialogResult answer = DialogResult.None;
         private static string answered = null;
+        private static bool open = false;
 
         public gsForm Form;
 
@@ -47,6 +48,7 @@ namespace Agent.Tests
                 Global.MainForm = Form;
                 Form.Show();
             });
+            open = true;
         }
 
         private static void StartUiThread()
@@ -155,7 +157,9 @@ namespace Agent.Tests
 
         private static void AnswerOpenBoxes(object sender, EventArgs e)
         {
-            // A box nobody expects is dismissed (OK/No), so a test fails instead of hanging.
+            // A box nobody expects is dismissed (OK/No), so a test fails instead of hanging; tests
+            // without a main window answer their own boxes.
+            if (!open) return;
             foreach (Form f in Application.OpenForms)
             {
                 if (f.GetType().Name != "MessageBoxForm") continue;
@@ -176,6 +180,7 @@ namespace Agent.Tests
 
         public void Dispose()
         {
+            open = false;
             Run(delegate
             {
                 if (!Form.IsDisposed)
