@@ -169,7 +169,9 @@ namespace dalreNor.Core
 
             try
             {
-                Assembly ass = Assembly.LoadFrom(libPath);
+                // The library's own folder is where the host looks for its native DLLs, so the
+                // path's separators are the host's.
+                Assembly ass = Assembly.LoadFrom(libPath.Replace('\\', Path.DirectorySeparatorChar));
                 fenlerenMainForm MainForm = (fenlerenMainForm)ass.CreateInstance("Agent.Interface.gsForm");
                 Global.MainForm = MainForm;
 
