@@ -160,7 +160,7 @@ namespace Agent.Tests
         public void ContextMenusCopyClearAndCopyTheLinkUnderThePointer()
         {
             Start();
-            Receive("see www.example.com now");
+            Receive("see :-) www.example.com now");
             NewChatDialog log = (NewChatDialog)Iface.dialog.messagelog;
 
             Assert.Same(TextContextMenu.Menu, Iface.stb.ContextMenu);
@@ -178,7 +178,7 @@ namespace Agent.Tests
 
             // Copy without a selection takes the message under the pointer.
             w.Run(delegate { menu.MenuItems[0].PerformClick(); });
-            Assert.Equal("see www.example.com now", fenlerenClipboard.Text);
+            Assert.Equal("see :-) www.example.com now", fenlerenClipboard.Text);
 
             w.Run(delegate { menu.MenuItems[1].PerformClick(); });
             Assert.Empty(log.Items);

@@ -27,6 +27,17 @@ namespace Agent.Tests
             {
                 OnMouseDown(ViewTests.Tap(x, y));
             }
+
+            /// <summary>Whether the node's blocks are among those the tree paints.</summary>
+            public bool Shows(fenlerenViewTreeNode node)
+            {
+                fenlerenViewBlockCollection painted = ((fenlerenViewNodeCollection)blocks).BlockCache;
+                for (int i = 0; i < painted.Count; i++)
+                {
+                    if (node.blocks.Count > 0 && painted[i] == node.blocks[0]) return true;
+                }
+                return false;
+            }
         }
 
         private class TapView : fenlerenView
@@ -118,6 +129,37 @@ namespace Agent.Tests
             Assert.Same(top, tree.SelectedNode);
             tree.Tap(50, 290);
             Assert.Null(tree.SelectedNode);
+        }
+
+        [Fact]
+        public void GroupShowsItsContactsWhenExpandedAlsoWithEmptyGroupsShown()
+        {
+            TapTree tree = new TapTree(new Rectangle(0, 0, 200, 300), 16);
+            tree.Images = new Bitmap(256, 256);
+            fenlerenViewTreeNode group = Node("G", true);
+            tree.Nodes.Add(group);
+            fenlerenViewTreeNode a1 = Node("a1", false);
+            group.Add(a1);
+            fenlerenViewTreeNode moved = Node("moved", false);
+            group.Collapsed = true;
+            // A contact moved into the group while it is collapsed.
+            group.Add(moved);
+            tree.ForceRefreshItems();
+            Assert.False(tree.Shows(moved));
+
+            tree.Tap(50, group.blocks[0].AbsTop + 2);
+            Assert.True(tree.Shows(moved));
+            tree.Tap(50, group.blocks[0].AbsTop + 2);
+            Assert.False(tree.Shows(a1));
+
+            // With empty groups shown, an expanded group lays out its contacts too.
+            fenlerenViewTreeNode other = Node("H", true);
+            tree.Nodes.Add(other);
+            fenlerenViewTreeNode b1 = Node("b1", false);
+            other.Add(b1);
+            tree.HideEmptyGroup = false;
+            Assert.True(tree.Shows(b1));
+            Assert.False(tree.Shows(a1));
         }
 
         [Fact]

@@ -245,7 +245,9 @@ namespace ExtControls
                 else
                 {
                     bool link = IsLinkAt(s, i);
-                    int j = i + 1;
+                    // Spaces that no word leads (after a smiley) are a piece of their own, so the
+                    // next word is tested from its first letter.
+                    int j = s[i] == ' ' ? i : i + 1;
 
                     // A link runs to the next space; other words also stop where a smiley starts.
                     while (j < s.Length && !char.IsWhiteSpace(s[j]) && (link || !SmileAt(s, j)))

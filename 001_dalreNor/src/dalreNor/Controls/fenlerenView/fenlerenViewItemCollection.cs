@@ -218,6 +218,7 @@ namespace dalreNor.Controls.fenlerenView
                     else
                     {
                         templates[TemplateID].CalcModule(new Object[] { nd }, ref blocks, ref templates, ref fonts);                                          
+                        sub_RecalcItems_1(ref blocks, ref templates, ref fonts, nd.Nodes);
                     }
                 }
             }
@@ -279,6 +280,7 @@ namespace dalreNor.Controls.fenlerenView
                     else
                     {
                         templates[TemplateID].CalcModule(new Object[] { nd }, ref blocks, ref templates, ref fonts);                        
+                        if (!nd.Collapsed) sub_RecalcItems_2(blocks, templates, fonts, nd.Nodes);
                     }
                 }
             }

@@ -418,8 +418,7 @@ namespace dalreNor.Controls.fenlerenView
 		/// <param name="node">«начение</param>
 		public void Add(fenlerenViewTreeNode node) 
 		{
-			// HasChild stays true from now on. A child added under a collapsed node is marked
-			// disabled.
+			// HasChild stays true from now on.
 			ChildCount++;
 			HasChild = true;
 			node.Level = Level+1;
@@ -427,7 +426,6 @@ namespace dalreNor.Controls.fenlerenView
 			// This node's own Nodes.parent must already be set, which happens when the node is
 			// added to a list. Add a parent to the tree before its children.
 			Nodes.Add(node);
-			if (_collapsed) node.Disable = _collapsed;
 			Nodes.parent.cache_bad = true;
 		}
 		/// <summary>
