@@ -219,10 +219,10 @@ namespace Agent.Tests
             Start();
             OpenSettings();
             string[] names = (string[])new ArrayList(Settings.cbSettings.Items).ToArray(typeof(string));
-            Assert.Contains("[s]mainsettings", names);
-            Assert.Contains("[plug.antispam]antispamtab", names);
-            Assert.Contains("[plug.hist]sect", names);
-            Assert.Contains("[plug.dialer]sectname", names);
+            Assert.Contains(Global.Config.GetLangValue("[s]mainsettings"), names);
+            Assert.Contains(Global.Config.GetLangValue("[plug.antispam]antispamtab"), names);
+            Assert.Contains(Global.Config.GetLangValue("[plug.hist]sect"), names);
+            Assert.Contains(Global.Config.GetLangValue("[plug.dialer]sectname"), names);
 
             bool pck = Global.Config.ReadBoolValue("interface_view_pck_stat", false);
             Edit("interface_view_pck_stat");
@@ -255,7 +255,7 @@ namespace Agent.Tests
             Start();
             w.Run(delegate { w.Form.Short_Settings((dalreNorConfigControlPlugin)Plugin("History")); });
             Assert.Equal("Settings", w.Status);
-            Assert.Equal(new object[] { "[plug.hist]sect" }, new ArrayList(Settings.cbSettings.Items).ToArray());
+            Assert.Equal(new object[] { Global.Config.GetLangValue("[plug.hist]sect") }, new ArrayList(Settings.cbSettings.Items).ToArray());
             Edit("history_loadlastmsgcount");
             Type("3");
             w.Button("INTF_OK");
@@ -434,7 +434,7 @@ namespace Agent.Tests
             foreach (fenlerenToolbarButton b in w.Form.toolBar.Items)
                 if (b.FunctionName == "INTF_SETTINGS")
                     foreach (MenuItem mi in b.DropDownMenu.MenuItems)
-                        if (mi.Text == "[plug.ntfcontrol]menutext") menu = mi;
+                        if (mi.Text == Global.Config.GetLangValue("[plug.ntfcontrol]menutext")) menu = mi;
             Assert.Equal(3, menu.MenuItems.Count);
             foreach (MenuItem mi in menu.MenuItems)
             {
