@@ -100,6 +100,10 @@ namespace Agent.Plugins.MMP
                 return;
             if ( _userpass == String.Empty )
                 return;
+            // A reconnect already under way (the client's own, or the Dialer's) is not started twice.
+            if (_connecting || _connected)
+                return;
+            _connecting = true;
 
             SendProtocolStatus("@ Получение адреса сервера...");
 
@@ -131,6 +135,7 @@ namespace Agent.Plugins.MMP
         }
 
         bool _connected = false;
+        bool _connecting = false;
         public bool Connected
         {
             get
@@ -193,6 +198,7 @@ namespace Agent.Plugins.MMP
             srvsend.SendPacket(hello);
 
             _connected = true;
+            _connecting = false;
 
             SendProtocolStatus("@ Запрос авторизации...");
         }
@@ -256,6 +262,8 @@ namespace Agent.Plugins.MMP
             // After a disconnect asked for (_connected already false) the closed socket is no error;
             // failing to reach the server at all is.
             bool lost = _connected || Sender is MMPClientRealServerGet || Sender is MMPClientServerConnector;
+            if (Sender is MMPClientRealServerGet || Sender is MMPClientServerConnector)
+                _connecting = false;
             if (_connected)
                 SrvDisconnect(false);
             SendProtocolOnlineStatus(dalreNor.Core.dalreNorProtocolStatus.Offline, 0);
@@ -890,15 +898,16 @@ namespace Agent.Plugins.MMP
             {
                 _connected = false;
                 _authentificated = false;
-                srvrecv.ServerSocket.Shutdown(SocketShutdown.Both);
                 srvsend.Enabled = false;
                 srvtimer.Enabled = false;
-                if (!reason && AutoReconnect)
-                    Connect();
+                // Throws on a connection the server has reset.
+                srvrecv.ServerSocket.Shutdown(SocketShutdown.Both);
             }
             catch
             {
             }
+            if (!reason && AutoReconnect)
+                Connect();
         }
 
         public void SendAuthMessage(string email, bool auth, string reason)

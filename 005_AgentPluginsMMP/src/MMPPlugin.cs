@@ -957,8 +957,7 @@ namespace Agent.Plugins.MMP
             tb.Top = last_h;
             tb.Width = (mailtab.tabsheet.ClientRectangle.Width) - 2;
             tb.Multiline = true;
-            // The body height is computed from the tab width, not its height.
-            tb.Height = (mailtab.tabsheet.ClientRectangle.Width) - last_h - btn.Height - 2;
+            tb.Height = (mailtab.tabsheet.ClientRectangle.Height) - last_h - btn.Height - 2;
             tb.Tag = "NEW";
             controls_temp.Add("body", tb);
             mailtab.tabsheet.Controls.Add(tb);

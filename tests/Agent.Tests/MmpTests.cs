@@ -2,10 +2,13 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Agent.Core;
+using Agent.Plugins.Dialer;
 using Agent.Plugins.MMP;
 using dalreNor.Controls;
 using dalreNor.Core;
@@ -27,7 +30,7 @@ namespace Agent.Tests
         private static dalreNorProtocolPlugin plugin;
         private static MmpServer mmp;
         private static HttpServer http;
-        private static int addrPort, httpPort;
+        private static int addrPort, mainPort, httpPort;
         private static ArrayList incoming = ArrayList.Synchronized(new ArrayList());
         private static ArrayList notices = ArrayList.Synchronized(new ArrayList());
 
@@ -43,7 +46,8 @@ namespace Agent.Tests
                 File.WriteAllText(accounts, lines + "mmp amp" + Domain + " se&cr+t#x%\n");
                 Accounts acc = new Accounts(accounts);
                 addrPort = FreePort();
-                mmp = new MmpServer(acc, addrPort, FreePort());
+                mainPort = FreePort();
+                mmp = new MmpServer(acc, addrPort, mainPort);
                 httpPort = FreePort();
                 http = new HttpServer(acc, httpPort);
                 mmp.Mail = http;
@@ -102,6 +106,33 @@ namespace Agent.Tests
             Assert.Equal("me" + Domain, ping["g"]);
             Assert.Equal("0", ping["f"]);
             Assert.Equal(Global.CurrentVersion, ping["b"]);
+        }
+
+        [Fact]
+        public void DroppedSessionReconnectsOnceAndEndsOldThreads()
+        {
+            // The main window's Dialer also reconnects the protocol that reports the network error.
+            DialerPlugin dialer = new DialerPlugin();
+            dialer.Start();
+            foreach (bool reset in new bool[] { false, true })
+            {
+                ArrayList old = new ArrayList();
+                foreach (string name in new string[] { "ReceiverThread", "SenderThread", "TimerThread" })
+                    old.Add(typeof(MMPClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(((MMPPlugin)plugin).mc));
+                Socket s = (Socket)((Hashtable)typeof(MmpServer).GetField("sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mmp))["me" + Domain];
+                if (reset)
+                    s.LingerState = new LingerOption(true, 0);
+                else
+                    s.Shutdown(SocketShutdown.Both);
+                s.Close();
+                foreach (Thread t in old)
+                    Assert.True(t.Join(2000));
+                Until(() => plugin.Connected());
+                Thread.Sleep(300);
+                Assert.Single(Array.FindAll(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                    c => c.RemoteEndPoint.Port == mainPort && c.State == TcpState.Established));
+            }
+            dialer.Stop();
         }
 
         [Fact]
