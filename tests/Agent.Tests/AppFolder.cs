@@ -61,6 +61,10 @@ namespace Agent.Tests
                 GC.SuppressFinalize(config);
                 Global.Config = config;
                 config.Load();
+                // The image list takes its size before any plugin loads its icons, as in the
+                // program, where the main window sets it first: a later change of size empties it.
+                int size = config.settings_vgamode ? 32 : 16;
+                Global.Images.ImageList.ImageSize = new System.Drawing.Size(size, size);
             }
         }
 

@@ -20,6 +20,7 @@ namespace Agent.Tests
     {
         private static Control pump;
         private static DialogResult answer = DialogResult.None;
+        private static int answers = 0;
         private static string answered = null;
         private static bool open = false;
 
@@ -77,6 +78,17 @@ namespace Agent.Tests
         /// </summary>
         public void Run(MethodInvoker step)
         {
+            OnUiThread(step);
+        }
+
+        /// <summary>
+        /// Runs a step on the UI thread, with or without a main window: code that pumps messages
+        /// while it waits (Global.ApplicationWait) runs there, as in the program. Pumping them on
+        /// another thread can spin there for ever.
+        /// </summary>
+        public static void OnUiThread(MethodInvoker step)
+        {
+            StartUiThread();
             Exception error = null;
             pump.Invoke(new MethodInvoker(delegate
             {
@@ -117,12 +129,14 @@ namespace Agent.Tests
         }
 
         /// <summary>
-        /// The next message box is answered with this result; Answered gives its text.
+        /// The next count message boxes are answered with this result; Answered gives the text of
+        /// the last one.
         /// </summary>
-        public void Answer(DialogResult result)
+        public void Answer(DialogResult result, int count = 1)
         {
             answered = null;
             answer = result;
+            answers = count;
         }
 
         public string Answered
@@ -170,7 +184,7 @@ namespace Agent.Tests
                     Button b = c as Button;
                     if (b != null && (b.Text == answer.ToString() || answer == DialogResult.None && (b.Text == "OK" || b.Text == "No")))
                     {
-                        answer = DialogResult.None;
+                        if (--answers <= 0) answer = DialogResult.None;
                         b.PerformClick();
                         return;
                     }

@@ -279,8 +279,11 @@ namespace Agent.Tests
         [Fact]
         public void NewMailGivesMailCounterNotice()
         {
-            fenlerenPostman m5 = (fenlerenPostman)Mailbox("m5");
-            Assert.True(m5.SendMessage("m5" + Domain, "me" + Domain, "Counter check", "body", "0"));
+            MainWindow.OnUiThread(delegate
+            {
+                fenlerenPostman m5 = (fenlerenPostman)Mailbox("m5");
+                Assert.True(m5.SendMessage("m5" + Domain, "me" + Domain, "Counter check", "body", "0"));
+            });
             dalreNorMessage notice = WaitMessage("telderia", "Counter check");
             Assert.Contains("m5" + Domain, notice.msgtext);
         }
@@ -288,90 +291,105 @@ namespace Agent.Tests
         [Fact]
         public void PostmanSendsMailThatRecipientOpensAndReads()
         {
-            fenlerenPostman m1 = (fenlerenPostman)Mailbox("m1");
-            Assert.True(m1.SendMessage("m1" + Domain, "m2" + Domain, "Re: \"plans\" & #1", "line one & more\r\nline 2 + 2", "0"));
+            MainWindow.OnUiThread(delegate
+            {
+                fenlerenPostman m1 = (fenlerenPostman)Mailbox("m1");
+                Assert.True(m1.SendMessage("m1" + Domain, "m2" + Domain, "Re: \"plans\" & #1", "line one & more\r\nline 2 + 2", "0"));
 
-            fenlerenPostman m2 = (fenlerenPostman)Mailbox("m2");
-            fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m2, "Входящие"));
-            Assert.Equal(1, inbox.Messages);
-            Hashtable header = m2.ParseResponse(m2.RequestMessages(inbox, 10, 0)[0]);
-            Assert.Equal("&quot;plans&quot; & #1", ((string)header["Subject"]).Substring(4));
-            Assert.Equal("m1" + Domain, header["FromEmail"]);
-            Assert.Equal("1", header["FlagUnread"]);
-            Assert.Equal("line one & more\r\nline 2 + 2", m2.LoadMessage(header)["Body_Text_TEXT"]);
+                fenlerenPostman m2 = (fenlerenPostman)Mailbox("m2");
+                fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m2, "Входящие"));
+                Assert.Equal(1, inbox.Messages);
+                Hashtable header = m2.ParseResponse(m2.RequestMessages(inbox, 10, 0)[0]);
+                Assert.Equal("&quot;plans&quot; & #1", ((string)header["Subject"]).Substring(4));
+                Assert.Equal("m1" + Domain, header["FromEmail"]);
+                Assert.Equal("1", header["FlagUnread"]);
+                Assert.Equal("line one & more\r\nline 2 + 2", m2.LoadMessage(header)["Body_Text_TEXT"]);
 
-            Assert.True(m2.MarkMessageAsRead(header));
-            m2.UpdateFoldersData(true);
-            Assert.Equal(0, ((fenlerenPostmanFolder)Folder(m2, "Входящие")).Unread);
-            Assert.Equal(1, m1.UpdateFoldersData(true) ? ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages : -1);
+                Assert.True(m2.MarkMessageAsRead(header));
+                m2.UpdateFoldersData(true);
+                Assert.Equal(0, ((fenlerenPostmanFolder)Folder(m2, "Входящие")).Unread);
+                Assert.Equal(1, m1.UpdateFoldersData(true) ? ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages : -1);
+            });
         }
 
         [Fact]
         public void PostmanPagesHeadersAndKeepsPagesCachedUntilRefresh()
         {
-            fenlerenPostman m3 = (fenlerenPostman)Mailbox("m3");
-            for (int i = 1; i <= 12; i++)
-                Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n" + i, "b", "0"));
-            fenlerenPostman m4 = (fenlerenPostman)Mailbox("m4");
-            fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m4, "Входящие"));
-            Assert.Equal(12, inbox.Messages);
+            MainWindow.OnUiThread(delegate
+            {
+                fenlerenPostman m3 = (fenlerenPostman)Mailbox("m3");
+                for (int i = 1; i <= 12; i++)
+                    Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n" + i, "b", "0"));
+                fenlerenPostman m4 = (fenlerenPostman)Mailbox("m4");
+                fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m4, "Входящие"));
+                Assert.Equal(12, inbox.Messages);
 
-            Assert.Equal(10, m4.RequestMessages(inbox, 10, 0).Count);
-            m4.Load_Headers(inbox, 10, 1);
-            Assert.Equal(1, inbox.PageLoaded);
-            Assert.Equal("", inbox.rList);
-            Assert.Equal(2, m4.RequestMessages(inbox, 10, 1).Count);
-            Assert.Equal("n12", m4.ParseResponse(m4.RequestMessages(inbox, 10, 0)[0])["Subject"]);
+                Assert.Equal(10, m4.RequestMessages(inbox, 10, 0).Count);
+                m4.Load_Headers(inbox, 10, 1);
+                Assert.Equal(1, inbox.PageLoaded);
+                Assert.Equal("", inbox.rList);
+                Assert.Equal(2, m4.RequestMessages(inbox, 10, 1).Count);
+                Assert.Equal("n12", m4.ParseResponse(m4.RequestMessages(inbox, 10, 0)[0])["Subject"]);
 
-            Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n13", "b", "0"));
-            m4.UpdateFoldersData(false);
-            Assert.Equal(12, ((fenlerenPostmanFolder)Folder(m4, "Входящие")).Messages);
-            m4.UpdateFoldersData(true);
-            Assert.Equal(13, ((fenlerenPostmanFolder)Folder(m4, "Входящие")).Messages);
+                Assert.True(m3.SendMessage("m3" + Domain, "m4" + Domain, "n13", "b", "0"));
+                m4.UpdateFoldersData(false);
+                Assert.Equal(12, ((fenlerenPostmanFolder)Folder(m4, "Входящие")).Messages);
+                m4.UpdateFoldersData(true);
+                Assert.Equal(13, ((fenlerenPostmanFolder)Folder(m4, "Входящие")).Messages);
+            });
         }
 
         [Fact]
         public void PostmanDeletesToTrashAndMovesToFolder()
         {
-            fenlerenPostman m1 = (fenlerenPostman)Mailbox("m6");
-            Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to delete", "x", "0"));
-            Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to move", "y", "0"));
-            m1.UpdateFoldersData(true);
-            fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m1, "Входящие"));
-            int before = inbox.Messages;
-            ArrayList headers = new ArrayList();
-            foreach (string row in m1.RequestMessages(inbox, 10, 0))
-                headers.Add(m1.ParseResponse(row));
+            MainWindow.OnUiThread(delegate
+            {
+                fenlerenPostman m1 = (fenlerenPostman)Mailbox("m6");
+                Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to delete", "x", "0"));
+                Assert.True(m1.SendMessage("m6" + Domain, "m6" + Domain, "to move", "y", "0"));
+                m1.UpdateFoldersData(true);
+                fenlerenPostmanFolder inbox = ((fenlerenPostmanFolder)Folder(m1, "Входящие"));
+                int before = inbox.Messages;
+                ArrayList headers = new ArrayList();
+                foreach (string row in m1.RequestMessages(inbox, 10, 0))
+                    headers.Add(m1.ParseResponse(row));
 
-            m1.RemoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to delete"));
-            Assert.True(m1.MoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to move"), ((fenlerenPostmanFolder)Folder(m1, "Отправленные"))));
-            m1.UpdateFoldersData(true);
-            Assert.Equal(before - 2, ((fenlerenPostmanFolder)Folder(m1, "Входящие")).Messages);
-            Assert.Equal(1, ((fenlerenPostmanFolder)Folder(m1, "Корзина")).Messages);
-            Assert.Equal(3, ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages);
+                m1.RemoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to delete"));
+                Assert.True(m1.MoveMessage((Hashtable)Find(headers, h => (string)((Hashtable)h)["Subject"] == "to move"), ((fenlerenPostmanFolder)Folder(m1, "Отправленные"))));
+                m1.UpdateFoldersData(true);
+                Assert.Equal(before - 2, ((fenlerenPostmanFolder)Folder(m1, "Входящие")).Messages);
+                Assert.Equal(1, ((fenlerenPostmanFolder)Folder(m1, "Корзина")).Messages);
+                Assert.Equal(3, ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages);
+            });
         }
 
         [Fact]
         public void PostmanLogsInWithPasswordThatNeedsEncoding()
         {
-            Assert.NotNull(((fenlerenPostman)Mailbox("amp", "se&cr+t#x%")).folders);
+            MainWindow.OnUiThread(delegate
+            {
+                Assert.NotNull(((fenlerenPostman)Mailbox("amp", "se&cr+t#x%")).folders);
+            });
         }
 
         [Fact]
         public void StoreUrlChecksAccountAndKeepsLink()
         {
-            bool result = false;
-            fenlerenEvtetoConnector store = new fenlerenEvtetoConnector("me" + Domain, "secret");
-            store.OnEvteto += delegate (object r) { result = (bool)r; };
-            store.StoreURL("http://example.org/a?b=1&c=2", Contact("p1"));
-            Assert.True(result);
-            string[] link = (string[])http.Links[http.Links.Count - 1];
-            Assert.Equal(new string[] { "me" + Domain, "http://example.org/a?b=1&c=2", "mra", "p1" + Domain }, link);
+            MainWindow.OnUiThread(delegate
+            {
+                bool result = false;
+                fenlerenEvtetoConnector store = new fenlerenEvtetoConnector("me" + Domain, "secret");
+                store.OnEvteto += delegate (object r) { result = (bool)r; };
+                store.StoreURL("http://example.org/a?b=1&c=2", Contact("p1"));
+                Assert.True(result);
+                string[] link = (string[])http.Links[http.Links.Count - 1];
+                Assert.Equal(new string[] { "me" + Domain, "http://example.org/a?b=1&c=2", "mra", "p1" + Domain }, link);
 
-            fenlerenEvtetoConnector wrong = new fenlerenEvtetoConnector("me" + Domain, "nope");
-            wrong.OnEvteto += delegate (object r) { result = (bool)r; };
-            wrong.StoreURL("http://example.org/x", Contact("p1"));
-            Assert.False(result);
+                fenlerenEvtetoConnector wrong = new fenlerenEvtetoConnector("me" + Domain, "nope");
+                wrong.OnEvteto += delegate (object r) { result = (bool)r; };
+                wrong.StoreURL("http://example.org/x", Contact("p1"));
+                Assert.False(result);
+            });
         }
 
         /// <summary>Offline chosen in the status menu; its receiver has ended before the test goes on.</summary>

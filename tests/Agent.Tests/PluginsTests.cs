@@ -202,15 +202,9 @@ namespace Agent.Tests
         /// <summary>Runs a step that asks count Yes/No questions, answering each Yes.</summary>
         private void AnswerYes(int count, MethodInvoker step)
         {
-            Thread t = new Thread(delegate() { step(); });
-            for (int i = 0; i < count; i++)
-            {
-                w.Answer(DialogResult.Yes);
-                if (i == 0) t.Start();
-                for (int k = 0; k < 500 && w.Answered == null; k++) Thread.Sleep(10);
-                Assert.NotNull(w.Answered);
-            }
-            t.Join();
+            w.Answer(DialogResult.Yes, count);
+            step();
+            Assert.NotNull(w.Answered);
         }
 
         [Fact]
