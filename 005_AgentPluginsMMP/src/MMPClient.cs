@@ -893,6 +893,9 @@ namespace Agent.Plugins.MMP
 
         public void SrvDisconnect(bool reason)
         {
+            // Offline also ends the guard of an attempt under way, so the next Online connects.
+            if (reason)
+                _connecting = false;
             if (!_connected) return;
             try
             {

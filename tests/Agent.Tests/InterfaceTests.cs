@@ -215,17 +215,25 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void HideOfflineHidesOfflineContactsAndIsStored()
+        public void HideOfflineFromMenuTogglesContactsInAndOutsideGroupsAndIsStored()
         {
-            Global.Config["interface_disablegroups"] = "True";
+            // Hidden at load, as by the settings screen; the menu shows them all again, then
+            // hides the offline ones.
+            Global.Config["interface_hideoffline"] = "True";
             Start();
             Find("Bob").status = dalreNorProtocolStatus.Online;
             GSMenuItem item = new GSMenuItem();
             item.Tag = 1;
             w.Call("SettingsMenuClick", item, EventArgs.Empty);
+            Assert.Equal("False", Global.Config["interface_hideoffline"]);
+            foreach (string name in new string[] { "Alice", "Bob", "Carol" })
+                Assert.True(Node(name).Visible, name);
+            w.Call("SettingsMenuClick", item, EventArgs.Empty);
             Assert.Equal("True", Global.Config["interface_hideoffline"]);
+            Assert.False(Node("Alice").Visible);
+            Assert.False(Node("Carol").Visible);
+            Assert.True(Node("Bob").Visible);
             Assert.False(((ContactIFace)Find("Alice")["interface"]).Visible);
-            Assert.True(((ContactIFace)Find("Bob")["interface"]).Visible);
         }
 
         [Fact]

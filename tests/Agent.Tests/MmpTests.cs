@@ -136,6 +136,34 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void OfflineDuringAttemptThatHangsLetsOnlineConnectAgain()
+        {
+            // An address port that accepts and never answers, then Offline from the status menu,
+            // the port corrected in settings and Online.
+            Disconnect();
+            TcpListener hang = new TcpListener(IPAddress.Loopback, 0);
+            hang.Start();
+            Global.Config["mmp_serverport"] = ((IPEndPoint)hang.LocalEndpoint).Port.ToString();
+            ((MMPPlugin)plugin).ReadConfig();
+            plugin.Connect();
+            Socket held = hang.AcceptSocket();
+            GSMenuItem offline = new GSMenuItem();
+            offline.SCode = dalreNorProtocolStatus.Offline;
+            typeof(MMPPlugin).GetMethod("menuStatus_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, new object[] { offline, EventArgs.Empty });
+            Global.Config["mmp_serverport"] = addrPort.ToString();
+            ((MMPPlugin)plugin).ReadConfig();
+            plugin.Connect();
+            Until(() => plugin.Connected());
+            // The hung attempt ends while offline, so its error drops no session.
+            Disconnect();
+            held.Close();
+            hang.Stop();
+            Thread.Sleep(300);
+            plugin.Connect();
+            Until(() => plugin.Connected());
+        }
+
+        [Fact]
         public void StatusAwayChosenInMenuReachesWatcherAsAway()
         {
             MMPClient p2 = (MMPClient)Peer("p2");

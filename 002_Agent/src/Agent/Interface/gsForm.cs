@@ -3115,11 +3115,9 @@ namespace Agent.Interface
                 (sender as MenuItem).Checked = toggle_hideoffline;
                 Global.Config["interface_hideoffline"] = toggle_hideoffline.ToString();
 
-                for (int i = 0; i < treeView.Nodes.Count; i++)
+                // Each contact's own node, inside groups too: a group node's Tag is one of its members.
+                foreach (ContactItem ci in Global.Contacts.Items.Values)
                 {
-                    fenlerenViewTreeNode tn = treeView.Nodes[i];
-                    if (tn.Tag.GetType() != typeof(ContactItem)) continue;
-                    ContactItem ci = (ContactItem)tn.Tag;
                     ContactIFace iface = (ContactIFace)ci["interface"];
                     if (iface != null)
                     {
