@@ -105,9 +105,7 @@ namespace Agent.Core
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     Stream rrr = resp.GetResponseStream();
-                    byte[] rr = new byte[resp.ContentLength];
-                    rrr.Read(rr, 0, rr.Length);
-                    String result = Encoding.ASCII.GetString(rr, 0, rr.Length);
+                    String result = new StreamReader(rrr, Encoding.ASCII).ReadToEnd();
                     String[] _res = result.Split('|');
                     if (_res.Length == 2)
                     {
@@ -122,6 +120,7 @@ namespace Agent.Core
                         }
                     }
                 }
+                resp.Close();
             }
             catch (Exception)
             {
@@ -154,9 +153,7 @@ namespace Agent.Core
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     Stream rrr = resp.GetResponseStream();
-                    byte[] rr = new byte[resp.ContentLength];
-                    rrr.Read(rr, 0, rr.Length);
-                    String result = Encoding.ASCII.GetString(rr, 0, rr.Length);
+                    String result = new StreamReader(rrr, Encoding.ASCII).ReadToEnd();
                     String[] _res = result.Split('|');
                     if (_res.Length == 2)
                     {
@@ -172,6 +169,7 @@ namespace Agent.Core
                         }
                     }
                 }
+                resp.Close();
 
             }
             catch
