@@ -417,7 +417,7 @@ namespace dalreNor.Core
               while (line != null)
               {
                   line = line.Trim();
-                  if (line != string.Empty)
+                  if (line.IndexOf('=') != -1)
                   {
                       vars = line.Split('=');
                       if (vars.Length > 2)
@@ -522,7 +522,7 @@ namespace dalreNor.Core
           {
               FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
               int version = fs.ReadByte();
-              if (version != 0x01) return;
+              if (version != 0x01) { fs.Close(); return; }
               int recordCnt = fs.ReadByte() * 256;
               recordCnt += fs.ReadByte();
               for (int i = 0; i < recordCnt; i++)
@@ -541,6 +541,7 @@ namespace dalreNor.Core
                       Global.Config.ALog(e.StackTrace);
                   }
               }
+              fs.Close();
           }
           catch (Exception E)
           {

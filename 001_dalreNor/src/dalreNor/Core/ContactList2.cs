@@ -109,7 +109,7 @@ namespace dalreNor.Core {
 				// the interface state is not carried over.
 				if (strs[0]!="dalreNor CDB v.2") {
 					Hashtable oldcontacts1=this.LoadOldContactsFromFile(filename);
-					this.ConvertFromOld(oldcontacts1);
+					if (oldcontacts1!=null) this.ConvertFromOld(oldcontacts1);
 					return;
 				}
 			}
@@ -528,7 +528,7 @@ namespace dalreNor.Core {
 				newitem.owner=(dalreNorProtocolPlugin) dalreNor.Core.Global.InstalledProtocols[item.pID];
 				if (newitem.owner==null) {
 					newitem.options["Proto"]=item.pID;
-				} else newitem.options["Proto"]=string.Empty;
+				} else newitem.options["Proto"]=newitem.owner.GetProtocolID();
 				newitem.DisplayName=item.nickname;
 				newitem.ID=item.uin.ToLower();
 				newitem.options["PhoneNumber"]=item.PhoneNumber;

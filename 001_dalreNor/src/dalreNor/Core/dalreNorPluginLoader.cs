@@ -32,10 +32,11 @@ namespace dalreNor.Core
             {
                 String[] files = Directory.GetFiles(Global.Config.settings_apppath + "Plugins\\", "*.dll");
 
-                // Returning here skips onAfterInitPlugins. A missing Plugins folder instead throws
-                // into the outer catch, and the event still fires.
+                // An empty Plugins folder still fires onAfterInitPlugins, as a missing one does
+                // (it throws into the outer catch).
                 if (files.Length == 0)
                 {
+                    Global.NotifyQueue.onAfterInitPlugins(null);
                     return;
                 }
 
@@ -103,7 +104,7 @@ namespace dalreNor.Core
                                     Handled = true;
                                 }
 
-                                if (!Handled)
+                                if (!Handled && !typeof(dalreNorProtocolPlugin).IsAssignableFrom(lType))
                                     if (lInterface == typeof(dalreNorPlugin))
                                     {
                                         dalreNorPlugin p = (dalreNorPlugin)plugin.CreateInstance(lType.FullName);

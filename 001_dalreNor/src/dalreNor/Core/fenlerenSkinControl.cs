@@ -298,7 +298,7 @@ namespace dalreNor.Core
             // Layout: version byte (only 1 is read), icon count byte, then for each icon a
             // name-length byte, ASCII name, two-byte big-endian length and icon bytes.
             int version = fs.ReadByte();
-            if (version != 1) { return; }
+            if (version != 1) { fs.Close(); return; }
             int icon_cnt = fs.ReadByte();
             for (int i = 0; i < icon_cnt; i++)
             {
@@ -316,6 +316,7 @@ namespace dalreNor.Core
                 ms.Close();
                 Global.Images.AddIcon(ic, name);
             }
+            fs.Close();
         }
 
         /// <summary>
@@ -345,7 +346,7 @@ namespace dalreNor.Core
                 // Only the whole line is trimmed. Spaces around '=' stay part of the key and
                 // value.
                 s = s.Trim();
-                if (s != String.Empty)
+                if (s.IndexOf('=') != -1)
                 {
                     _params = s.Split(new char[] { '=' });
                     // Parts after the second '=' are joined back, so "a=b=c" stores key "a" with
