@@ -161,7 +161,13 @@ namespace Agent.Tests
             {
                 ((ComboBox)c["cb_accounts"]).Text = "me@mail.ru";
                 ((TextBox)c["tb_password"]).Text = "mailpass";
+                ((CheckBox)c["chb_savepass"]).Checked = false;
             });
+            w.Call("item_wizard_next_Click", c["menu_prev"], EventArgs.Empty);
+            // The password not to be saved is not stored, but Back still shows it for this session.
+            Assert.Null(Global.Config["account_me@mail.ru_password"]);
+            w.Call("item_wizard_prev_Click", c["menu_prev"], EventArgs.Empty);
+            Assert.Equal("mailpass", ((TextBox)c["tb_password"]).Text);
             w.Call("item_wizard_next_Click", c["menu_prev"], EventArgs.Empty);
             Assert.Equal("icq: ", ((Label)c["label1"]).Text);
             w.Run(delegate
@@ -175,6 +181,8 @@ namespace Agent.Tests
             Assert.Equal("mailpass", Global.Config["mmp_password"]);
             Assert.Equal("123456", Global.Config["icq_uin"]);
             Assert.Equal("icqpass", Global.Config["icq_password"]);
+            Assert.Equal("icqpass", Global.Config["account_123456_password"]);
+            Assert.Null(Global.Config["account_me@mail.ru_password"]);
             Assert.Equal("me@mail.ru|123456", Global.Config["accounts_list"]);
             Assert.Equal("Normal", w.Status);
             Assert.True(w.Form.tabControl.Visible);
@@ -331,6 +339,20 @@ namespace Agent.Tests
             carol.status = dalreNorProtocolStatus.Online;
             w.Call("changeContactStatus", carol);
             Assert.Equal("<b>Friends</b> (1/3)", Group("Friends").tn.Text);
+        }
+
+        [Fact]
+        public void StatusChangesShowTheBirthdayAndAuthMarksOnce()
+        {
+            Start();
+            ContactItem bob = Find("Bob");
+            bob.nsave["STATUS_BIRTHDAY"] = "True";
+            bob.options["AuthRequired"] = "True";
+            bob.status = dalreNorProtocolStatus.Online;
+            w.Call("changeContactStatus", bob);
+            bob.status = dalreNorProtocolStatus.Away;
+            w.Call("changeContactStatus", bob);
+            Assert.Equal("*IMG12,6 *IMG14,6", Node("Bob").BeforeText);
         }
 
         [Fact]

@@ -787,14 +787,15 @@ namespace Agent.Interface
             }
 
             // "*IMG12,6" and "*IMG14,6" are inline image markers in the node's BeforeText. The
-            // copy with the marker stripped decides whether a separating space is needed.
+            // copy with the marker stripped decides whether a separating space is needed, and
+            // whether the marker is there already, so each status change adds it at most once.
             if (ci.nsave["STATUS_BIRTHDAY"] == "True")
             {
                 string img = iface.node.BeforeText;
                 img = img.Replace("*IMG12,6", "");
                 if (img == string.Empty)
                     iface.node.BeforeText = "*IMG12,6";
-                else
+                else if (img == iface.node.BeforeText)
                     iface.node.BeforeText += " *IMG12,6";
             }
             
@@ -804,7 +805,7 @@ namespace Agent.Interface
                 img = img.Replace("*IMG14,6", "");
                 if (img == string.Empty)
                     iface.node.BeforeText = "*IMG14,6";
-                else
+                else if (img == iface.node.BeforeText)
                     iface.node.BeforeText += " *IMG14,6";
             }
 
@@ -1651,7 +1652,10 @@ namespace Agent.Interface
             // Accounts are added only once. Matching is exact and case-sensitive.
             if (!inlist) cb.Items.Add(cb.Text);
 
-            Global.Config["account_" + cb.Text + "_password"] = cb_pass.Text;
+            // A password the user chose not to save is kept for this session only, under a "!"
+            // key, which the config file never gets.
+            Global.Config["account_" + cb.Text + "_password"] = chb2.Checked ? cb_pass.Text : null;
+            Global.Config["!account_" + cb.Text + "_password"] = cb_pass.Text;
             Global.Config["account_" + cb.Text + "_savepass"] = chb2.Checked.ToString();
             Global.Config["account_" + cb.Text + "_autoconnect"] = chb3.Checked.ToString();
             Global.Config["account_" + cb.Text + "_useproxy"] = chb4.Checked.ToString();
@@ -1704,13 +1708,14 @@ namespace Agent.Interface
         }
 
         /// <summary>
-        /// Picking a known account loads its saved password and options. The proxy option defaults
-        /// to true when unset, which is the "do not use proxy" box.
+        /// Picking a known account loads its password (the one given this session, else the saved
+        /// one) and options. The proxy option defaults to true when unset, which is the "do not use
+        /// proxy" box.
         /// </summary>
         private void cb_accounts_SelectedIndexChanged(object sender, EventArgs e)
         {
             ComboBox cb = (ComboBox)sender;
-            string pass = Global.Config.ReadConfigValue("account_" + cb.Text + "_password", string.Empty);
+            string pass = Global.Config.ReadConfigValue("!account_" + cb.Text + "_password", Global.Config.ReadConfigValue("account_" + cb.Text + "_password", string.Empty));
             TextBox tb = (TextBox)wizard_controls["tb_password"];
             tb.Text = pass;
 
@@ -2713,7 +2718,8 @@ namespace Agent.Interface
 
                 int tbheight = Global.Config.settings_vgamode ? 32 : 16;
 
-                FilterTextBox.Height = FilterTextBox.Height * (tbheight / 16);
+                // In VGA mode twice the box's own single-line height, so repeated passes keep it.
+                FilterTextBox.Height = FilterTextBox.PreferredHeight * (tbheight / 16);
                 FilterTextBox.Top = treeView.Height - 2 - FilterTextBox.Height;
                 FilterTextBox.Width = this.treeView.Width / 2 - 2 - this.treeView.ScrollBarWidth;
                 FilterTextBox.Left = FilterTextBox.Width + 1;
