@@ -476,30 +476,72 @@ namespace Agent.Tests
             }
         }
 
+        private void SmileyButton()
+        {
+            foreach (fenlerenToolbarButton b in w.Form.toolBar.Items)
+                if (b.FunctionName == "ToolBarSmileIcon")
+                    w.Run(delegate { Invoke(Plugin("SelectSmileys"), "MainToolBar_ButtonClick", w.Form.toolBar, b); });
+        }
+
+        /// <summary>Taps the picker's cell in that column and shown row.</summary>
+        private void TapSmiley(Form picker, int col, int row)
+        {
+            int left = (int)Get(picker, "_scLeft"), size = (int)Get(picker, "_smWH");
+            w.Run(delegate { Invoke(picker, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, left + 1 + col * size + 2, row * size + 2, 0)); });
+        }
+
         [Fact]
         public void SmileyPickerOpensOnAChatTabAndInsertsTheSmileysText()
         {
             Start();
+            object plugin = Plugin("SelectSmileys");
+            // On the contact list no picker opens, and the input panel stays as it was.
+            w.Run(delegate { w.Form.iPanel.Enabled = true; });
+            SmileyButton();
+            Assert.Null(Get(plugin, "_smilesForm"));
+            Assert.True(w.Form.iPanel.Enabled);
+
             ContactIFace iface = OpenChat("111");
             w.Answer(DialogResult.OK);
-            object plugin = Plugin("SelectSmileys");
-            fenlerenToolbarButton button = null;
-            foreach (fenlerenToolbarButton b in w.Form.toolBar.Items)
-                if (b.FunctionName == "ToolBarSmileIcon") button = b;
-            w.Run(delegate { Invoke(plugin, "MainToolBar_ButtonClick", w.Form.toolBar, button); });
+            SmileyButton();
             Form picker = (Form)Get(plugin, "_smilesForm");
             Assert.NotNull(picker);
             Assert.Null(w.Answered);
+            Assert.False(w.Form.iPanel.Enabled);
 
             // Cell 1 of the strip is ":-)", the first text settings_smileys gives it.
-            int left = (int)Get(picker, "_scLeft"), size = (int)Get(picker, "_smWH");
-            w.Run(delegate { Invoke(picker, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, left + 1 + size + 2, 2, 0)); });
+            TapSmiley(picker, 1, 0);
             Assert.Equal(" :-) ", iface.stb.Text);
 
+            // A second press closes it and gives the input panel back.
+            SmileyButton();
+            Assert.Null(Get(plugin, "_smilesForm"));
+            Assert.True(w.Form.iPanel.Enabled);
+
             // Leaving for the contact list closes the picker.
+            SmileyButton();
             w.Run(delegate { w.Form.tabControl.SelectedIndex = 0; });
             Assert.Null(Get(plugin, "_smilesForm"));
             Assert.Null(w.Answered);
+        }
+
+        [Fact]
+        public void SmileyPickerOnALowWindowScrollsToTheLastSmiley()
+        {
+            Start();
+            ContactIFace iface = OpenChat("111");
+            // Room for 8 columns and 3 rows: the 31 cells need 4 rows, so a column goes to the
+            // scroll bar and 5 rows of 7 are needed.
+            int size = Global.Config.smileys.Height;
+            w.Run(delegate { w.Form.ClientSize = new System.Drawing.Size(4 + 8 * (size + 1) + size / 2, 2 + 3 * size + size / 2); });
+            SmileyButton();
+            Form picker = (Form)Get(Plugin("SelectSmileys"), "_smilesForm");
+            ScrollBar bar = (ScrollBar)Get(picker, "vScrollBar");
+            w.Run(delegate { bar.Value = bar.Maximum; });
+            // Scrolled to the end, the bottom of the 3 rows shown is row 4, where cell 30, the
+            // last, is in column 2.
+            TapSmiley(picker, 2, 2);
+            Assert.Equal(" *YAHOO* ", iface.stb.Text);
         }
 
         [Fact]
@@ -521,6 +563,12 @@ namespace Agent.Tests
                 Assert.False((bool)Get(vbr, "_vibrating"), type + " " + trd.ThreadState);
                 Assert.Equal(type, (string)Get(vibrate, "_vibratetype"));
             }
+            // A double or trailing space in the pattern gives empty tokens, which are skipped.
+            Global.Config["vibration_config"] = "v50  p50 ";
+            ((dalreNorConfigControlPlugin)vibrate).ReadConfig();
+            Incoming("111", "buzz again");
+            Assert.True(((Thread)Get(vbr, "trd")).Join(5000));
+            Assert.False((bool)Get(vbr, "_vibrating"));
         }
 
         [Fact]

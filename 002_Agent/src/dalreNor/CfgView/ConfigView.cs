@@ -421,7 +421,8 @@ namespace dalreNor.CfgView
 					(tag as dalreNor.Core.dalreNorConfigControlPlugin).CloseConfig();
 				}
 
-				foreach (System.Windows.Forms.Control ctrl in tabControl.GetItem(i).tabsheet.Controls)
+				// A copy is walked, since each control is taken out of the collection itself.
+				foreach (System.Windows.Forms.Control ctrl in new ArrayList(tabControl.GetItem(i).tabsheet.Controls))
 				{
 					tabControl.GetItem(i).tabsheet.Controls.Remove(ctrl);
 					ctrl.Parent = null;

@@ -227,6 +227,7 @@ namespace dalreNor.Interface
 		public virtual void Clear()
 		{
 			_elems.Clear();
+			_tree.Nodes.Clear();
 		}
 
 		public fenlerenMenuItems(dalreNor.Controls.fenlerenView.fenlerenViewTree tree)

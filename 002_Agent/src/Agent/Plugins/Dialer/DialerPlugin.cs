@@ -65,6 +65,7 @@ namespace Agent.Plugins.Dialer
         public void Start()
         {
             Global.NotifyQueue.OnNetworkError += new dalreNorEvent(NotifyQueue_OnNetworkError);
+            tmr.Enabled = true;
             ReadConfig();
         }
 
@@ -91,6 +92,8 @@ namespace Agent.Plugins.Dialer
         public void Stop()
         {
             Global.NotifyQueue.OnNetworkError -= new dalreNorEvent(NotifyQueue_OnNetworkError);
+            // A stopped plugin redials nothing; Start runs the watchdog again.
+            tmr.Enabled = false;
         }
 
 

@@ -107,6 +107,8 @@ namespace Agent.Plugins.History
 				}
 				_firstrun = false;
 			}
+			// Without the info button's menu there is no open-with item to label.
+			if (itemopenwith == null) return;
 			string itemtext = Global.Config.ReadConfigValue("history_openwith","");
 			if (itemtext != "")
 			{
@@ -669,6 +671,7 @@ namespace Agent.Plugins.History
 			if (direct)
 				direction = "<";
 
+			FileStream fs = null;
 			try
 			{
 				string ciIDx = ReplaceProhibitedSymbols(ci.ID);
@@ -679,7 +682,7 @@ namespace Agent.Plugins.History
 				string fname = Global.Config.GetAbsolutePath(
 					Global.Config.settings_HistoryPath)+
 					ciIDx+".txt";
-				FileStream fs = new FileStream(fname, FileMode.Append, FileAccess.Write);
+				fs = new FileStream(fname, FileMode.Append, FileAccess.Write);
 				// The index stores the byte offset where this record starts. On a new file that
 				// offset is 0, unless a preamble is written first.
 				long startstringpos = fs.Length;
@@ -735,6 +738,8 @@ namespace Agent.Plugins.History
 			}
 			catch(Exception e)
 			{
+				// A failed write leaves no open handle on the file for the next append.
+				if (fs != null) fs.Close();
 				Global.Config.Log("! exception ["+e.Message+"]");
 			}
 		}
@@ -777,6 +782,8 @@ namespace Agent.Plugins.History
 			{
 				MessageBox.Show(Global.Config.GetLangValue("[plug.hist]ob_mb_warning"), "History Warning");
 			}
+			// Start built no open-with item on "MSP" or without the info button.
+			if (itemopenwith == null) return;
 			string itemtext = Global.Config.ReadConfigValue("history_openwith","");
 			if (itemtext != "")
 			{

@@ -91,6 +91,8 @@ namespace Agent.Plugins.NotifyControl
         /// </summary>
         private void ReloadConfig(object eventdata)
         {
+            // The items exist only where a settings button took the submenu.
+            if (notify == null) return;
             notify.Checked = !Global.Config.ReadBoolValue("interface_disableallnotify", false);
             sounds.Checked = !Global.Config.ReadBoolValue("interface_disable_all_sound", false);
             vibrate.Checked = Global.Config.ReadBoolValue("vibration_enabled", true);

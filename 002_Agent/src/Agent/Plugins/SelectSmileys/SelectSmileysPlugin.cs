@@ -45,7 +45,12 @@ namespace Agent.Plugins.SelectSmileys
                 {
                     fenlerenTabItem sItem = _mainForm.tabControl.Selected;
                     if (!(sItem.Tag is ContactItem))
+                    {
+                        // No picker opens to restore the input panel the click disabled.
+                        if (_iPanel != null)
+                            _iPanel.Enabled = _wasSIPEnabled;
                         return;
+                    }
                     ContactItem c = sItem.Tag as ContactItem;
                     SmilesForm fm = new SmilesForm();
                     fm.ci = c;
@@ -121,8 +126,10 @@ namespace Agent.Plugins.SelectSmileys
                     if (_iPanel != null)
                     {
                         // The state is saved before disabling so the closing handlers can put it
-                        // back.
-                        _wasSIPEnabled = _iPanel.Enabled;
+                        // back; a press that closes the open picker keeps the state saved when it
+                        // opened.
+                        if (!_isShown)
+                            _wasSIPEnabled = _iPanel.Enabled;
                         _iPanel.Enabled = false;
                     }
                     else

@@ -119,29 +119,29 @@ namespace Agent.Plugins.SelectSmileys
                 {
                     // _vrows is the number of whole cell rows that fit in _scHeight. When more
                     // rows are needed, one column is given up for the scroll bar on every layout
-                    // pass.
+                    // pass, and the rows are counted again for the columns left.
                     _cols--;
-                    // The scroll bar is built only once, so its range comes from the first layout
-                    // that needed it.
+                    _rows = (smileys_count + _cols - 1) / _cols;
+                    // The scroll bar is built only once; its place and range follow each layout.
                     if (!_vscroll)
                     {
                         _vscroll = true;
                         vScrollBar = new VScrollBar();
                         
-                        vScrollBar.Left = _scWidth - vScrollBar.Width-2;
-                        vScrollBar.Top = 1;
-                        vScrollBar.Height = _scHeight - 30;
                         vScrollBar.ValueChanged += new EventHandler(vScrollBar_ValueChanged);
                         vScrollBar.Minimum = 0;
-                        // Value runs from 0 to _rows - _vrows, the number of rows the view can
-                        // shift.
-                        vScrollBar.Maximum = _rows - _vrows;
                         vScrollBar.LargeChange = 1;
                         vScrollBar.Value = 0;
 
 
                         this.Controls.Add(vScrollBar);
                     }
+                    vScrollBar.Left = _scWidth - vScrollBar.Width-2;
+                    vScrollBar.Top = 1;
+                    vScrollBar.Height = _scHeight - 30;
+                    // Value runs from 0 to _rows - _vrows, the number of rows the view can
+                    // shift.
+                    vScrollBar.Maximum = _rows - _vrows;
                 }
         }
         void vScrollBar_ValueChanged(object sender, EventArgs e)

@@ -47,8 +47,8 @@ namespace Agent.Plugins.SelectSmileys
             _cols = _scWidth / 24;
             _smWidth = 24 + (_scWidth - _cols * 24) / _cols;
             _smHeight = _smWidth;
-            // With 10 columns this gives 2 rows, so only the first 20 cells are drawn.
-            _rows = 28 / _cols;
+            // A partly filled last row counts too: with 10 columns this gives 3 rows.
+            _rows = (28 + _cols - 1) / _cols;
 
         }
         protected override void OnPaint(PaintEventArgs e)

@@ -87,8 +87,11 @@ namespace Agent.Plugins.Vibrate
             
             foreach (string val in _vdata)
             {
-                // Each token is a letter followed by milliseconds. A token with no digits after
-                // its letter makes Convert.ToInt32 throw.
+                // Each token is a letter followed by milliseconds. An empty token (from a double
+                // or trailing space) or a lone letter is skipped; other non-digits after the
+                // letter make Convert.ToInt32 throw.
+                if (val.Length < 2)
+                    continue;
                 msec = Convert.ToInt32(val.Substring(1));
 
                 // "v200" turns the LED on for 200 ms and "p200" turns it off for 200 ms. Any other
