@@ -151,7 +151,8 @@ namespace Agent.Plugins.MMP
             if (_requestthread != null)
             {
                 _requestthread.Abort();
-                Threaded_WaitResponse = true;
+                _thread_result = null;
+                Threaded_WaitResponse = false;
                 return true;
             }
             return false;
@@ -409,6 +410,11 @@ namespace Agent.Plugins.MMP
                 string url = string.Format(messages_headers_req, folder.ID, maxout, _rList, cli_ver);
                 _cache_string = SendRequest(url, maxtime);
 
+                if (_cache_string == null)
+                {
+                    return;
+                }
+
                 _cache.SaveToCache(key, _cache_string);
             }
 
@@ -459,6 +465,10 @@ namespace Agent.Plugins.MMP
             {
                 string url = string.Format(message_req, (string)msg_data["MessageId"], cli_ver);
                 _cache_string = SendRequest(url, maxtime);
+                if (_cache_string == null)
+                {
+                    return new Hashtable();
+                }
                 _cache.SaveToCache(filename, _cache_string);
             }
 
@@ -553,12 +563,12 @@ namespace Agent.Plugins.MMP
 
         public bool SendMessage(string from, string to, string subj, string body, string fwd)
         {
-            string body_escaped = HttpUtility.UrlEncode(body);
+            string body_escaped = HttpUtility.UrlEncode(JsonEscape(body));
 
             string message_send_mod = message_send;
-            message_send_mod = message_send_mod.Replace("{0}", HttpUtility.UrlEncode(from));
-            message_send_mod = message_send_mod.Replace("{1}", HttpUtility.UrlEncode(to));
-            message_send_mod = message_send_mod.Replace("{2}", HttpUtility.UrlEncode(subj));
+            message_send_mod = message_send_mod.Replace("{0}", HttpUtility.UrlEncode(JsonEscape(from)));
+            message_send_mod = message_send_mod.Replace("{1}", HttpUtility.UrlEncode(JsonEscape(to)));
+            message_send_mod = message_send_mod.Replace("{2}", HttpUtility.UrlEncode(JsonEscape(subj)));
             message_send_mod = message_send_mod.Replace("{3}", body_escaped);
             message_send_mod = message_send_mod.Replace("{4}", fwd);
 
@@ -595,6 +605,11 @@ namespace Agent.Plugins.MMP
                 MessageBox.Show(e.Message);
                 return false;
             }
+        }
+
+        string JsonEscape(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
         }
 
         #region messages_in_session_status
@@ -728,6 +743,11 @@ namespace Agent.Plugins.MMP
                                 if (pos == -1)
                                 {
                                     pos = r.IndexOf("\",", i);
+                                }
+                                if (pos == -1)
+                                {
+                                    // the last field: up to its closing quote
+                                    pos = r.LastIndexOf('"', r.Length - 1, r.Length - i);
                                 }
                             }
                             else

@@ -180,7 +180,7 @@ namespace StandInServers
                         if (m == null)
                             return FAIL;
                         string html = Html((string)m["Body"]).Replace("\r\n", "<br>").Replace("\n", "<br>");
-                        return OK + ",{\"Body_Text_HTML\":\"" + html + "\",\"z\":0}]";
+                        return OK + ",{\"Body_Text_HTML\":\"" + html + "\"}]";
                     }
                 case "ajax_mark_msg":
                     {
@@ -207,8 +207,7 @@ namespace StandInServers
                         return OK + ",{\"x\":0}]";
                     }
                 case "ajax_send_msg":
-                    return Send(user, Between(data, "\"To\":\"", "\",\"Subject\":\"").ToLower(),
-                        Between(data, "\"Subject\":\"", "\",\"Body\":\""), Between(data, "\"Body\":\"", "\",\"formessage\":"));
+                    return Send(user, JsonString(data, "To").ToLower(), JsonString(data, "Subject"), JsonString(data, "Body"));
             }
             status = 404;
             return string.Empty;
@@ -314,6 +313,28 @@ namespace StandInServers
             a += start.Length;
             int b = text.IndexOf(end, a);
             return b < 0 ? text.Substring(a) : text.Substring(a, b - a);
+        }
+
+        /// <summary>The string value of a field of a JSON object, its escapes (\", \\, \n, \r, \t) decoded.</summary>
+        private static string JsonString(string data, string key)
+        {
+            StringBuilder sb = new StringBuilder();
+            int i = data.IndexOf("\"" + key + "\":\"");
+            if (i < 0)
+                return string.Empty;
+            for (i += key.Length + 4; i < data.Length && data[i] != '"'; i++)
+            {
+                char c = data[i];
+                if (c == '\\' && i + 1 < data.Length)
+                {
+                    c = data[++i];
+                    int e = "nrt".IndexOf(c);
+                    if (e >= 0)
+                        c = "\n\r\t"[e];
+                }
+                sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         private static Hashtable Query(string query)

@@ -41,7 +41,7 @@ namespace Agent.Tests
                 if (plugin != null) return;
                 string accounts = Path.GetTempFileName();
                 string lines = "mmp me" + Domain + " secret\n";
-                foreach (string peer in new string[] { "p1", "p2", "p3", "p4", "p5", "p6", "p7", "p8", "p9", "p10", "m1", "m2", "m3", "m4", "m5", "m6" })
+                foreach (string peer in new string[] { "p1", "p2", "p3", "p4", "p5", "p6", "p7", "p8", "p9", "p10", "m1", "m2", "m3", "m4", "m5", "m6", "m7" })
                     lines += "mmp " + peer + Domain + " pw\n";
                 File.WriteAllText(accounts, lines + "mmp amp" + Domain + " se&cr+t#x%\n");
                 Accounts acc = new Accounts(accounts);
@@ -332,6 +332,10 @@ namespace Agent.Tests
                 Assert.Equal("m1" + Domain, header["FromEmail"]);
                 Assert.Equal("1", header["FlagUnread"]);
                 Assert.Equal("line one & more\r\nline 2 + 2", m2.LoadMessage(header)["Body_Text_TEXT"]);
+                // A letter the server no longer has opens with no body.
+                Hashtable gone = (Hashtable)header.Clone();
+                gone["MessageId"] = "0";
+                Assert.Empty(m2.LoadMessage(gone));
 
                 Assert.True(m2.MarkMessageAsRead(header));
                 m2.UpdateFoldersData(true);
@@ -389,6 +393,38 @@ namespace Agent.Tests
                 Assert.Equal(1, ((fenlerenPostmanFolder)Folder(m1, "Корзина")).Messages);
                 Assert.Equal(3, ((fenlerenPostmanFolder)Folder(m1, "Отправленные")).Messages);
             });
+        }
+
+        [Fact]
+        public void PostmanRequestCancelledWhileWaitingEndsWithNoResult()
+        {
+            fenlerenPostman m7 = null;
+            Hashtable header = null;
+            MainWindow.OnUiThread(delegate
+            {
+                m7 = (fenlerenPostman)Mailbox("m7");
+                Assert.True(m7.SendMessage("m7" + Domain, "m7" + Domain, "to mark", "x", "0"));
+                m7.UpdateFoldersData(true);
+                header = m7.ParseResponse(m7.RequestMessages((fenlerenPostmanFolder)Folder(m7, "Входящие"), 10, 0)[0]);
+            });
+            // The mark request goes to a server that never answers, and is cancelled while it waits.
+            TcpListener hang = new TcpListener(IPAddress.Loopback, 0);
+            hang.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)hang.LocalEndpoint).Port + "/");
+            Socket held = null;
+            Thread cancel = new Thread(delegate () { held = hang.AcceptSocket(); Thread.Sleep(300); m7.CancelRequest(); });
+            cancel.Start();
+            bool marked = true;
+            Thread ui = new Thread(delegate () { MainWindow.OnUiThread(delegate { marked = m7.MarkMessageAsRead(header); }); });
+            ui.Start();
+            bool ended = ui.Join(10000);
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + httpPort + "/");
+            cancel.Join();
+            held.Close();
+            hang.Stop();
+            Assert.True(ended);
+            Assert.False(marked);
+            MainWindow.OnUiThread(delegate { Assert.True(m7.MarkMessageAsRead(header)); });
         }
 
         [Fact]
