@@ -998,6 +998,7 @@ namespace Agent.Plugins.MMP
 
         private void view_mailbox_OnDoubleClick(object sender, fenlerenViewClickData eventdata)
         {
+            if (eventdata.block == null) return;
             fenlerenView v = (fenlerenView)sender;
             fenlerenViewItem item = v.items[eventdata.block.ItemNo];
             Hashtable message = (Hashtable)item.Tag;

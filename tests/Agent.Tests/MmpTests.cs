@@ -11,6 +11,7 @@ using Agent.Core;
 using Agent.Plugins.Dialer;
 using Agent.Plugins.MMP;
 using dalreNor.Controls;
+using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using StandInServers;
 using Xunit;
@@ -425,6 +426,19 @@ namespace Agent.Tests
             Assert.True(ended);
             Assert.False(marked);
             MainWindow.OnUiThread(delegate { Assert.True(m7.MarkMessageAsRead(header)); });
+        }
+
+        [Fact]
+        public void DoubleClickOnEmptyPartOfMailListOpensNothing()
+        {
+            MainWindow.OnUiThread(delegate
+            {
+                fenlerenView v = new fenlerenView(new System.Drawing.Rectangle(0, 0, 200, 200), true);
+                v.OnDoubleClick += (fenlerenViewOnClick)Delegate.CreateDelegate(typeof(fenlerenViewOnClick), plugin,
+                    typeof(MMPPlugin).GetMethod("view_mailbox_OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance));
+                typeof(fenlerenView).GetMethod("OnMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v,
+                    new object[] { new MouseEventArgs(MouseButtons.Left, 2, 100, 150, 0) });
+            });
         }
 
         [Fact]
