@@ -24,17 +24,19 @@ namespace Agent.Plugins.MMP
 		/// </summary>
 		public void GetServer()
 		{
+			Socket sConnection = null;
 			try
 			{
 				String res = String.Empty;
 				
 				IPHostEntry ipHostInfo = Dns.Resolve(ConnectServer);
 				IPEndPoint ipEndPoint = new IPEndPoint(ipHostInfo.AddressList[0], ConnectPort);
-				Socket sConnection = new Socket(ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				sConnection = new Socket(ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				sConnection.Connect(ipEndPoint);
 				Byte[] b = new Byte[256];
 				Int32 reslen = sConnection.Receive(b, 0, b.Length, SocketFlags.None);
 				sConnection.Shutdown(SocketShutdown.Both);
+				sConnection.Close();
 				// Детектирукм недоступность
 				if (reslen == 0)
 				{
@@ -49,6 +51,8 @@ namespace Agent.Plugins.MMP
 			}
 			catch (Exception ex)
 			{
+				if (sConnection != null)
+					sConnection.Close();
 				if (this.OnNetworkError != null)
 					this.OnNetworkError(this, ex);
 			}

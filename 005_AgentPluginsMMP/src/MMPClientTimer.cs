@@ -27,17 +27,17 @@ namespace Agent.Plugins.MMP
 		// Стартанутбо таймер
 		public void Start()
 		{
-			_cr_counter = 1;
+			_cr_counter = 0;
 			while (this.Enabled)
 			{
 				Thread.Sleep(_int_interval);
 				_cr_counter++;
 				// событие таймера
-				if (_cr_counter == _rep_counter)
+				if (_cr_counter >= _rep_counter)
 				{
 					if (this.OnTick != null)
 						this.OnTick(this, null);
-					_cr_counter = 1;
+					_cr_counter = 0;
 				}
 			}
 		}		
