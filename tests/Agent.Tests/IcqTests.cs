@@ -570,6 +570,22 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void SettingsSavedWithTextInANumberBoxTakeTheDefaultAndTheRest()
+        {
+            // As the settings screen saves edit boxes typed as text, then rereads the settings.
+            string[] keys = { "icq_ka_interval", "icq_ka_timeout", "icq_connect_timeout" };
+            foreach (string k in keys) Global.Config[k] = "abc";
+            Global.Config["icq_webaware"] = "True";
+            Exception e = Record.Exception(() => ((dalreNorConfigControlPlugin)plugin).ReadConfig());
+            foreach (string k in keys) Global.Config[k] = null;
+            Global.Config["icq_webaware"] = "False";
+            Assert.Null(e);
+            icqClient ic = ((IcqPlugin)plugin).ic;
+            Assert.Equal(new int[] { 30, 180, 7 }, new int[] { ic.settings_KA_interval, ic.settings_KA_Timeout, ic.settings_connect_timeout });
+            Assert.True(ic.status_webaware);
+        }
+
+        [Fact]
         public void XStatusSavedWithNothingSelectedKeepsTheOldOne()
         {
             AreaForm form = UseAreaForm();

@@ -201,10 +201,10 @@ namespace Agent.Plugins.Icq
 
 
 			ic.settings_SendKA = Convert.ToBoolean(Global.Config.ReadConfigValue("icq_send_ka", "False"));
-			// Convert.ToInt32 throws on text that is not a number. The settings dialog writes
-			// these fields from free edit boxes.
-			ic.settings_KA_interval = Convert.ToInt32(Global.Config.ReadConfigValue("icq_ka_interval", "30"));
-			ic.settings_KA_Timeout = Convert.ToInt32(Global.Config.ReadConfigValue("icq_ka_timeout", "180"));
+			// The settings dialog writes these fields from free edit boxes, so text that is not a
+			// number gives the default.
+			if (!Int32.TryParse(Global.Config.ReadConfigValue("icq_ka_interval", "30"), out ic.settings_KA_interval)) ic.settings_KA_interval = 30;
+			if (!Int32.TryParse(Global.Config.ReadConfigValue("icq_ka_timeout", "180"), out ic.settings_KA_Timeout)) ic.settings_KA_Timeout = 180;
 
 			ic.settings_use_utf8_if_possible = Convert.ToBoolean(Global.Config.ReadConfigValue("icq_use_utf8_if_possible", "True"));
 			ic.settings_public_utf8_property = Convert.ToBoolean(Global.Config.ReadConfigValue("icq_public_utf8_property", "True"));
@@ -216,7 +216,7 @@ namespace Agent.Plugins.Icq
 
 			ic.typing_notify_support = Convert.ToBoolean(Global.Config.ReadConfigValue("icq_typingnotify", "False"));
 
-			ic.settings_connect_timeout = Global.Config.ReadIntValue("icq_connect_timeout", 7);
+			if (!Int32.TryParse(Global.Config.ReadConfigValue("icq_connect_timeout", "7"), out ic.settings_connect_timeout)) ic.settings_connect_timeout = 7;
 			ic.settings_enable_connect_timeout = Global.Config.ReadBoolValue("icq_enable_connect_timeout", true);
 
             
@@ -486,8 +486,7 @@ namespace Agent.Plugins.Icq
             }
 
             // ConstructCItem's first two arguments appear to order the items as section and
-            // position. Webaware, showip and autoconnect always show "False" rather than the value
-            // read from settings.
+            // position.
             section.value = new string[] 
 			{
 
@@ -496,14 +495,14 @@ namespace Agent.Plugins.Icq
 				Global.Config.ConstructCItem("01", "02", usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass.ToString()), 
 
 				// protocol
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_webaware", "[plug.icq]webaware", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_showip", "[plug.icq]showip", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_webaware", "[plug.icq]webaware", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.status_webaware.ToString()), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_showip", "[plug.icq]showip", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.status_showip.ToString()), 
 				Global.Config.ConstructCItem("02", "02", protsect, "icq_disablesrvlist2", "[plug.icq]disablesrvlist", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_disablesrvlist.ToString()), 
 				Global.Config.ConstructCItem("02", "02", protsect, "icq_md5login", "[plug.icq]md5login", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.use_md5_login.ToString()), 
                 Global.Config.ConstructCItem("02", "02", protsect, "icq_typingnotify", "[plug.icq]typingnotify", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.typing_notify_support.ToString()), 
 				Global.Config.ConstructCItem("02", "02", protsect, "icq_use_utf8_if_possible", "[plug.icq]use_utf8", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_use_utf8_if_possible.ToString()), 
 				Global.Config.ConstructCItem("02", "02", protsect, "icq_public_utf8_property", "[plug.icq]public_utf8", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_public_utf8_property.ToString()), 
-				Global.Config.ConstructCItem("02", "02", protsect, "icq_autoconnect", "[plug.icq]autoconnect", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, "False"), 
+				Global.Config.ConstructCItem("02", "02", protsect, "icq_autoconnect", "[plug.icq]autoconnect", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, Global.Config.ReadConfigValue("icq_autoconnect", "False")), 
 
 				// ka
 				Global.Config.ConstructCItem("04", "02", kasect, "icq_ka_timeout", "[plug.icq]ka_timeout", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_KA_Timeout.ToString()), 
@@ -516,7 +515,7 @@ namespace Agent.Plugins.Icq
 				Global.Config.ConstructCItem("03", "03", netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyport.ToString()), 
 				Global.Config.ConstructCItem("03", "04", netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.settings_proxypass.ToString()), 
 				Global.Config.ConstructCItem("03", "05", netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxylogin.ToString()), 
-				Global.Config.ConstructCItem("03", "06", netsect, "icq_proxytype", "[plug.icq]proxytype", 30, fenlerenView.fenlerenViewControlTypes.Combobox, "socks5|socks5|http"), 
+				Global.Config.ConstructCItem("03", "06", netsect, "icq_proxytype", "[plug.icq]proxytype", 30, fenlerenView.fenlerenViewControlTypes.Combobox, ic.settings_proxytype + "|socks5|http"), 
 
 				Global.Config.ConstructCItem("03", "07", netsect, "icq_autoreconnect", "[plug.icq]autoreconnect", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_autoreconnect.ToString()), 
 				Global.Config.ConstructCItem("03", "08", netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_enable_connect_timeout.ToString()), 
