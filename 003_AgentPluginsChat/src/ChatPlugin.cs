@@ -432,7 +432,9 @@ namespace Agent.Plugins.Chat
             
             // The margin is one third of a text line's height plus one. A line height of 14.5
             // gives (int)15.5 / 3 = 5.
-            int mv = (int)(tab_control.CreateGraphics().MeasureString("#", tab_control.Font).Height+1)/3;
+            Graphics g = tab_control.CreateGraphics();
+            int mv = (int)(g.MeasureString("#", tab_control.Font).Height+1)/3;
+            g.Dispose();
             
             fenlerenTabItem tab_item = tab_control.AddItem(Global.Config.GetLangValue("[plug.newchat]config"), Color.LightGray);
             
@@ -443,7 +445,9 @@ namespace Agent.Plugins.Chat
 
             Label lbl = new Label();
             lbl.Text = Global.Config.GetLangValue("[plug.newchat]preset") + ": ";
-            lbl.Width = (int)(tab_item.CreateGraphics().MeasureString(lbl.Text, lbl.Font).Width) + 4;
+            g = tab_item.CreateGraphics();
+            lbl.Width = (int)(g.MeasureString(lbl.Text, lbl.Font).Width) + 4;
+            g.Dispose();
             lbl.Top = mv;
             lbl.Left = mv;
 
