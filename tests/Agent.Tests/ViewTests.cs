@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using dalreNor.Controls;
 using dalreNor.Controls.fenlerenView;
@@ -26,6 +27,11 @@ namespace Agent.Tests
             public void Tap(int x, int y)
             {
                 OnMouseDown(ViewTests.Tap(x, y));
+            }
+
+            public void Key(Keys key)
+            {
+                OnKeyUp(new KeyEventArgs(key));
             }
 
             /// <summary>Whether the node's blocks are among those the tree paints.</summary>
@@ -100,25 +106,35 @@ namespace Agent.Tests
             tree.Nodes.Add(group);
             fenlerenViewTreeNode a1 = Node("a1", false);
             fenlerenViewTreeNode a2 = Node("a2", false);
-            fenlerenViewTreeNode a3 = Node("a3", false);
+            fenlerenViewTreeNode a3 = Node("a3 named wider than half a row", false);
             group.Add(a1);
             group.Add(a2);
             group.Add(a3);
+            fenlerenViewTreeNode a4 = Node("a4", false);
+            group.Add(a4);
+            a4.Visible = false;
             tree.LockRefresh = false;
             tree.ForceRefreshItems();
 
             // Rows in display order: the top-level contact (followed by a group, so alone), the
-            // group, a1|a2 side by side, a3.
+            // group, a1|a2 side by side, a3 (followed only by the hidden a4, so alone, full width).
             Assert.NotEqual(0, top.blocks.Count);
             Assert.True(top.blocks[0].AbsTop < group.blocks[0].AbsTop);
             Assert.True(group.blocks[0].AbsTop < a1.blocks[0].AbsTop);
             Assert.Equal(a1.blocks[0].AbsTop, a2.blocks[0].AbsTop);
             Assert.True(a2.blocks[0].ClientRectangle.Left >= 100);
             Assert.True(a3.blocks[0].AbsTop > a1.blocks[0].AbsTop);
+            Assert.True(a3.blocks[a3.blocks.Count - 1].ClientRectangle.Right > 120);
 
             tree.Tap(150, a1.blocks[0].AbsTop + 2);
             Assert.Same(a2, tree.SelectedNode);
             Assert.True(Highlighted(a2));
+            // Down from a2 finds nothing below in its column (a3 is in the first): it stays.
+            Thread down = new Thread(delegate() { tree.Key(Keys.Down); });
+            down.IsBackground = true;
+            down.Start();
+            Assert.True(down.Join(5000));
+            Assert.Same(a2, tree.SelectedNode);
             // A tap on a1's icon moves the highlight too.
             Assert.Equal(fenlerenViewBlockType.Image, a1.blocks[0].Type);
             tree.Tap(a1.blocks[0].ClientRectangle.X + 2, a1.blocks[0].AbsTop + 2);
@@ -129,6 +145,11 @@ namespace Agent.Tests
             Assert.Same(top, tree.SelectedNode);
             tree.Tap(50, 290);
             Assert.Null(tree.SelectedNode);
+            // Space on a top-level contact leaves nothing selected, nor highlighted.
+            tree.Tap(50, top.blocks[0].AbsTop + 2);
+            tree.Key(Keys.Space);
+            Assert.Null(tree.SelectedNode);
+            Assert.False(Highlighted(top));
         }
 
         [Fact]
@@ -160,6 +181,22 @@ namespace Agent.Tests
             tree.HideEmptyGroup = false;
             Assert.True(tree.Shows(b1));
             Assert.False(tree.Shows(a1));
+        }
+
+        [Fact]
+        public void RenamedNodeIsKeyedAgainWithoutTakingANodeThatHoldsItsDigits()
+        {
+            TapTree tree = new TapTree(new Rectangle(0, 0, 200, 300), 16);
+            tree.Images = new Bitmap(256, 256);
+            fenlerenViewTreeNode renamed = Node("b", false);
+            // Named by digits that hold the other node's IDKey, and sorted before it.
+            fenlerenViewTreeNode digits = Node("0" + renamed.IDKey, false);
+            tree.Nodes.Add(renamed);
+            tree.Nodes.Add(digits);
+            renamed.Text = "c";
+            Assert.Equal(2, tree.Nodes.Count);
+            Assert.Same(digits, tree.Nodes[0]);
+            Assert.Same(renamed, tree.Nodes[1]);
         }
 
         [Fact]
@@ -214,6 +251,18 @@ namespace Agent.Tests
                 Assert.True(view.items[3 * k + 2].IsPainted);
             }
             Assert.False(view.items[0].IsPainted);
+            // A step whose end would pass the last item moves nothing.
+            view.items.SelStep(1);
+            Assert.Same(view.items[27], view.items.SelStart);
+
+            // With nothing selected (an empty mailbox) a step does nothing; a start with no end
+            // item, stepped above the first item, stays.
+            TapView one = new TapView(new Rectangle(0, 0, 200, 60));
+            one.items.SelStep(3);
+            one.AddItem("a", 0, Color.Black, Color.White).SelectMode = 1;
+            one.AddItem("b", 0, Color.Black, Color.White);
+            one.items.SelStep(-1);
+            Assert.Same(one.items[0], one.items.SelStart);
         }
 
         [Fact]

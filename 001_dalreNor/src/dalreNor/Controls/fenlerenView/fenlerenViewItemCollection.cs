@@ -96,11 +96,12 @@ namespace dalreNor.Controls.fenlerenView
 
 		/// <summary>
 		/// Shifts the whole selected range by step items (negative moves up). Example: start 5, end
-		/// 7, step 1 marks 6 as start and 8 as end. A step that would leave the list restores the
-		/// old marks in the catch below.
+		/// 7, step 1 marks 6 as start and 8 as end. A step that would leave the list changes nothing.
 		/// </summary>
 		public void SelStep(Int32 step)
 		{
+            // Nothing selected (an empty mail list): nothing to move.
+            if (_SelStart == null) { return; }
 			Int32 startIndex = _elems.IndexOf(_SelStart);
             int mode = _SelStart.SelectMode;            
 
@@ -109,7 +110,7 @@ namespace dalreNor.Controls.fenlerenView
             if (_SelEnd != null) { endIndex = _elems.IndexOf(_SelEnd); }
             
             //Если невозможно больше двигать в этом направлении то выходим
-            if (startIndex > endIndex) { return; }
+            if ((startIndex > endIndex) || (startIndex + step < 0) || (Math.Max(endIndex, endIndex + step) >= _elems.Count)) { return; }
 			try
 			{
 				// While _lock is true, SetSelStart and SetSelEnd ignore calls, so the stored start
@@ -146,9 +147,8 @@ namespace dalreNor.Controls.fenlerenView
 			}
 			catch
 			{
-				// Reached when startIndex + step or endIndex + step falls outside the list. The
-				// old marks go back at their old indices under the lock, so the stored range stays
-				// unchanged.
+				// Reached when marking or scrolling fails part way. The old marks go back at their
+				// old indices under the lock.
 				_lock = true;
                 if (mode == 3)
                 {
@@ -316,7 +316,7 @@ namespace dalreNor.Controls.fenlerenView
                         if (nd2.Visible) break;
                     }
                     
-                    if (nd2 != null && !nd2.IsGroup && (nd2.Level >= nd.Level))
+                    if (nd2 != null && nd2.Visible && !nd2.IsGroup && (nd2.Level >= nd.Level))
                     {
                         if (nd.Level == 0)
                         {

@@ -458,6 +458,15 @@ namespace dalreNor.Controls.fenlerenView
 			}
 			base.OnKeyDown (e);
 		}
+		/// <summary>
+		/// The key-up of a held key goes elsewhere once focus leaves, so the repeat stops here.
+		/// </summary>
+		protected override void OnLostFocus(EventArgs e)
+		{
+			_KeyDownE = null;
+			if (this.repeat_timer!=null) this.repeat_timer.Enabled = false;
+			base.OnLostFocus (e);
+		}
 		
 		protected override void OnKeyUp(KeyEventArgs e)
 		{
@@ -547,6 +556,8 @@ namespace dalreNor.Controls.fenlerenView
 							direction = true;
 							break;
 						}
+						// The last child of the last group has no next node: NextVisible gives it back.
+						if (NextVisible(nd)==nd) break;
 						nd = NextVisible(nd);
 					}
 				}
@@ -559,7 +570,8 @@ namespace dalreNor.Controls.fenlerenView
 				// Space on a contact selects its parent group and collapses it. A top-level
 				// contact has no parent, so the selection becomes null.
 				fenlerenViewTreeNode basenode = _SelectedNode.parent;
-				_SelectedNode = _SelectedNode.parent;
+				// The setter clears the contact's highlight.
+				this.SelectedNode = _SelectedNode.parent;
 				this.SetCollapsedStatus(basenode);
 			}
 			// Key moves assign the field directly and raise no selection-changed event.

@@ -167,6 +167,8 @@ namespace dalreNor.Controls.fenlerenView
 			rblock.FramesTiming = sm.FramesTiming;
 			rblock.CustomSmile = sm.smiley;
 			// The handler unhooks itself at the end of the animation and clears the stored state.
+			// A running animation (RestoreAnimation) is unhooked first, so it is hooked only once.
+			if (anim_block!=null) anim_block.OnAnimationEnd-=new EventHandler(blk_OnAnimationEnd);
 			rblock.OnAnimationEnd+=new EventHandler(blk_OnAnimationEnd);
 			anim_block = rblock;
 			anim_imageindex = imageindex;

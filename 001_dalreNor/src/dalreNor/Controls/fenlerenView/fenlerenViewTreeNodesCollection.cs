@@ -156,7 +156,7 @@ namespace dalreNor.Controls.fenlerenView
             return ret_val;
         }
         /// <summary>
-        /// Returns the stored key that contains this node's IDKey. Empty when the current key is
+        /// Returns the stored key that ends with this node's IDKey. Empty when the current key is
         /// present or nothing matches.
         /// </summary>
         private string InListContain(fenlerenViewTreeNode node) 
@@ -169,7 +169,8 @@ namespace dalreNor.Controls.fenlerenView
                 IList klist = this._selems.GetKeyList();
                 foreach (string key in klist)
                 {
-                    if (key.IndexOf(idkey) != -1)
+                    // Only the end: the digits may also stand in another node's text, id or IDKey.
+                    if (key.EndsWith("_" + idkey))
                     {
                         return key;
                     }
