@@ -4,12 +4,14 @@ using System.Threading;
 using System.Windows.Forms;
 using dalreNor.Controls;
 using dalreNor.Controls.fenlerenView;
+using dalreNor.Core;
 using Xunit;
 
 namespace Agent.Tests
 {
     /// <summary>
-    /// The list/tree engine: layout into rows, scrolling, and which block a click lands on.
+    /// The list/tree engine: layout into rows, scrolling, and which block a click lands on; the
+    /// toolbar and settings tree built on it.
     /// </summary>
     public class ViewTests
     {
@@ -292,9 +294,9 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void TapOnSettingsCheckboxTogglesItsValue()
+        public void TapOnSettingsCheckboxTogglesItsValueAndOnAValueOpensItsEditorOverIt()
         {
-            TapSettings tree = new TapSettings(new Rectangle(0, 0, 200, 300), 16);
+            TapSettings tree = new TapSettings(new Rectangle(30, 0, 200, 300), 16);
             tree.Images = new Bitmap(256, 256);
             fenlerenViewTreeNode group = Node("Main", true);
             tree.Nodes.Add(group);
@@ -319,6 +321,42 @@ namespace Agent.Tests
             tree.Tap(30, data.control_block.AbsTop + 2);
             Assert.Equal("True", data.selected_value);
             Assert.Same(row, tree.SelectedNode);
+
+            // Rows from definitions as the plugins give them: the group is found again by its
+            // caption; an editor opens over the value, and the next one commits it first.
+            AppFolder.Init();
+            tree.AddSettingsNode(new string[] { "[s]mainsect|view_text|Text|50|2|one", "!|01|01|[s]mainsect|view_combo|Combo|50|3|y|x|y" });
+            Assert.Equal(2, tree.Nodes.Count);
+            fenlerenViewTreeNodesCollection rows = tree.Nodes.FindByCaption(Global.Config.GetLangValue("[s]mainsect"), true).Nodes;
+            fenlerenViewTreeSettingsData text = (fenlerenViewTreeSettingsData)rows.FindByCaption("Text", false).Tag;
+            fenlerenViewTreeSettingsData combo = (fenlerenViewTreeSettingsData)rows.FindByCaption("Combo", false).Tag;
+            tree.Tap(text.control_block.ClientRectangle.X + 2, text.control_block.AbsTop + 2);
+            Control editor = tree.Controls[tree.Controls.Count - 1];
+            Assert.Equal(text.control_block.ClientRectangle.X, editor.Left);
+            tree.Text = "two";
+            tree.Tap(combo.control_block.ClientRectangle.X + 2, combo.control_block.AbsTop + 2);
+            Assert.Equal("two", text.selected_value);
+            Assert.False(tree.Controls.Contains(editor));
+            ComboBox choices = (ComboBox)tree.Controls[tree.Controls.Count - 1];
+            Assert.Equal(new object[] { "x", "y" }, new System.Collections.ArrayList(choices.Items).ToArray());
+        }
+
+        [Fact]
+        public void ToolbarInsertShowsTheButtonUnlessHiddenBefore()
+        {
+            AppFolder.Init();
+            foreach (fenlerenToolbarType type in new fenlerenToolbarType[] { fenlerenToolbarType.Standart, fenlerenToolbarType.Custom })
+            {
+                fenlerenToolbar bar = new fenlerenToolbar(type, new Panel(), new ImageList(), new Bitmap(256, 32));
+                fenlerenToolbarButton shown = new fenlerenToolbarButton();
+                // As the mail buttons are inserted: hidden until the mail tab shows.
+                fenlerenToolbarButton hidden = new fenlerenToolbarButton();
+                hidden.Visible = false;
+                bar.Insert(0, shown);
+                bar.Insert(0, hidden);
+                Assert.True(shown.Visible, type.ToString());
+                Assert.False(hidden.Visible, type.ToString());
+            }
         }
     }
 }

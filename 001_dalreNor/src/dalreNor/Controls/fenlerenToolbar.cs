@@ -19,7 +19,8 @@ namespace dalreNor.Controls
         {
             get
             {
-                return toolbar.Visible;
+                // The setter adds or removes the control, so it is shown only while on the parent.
+                return parent.Controls.Contains(toolbar) && toolbar.Visible;
             }
             set
             {

@@ -24,17 +24,20 @@ namespace dalreNor.Controls
             }
         }
 
+        // The state until the button has an owner (Insert hands it on).
+        private bool visible = true;
         public bool Visible
         {
             get
             {
                 if (owner == null)
-                    return false;
+                    return visible;
                 else
                     return owner.Visible;
             }
             set
             {
+                visible = value;
                 if (owner != null)
                     owner.Visible = value;
             }

@@ -104,7 +104,9 @@ public class fenlerenViewTreeSettings: fenlerenViewTree {
 				Invalidate();
 				break;
 			default:
-				// A color row is edited as its text ("#RRGGBB"), like a text row.
+				// A color row is edited as its text ("#RRGGBB"), like a text row. An editor still
+				// open (no lost-focus commit on "MSP") is committed and closed first.
+				if (_current_control!=null) _current_control.StopEdit();
 				fenlerenViewTreeSettings_TextBox tb=new fenlerenViewTreeSettings_TextBox();
 				if (dt.ControlStyle==fenlerenViewControlTypes.Combobox) {
 					// A combobox row ends with the control block, so the text block is second from
@@ -158,7 +160,7 @@ public class fenlerenViewTreeSettings: fenlerenViewTree {
 		string dt2=dt;
 		string[] dtr=dt2.Split('|');
 		int BeginGroup=dtr[0]=="!"?3:0;
-		fenlerenViewTreeNode grp=Nodes.FindByCaption(dtr[BeginGroup], true);
+		fenlerenViewTreeNode grp=Nodes.FindByCaption(Global.Config.GetLangValue(dtr[BeginGroup]), true);
 		if (grp==null) {
 			grp=new fenlerenViewTreeNode();
 			grp.IsGroup=true;
@@ -254,15 +256,16 @@ class fenlerenViewTreeSettings_TextBox {
 		}
 		if (type==fenlerenViewControlTypes.Combobox) {
 			tb=new ComboBox();
-			// Combobox choices are taken from field 6 onward of the raw definition.
-			for(int i=6;i<dt.value.Length;i++) {
+			// Combobox choices are taken from field 6 onward of the raw definition, 9 with the sort
+			// prefix.
+			for(int i=dt.value[0]=="!"?9:6;i<dt.value.Length;i++) {
 				((ComboBox)tb).Items.Add(dt.value[i]);
 			}
 			((ComboBox)tb).DropDownStyle=ComboBoxStyle.DropDownList;
 			tb.LostFocus+=new EventHandler(tb_LostFocus);
 		}
 		tb.Top=parent.Top+block.AbsTop-parent.Top;
-		tb.Left=parent.Left+block.ClientRectangle.X;
+		tb.Left=block.ClientRectangle.X;
 		tb.Width=block.ClientRectangle.Width;
 		tb.Height=dt.control_block.ClientRectangle.Height;
 		tb.Text=block.Text;

@@ -96,11 +96,12 @@ namespace dalreNor.Controls.fenlerenView
 
                 if (btn.DropDownMenu != null)
                 {
-                    // Estimates the menu height as one MenuHeight per item. For example, 23 x 4
+                    // Estimates the menu height as one MenuHeight per item, and shows the menu that
+                    // far above the toolbar (the point is relative to it). For example, 23 x 4
                     // items = 92.
                     int h = SystemInformationEx.MenuHeight;
                     h *= btn.DropDownMenu.MenuItems.Count;
-                    Point p = new Point(eventdata.block.ClientRectangle.Left, _parent.Height - h - Height);
+                    Point p = new Point(eventdata.block.ClientRectangle.Left, -h);
                     btn.DropDownMenu.Show(this, p);
                 }
                 else
