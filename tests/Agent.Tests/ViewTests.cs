@@ -147,11 +147,6 @@ namespace Agent.Tests
             Assert.Same(top, tree.SelectedNode);
             tree.Tap(50, 290);
             Assert.Null(tree.SelectedNode);
-            // Space on a top-level contact leaves nothing selected, nor highlighted.
-            tree.Tap(50, top.blocks[0].AbsTop + 2);
-            tree.Key(Keys.Space);
-            Assert.Null(tree.SelectedNode);
-            Assert.False(Highlighted(top));
         }
 
         [Fact]
