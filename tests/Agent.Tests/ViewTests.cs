@@ -1,14 +1,17 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using dalreNor.Controls;
 using dalreNor.Controls.fenlerenView;
+using dalreNor.Core;
 using Xunit;
 
 namespace Agent.Tests
 {
     /// <summary>
-    /// The list/tree engine: layout into rows, scrolling, and which block a click lands on.
+    /// The list/tree engine: layout into rows, scrolling, and which block a click lands on; the
+    /// toolbar and settings tree built on it.
     /// </summary>
     public class ViewTests
     {
@@ -26,6 +29,11 @@ namespace Agent.Tests
             public void Tap(int x, int y)
             {
                 OnMouseDown(ViewTests.Tap(x, y));
+            }
+
+            public void Key(Keys key)
+            {
+                OnKeyUp(new KeyEventArgs(key));
             }
 
             /// <summary>Whether the node's blocks are among those the tree paints.</summary>
@@ -100,25 +108,35 @@ namespace Agent.Tests
             tree.Nodes.Add(group);
             fenlerenViewTreeNode a1 = Node("a1", false);
             fenlerenViewTreeNode a2 = Node("a2", false);
-            fenlerenViewTreeNode a3 = Node("a3", false);
+            fenlerenViewTreeNode a3 = Node("a3 named wider than half a row", false);
             group.Add(a1);
             group.Add(a2);
             group.Add(a3);
+            fenlerenViewTreeNode a4 = Node("a4", false);
+            group.Add(a4);
+            a4.Visible = false;
             tree.LockRefresh = false;
             tree.ForceRefreshItems();
 
             // Rows in display order: the top-level contact (followed by a group, so alone), the
-            // group, a1|a2 side by side, a3.
+            // group, a1|a2 side by side, a3 (followed only by the hidden a4, so alone, full width).
             Assert.NotEqual(0, top.blocks.Count);
             Assert.True(top.blocks[0].AbsTop < group.blocks[0].AbsTop);
             Assert.True(group.blocks[0].AbsTop < a1.blocks[0].AbsTop);
             Assert.Equal(a1.blocks[0].AbsTop, a2.blocks[0].AbsTop);
             Assert.True(a2.blocks[0].ClientRectangle.Left >= 100);
             Assert.True(a3.blocks[0].AbsTop > a1.blocks[0].AbsTop);
+            Assert.True(a3.blocks[a3.blocks.Count - 1].ClientRectangle.Right > 120);
 
             tree.Tap(150, a1.blocks[0].AbsTop + 2);
             Assert.Same(a2, tree.SelectedNode);
             Assert.True(Highlighted(a2));
+            // Down from a2 finds nothing below in its column (a3 is in the first): it stays.
+            Thread down = new Thread(delegate() { tree.Key(Keys.Down); });
+            down.IsBackground = true;
+            down.Start();
+            Assert.True(down.Join(5000));
+            Assert.Same(a2, tree.SelectedNode);
             // A tap on a1's icon moves the highlight too.
             Assert.Equal(fenlerenViewBlockType.Image, a1.blocks[0].Type);
             tree.Tap(a1.blocks[0].ClientRectangle.X + 2, a1.blocks[0].AbsTop + 2);
@@ -160,6 +178,22 @@ namespace Agent.Tests
             tree.HideEmptyGroup = false;
             Assert.True(tree.Shows(b1));
             Assert.False(tree.Shows(a1));
+        }
+
+        [Fact]
+        public void RenamedNodeIsKeyedAgainWithoutTakingANodeThatHoldsItsDigits()
+        {
+            TapTree tree = new TapTree(new Rectangle(0, 0, 200, 300), 16);
+            tree.Images = new Bitmap(256, 256);
+            fenlerenViewTreeNode renamed = Node("b", false);
+            // Named by digits that hold the other node's IDKey, and sorted before it.
+            fenlerenViewTreeNode digits = Node("0" + renamed.IDKey, false);
+            tree.Nodes.Add(renamed);
+            tree.Nodes.Add(digits);
+            renamed.Text = "c";
+            Assert.Equal(2, tree.Nodes.Count);
+            Assert.Same(digits, tree.Nodes[0]);
+            Assert.Same(renamed, tree.Nodes[1]);
         }
 
         [Fact]
@@ -214,6 +248,18 @@ namespace Agent.Tests
                 Assert.True(view.items[3 * k + 2].IsPainted);
             }
             Assert.False(view.items[0].IsPainted);
+            // A step whose end would pass the last item moves nothing.
+            view.items.SelStep(1);
+            Assert.Same(view.items[27], view.items.SelStart);
+
+            // With nothing selected (an empty mailbox) a step does nothing; a start with no end
+            // item, stepped above the first item, stays.
+            TapView one = new TapView(new Rectangle(0, 0, 200, 60));
+            one.items.SelStep(3);
+            one.AddItem("a", 0, Color.Black, Color.White).SelectMode = 1;
+            one.AddItem("b", 0, Color.Black, Color.White);
+            one.items.SelStep(-1);
+            Assert.Same(one.items[0], one.items.SelStart);
         }
 
         [Fact]
@@ -243,9 +289,9 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void TapOnSettingsCheckboxTogglesItsValue()
+        public void TapOnSettingsCheckboxTogglesItsValueAndOnAValueOpensItsEditorOverIt()
         {
-            TapSettings tree = new TapSettings(new Rectangle(0, 0, 200, 300), 16);
+            TapSettings tree = new TapSettings(new Rectangle(30, 0, 200, 300), 16);
             tree.Images = new Bitmap(256, 256);
             fenlerenViewTreeNode group = Node("Main", true);
             tree.Nodes.Add(group);
@@ -270,6 +316,42 @@ namespace Agent.Tests
             tree.Tap(30, data.control_block.AbsTop + 2);
             Assert.Equal("True", data.selected_value);
             Assert.Same(row, tree.SelectedNode);
+
+            // Rows from definitions as the plugins give them: the group is found again by its
+            // caption; an editor opens over the value, and the next one commits it first.
+            AppFolder.Init();
+            tree.AddSettingsNode(new string[] { "[s]mainsect|view_text|Text|50|2|one", "!|01|01|[s]mainsect|view_combo|Combo|50|3|y|x|y" });
+            Assert.Equal(2, tree.Nodes.Count);
+            fenlerenViewTreeNodesCollection rows = tree.Nodes.FindByCaption(Global.Config.GetLangValue("[s]mainsect"), true).Nodes;
+            fenlerenViewTreeSettingsData text = (fenlerenViewTreeSettingsData)rows.FindByCaption("Text", false).Tag;
+            fenlerenViewTreeSettingsData combo = (fenlerenViewTreeSettingsData)rows.FindByCaption("Combo", false).Tag;
+            tree.Tap(text.control_block.ClientRectangle.X + 2, text.control_block.AbsTop + 2);
+            Control editor = tree.Controls[tree.Controls.Count - 1];
+            Assert.Equal(text.control_block.ClientRectangle.X, editor.Left);
+            tree.Text = "two";
+            tree.Tap(combo.control_block.ClientRectangle.X + 2, combo.control_block.AbsTop + 2);
+            Assert.Equal("two", text.selected_value);
+            Assert.False(tree.Controls.Contains(editor));
+            ComboBox choices = (ComboBox)tree.Controls[tree.Controls.Count - 1];
+            Assert.Equal(new object[] { "x", "y" }, new System.Collections.ArrayList(choices.Items).ToArray());
+        }
+
+        [Fact]
+        public void ToolbarInsertShowsTheButtonUnlessHiddenBefore()
+        {
+            AppFolder.Init();
+            foreach (fenlerenToolbarType type in new fenlerenToolbarType[] { fenlerenToolbarType.Standart, fenlerenToolbarType.Custom })
+            {
+                fenlerenToolbar bar = new fenlerenToolbar(type, new Panel(), new ImageList(), new Bitmap(256, 32));
+                fenlerenToolbarButton shown = new fenlerenToolbarButton();
+                // As the mail buttons are inserted: hidden until the mail tab shows.
+                fenlerenToolbarButton hidden = new fenlerenToolbarButton();
+                hidden.Visible = false;
+                bar.Insert(0, shown);
+                bar.Insert(0, hidden);
+                Assert.True(shown.Visible, type.ToString());
+                Assert.False(hidden.Visible, type.ToString());
+            }
         }
     }
 }
