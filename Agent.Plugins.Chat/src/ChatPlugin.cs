@@ -35,7 +35,7 @@ namespace Agent.Plugins.Chat
         private Hashtable preset_values;
         private ComboBox cbx_preset;
 
-        System.Drawing.Imaging.ImageAttributes smileys_attr = new System.Drawing.Imaging.ImageAttributes();
+        ImageAttributes smileys_attr = new ImageAttributes();
 
         public void Start()
         {
@@ -118,7 +118,7 @@ namespace Agent.Plugins.Chat
             // context menu.
             try
             {
-                (((owner["interface"] as ContactIFace).stb) as Control).ContextMenu = TextContextMenu.Menu;
+                (owner["interface"] as ContactIFace).stb.ContextMenu = TextContextMenu.Menu;
             }
             catch (Exception)
             {
