@@ -147,15 +147,15 @@ namespace Agent.Plugins.Chat
 
                 if (optSmilesAnimated)
                 {
-                    dalreNor.Core.fenlerenAnimatedSmile list = dalreNor.Core.Global.Config.animated_smileys[n];
+                    fenlerenAnimatedSmile smile = Global.Config.animated_smileys[n];
 
                     // Animated smileys use their own frame size, while static ones are drawn as
                     // h-by-h squares cut from one strip whose height is h.
-                    data.AddCorr(str, n, list.Width, list.Height);
+                    data.AddCorr(str, n, smile.Width, smile.Height);
                     // Every frame timing is scaled by 100 before it is added, so a timing of 5
                     // becomes a period of 500.
-                    foreach (int tt in list.FramesTiming)
-                        data.AddPeriod(tt * 100);
+                    foreach (int timing in smile.FramesTiming)
+                        data.AddPeriod(timing * 100);
                 }
                 else
                     data.AddCorr(str, n, h, h);
@@ -221,9 +221,9 @@ namespace Agent.Plugins.Chat
 
             // The top-left pixel of the bitmap is the transparency key. Passing the same colour as
             // both low and high bound makes exactly that colour transparent.
-            Color rgb_ky = bm.GetPixel(0, 0);
+            Color key_color = bm.GetPixel(0, 0);
 
-            smileys_attr.SetColorKey(rgb_ky, rgb_ky);
+            smileys_attr.SetColorKey(key_color, key_color);
 
             // The source rectangle picks a cell from a horizontal strip: the frame for animated
             // smileys, the smiley index for static ones. For example, cell 4 at width 16 starts at
