@@ -317,13 +317,13 @@ namespace Agent.Plugins.Chat
             {
                 ContactItem item = Global.Contacts.Items[guid] as ContactItem;
 
-                ContactIFace ccfg = (ContactIFace)item["interface"];
+                ContactIFace iface = (ContactIFace)item["interface"];
                 // The exact type is required, so subclasses of NewChatDialog and other message
                 // logs are skipped.
-                if (ccfg != null && ccfg.dialog != null && ccfg.dialog.messagelog != null &&
-                        ccfg.dialog.messagelog.GetType() == typeof(NewChatDialog))
+                if (iface != null && iface.dialog != null && iface.dialog.messagelog != null &&
+                        iface.dialog.messagelog.GetType() == typeof(NewChatDialog))
                 {
-                    NewChatDialog dialog = ccfg.dialog.messagelog as NewChatDialog;
+                    NewChatDialog dialog = iface.dialog.messagelog as NewChatDialog;
 
                     if (dialog != null)
                         func(dialog);
