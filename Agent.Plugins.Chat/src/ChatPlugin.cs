@@ -342,28 +342,21 @@ namespace Agent.Plugins.Chat
 				{
 					elem_name = Global.Config.GetLangValue("[plug.newchat]"+caption);
 
-                    int tmp_int;
-                    bool tmp_bool;
-                    Color tmp_clr;
-
 					switch (type)
 					{
 						case OptType.Sector:
 							opt_tree.addHeader(elem_name);
 							break;
                         case OptType.Integer:
-							tmp_int = Global.Config.ReadIntValue(name, 0);
-							opt_tree.addInt(name, elem_name, tmp_int);							
+							opt_tree.addInt(name, elem_name, Global.Config.ReadIntValue(name, 0));
 							break;
 						case OptType.Boolean:
-							tmp_bool = Global.Config.ReadBoolValue(name, false);
-							opt_tree.addBool(name, elem_name, tmp_bool);							
+							opt_tree.addBool(name, elem_name, Global.Config.ReadBoolValue(name, false));
 							break;
                         case OptType.Color:
 							// White is shown for a missing colour. Defaults normally exist because
 							// SetDefaultConfigValues has already run.
-							tmp_clr = Global.Config.ReadColorValue(name, Color.White);
-							opt_tree.addColor(name, elem_name, tmp_clr);							
+							opt_tree.addColor(name, elem_name, Global.Config.ReadColorValue(name, Color.White));
 							break;
 					}
 					break;
