@@ -426,7 +426,7 @@ namespace Agent.Plugins.Chat
             // The margin is one third of a text line's height plus one. A line height of 14.5
             // gives (int)15.5 / 3 = 5.
             Graphics g = tab_control.CreateGraphics();
-            int mv = (int)(g.MeasureString("#", tab_control.Font).Height+1)/3;
+            int margin = (int)(g.MeasureString("#", tab_control.Font).Height+1)/3;
             g.Dispose();
             
             fenlerenTabItem tab_item = tab_control.AddItem(Global.Config.GetLangValue("[plug.newchat]config"), Color.LightGray);
@@ -441,8 +441,8 @@ namespace Agent.Plugins.Chat
             g = tab_item.CreateGraphics();
             lbl.Width = (int)(g.MeasureString(lbl.Text, lbl.Font).Width) + 4;
             g.Dispose();
-            lbl.Top = mv;
-            lbl.Left = mv;
+            lbl.Top = margin;
+            lbl.Left = margin;
 
             cbx_preset = new ComboBox();
 
@@ -455,9 +455,9 @@ namespace Agent.Plugins.Chat
 
             // The combo box starts right after the label and fills the width that is left, minus a
             // margin.
-            cbx_preset.Left = lbl.Width + mv;
-            cbx_preset.Top = mv;
-            cbx_preset.Width = tab_item.tabsheet.ClientRectangle.Width - cbx_preset.Left - 2 * mv;
+            cbx_preset.Left = lbl.Width + margin;
+            cbx_preset.Top = margin;
+            cbx_preset.Width = tab_item.tabsheet.ClientRectangle.Width - cbx_preset.Left - 2 * margin;
             cbx_preset.TabStop = false;
             
             // The label takes the combo box's height so the two line up.
@@ -466,7 +466,7 @@ namespace Agent.Plugins.Chat
             opt_tree.Left = 0;
             // The tree sits below the combo box with a double margin. TabItemResized then
             // stretches it down to the bottom.
-            opt_tree.Top = cbx_preset.Height + 2 * mv;
+            opt_tree.Top = cbx_preset.Height + 2 * margin;
             opt_tree.Width = tab_item.tabsheet.ClientRectangle.Width;
 
             tab_item.tabsheet.Controls.Add(cbx_preset);
