@@ -287,11 +287,11 @@ namespace Agent.Plugins.Chat
             // ProcessOptions(Reading) has written the page's values to the config. A missing font
             // size reads back as the old size and counts as unchanged.
             bool change_settings = last_use_smiles != Global.Config.ReadBoolValue("newchat_use_smiles", true) ||
-                !(last_font_size == Global.Config.ReadIntValue("newchat_font_size", last_font_size));
+                last_font_size != Global.Config.ReadIntValue("newchat_font_size", last_font_size);
 
             // ReadOption has just re-read optSmilesAnimated, so a change is detected against the
             // value saved when the page opened.
-            bool change_smiles = !(last_anim_smiles == optSmilesAnimated);
+            bool change_smiles = last_anim_smiles != optSmilesAnimated;
 
             // Smileys are rebuilt before ApplyOptions, so the dialogs reformat with the new set
             // already in place.
