@@ -717,12 +717,12 @@ namespace Agent.Plugins.Chat
             preset_values["newchat_text_color2"] = Utils.ColorToString(Color.Black);
             preset_values["newchat_sel_color2"] = Utils.ColorToString(Color.FromArgb(-2500352));
 
-            preset_values["newchat_inc_time_color2"] = Utils.ColorToString(Color.FromArgb(-8355840));
+            preset_values["newchat_inc_time_color2"] = Utils.ColorToString(Color.Olive);
             preset_values["newchat_inc_text_color2"] = Utils.ColorToString(Color.Black);
             preset_values["newchat_inc_back_color2"] = Utils.ColorToString(Color.FromArgb(-1118034));
             preset_values["newchat_inc_hback_color2"] = Utils.ColorToString(Color.FromArgb(-527141));
 
-            preset_values["newchat_out_time_color2"] = Utils.ColorToString(Color.FromArgb(-8355840));
+            preset_values["newchat_out_time_color2"] = Utils.ColorToString(Color.Olive);
             preset_values["newchat_out_text_color2"] = Utils.ColorToString(Color.Black);
             preset_values["newchat_out_back_color2"] = Utils.ColorToString(Color.FromArgb(-1315438));
             preset_values["newchat_out_hback_color2"] = Utils.ColorToString(Color.FromArgb(-329510));
