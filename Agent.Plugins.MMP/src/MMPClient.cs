@@ -573,7 +573,7 @@ namespace Agent.Plugins.MMP
 
             string[] lines = offmsg.Split('\n');
             string from = string.Empty;
-            string msg_string_base64 = string.Empty, b64_boundary = string.Empty, msg_string = string.Empty;
+            string msg_flags_hex = string.Empty, b64_boundary = string.Empty, msg_string = string.Empty;
             string msg_date = string.Empty;
             bool active = false;
 
@@ -589,7 +589,7 @@ namespace Agent.Plugins.MMP
                 }
                 if (line.IndexOf("X-MRIM-Flags: ") == 0)
                 {
-                    msg_string_base64 = line.Substring(14);
+                    msg_flags_hex = line.Substring(14);
                     continue;
                 }
                 if (line.IndexOf("Date: ") == 0) {
@@ -618,7 +618,7 @@ namespace Agent.Plugins.MMP
                     continue;
                 }
             }
-            bool is_auth = "89ABCDEF".IndexOf(msg_string_base64.Substring(7)) != -1;
+            bool is_auth = "89ABCDEF".IndexOf(msg_flags_hex.Substring(7)) != -1;
 
             decoded = "";
             byte[] bytes = null;
@@ -809,7 +809,7 @@ namespace Agent.Plugins.MMP
         
         public void SendMessage(string email, string msg)
         {
-            MMPClientPacketBuilder msg1 = null;
+            MMPClientPacketBuilder packet = null;
             if ( (msg.ToLower().StartsWith("sms:") | msg.ToLower().StartsWith("смс:")))
             {
                 int delimetr = msg.IndexOf(" ");
@@ -820,7 +820,7 @@ namespace Agent.Plugins.MMP
                 int sim_uin_length =
                     dalreNor.Core.Global.Config.ReadConfigValue("mmp_uin", "").Length + 2;
                 //Calculate message length
-                int msg_size_full = 0, msg_size_truncate = 0;
+                int first_wide_char = 0, msg_size_truncate = 0;
 
                 if (msg.Length + sim_uin_length - delimetr - 1 > 160)
                     msg = msg.Substring(0, delimetr + 1 + 160 - sim_uin_length);
@@ -829,13 +829,13 @@ namespace Agent.Plugins.MMP
                 for (int i = delimetr + 1; i < msg.Length; i++)
                     if ((int)msg[i] > 255)
                     {
-                        msg_size_full = i;
+                        first_wide_char = i;
                         break;
                     }
-                if (msg_size_full > 0)
+                if (first_wide_char > 0)
                 {
-                    if (sim_uin_length + msg_size_full - delimetr - 1 > 70)
-                        msg_size_truncate = msg_size_full;
+                    if (sim_uin_length + first_wide_char - delimetr - 1 > 70)
+                        msg_size_truncate = first_wide_char;
                     else
                         if (sim_uin_length + msg.Length - delimetr - 1 > 70)
                             msg_size_truncate = 70 - sim_uin_length + delimetr + 1;
@@ -859,23 +859,23 @@ namespace Agent.Plugins.MMP
                     if (truncate_result == DialogResult.No)
                         return;
                 }
-                msg1 = new MMPClientPacketBuilder(MRIM_CS_SMS, sequence);
-                msg1.AddUL(0);
-                msg1.AddLPS(msg.Substring(4, delimetr - 4));
-                msg1.AddLPS(message);
+                packet = new MMPClientPacketBuilder(MRIM_CS_SMS, sequence);
+                packet.AddUL(0);
+                packet.AddLPS(msg.Substring(4, delimetr - 4));
+                packet.AddLPS(message);
             }
             else
             {
                 if (email == "telderia")
                     return;
-                msg1 = new MMPClientPacketBuilder(MRIM_CS_MESSAGE, sequence);
-                msg1.AddUL(0);
-                msg1.AddLPS(email);
-                msg1.AddLPS(msg);
-                msg1.AddLPS(" ");
+                packet = new MMPClientPacketBuilder(MRIM_CS_MESSAGE, sequence);
+                packet.AddUL(0);
+                packet.AddLPS(email);
+                packet.AddLPS(msg);
+                packet.AddLPS(" ");
             }
-            if ( msg1!=null)
-                srvsend.SendPacket(msg1);
+            if ( packet!=null)
+                srvsend.SendPacket(packet);
         }
 
         public void AddContactToList(dalreNor.Core.ContactItem ci)
@@ -891,10 +891,10 @@ namespace Agent.Plugins.MMP
             srvsend.SendPacket(pbld);
         }
 
-        public void SrvDisconnect(bool reason)
+        public void SrvDisconnect(bool normal)
         {
             // Offline also ends the guard of an attempt under way, so the next Online connects.
-            if (reason)
+            if (normal)
                 _connecting = false;
             if (!_connected) return;
             try
@@ -909,7 +909,7 @@ namespace Agent.Plugins.MMP
             catch
             {
             }
-            if (!reason && AutoReconnect)
+            if (!normal && AutoReconnect)
                 Connect();
         }
 
