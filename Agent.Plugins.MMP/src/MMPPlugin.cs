@@ -335,9 +335,9 @@ namespace Agent.Plugins.MMP
             mc.RequestAuth(ci.ID, reason);
         }
 
-        public void SendAuthReply(ContactItem ci, string reason, bool val)
+        public void SendAuthReply(ContactItem ci, string reason, bool accept)
         {
-            if (ci.options["Proto"] == GetProtocolID()) mc.SendAuthMessage(ci.ID, val, reason);
+            if (ci.options["Proto"] == GetProtocolID()) mc.SendAuthMessage(ci.ID, accept, reason);
         }
 
         public String GetProtocolID()
@@ -360,9 +360,9 @@ namespace Agent.Plugins.MMP
         {
             string sect;
 
-            fenlerenViewTreeSettings_Section sect1 = new fenlerenViewTreeSettings_Section();
-            sect1.name = mGlobal.Config.GetLangValue("[plug.mmp]config_section");
-            sect = sect1.name;
+            fenlerenViewTreeSettings_Section section = new fenlerenViewTreeSettings_Section();
+            section.name = mGlobal.Config.GetLangValue("[plug.mmp]config_section");
+            sect = section.name;
 
             string[] items = 
                 {
@@ -376,18 +376,18 @@ namespace Agent.Plugins.MMP
                 mGlobal.Config.ConstructCItem("01","01",sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenViewControlTypes.Textbox,mc._username),
 				};
 
-            sect1.value = items;
+            section.value = items;
 
-            return sect1;
+            return section;
         }
 
         public fenlerenViewTreeSettings_Section MinimalConfig()
         {
             string sect;
 
-            fenlerenViewTreeSettings_Section sect1 = new fenlerenViewTreeSettings_Section();
-            sect1.name = mGlobal.Config.GetLangValue("MMP");
-            sect = sect1.name;
+            fenlerenViewTreeSettings_Section section = new fenlerenViewTreeSettings_Section();
+            section.name = mGlobal.Config.GetLangValue("MMP");
+            sect = section.name;
 
             string[] items = 
 				{
@@ -395,9 +395,9 @@ namespace Agent.Plugins.MMP
                 mGlobal.Config.ConstructCItem(sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenViewControlTypes.Textbox,mc._username),
 				};
 
-            sect1.value = items;
+            section.value = items;
 
-            return sect1;
+            return section;
         }
 
         public void ReadConfig()
@@ -1177,20 +1177,20 @@ namespace Agent.Plugins.MMP
             cbpage.Text = (page_id + 1).ToString();
         }
 
-        private fenlerenViewItem AddMessage(string text, Color ForeColor, Color BackColor, object Tag, int Template)
+        private fenlerenViewItem AddMessage(string text, Color BackColor, Color ForeColor, object Tag, int Template)
         {
             object ctl_v = mail_controls["list"];
             fenlerenView v = (fenlerenView)ctl_v;
-            return AddMessage(v, text, ForeColor, BackColor, Tag, Template);
+            return AddMessage(v, text, BackColor, ForeColor, Tag, Template);
         }
 
-        private fenlerenViewItem AddMessage(fenlerenView view, string text, Color ForeColor, Color BackColor, object Tag, int Template)
+        private fenlerenViewItem AddMessage(fenlerenView view, string text, Color BackColor, Color ForeColor, object Tag, int Template)
         {
             // The scroll bar values read here are not used further in this method.
             int PrevScrollBarV = view.ScrollBar.Value;
             int PrevScrollBarM = view.ScrollBar.Maximum;
 
-            fenlerenViewItem item = view.AddItem(text, Template, BackColor, ForeColor);
+            fenlerenViewItem item = view.AddItem(text, Template, ForeColor, BackColor);
             item.Tag = Tag;
 
             return item;
