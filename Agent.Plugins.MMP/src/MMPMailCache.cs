@@ -29,7 +29,7 @@ namespace Agent.Plugins.MMP
 
 		public MMPMailHeader this[string id]
 		{
-			get { return LoadFormCache(id); }
+			get { return LoadHeaderFromCache(id); }
 			set { SaveToCache(id, value); }
 		}
 		/// <summary>
@@ -55,7 +55,7 @@ namespace Agent.Plugins.MMP
 		/// <summary>
 		/// Загружает заголовок письма из кэша
 		/// </summary>
-		private MMPMailHeader LoadFormCache(String id)
+		private MMPMailHeader LoadHeaderFromCache(String id)
 		{
 			string file = cache_folder + id;
 			if (File.Exists(file))

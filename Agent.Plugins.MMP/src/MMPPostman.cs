@@ -389,7 +389,7 @@ namespace Agent.Plugins.MMP
             {
                 string mListString = (string)mList;
 
-                List<string> rows = ParseResponse2(mListString);
+                List<string> rows = ParseRows(mListString);
 
                 if (rows.Count > 0)
                 {
@@ -664,7 +664,7 @@ namespace Agent.Plugins.MMP
             {
                 string fListString = (string)fList;
 
-                List<string> folders_rows = ParseResponse2(fListString);
+                List<string> folders_rows = ParseRows(fListString);
 
                 folders = new List<fenlerenPostmanFolder>();
                 foreach (string folder_row in folders_rows)
@@ -682,7 +682,7 @@ namespace Agent.Plugins.MMP
 
         public Hashtable ParseResponse(string response)
         {
-            Hashtable _parsed_emsg = new Hashtable();
+            Hashtable _parsed = new Hashtable();
 
             // search open braket
             int pos = response.IndexOf('{');
@@ -709,7 +709,7 @@ namespace Agent.Plugins.MMP
                         {
                             if (r[i] != ':')
                             {
-                                return _parsed_emsg;
+                                return _parsed;
                             }
                             i++;    // skip : sign
 
@@ -766,17 +766,17 @@ namespace Agent.Plugins.MMP
                                 string _val = r.Substring(i, pos - i);
                                 i = pos + 1;
 
-                                _parsed_emsg.Add(_key, _val);
+                                _parsed.Add(_key, _val);
                             }
                             else
                             {
-                                return _parsed_emsg;
+                                return _parsed;
                             }
                         }
                     }
                     else
                     {
-                        return _parsed_emsg;
+                        return _parsed;
                     }
                 }
                 else
@@ -786,7 +786,7 @@ namespace Agent.Plugins.MMP
                 }
             }
 
-            return _parsed_emsg;
+            return _parsed;
         }
 
         private int FindDelimeters(char o_del, char c_del, int StartPos, string text)
@@ -816,7 +816,7 @@ namespace Agent.Plugins.MMP
             return -1;
         }
 
-        private List<string> ParseResponse2(string response)
+        private List<string> ParseRows(string response)
         {
             List<string> msgrows = new List<string>();
 
@@ -858,34 +858,34 @@ namespace Agent.Plugins.MMP
 
         public fenlerenPostmanFolder(Hashtable data)
         {
-            object mid = data["Messages"];
-            if (mid != null)
+            object value = data["Messages"];
+            if (value != null)
             {
-                Messages = int.Parse((string)mid);
+                Messages = int.Parse((string)value);
             }
 
-            mid = data["Size"];
-            if (mid != null)
+            value = data["Size"];
+            if (value != null)
             {
-                Size = int.Parse((string)mid);
+                Size = int.Parse((string)value);
             }
 
-            mid = data["ID"];
-            if (mid != null)
+            value = data["ID"];
+            if (value != null)
             {
-                ID = int.Parse((string)mid);
+                ID = int.Parse((string)value);
             }
 
-            mid = data["Unread"];
-            if (mid != null)
+            value = data["Unread"];
+            if (value != null)
             {
-                Unread = int.Parse((string)mid);
+                Unread = int.Parse((string)value);
             }
 
-            mid = data["Name"];
-            if (mid != null)
+            value = data["Name"];
+            if (value != null)
             {
-                Name = (string)mid;
+                Name = (string)value;
             }
         }
     }
