@@ -431,7 +431,7 @@ namespace Agent.Plugins.MMP
                     addedcontacts = true;
                 }
 
-                MMPClientContactGroup grp = (MMPClientContactGroup)groups[((ulong)(fields2[1]))];
+                MMPClientContactGroup grp = (MMPClientContactGroup)groups[fields2[1]];
                 if (grp != null)
                 {
                     ci.options["GroupName"] = grp.name;
@@ -827,7 +827,7 @@ namespace Agent.Plugins.MMP
                 //Calculate message length
 
                 for (int i = delimetr + 1; i < msg.Length; i++)
-                    if ((int)msg[i] > 255)
+                    if (msg[i] > 255)
                     {
                         first_wide_char = i;
                         break;

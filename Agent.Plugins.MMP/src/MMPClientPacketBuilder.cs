@@ -47,7 +47,7 @@ namespace Agent.Plugins.MMP
 		public void AddUL(UInt64 data)
 		{
 			Write_ULONG(data);
-			packet.dlen += (UInt64)4;			
+			packet.dlen += 4;			
 		}
 		// Служебное - запись в буфер слова
 		private void Write_USHORT(UInt16 Value)

@@ -183,12 +183,12 @@ namespace Agent.Plugins.MMP
 		// Read_USHORT - читает слово
 		public UInt16 Read_USHORT(byte[] buf, Int32 offset)
 		{
-			return (UInt16)(buf[offset] + (Int32)buf[offset + 1] * 256);
+			return (UInt16)(buf[offset] + buf[offset + 1] * 256);
 		}
 		// Read_USHORT_Revert - читает слово с реверсом )
 		public UInt16 Read_USHORT_Revert(byte[] buf, Int32 offset)
 		{
-			return (UInt16)(buf[offset + 1] + (Int32)buf[offset] * 256);
+			return (UInt16)(buf[offset + 1] + buf[offset] * 256);
 		}
 	}
 }

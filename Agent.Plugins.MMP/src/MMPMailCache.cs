@@ -128,7 +128,7 @@ namespace Agent.Plugins.MMP
 					b = new byte[s.Length];
 					s.Read(b, 0, (Int32)s.Length);
 					s.Close();
-					d = System.Text.Encoding.Unicode.GetString(b, 0, (Int32)b.Length);
+					d = System.Text.Encoding.Unicode.GetString(b, 0, b.Length);
 				}
 				catch { d = String.Empty; }
 				return d;

@@ -683,7 +683,7 @@ namespace Agent.Plugins.MMP
             if (eventdata.block == null) return;
             fenlerenView v = (fenlerenView)sender;
             fenlerenViewItem item = v.items[eventdata.block.ItemNo];
-            fenlerenViewItemCollection items = (fenlerenViewItemCollection)v.items;
+            fenlerenViewItemCollection items = v.items;
             if (item.MessageNo == -1) return;
             // Every message takes three consecutive view items (date, sender, subject) with
             // MessageNo 0, 1 and 2. Subtracting MessageNo gives the index of the message's first
@@ -707,17 +707,17 @@ namespace Agent.Plugins.MMP
             fenlerenView v = (fenlerenView)sender;
             if (e.KeyCode == Keys.Up)
             {
-                (v.items as fenlerenViewItemCollection).SelStep(-3);
+                v.items.SelStep(-3);
                 v.Invalidate();
             }
             if (e.KeyCode == Keys.Down)
             {
-                (v.items as fenlerenViewItemCollection).SelStep(3);
+                v.items.SelStep(3);
                 v.Invalidate();
             }
-            if ((e.KeyCode == Keys.Return) & (((v.items as fenlerenViewItemCollection).SelStart) != null))
+            if ((e.KeyCode == Keys.Return) & (v.items.SelStart != null))
             {
-                fenlerenViewItem item = (v.items as fenlerenViewItemCollection).SelStart;
+                fenlerenViewItem item = v.items.SelStart;
                 Hashtable message = (Hashtable)item.Tag;
                 this.CreateMessageInterface(message);
             }

@@ -463,7 +463,7 @@ namespace Agent.Plugins.MMP
             string _cache_string = _cache.LoadFromCache(filename);
             if (_cache_string == string.Empty)
             {
-                string url = string.Format(message_req, (string)msg_data["MessageId"], cli_ver);
+                string url = string.Format(message_req, msg_data["MessageId"], cli_ver);
                 _cache_string = SendRequest(url, maxtime);
                 if (_cache_string == null)
                 {
@@ -527,7 +527,7 @@ namespace Agent.Plugins.MMP
             }
 
             {
-                string url = string.Format(message_move, (string)msg["MessageId"], trash_id.ToString(), cli_ver);
+                string url = string.Format(message_move, msg["MessageId"], trash_id.ToString(), cli_ver);
                 SendRequest(url, maxtime);
             }
         }
