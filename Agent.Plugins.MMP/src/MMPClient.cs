@@ -573,7 +573,7 @@ namespace Agent.Plugins.MMP
 
             string[] lines = offmsg.Split('\n');
             string from = string.Empty;
-            string msg_flags_hex = string.Empty, b64_boundary = string.Empty, msg_string = string.Empty;
+            string msg_flags_hex = string.Empty, b64_boundary = string.Empty;
             string msg_date = string.Empty;
             bool active = false;
 
@@ -630,9 +630,8 @@ namespace Agent.Plugins.MMP
             catch { 
                 decoded = offmsg;
             }
-            msg_string = decoded;
 
-                string[] attach_splitter = msg_string.Split('\0');
+                string[] attach_splitter = decoded.Split('\0');
                 dalreNor.Core.ContactItem ci =
                     dalreNor.Core.Global.Contacts.Find(from, owner);
                 if (ci == null)

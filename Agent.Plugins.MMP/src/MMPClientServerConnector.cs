@@ -29,8 +29,7 @@ namespace Agent.Plugins.MMP
 			try
 			{
 				String[] rs;
-				String sRealAddr = RealAddr;
-				rs = sRealAddr.Split(':');
+				rs = RealAddr.Split(':');
 				IPAddress ip = IPAddress.Parse(rs[0]);
 				IPEndPoint ipEndPoint = new IPEndPoint(ip, Convert.ToInt32(rs[1]));
 				Socket sConnection = new Socket(ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);

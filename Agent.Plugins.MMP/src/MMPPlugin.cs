@@ -726,7 +726,6 @@ namespace Agent.Plugins.MMP
         private void btn_prevpage_Click(object sender, EventArgs e)
         {
             ComboBox cbpage = (ComboBox)mail_controls["pages"];
-            fenlerenPostmanFolder folder = (fenlerenPostmanFolder)cbpage.Tag;
             // The page box holds 1-based numbers. Setting its text fires
             // cb_pages_SelectedValueChanged, which does the actual load.
             int page_id = int.Parse(cbpage.Text);
@@ -1042,7 +1041,6 @@ namespace Agent.Plugins.MMP
             fenlerenView v = (fenlerenView)mail_controls["list"];
             v.items.Clear();
             v.ForceRefreshItems();
-            List<string> new_rnd_list = new List<string>();
             int p = cbmailbox.Text.IndexOf('(');
             string foldr = cbmailbox.Text;
             if (p != -1)
@@ -1179,8 +1177,7 @@ namespace Agent.Plugins.MMP
 
         private fenlerenViewItem AddMessage(string text, Color BackColor, Color ForeColor, object Tag, int Template)
         {
-            object ctl_v = mail_controls["list"];
-            fenlerenView v = (fenlerenView)ctl_v;
+            fenlerenView v = (fenlerenView)mail_controls["list"];
             return AddMessage(v, text, BackColor, ForeColor, Tag, Template);
         }
 

@@ -93,16 +93,12 @@ namespace Agent.Plugins.MMP
 
             string url = srv_addr + auth_req;
 
-            string response = string.Empty;
-
             url = String.Format(url, HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password), cli_ver);
             WebRequest request = WebRequest.Create(url);
 
             try
             {
                 HttpWebResponse readresponse = request.GetResponse() as HttpWebResponse;
-
-                response = string.Empty;
 
                 if (readresponse.StatusCode == HttpStatusCode.OK)
                 {
@@ -406,8 +402,7 @@ namespace Agent.Plugins.MMP
             string _cache_string = _cache.LoadFromCache(key);
             if (_cache_string == string.Empty)
             {
-                string messages_headers_req = messages_req;
-                string url = string.Format(messages_headers_req, folder.ID, maxout, _rList, cli_ver);
+                string url = string.Format(messages_req, folder.ID, maxout, _rList, cli_ver);
                 _cache_string = SendRequest(url, maxtime);
 
                 if (_cache_string == null)
@@ -438,8 +433,7 @@ namespace Agent.Plugins.MMP
 
             if (_cache_string == string.Empty)
             {
-                string messages_headers_req = messages_req;
-                string url = string.Format(messages_headers_req, folder.ID, maxout, folder.rList, cli_ver);
+                string url = string.Format(messages_req, folder.ID, maxout, folder.rList, cli_ver);
                 _cache_string = SendRequest(url, maxtime);
 
                 if (_cache_string == null)
@@ -477,8 +471,7 @@ namespace Agent.Plugins.MMP
             object Body_Text_HTML = msg["Body_Text_HTML"];
             if (Body_Text_HTML != null)
             {
-                string txt = (string)Body_Text_HTML;
-                msg.Add("Body_Text_TEXT", HTML_To_Text(txt));
+                msg.Add("Body_Text_TEXT", HTML_To_Text((string)Body_Text_HTML));
             }
 
             return msg;
@@ -486,10 +479,8 @@ namespace Agent.Plugins.MMP
 
         private string HTML_To_Text(string html)
         {
-            string txt = html;
-            txt = html.Replace("<br>", "\r\n");
+            string txt = html.Replace("<br>", "\r\n");
 
-            string new_txt = string.Empty;
             int pos = txt.IndexOf('<');
             while (pos != -1)
             {
@@ -499,8 +490,7 @@ namespace Agent.Plugins.MMP
                     break;
                 }
 
-                new_txt = txt.Substring(0, pos) + txt.Substring(end + 1);
-                txt = new_txt;
+                txt = txt.Substring(0, pos) + txt.Substring(end + 1);
 
                 pos = txt.IndexOf('<');
             }
