@@ -286,7 +286,7 @@ namespace Agent.Plugins.MMP
             MMPClientPacketBuilder Login = new MMPClientPacketBuilder(MRIM_CS_LOGIN, sequence);
             Login.AddLPS(_username);
             Login.AddLPS(_userpass);
-            Login.AddUL(1);
+            Login.AddUL(StatusOnline);
             srvsend.SendPacket(Login);
         }
         }
@@ -442,10 +442,10 @@ namespace Agent.Plugins.MMP
                 ulong st = (ulong)fields2[5];
                 switch (st)
                 {
-                    case 0: ci.status = dalreNor.Core.dalreNorProtocolStatus.Offline; break;
-                    case 1: ci.status = dalreNor.Core.dalreNorProtocolStatus.Online; break;
-                    case 2: ci.status = dalreNor.Core.dalreNorProtocolStatus.Away; break;
-                    case 0x80000000: ci.status = dalreNor.Core.dalreNorProtocolStatus.Invisible; break;
+                    case MMPConstants.STATUS_OFFLINE: ci.status = dalreNor.Core.dalreNorProtocolStatus.Offline; break;
+                    case MMPConstants.STATUS_ONLINE: ci.status = dalreNor.Core.dalreNorProtocolStatus.Online; break;
+                    case MMPConstants.STATUS_AWAY: ci.status = dalreNor.Core.dalreNorProtocolStatus.Away; break;
+                    case MMPConstants.STATUS_FLAG_INVISIBLE: ci.status = dalreNor.Core.dalreNorProtocolStatus.Invisible; break;
                     default: ci.status = dalreNor.Core.dalreNorProtocolStatus.Offline; break;
                 }
                 fields2.Clear();
@@ -542,16 +542,16 @@ namespace Agent.Plugins.MMP
 
             switch (status)
             {
-                case 0:
+                case MMPConstants.STATUS_OFFLINE:
                     ci.status = dalreNor.Core.dalreNorProtocolStatus.Offline;
                     break;
-                case 1:
+                case MMPConstants.STATUS_ONLINE:
                     ci.status = dalreNor.Core.dalreNorProtocolStatus.Online;
                     break;
-                case 0x80000000:
+                case MMPConstants.STATUS_FLAG_INVISIBLE:
                     ci.status = dalreNor.Core.dalreNorProtocolStatus.Invisible;
                     break;
-                case 2:
+                case MMPConstants.STATUS_AWAY:
                     ci.status = dalreNor.Core.dalreNorProtocolStatus.Away;
                     break;
                 default:
@@ -880,8 +880,7 @@ namespace Agent.Plugins.MMP
         public void AddContactToList(dalreNor.Core.ContactItem ci)
         {
             MMPClientPacketBuilder pbld = new MMPClientPacketBuilder(MRIM_CS_ADD_CONTACT, sequence);
-            ulong flags = 0x00000008;
-            pbld.AddUL(flags);
+            pbld.AddUL(MMPConstants.CONTACT_FLAG_VISIBLE);
             pbld.AddUL(2);
             pbld.AddLPS(ci.ID);
             pbld.AddLPS(ci.DisplayName);

@@ -7,10 +7,10 @@ namespace Agent.Plugins.MMP
 	/// </summary>
 	public class MMPPacket
 	{		
-		public UInt64 magic = 0xDEADBEEF;
-		public UInt64 proto = 0x10000 + 11;
+		public UInt64 magic = MMPConstants.CS_MAGIC;
+		public UInt64 proto = MMPConstants.PROTO_VERSION;
 		public UInt64 seq = 0;
-		public UInt64 msg = 0x1001;
+		public UInt64 msg = MMPConstants.MRIM_CS_HELLO;
 		public UInt64 dlen = 0;
 		public UInt64 from;
 		public UInt64 fromport;
