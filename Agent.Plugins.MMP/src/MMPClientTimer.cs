@@ -13,7 +13,7 @@ namespace Agent.Plugins.MMP
 		// Интервал
 		public Int32 Interval
 		{
-			get { return _int_interval * _rep_counter; ; }
+			get { return _int_interval * _rep_counter; }
 			set {_rep_counter = value / _int_interval ; }
 		}
 		// Интревал ватинка

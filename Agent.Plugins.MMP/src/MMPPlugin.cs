@@ -17,7 +17,7 @@ namespace Agent.Plugins.MMP
 	public class MMPPlugin : dalreNorProtocolPlugin, dalreNorPlugin, dalreNorConfigControlPlugin
 	{
         private bool _first_init = true;
-        public new MMPClient mc = new MMPClient();
+        public MMPClient mc = new MMPClient();
 
         private Hashtable controls = new Hashtable();
         private List<fenlerenToolbarButton> hide_buttons = new List<fenlerenToolbarButton>();
@@ -93,7 +93,7 @@ namespace Agent.Plugins.MMP
             mc.ConnectServer = mGlobal.Config.ReadConfigValue("mmp_server", "mrim.mail.ru");
             mc.ConnectPort = Convert.ToInt32(mGlobal.Config.ReadConfigValue("mmp_serverport", "2042"));
             // Any stored value other than the exact string "False" turns mail notifications off.
-            mc.DisableMailNotify = mGlobal.Config.ReadConfigValue("mmp_disable_mail_notify", "False") == "False" ? false : true;
+            mc.DisableMailNotify = mGlobal.Config.ReadConfigValue("mmp_disable_mail_notify", "False") != "False";
             mc.AutoReconnect = mGlobal.Config.ReadBoolValue("mmp_autoreconnect", true);
             mc.ka_offset = Convert.ToInt32(mGlobal.Config.ReadConfigValue("mmp_ka_offset", "0"));
             // On the first Start, _mcache is still null because ReadSettings runs before the cache
@@ -1142,7 +1142,6 @@ namespace Agent.Plugins.MMP
 
 
                     new_item.SelectedBackColor = mGlobal.Config.SkinData.getColor(GSColor.ViewSelMessageBG);
-                    ;
                     new_item.SelectedForeColor = mGlobal.Config.SkinData.getColor(GSColor.MailListBack);
                     new_item.MessageNo = 1;
                     if (k == 0) new_item.SelectMode = GSMsg.USEALERT2;
