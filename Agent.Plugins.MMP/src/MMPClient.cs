@@ -118,11 +118,11 @@ namespace Agent.Plugins.MMP
         }
         private void SendProtocolStatus(string msg)
         {
-            dalreNor.Core.dalreNorProtocolStatusMessage msg1 = new dalreNor.Core.dalreNorProtocolStatusMessage();
-            msg1.status = dalreNor.Core.dalreNorProtocolState.Error;
-            msg1.message = msg;
-            msg1.protocol = this.owner.GetProtocolID();
-            dalreNor.Core.Global.NotifyQueue.onProtocolNotify(msg1);
+            dalreNor.Core.dalreNorProtocolStatusMessage status_msg = new dalreNor.Core.dalreNorProtocolStatusMessage();
+            status_msg.status = dalreNor.Core.dalreNorProtocolState.Error;
+            status_msg.message = msg;
+            status_msg.protocol = this.owner.GetProtocolID();
+            dalreNor.Core.Global.NotifyQueue.onProtocolNotify(status_msg);
         }
 
         ulong sequence

@@ -725,7 +725,7 @@ namespace Agent.Plugins.MMP
 
                             if (_open_bracket != ',')
                             {
-                                pos = FindDelimeters(_open_bracket, _close_bracket, i, r);
+                                pos = FindClosingBracket(_open_bracket, _close_bracket, i, r);
                             }
                             else if (_close_bracket == '"')
                             {
@@ -779,7 +779,7 @@ namespace Agent.Plugins.MMP
             return _parsed;
         }
 
-        private int FindDelimeters(char o_del, char c_del, int StartPos, string text)
+        private int FindClosingBracket(char o_del, char c_del, int StartPos, string text)
         {
             int pos = StartPos;
             int nested = 1;
