@@ -29,7 +29,7 @@ namespace Agent.Plugins.MMP
 
 		public MMPMailHeader this[string id]
 		{
-			get { return LoadFormCache(id); }
+			get { return LoadHeaderFromCache(id); }
 			set { SaveToCache(id, value); }
 		}
 		/// <summary>
@@ -55,7 +55,7 @@ namespace Agent.Plugins.MMP
 		/// <summary>
 		/// Загружает заголовок письма из кэша
 		/// </summary>
-		private MMPMailHeader LoadFormCache(String id)
+		private MMPMailHeader LoadHeaderFromCache(String id)
 		{
 			string file = cache_folder + id;
 			if (File.Exists(file))
@@ -128,7 +128,7 @@ namespace Agent.Plugins.MMP
 					b = new byte[s.Length];
 					s.Read(b, 0, (Int32)s.Length);
 					s.Close();
-					d = System.Text.Encoding.Unicode.GetString(b, 0, (Int32)b.Length);
+					d = System.Text.Encoding.Unicode.GetString(b, 0, b.Length);
 				}
 				catch { d = String.Empty; }
 				return d;

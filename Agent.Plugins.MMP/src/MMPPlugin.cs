@@ -17,7 +17,7 @@ namespace Agent.Plugins.MMP
 	public class MMPPlugin : dalreNorProtocolPlugin, dalreNorPlugin, dalreNorConfigControlPlugin
 	{
         private bool _first_init = true;
-        public new MMPClient mc = new MMPClient();
+        public MMPClient mc = new MMPClient();
 
         private Hashtable controls = new Hashtable();
         private List<fenlerenToolbarButton> hide_buttons = new List<fenlerenToolbarButton>();
@@ -93,7 +93,7 @@ namespace Agent.Plugins.MMP
             mc.ConnectServer = mGlobal.Config.ReadConfigValue("mmp_server", "mrim.mail.ru");
             mc.ConnectPort = Convert.ToInt32(mGlobal.Config.ReadConfigValue("mmp_serverport", "2042"));
             // Any stored value other than the exact string "False" turns mail notifications off.
-            mc.DisableMailNotify = mGlobal.Config.ReadConfigValue("mmp_disable_mail_notify", "False") == "False" ? false : true;
+            mc.DisableMailNotify = mGlobal.Config.ReadConfigValue("mmp_disable_mail_notify", "False") != "False";
             mc.AutoReconnect = mGlobal.Config.ReadBoolValue("mmp_autoreconnect", true);
             mc.ka_offset = Convert.ToInt32(mGlobal.Config.ReadConfigValue("mmp_ka_offset", "0"));
             // On the first Start, _mcache is still null because ReadSettings runs before the cache
@@ -335,9 +335,9 @@ namespace Agent.Plugins.MMP
             mc.RequestAuth(ci.ID, reason);
         }
 
-        public void SendAuthReply(ContactItem ci, string reason, bool val)
+        public void SendAuthReply(ContactItem ci, string reason, bool accept)
         {
-            if (ci.options["Proto"] == GetProtocolID()) mc.SendAuthMessage(ci.ID, val, reason);
+            if (ci.options["Proto"] == GetProtocolID()) mc.SendAuthMessage(ci.ID, accept, reason);
         }
 
         public String GetProtocolID()
@@ -360,9 +360,9 @@ namespace Agent.Plugins.MMP
         {
             string sect;
 
-            fenlerenViewTreeSettings_Section sect1 = new fenlerenViewTreeSettings_Section();
-            sect1.name = mGlobal.Config.GetLangValue("[plug.mmp]config_section");
-            sect = sect1.name;
+            fenlerenViewTreeSettings_Section section = new fenlerenViewTreeSettings_Section();
+            section.name = mGlobal.Config.GetLangValue("[plug.mmp]config_section");
+            sect = section.name;
 
             string[] items = 
                 {
@@ -376,18 +376,18 @@ namespace Agent.Plugins.MMP
                 mGlobal.Config.ConstructCItem("01","01",sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenViewControlTypes.Textbox,mc._username),
 				};
 
-            sect1.value = items;
+            section.value = items;
 
-            return sect1;
+            return section;
         }
 
         public fenlerenViewTreeSettings_Section MinimalConfig()
         {
             string sect;
 
-            fenlerenViewTreeSettings_Section sect1 = new fenlerenViewTreeSettings_Section();
-            sect1.name = mGlobal.Config.GetLangValue("MMP");
-            sect = sect1.name;
+            fenlerenViewTreeSettings_Section section = new fenlerenViewTreeSettings_Section();
+            section.name = mGlobal.Config.GetLangValue("MMP");
+            sect = section.name;
 
             string[] items = 
 				{
@@ -395,9 +395,9 @@ namespace Agent.Plugins.MMP
                 mGlobal.Config.ConstructCItem(sect,"mmp_uin","[plug.mmp]loginuin",30,fenlerenViewControlTypes.Textbox,mc._username),
 				};
 
-            sect1.value = items;
+            section.value = items;
 
-            return sect1;
+            return section;
         }
 
         public void ReadConfig()
@@ -683,7 +683,7 @@ namespace Agent.Plugins.MMP
             if (eventdata.block == null) return;
             fenlerenView v = (fenlerenView)sender;
             fenlerenViewItem item = v.items[eventdata.block.ItemNo];
-            fenlerenViewItemCollection items = (fenlerenViewItemCollection)v.items;
+            fenlerenViewItemCollection items = v.items;
             if (item.MessageNo == -1) return;
             // Every message takes three consecutive view items (date, sender, subject) with
             // MessageNo 0, 1 and 2. Subtracting MessageNo gives the index of the message's first
@@ -707,17 +707,17 @@ namespace Agent.Plugins.MMP
             fenlerenView v = (fenlerenView)sender;
             if (e.KeyCode == Keys.Up)
             {
-                (v.items as fenlerenViewItemCollection).SelStep(-3);
+                v.items.SelStep(-3);
                 v.Invalidate();
             }
             if (e.KeyCode == Keys.Down)
             {
-                (v.items as fenlerenViewItemCollection).SelStep(3);
+                v.items.SelStep(3);
                 v.Invalidate();
             }
-            if ((e.KeyCode == Keys.Return) & (((v.items as fenlerenViewItemCollection).SelStart) != null))
+            if ((e.KeyCode == Keys.Return) & (v.items.SelStart != null))
             {
-                fenlerenViewItem item = (v.items as fenlerenViewItemCollection).SelStart;
+                fenlerenViewItem item = v.items.SelStart;
                 Hashtable message = (Hashtable)item.Tag;
                 this.CreateMessageInterface(message);
             }
@@ -726,7 +726,6 @@ namespace Agent.Plugins.MMP
         private void btn_prevpage_Click(object sender, EventArgs e)
         {
             ComboBox cbpage = (ComboBox)mail_controls["pages"];
-            fenlerenPostmanFolder folder = (fenlerenPostmanFolder)cbpage.Tag;
             // The page box holds 1-based numbers. Setting its text fires
             // cb_pages_SelectedValueChanged, which does the actual load.
             int page_id = int.Parse(cbpage.Text);
@@ -1042,7 +1041,6 @@ namespace Agent.Plugins.MMP
             fenlerenView v = (fenlerenView)mail_controls["list"];
             v.items.Clear();
             v.ForceRefreshItems();
-            List<string> new_rnd_list = new List<string>();
             int p = cbmailbox.Text.IndexOf('(');
             string foldr = cbmailbox.Text;
             if (p != -1)
@@ -1144,7 +1142,6 @@ namespace Agent.Plugins.MMP
 
 
                     new_item.SelectedBackColor = mGlobal.Config.SkinData.getColor(GSColor.ViewSelMessageBG);
-                    ;
                     new_item.SelectedForeColor = mGlobal.Config.SkinData.getColor(GSColor.MailListBack);
                     new_item.MessageNo = 1;
                     if (k == 0) new_item.SelectMode = GSMsg.USEALERT2;
@@ -1177,20 +1174,19 @@ namespace Agent.Plugins.MMP
             cbpage.Text = (page_id + 1).ToString();
         }
 
-        private fenlerenViewItem AddMessage(string text, Color ForeColor, Color BackColor, object Tag, int Template)
+        private fenlerenViewItem AddMessage(string text, Color BackColor, Color ForeColor, object Tag, int Template)
         {
-            object ctl_v = mail_controls["list"];
-            fenlerenView v = (fenlerenView)ctl_v;
-            return AddMessage(v, text, ForeColor, BackColor, Tag, Template);
+            fenlerenView v = (fenlerenView)mail_controls["list"];
+            return AddMessage(v, text, BackColor, ForeColor, Tag, Template);
         }
 
-        private fenlerenViewItem AddMessage(fenlerenView view, string text, Color ForeColor, Color BackColor, object Tag, int Template)
+        private fenlerenViewItem AddMessage(fenlerenView view, string text, Color BackColor, Color ForeColor, object Tag, int Template)
         {
             // The scroll bar values read here are not used further in this method.
             int PrevScrollBarV = view.ScrollBar.Value;
             int PrevScrollBarM = view.ScrollBar.Maximum;
 
-            fenlerenViewItem item = view.AddItem(text, Template, BackColor, ForeColor);
+            fenlerenViewItem item = view.AddItem(text, Template, ForeColor, BackColor);
             item.Tag = Tag;
 
             return item;

@@ -93,16 +93,12 @@ namespace Agent.Plugins.MMP
 
             string url = srv_addr + auth_req;
 
-            string response = string.Empty;
-
             url = String.Format(url, HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password), cli_ver);
             WebRequest request = WebRequest.Create(url);
 
             try
             {
                 HttpWebResponse readresponse = request.GetResponse() as HttpWebResponse;
-
-                response = string.Empty;
 
                 if (readresponse.StatusCode == HttpStatusCode.OK)
                 {
@@ -389,7 +385,7 @@ namespace Agent.Plugins.MMP
             {
                 string mListString = (string)mList;
 
-                List<string> rows = ParseResponse2(mListString);
+                List<string> rows = ParseRows(mListString);
 
                 if (rows.Count > 0)
                 {
@@ -406,8 +402,7 @@ namespace Agent.Plugins.MMP
             string _cache_string = _cache.LoadFromCache(key);
             if (_cache_string == string.Empty)
             {
-                string messages_headers_req = messages_req;
-                string url = string.Format(messages_headers_req, folder.ID, maxout, _rList, cli_ver);
+                string url = string.Format(messages_req, folder.ID, maxout, _rList, cli_ver);
                 _cache_string = SendRequest(url, maxtime);
 
                 if (_cache_string == null)
@@ -438,8 +433,7 @@ namespace Agent.Plugins.MMP
 
             if (_cache_string == string.Empty)
             {
-                string messages_headers_req = messages_req;
-                string url = string.Format(messages_headers_req, folder.ID, maxout, folder.rList, cli_ver);
+                string url = string.Format(messages_req, folder.ID, maxout, folder.rList, cli_ver);
                 _cache_string = SendRequest(url, maxtime);
 
                 if (_cache_string == null)
@@ -463,7 +457,7 @@ namespace Agent.Plugins.MMP
             string _cache_string = _cache.LoadFromCache(filename);
             if (_cache_string == string.Empty)
             {
-                string url = string.Format(message_req, (string)msg_data["MessageId"], cli_ver);
+                string url = string.Format(message_req, msg_data["MessageId"], cli_ver);
                 _cache_string = SendRequest(url, maxtime);
                 if (_cache_string == null)
                 {
@@ -477,8 +471,7 @@ namespace Agent.Plugins.MMP
             object Body_Text_HTML = msg["Body_Text_HTML"];
             if (Body_Text_HTML != null)
             {
-                string txt = (string)Body_Text_HTML;
-                msg.Add("Body_Text_TEXT", HTML_To_Text(txt));
+                msg.Add("Body_Text_TEXT", HTML_To_Text((string)Body_Text_HTML));
             }
 
             return msg;
@@ -486,10 +479,8 @@ namespace Agent.Plugins.MMP
 
         private string HTML_To_Text(string html)
         {
-            string txt = html;
-            txt = html.Replace("<br>", "\r\n");
+            string txt = html.Replace("<br>", "\r\n");
 
-            string new_txt = string.Empty;
             int pos = txt.IndexOf('<');
             while (pos != -1)
             {
@@ -499,8 +490,7 @@ namespace Agent.Plugins.MMP
                     break;
                 }
 
-                new_txt = txt.Substring(0, pos) + txt.Substring(end + 1);
-                txt = new_txt;
+                txt = txt.Substring(0, pos) + txt.Substring(end + 1);
 
                 pos = txt.IndexOf('<');
             }
@@ -527,7 +517,7 @@ namespace Agent.Plugins.MMP
             }
 
             {
-                string url = string.Format(message_move, (string)msg["MessageId"], trash_id.ToString(), cli_ver);
+                string url = string.Format(message_move, msg["MessageId"], trash_id.ToString(), cli_ver);
                 SendRequest(url, maxtime);
             }
         }
@@ -664,7 +654,7 @@ namespace Agent.Plugins.MMP
             {
                 string fListString = (string)fList;
 
-                List<string> folders_rows = ParseResponse2(fListString);
+                List<string> folders_rows = ParseRows(fListString);
 
                 folders = new List<fenlerenPostmanFolder>();
                 foreach (string folder_row in folders_rows)
@@ -682,7 +672,7 @@ namespace Agent.Plugins.MMP
 
         public Hashtable ParseResponse(string response)
         {
-            Hashtable _parsed_emsg = new Hashtable();
+            Hashtable _parsed = new Hashtable();
 
             // search open braket
             int pos = response.IndexOf('{');
@@ -709,7 +699,7 @@ namespace Agent.Plugins.MMP
                         {
                             if (r[i] != ':')
                             {
-                                return _parsed_emsg;
+                                return _parsed;
                             }
                             i++;    // skip : sign
 
@@ -735,7 +725,7 @@ namespace Agent.Plugins.MMP
 
                             if (_open_bracket != ',')
                             {
-                                pos = FindDelimeters(_open_bracket, _close_bracket, i, r);
+                                pos = FindClosingBracket(_open_bracket, _close_bracket, i, r);
                             }
                             else if (_close_bracket == '"')
                             {
@@ -766,17 +756,17 @@ namespace Agent.Plugins.MMP
                                 string _val = r.Substring(i, pos - i);
                                 i = pos + 1;
 
-                                _parsed_emsg.Add(_key, _val);
+                                _parsed.Add(_key, _val);
                             }
                             else
                             {
-                                return _parsed_emsg;
+                                return _parsed;
                             }
                         }
                     }
                     else
                     {
-                        return _parsed_emsg;
+                        return _parsed;
                     }
                 }
                 else
@@ -786,10 +776,10 @@ namespace Agent.Plugins.MMP
                 }
             }
 
-            return _parsed_emsg;
+            return _parsed;
         }
 
-        private int FindDelimeters(char o_del, char c_del, int StartPos, string text)
+        private int FindClosingBracket(char o_del, char c_del, int StartPos, string text)
         {
             int pos = StartPos;
             int nested = 1;
@@ -816,7 +806,7 @@ namespace Agent.Plugins.MMP
             return -1;
         }
 
-        private List<string> ParseResponse2(string response)
+        private List<string> ParseRows(string response)
         {
             List<string> msgrows = new List<string>();
 
@@ -858,34 +848,34 @@ namespace Agent.Plugins.MMP
 
         public fenlerenPostmanFolder(Hashtable data)
         {
-            object mid = data["Messages"];
-            if (mid != null)
+            object value = data["Messages"];
+            if (value != null)
             {
-                Messages = int.Parse((string)mid);
+                Messages = int.Parse((string)value);
             }
 
-            mid = data["Size"];
-            if (mid != null)
+            value = data["Size"];
+            if (value != null)
             {
-                Size = int.Parse((string)mid);
+                Size = int.Parse((string)value);
             }
 
-            mid = data["ID"];
-            if (mid != null)
+            value = data["ID"];
+            if (value != null)
             {
-                ID = int.Parse((string)mid);
+                ID = int.Parse((string)value);
             }
 
-            mid = data["Unread"];
-            if (mid != null)
+            value = data["Unread"];
+            if (value != null)
             {
-                Unread = int.Parse((string)mid);
+                Unread = int.Parse((string)value);
             }
 
-            mid = data["Name"];
-            if (mid != null)
+            value = data["Name"];
+            if (value != null)
             {
-                Name = (string)mid;
+                Name = (string)value;
             }
         }
     }
