@@ -23,17 +23,17 @@ namespace dalreNor.Controls.fenlerenView
 				((fenlerenViewItemNodesCollection)items).NodeFirstSpace = value;
 			}
 		}
-		private EventHandler ae;
-		private EventHandler af;
+		private EventHandler _OnSelectedNodeChanged;
+		private EventHandler _OnNodeClick;
 		public event EventHandler OnSelectedNodeChanged
 		{
-			add {ae += value;}
-			remove {ae -= value;}
+			add {_OnSelectedNodeChanged += value;}
+			remove {_OnSelectedNodeChanged -= value;}
 		}
 		public event EventHandler OnNodeClick
 		{
-			add {af += value;}
-			remove {af -= value;}
+			add {_OnNodeClick += value;}
+			remove {_OnNodeClick -= value;}
 		}
 		public bool HideEmptyGroup
 		{
@@ -196,7 +196,7 @@ namespace dalreNor.Controls.fenlerenView
 			if (eventdata.BlockID==-1 | eventdata.block==null) 
 			{
 				this.SelectedNode = null;
-				if (ae!=null) ae(this,new EventArgs());
+				if (_OnSelectedNodeChanged!=null) _OnSelectedNodeChanged(this,new EventArgs());
 				return;
 			}
 			object owner = eventdata.block.owner;
@@ -213,9 +213,9 @@ namespace dalreNor.Controls.fenlerenView
 			this.SelectedNode = nd;
 			_SelectedIndex = Nodes.GetIndex(nd);
 			// Selection-changed fires only for a different node. Node-click fires on every click.
-			if (raise_event & ae!=null) ae(this,new EventArgs());
-			if (af!=null)
-				af(this,new EventArgs());
+			if (raise_event & _OnSelectedNodeChanged!=null) _OnSelectedNodeChanged(this,new EventArgs());
+			if (_OnNodeClick!=null)
+				_OnNodeClick(this,new EventArgs());
 			try 
 			{
 				if (eventdata.block.Type==fenlerenViewBlockType.Text) 
