@@ -55,14 +55,14 @@ namespace Agent.Core
                 rurl = String.Format(mask_icq, UE(URL), UE(evteto_password), UE(evteto_login), UE(from_ci.ID), UE(from_ci.DisplayName));
 
             WebRequest wr = WebRequest.Create(rurl);
-            bool ressmape = false;
+            bool stored = false;
             try
             {
 
                 HttpWebResponse resp = (HttpWebResponse)wr.GetResponse();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
-                    ressmape = true;
+                    stored = true;
                 }
                 // Closed so that stored links do not use up the host's few connections.
                 resp.Close();
@@ -71,14 +71,14 @@ namespace Agent.Core
             {
                 if (e.Response != null)
                     e.Response.Close();
-                ressmape = false;
+                stored = false;
             }
             catch
             {
-                ressmape = false;
+                stored = false;
             }
             if (this.OnEvteto != null)
-                OnEvteto(ressmape);
+                OnEvteto(stored);
         }
         private void fenlerenEvtetoConnector_OnResult(object sender, EventArgs e)
         {
@@ -104,8 +104,8 @@ namespace Agent.Core
                 HttpWebResponse resp = (HttpWebResponse)wr.GetResponse();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
-                    Stream rrr = resp.GetResponseStream();
-                    String result = new StreamReader(rrr, Encoding.ASCII).ReadToEnd();
+                    Stream stream = resp.GetResponseStream();
+                    String result = new StreamReader(stream, Encoding.ASCII).ReadToEnd();
                     String[] _res = result.Split('|');
                     if (_res.Length == 2)
                     {
@@ -152,8 +152,8 @@ namespace Agent.Core
                 HttpWebResponse resp = (HttpWebResponse)wr.GetResponse();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
-                    Stream rrr = resp.GetResponseStream();
-                    String result = new StreamReader(rrr, Encoding.ASCII).ReadToEnd();
+                    Stream stream = resp.GetResponseStream();
+                    String result = new StreamReader(stream, Encoding.ASCII).ReadToEnd();
                     String[] _res = result.Split('|');
                     if (_res.Length == 2)
                     {
