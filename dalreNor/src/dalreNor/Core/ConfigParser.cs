@@ -469,13 +469,13 @@ namespace dalreNor.Core
               mList.Add(txt);
               return mList;
           }
-          string ass_str = string.Empty;
+          string line = string.Empty;
           string remains = txt;
           while (indx != -1)
           {
-              ass_str = remains.Substring(0, indx);
+              line = remains.Substring(0, indx);
               remains = remains.Substring(indx + 2);
-              mList.Add(ass_str);
+              mList.Add(line);
               indx = remains.IndexOf("\r\n");
           }
           if (remains != string.Empty) mList.Add(remains);

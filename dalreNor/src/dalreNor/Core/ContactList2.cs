@@ -345,13 +345,13 @@ namespace dalreNor.Core {
             // A per-protocol offset (default 16) is the base of the status icons, and the status
             // index is offset plus the status value. IPrefix overrides the protocol for the offset
             // lookup.
-            int proto = Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["Proto"] + "_offset", "16"));
+            int statusOffset = Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["Proto"] + "_offset", "16"));
 			if (ci.options["IPrefix"]!=string.Empty) {
-				proto=Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["IPrefix"] + "_offset", "16"));
+				statusOffset=Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["IPrefix"] + "_offset", "16"));
 			}
 			int client=-1;
 			int xstatus=-1;
-			int status=proto + (int)ci.status;
+			int status=statusOffset + (int)ci.status;
 			int StatusIndex=-1;
 			int ClientIndex=-1;
 			int XStatusIndex=-1;

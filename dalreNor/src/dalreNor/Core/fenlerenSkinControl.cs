@@ -322,7 +322,7 @@ namespace dalreNor.Core
         /// <summary>
         /// При инициализации читает манифест
         /// </summary>
-        public void LoadSkinFromFile(string skin_name)
+        public void LoadSkinFromFile(string filename)
         {
             values.Clear();
             StreamReader sr;
@@ -331,7 +331,7 @@ namespace dalreNor.Core
             {
                 // The file is read as UTF-16. If it cannot be opened, values stays cleared and
                 // OnLoadSkin is not raised.
-                sr = new StreamReader(skin_name, Encoding.Unicode);
+                sr = new StreamReader(filename, Encoding.Unicode);
                 s = sr.ReadLine();
             }
             catch (Exception)
