@@ -140,10 +140,10 @@ public class fenlerenViewTreeSettings: fenlerenViewTree {
 	}
 
 	public fenlerenViewNodeCollection CreateNewNodes() {
-		fenlerenViewNodeCollection mgscol=new fenlerenViewNodeCollection();
-		mgscol.Values.DisableSorting = true;
-		SetNodes(mgscol);
-		return mgscol;
+		fenlerenViewNodeCollection nodecol=new fenlerenViewNodeCollection();
+		nodecol.Values.DisableSorting = true;
+		SetNodes(nodecol);
+		return nodecol;
 	}
 	public fenlerenViewNodeCollection GetNodes() {
 		return (fenlerenViewNodeCollection)blocks;
@@ -313,9 +313,9 @@ class fenlerenViewTreeSettings_TextBox {
 		parent.TabStop=true;
 		flag=false;
 	}
-	private string GetPassChar(string dt) {
+	private string GetPassChar(string text) {
 		string result=string.Empty;
-		for(int i=0;i<dt.Length;i++) {
+		for(int i=0;i<text.Length;i++) {
 			result+="*";
 		}
 		return result;

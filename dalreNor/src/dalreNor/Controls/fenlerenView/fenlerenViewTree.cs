@@ -426,15 +426,15 @@ namespace dalreNor.Controls.fenlerenView
 		/// </summary>
 		private int GetColumn(fenlerenViewTreeNode node) 
 		{
-			int row = 0;
-			int row0 = 0;
+			int hoffset = 0;
+			int left = 0;
 			if (node.blocks.Count>0) 
 			{
-				row = node.blocks[node.blocks.Count-1].HOffset;
-				row0 = node.blocks[0].ClientRectangle.Left;
+				hoffset = node.blocks[node.blocks.Count-1].HOffset;
+				left = node.blocks[0].ClientRectangle.Left;
 			}
-			int column = (row>0)?2:1;
-			if (row0==0 | row0==((fenlerenViewItemNodesCollection)items).NodeFirstSpace) column = 1;
+			int column = (hoffset>0)?2:1;
+			if (left==0 | left==((fenlerenViewItemNodesCollection)items).NodeFirstSpace) column = 1;
 			return column;
 		}
 

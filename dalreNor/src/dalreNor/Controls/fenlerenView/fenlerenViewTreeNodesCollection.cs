@@ -112,8 +112,8 @@ namespace dalreNor.Controls.fenlerenView
             fenlerenViewTree owner = parent.owner;
             // Icons per row equal the strip width divided by template 0's icon size, e.g. 256 / 16
             // = 16. The icon size must be nonzero.
-            int owidth = ((fenlerenViewTemplateColumn)owner.templates[0]).ImagesHeight;
-            node.ImageLineCount = owner.Images.Width / owidth;
+            int iconsize = ((fenlerenViewTemplateColumn)owner.templates[0]).ImagesHeight;
+            node.ImageLineCount = owner.Images.Width / iconsize;
             // The new node's children will register in the same block collection.
             node.Nodes.parent = parent;
             node.owner = this;
