@@ -80,7 +80,7 @@ namespace dalreNor.Controls
                     _btn.ImageIndex = button.ImageIndex;
                     
                     // Mono's ToolBarButton refuses a null menu.
-                    if (button.DropDownMenu != null) _btn.DropDownMenu = (Menu)button.DropDownMenu;
+                    if (button.DropDownMenu != null) _btn.DropDownMenu = button.DropDownMenu;
                     _btn.ToolTipText = button.ToolTipText;
                     button.owner = _btn;
                     (toolbar as ToolBar).Buttons.Add(_btn);
@@ -120,7 +120,7 @@ namespace dalreNor.Controls
                     _btn.ImageIndex = button.ImageIndex;
                     
                     // Mono's ToolBarButton refuses a null menu.
-                    if (button.DropDownMenu != null) _btn.DropDownMenu = (Menu)button.DropDownMenu;
+                    if (button.DropDownMenu != null) _btn.DropDownMenu = button.DropDownMenu;
                     
                     _btn.Visible = button.Visible;
                     button.owner = _btn;
@@ -157,7 +157,7 @@ namespace dalreNor.Controls
 
         void fenlerenToolbar_ButtonClickStandart(object sender, ToolBarButtonClickEventArgs e)
         {
-            fenlerenToolbarButton _btn = (fenlerenToolbarButton)((gsToolBarButton)e.Button).Tag;
+            fenlerenToolbarButton _btn = (fenlerenToolbarButton)e.Button.Tag;
             if (_btn.DropDownMenu != null)
             {
                 ToolBar tb = (ToolBar)toolbar;
@@ -169,7 +169,7 @@ namespace dalreNor.Controls
                     if (tb.Buttons[i].Visible)
                         index++;
                 }
-                _btn.DropDownMenu.Show(tb, new System.Drawing.Point((index)*25, 0));
+                _btn.DropDownMenu.Show(tb, new System.Drawing.Point(index*25, 0));
                 return;
             }
             if (ButtonClick != null)

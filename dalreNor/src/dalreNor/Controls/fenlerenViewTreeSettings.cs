@@ -157,8 +157,7 @@ public class fenlerenViewTreeSettings: fenlerenViewTree {
 	/// "!|groupSort|nodeSort|" prefix shifts every field by 3.
 	/// </summary>
 	public void AddSettingsNode(string dt) {
-		string dt2=dt;
-		string[] dtr=dt2.Split('|');
+		string[] dtr=dt.Split('|');
 		int BeginGroup=dtr[0]=="!"?3:0;
 		fenlerenViewTreeNode grp=Nodes.FindByCaption(Global.Config.GetLangValue(dtr[BeginGroup]), true);
 		if (grp==null) {
@@ -239,7 +238,7 @@ class fenlerenViewTreeSettings_TextBox {
 	public void StartEdit(fenlerenViewControlTypes type) {
 		if (type==fenlerenViewControlTypes.Textbox || type==fenlerenViewControlTypes.Color) {
 			tb=new TextBox();
-		    ((TextBox)tb).KeyDown+=new KeyEventHandler(tb_KeyDown);
+		    tb.KeyDown+=new KeyEventHandler(tb_KeyDown);
 			// On "MSP" devices LostFocus is not hooked; the tree's TabStop is turned off instead,
 			// and commits happen through Up/Down or StopEdit.
 			if (Global.RunningDevice!="MSP") {
@@ -249,7 +248,7 @@ class fenlerenViewTreeSettings_TextBox {
 		if (type==fenlerenViewControlTypes.PasswordText) {
 			tb=new TextBox();			
 			((TextBox)tb).PasswordChar='*';
-		    ((TextBox)tb).KeyDown+=new KeyEventHandler(tb_KeyDown);
+		    tb.KeyDown+=new KeyEventHandler(tb_KeyDown);
 			if (Global.RunningDevice!="MSP") {
 				tb.LostFocus+=new EventHandler(tb_LostFocus);
 			} else parent.TabStop=false;
@@ -273,7 +272,7 @@ class fenlerenViewTreeSettings_TextBox {
 		if (type==fenlerenViewControlTypes.Combobox) {
 			// The combobox is widened over the control block, so it covers the whole value area.
 			tb.Width+=dt.control_block.ClientRectangle.Width;
-			((ComboBox)tb).Show();
+			tb.Show();
 		}
 		tb.Focus();
 	}

@@ -317,11 +317,11 @@ namespace dalreNor.Core
                   }
                   if (info.FieldType == typeof(int))
                   {
-                      info.SetValue(this, Convert.ToInt32((string)Value));
+                      info.SetValue(this, Convert.ToInt32(Value));
                   }
                   if (info.FieldType == typeof(ushort))
                   {
-                      info.SetValue(this, Convert.ToUInt16((string)Value));
+                      info.SetValue(this, Convert.ToUInt16(Value));
                   }
                   break;
               }
@@ -457,7 +457,7 @@ namespace dalreNor.Core
       {
           string ret = (string)lang_data[Key];
           if (ret == null) return Key;
-          return (string)lang_data[Key];
+          return ret;
       }
       public ArrayList SplitRN(string txt)
       {
@@ -491,7 +491,7 @@ namespace dalreNor.Core
               byte[] data = new byte[fs.Length];
               fs.Read(data, 0, data.Length);
               fs.Close();
-              string lang_buffer = System.Text.Encoding.Unicode.GetString(data, 2, (int)data.Length - 2);
+              string lang_buffer = System.Text.Encoding.Unicode.GetString(data, 2, data.Length - 2);
               ArrayList data_lines = SplitRN(lang_buffer);
               string[] var_lines = null;
               for (int i = 0; i < data_lines.Count; i++)

@@ -152,8 +152,8 @@ namespace dalreNor.Core {
 				// leaves "dalreNor CDB v.2" as the first line, which Load checks.
 				str=" dalreNor CDB v.2\r" + str;
 				byte[] fw=System.Text.Encoding.Unicode.GetBytes(str);
-				fw[0]=(byte)0xff;
-				fw[1]=(byte)0xfe;
+				fw[0]=0xff;
+				fw[1]=0xfe;
 				try {
 					fs.Write(fw,0,fw.Length);
 				} finally {
@@ -202,7 +202,7 @@ namespace dalreNor.Core {
 							item.grouptag = Convert.ToUInt64(data[3]);
 							if (data.Length >= 5)
 							{
-								item.invList = (data[4]=="1" ? true : false);
+								item.invList = data[4]=="1";
 							}
 							if (data.Length >= 6)
 							{
@@ -222,9 +222,8 @@ namespace dalreNor.Core {
 								Global.Config.settings_max_contact_id=item.grouptag;
 							}
 							item.status=dalreNorProtocolStatus.Offline;
-							string key=data[1];
 							// A repeated uin throws and is skipped, so the first line wins.
-							result.Add(key,item);
+							result.Add(data[1],item);
 						}
 					}
 					catch

@@ -210,7 +210,7 @@ namespace dalreNor.Core
                                    // Icons load under the ST_ prefix that
                                    // Global.GetStatusImageIndex looks up, and this happens before
                                    // Start.
-                                   Global.Config.SkinData.LoadIcons(((dalreNorProtocolPlugin)(object)o).GetProtocolID(), String.Format("ST_{0}", ((dalreNorProtocolPlugin)(object)o).GetProtocolID()));
+                                   Global.Config.SkinData.LoadIcons(((dalreNorProtocolPlugin)o).GetProtocolID(), String.Format("ST_{0}", ((dalreNorProtocolPlugin)o).GetProtocolID()));
                                 }
                             }
                             

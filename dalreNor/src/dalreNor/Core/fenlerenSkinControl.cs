@@ -32,7 +32,7 @@ namespace dalreNor.Core
             // The folder name comes from the screen size, e.g. 240x320 gives "240_320".
             image_folder = Screen.PrimaryScreen.Bounds.Width.ToString() + "_" + Screen.PrimaryScreen.Bounds.Height.ToString();
             skin_folder = Global.Config.settings_apppath + skin_folder + skin_name;
-            screen_mode = (Global.Config.settings_vgamode == true) ? "VGA" : "QVGA";
+            screen_mode = Global.Config.settings_vgamode ? "VGA" : "QVGA";
             // If the config is missing, values stays empty and every lookup returns an empty
             // string.
             LoadSkinFromFile(skin_folder + "\\" + "skin.config");
@@ -166,7 +166,7 @@ namespace dalreNor.Core
             if (value == string.Empty)
                 return Color.White;
 
-            return Utils.ColorFromString(this[keyname]);
+            return Utils.ColorFromString(value);
         }
 
         public Color getColor(string keyname, Color DefColor)
@@ -176,7 +176,7 @@ namespace dalreNor.Core
             if (value == string.Empty)
                 return DefColor;
 
-            return Utils.ColorFromString(this[keyname]);
+            return Utils.ColorFromString(value);
         }
 
         public Font getFont(string keyname)

@@ -47,8 +47,7 @@ namespace dalreNor.Controls.fenlerenView
 
         public int IndexOf(fenlerenViewItem item)
         {
-            int ind = _elems.IndexOf(item);
-            return ind;
+            return _elems.IndexOf(item);
         }
 		
 		public int Add(fenlerenViewItem block)

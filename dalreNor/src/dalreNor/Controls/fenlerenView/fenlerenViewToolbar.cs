@@ -109,7 +109,7 @@ namespace dalreNor.Controls.fenlerenView
                     // Raised only for buttons without a drop-down menu. The sender is the button
                     // and the EventArgs are null.
                     if (ButtonClick != null)
-                        ButtonClick((object)btn, null);
+                        ButtonClick(btn, null);
                 }
             }
         }

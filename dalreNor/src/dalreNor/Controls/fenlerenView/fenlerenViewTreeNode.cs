@@ -194,8 +194,7 @@ namespace dalreNor.Controls.fenlerenView
 				if (blocks[i].Type==fenlerenViewBlockType.Image) 
 				{
 					blocks[i].ImageRectangle = new Rectangle(x*blocks[i].ImageRectangle.Width,y*blocks[i].ImageRectangle.Height,blocks[i].ImageRectangle.Width,blocks[i].ImageRectangle.Height);
-					bool iipb = Nodes.parent.owner.IsPaintedBlock(blocks[i]);
-					if (!iipb) break;
+					if (!Nodes.parent.owner.IsPaintedBlock(blocks[i])) break;
 					Nodes.parent.owner.Invalidate();
 					return;
 				}
