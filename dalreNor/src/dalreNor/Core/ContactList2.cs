@@ -238,14 +238,14 @@ namespace dalreNor.Core {
 		/// <summary>
 		/// Rebuilds the tree and the group table from scratch, with refresh locked until the end.
 		/// </summary>
-		public void Load(fenlerenViewTree tn,bool HideOffline,bool SetFocusAfterAdd) { 
-            tn.LockRefresh = true;
+		public void Load(fenlerenViewTree tree,bool HideOffline,bool SetFocusAfterAdd) { 
+            tree.LockRefresh = true;
 			bool ShowIcq=Global.Config.ReadBoolValue("interface_show_clientico",false);
 			bool ShowxStatus=Global.Config.ReadBoolValue("interface_show_xstatus",true);
 			bool DisableXStatus=Global.Config.ReadBoolValue("interface_override_status_by_xstatus",false);
 			bool XStatusAndClient=Global.Config.ReadBoolValue("interface_show_xstatus_and_client",false);
 			bool DisableGroups=Global.Config.ReadBoolValue("interface_disablegroups",true);
-			tn.Nodes.Clear();
+			tree.Nodes.Clear();
 			this.Groups.Clear();
 			GroupNode currentgroup=null;
 			foreach(ContactItem citem in this.contacts.Values) {
@@ -266,7 +266,7 @@ namespace dalreNor.Core {
 							currentgroup.gtag=(ulong)citem.options.AsInt("ServerGrpID");
 							currentgroup.tn.Tag=citem;
 							currentgroup.Key=citem.options["GroupName"];
-							tn.Nodes.Add(currentgroup.tn);
+							tree.Nodes.Add(currentgroup.tn);
 							this.Groups.Add(citem.options["GroupName"],currentgroup);
 						}
 					}
@@ -299,7 +299,7 @@ namespace dalreNor.Core {
 								ci.group_node.Online=ci.group_node.Online+1;
 							currentgroup.Total=currentgroup.Total+1;
 						} else {
-							tn.Nodes.Add(node);
+							tree.Nodes.Add(node);
 						}
 						ci.node=node;
 						ci.Visible=node.Visible;
@@ -331,9 +331,9 @@ namespace dalreNor.Core {
 				}
 			}
 			
-			tn.LockRefresh=false;
-			tn.ForceRefreshItems();
-			if (SetFocusAfterAdd) tn.Focus();
+			tree.LockRefresh=false;
+			tree.ForceRefreshItems();
+			if (SetFocusAfterAdd) tree.Focus();
 		}
 
 		/// <summary>

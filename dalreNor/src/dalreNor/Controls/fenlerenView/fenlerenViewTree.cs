@@ -477,11 +477,11 @@ namespace dalreNor.Controls.fenlerenView
 				if (this.repeat_timer!=null) this.repeat_timer.Enabled = false;
 			}
 			else IsTimerCall = false;
-			bool granode = false;
+			bool isgroup = false;
 			bool nodecollapsed = true;
 			if (_SelectedNode!=null) 
 			{
-				granode = _SelectedNode.IsGroup;
+				isgroup = _SelectedNode.IsGroup;
 				nodecollapsed = _SelectedNode.Collapsed;
 			}
 			else return;
@@ -491,12 +491,12 @@ namespace dalreNor.Controls.fenlerenView
 			
 			// Left and Right first collapse or expand a group. Selection moves only when the group
 			// is already in that state.
-			if (e.KeyCode==Keys.Left & granode & !nodecollapsed) 
+			if (e.KeyCode==Keys.Left & isgroup & !nodecollapsed) 
 			{
 				SetCollapsedStatus(true);
 				return;
 			}
-			else if (e.KeyCode==Keys.Right & granode & nodecollapsed) 
+			else if (e.KeyCode==Keys.Right & isgroup & nodecollapsed) 
 			{
 				SetCollapsedStatus(false);
 				return;
