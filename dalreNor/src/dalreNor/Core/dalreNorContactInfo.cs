@@ -2,7 +2,7 @@ using System.Drawing;
 namespace dalreNor.Core
 {
 	/// <summary>
-	/// √абаритное инфо о контакте
+	/// Габаритное инфо о контакте
 	/// </summary>
 	public class dalreNorContactInfo 
 	{

@@ -1,7 +1,7 @@
 namespace dalreNor.Core
 {
 	/// <summary>
-	/// ¬ходное сообщение
+	/// Входное сообщение
 	/// </summary>
 	public class dalreNorMessage
 	{
@@ -9,15 +9,15 @@ namespace dalreNor.Core
 		public string networktext = string.Empty;
 		public dalreNorContactInfo info;
 		/// <summary>
-		/// ќтправитель
+		/// Отправитель
 		/// </summary>
 		public ContactItem frommsg;
 		/// <summary>
-		/// ѕолучатель
+		/// Получатель
 		/// </summary>
 		public ContactItem tomsg;
 		/// <summary>
-		/// ¬рем€ сообщени€
+		/// Время сообщения
 		/// </summary>
 		public string msgtime;
 		public dalreNorMessageType type;

@@ -1,7 +1,7 @@
 namespace dalreNor.Core
 {
 	/// <summary>
-	/// —татус пользовател€
+	/// Статус пользователя
 	/// </summary>
 	public class dalreNorStatus
 	{

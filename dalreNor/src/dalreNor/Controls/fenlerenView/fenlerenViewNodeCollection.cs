@@ -1,7 +1,7 @@
 namespace dalreNor.Controls.fenlerenView
 {
 	/// <summary>
-	/// —писок узлов дл€ отрисовки
+	/// Список узлов для отрисовки
 	/// </summary>
 	public class fenlerenViewNodeCollection : ImgsViewBlockCollection
 	{

@@ -372,7 +372,7 @@ namespace dalreNor.Controls.fenlerenView
 		/// </summary>
 		private fenlerenViewTreeNode NextVisible(fenlerenViewTreeNode node1) 
 		{
-			int i = Nodes.GetIndex(node1); // Ид€ем по всем, а не только по видимым
+			int i = Nodes.GetIndex(node1); // Идяем по всем, а не только по видимым
 			fenlerenViewTreeNode node = node1;
 			int count = Nodes.Count;
 			if (node.parent!=null) count = node.parent.Nodes.Count;
@@ -589,7 +589,7 @@ namespace dalreNor.Controls.fenlerenView
 		}
 		
 		
-		#region —писок узлов
+		#region Список узлов
 		public fenlerenViewTreeNodesCollection Nodes 
 		{
 			get 

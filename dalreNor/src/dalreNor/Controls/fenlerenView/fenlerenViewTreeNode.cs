@@ -4,36 +4,36 @@ using System.Drawing;
 namespace dalreNor.Controls.fenlerenView
 {
 	/// <summary>
-	/// ”зел дл€ отображени€ в fenlerenViewTree
+	/// Узел для отображения в fenlerenViewTree
 	/// </summary>
 	public class fenlerenViewTreeNode
 	{
-		#region ”зловой класс. »цикЄн
+		#region Узловой класс. Ицикён
 
 		#region PRIVATE
 		/// <summary>
-		/// ‘ильтрованный ли узел
+		/// Фильтрованный ли узел
 		/// </summary>
 		private bool _filtered = false;
 
 		/// <summary>
-		/// ≈сть ли у узла потомки
+		/// Есть ли у узла потомки
 		/// </summary>
 		public bool HasChild = false;
 		/// <summary>
-		/// —видимый ли узел
+		/// Свидимый ли узел
 		/// </summary>
 		private bool _visible = true;
 		/// <summary>
-		/// «акрыт ли узел
+		/// Закрыт ли узел
 		/// </summary>
 		private bool _collapsed = false;
 		/// <summary>
-		/// «апрещен ли узел дл€ отображени€
+		/// Запрещен ли узел для отображения
 		/// </summary>
 		private bool _disable = false;
 		/// <summary>
-		/// ÷елевой объект.
+		/// Целевой объект.
 		/// </summary>
 		private object _Tag = null; 
 		/// <summary>
@@ -117,9 +117,9 @@ namespace dalreNor.Controls.fenlerenView
 		}
 		#endregion
 
-		#region ѕубличные методы
+		#region Публичные методы
 		/// <summary>
-		/// јнимаци€ блока
+		/// Анимация блока
 		/// </summary>
 		private fenlerenViewBlock anim_block = null;
 		private int anim_index = -1;
@@ -182,7 +182,7 @@ namespace dalreNor.Controls.fenlerenView
 			anim_block = null;
 		}
 		/// <summary>
-		/// ”ст. координаты изображени€ узла
+		/// Уст. координаты изображения узла
 		/// </summary>
 		public void SetImage(int x,int y) 
 		{
@@ -201,7 +201,7 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		/// »ндекс центрального изображени€ (иконок) узла
+		/// Индекс центрального изображения (иконок) узла
 		/// </summary>
 		public int ImageIndex 
 		{
@@ -220,7 +220,7 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		/// ¬торой иконки
+		/// Второй иконки
 		/// </summary>
 		public int SecondImageIndex 
 		{
@@ -244,7 +244,7 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		/// “ретьей иконки
+		/// Третьей иконки
 		/// </summary>
 		public int ThirdImageIndex 
 		{
@@ -276,21 +276,21 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		/// ѕеред отрисовкой пересчитать заново
+		/// Перед отрисовкой пересчитать заново
 		/// </summary>
 		public bool NeedRecalc = false;
 		/// <summary>
-		/// «начение центральной иконки
+		/// Значение центральной иконки
 		/// </summary>
 		private string _image = string.Empty;
 		private string _image_second = string.Empty;
 		private string _image_third = string.Empty;
 		/// <summary>
-		/// “екст узла
+		/// Текст узла
 		/// </summary>
 		private string _text = string.Empty;
 		/// <summary>
-		/// »ндекс центрального изображени€ (иконки)
+		/// Индекс центрального изображения (иконки)
 		/// </summary>
 		private int _imageindex = -1;
 		private int _secondimageindex = -1;
@@ -309,18 +309,18 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		/// ќбновить визуальное представление узла
+		/// Обновить визуальное представление узла
 		/// </summary>
 		public void Refresh() 
 		{
 			if (owner!=null) owner.Replace(this);
 		}
 		/// <summary>
-		/// —емейство блоков относ€щихс€ к этому узлу
+		/// Семейство блоков относящихся к этому узлу
 		/// </summary>
 		public fenlerenViewBlockCollection blocks = new fenlerenViewBlockCollection();
 		/// <summary>
-		/// —асворенный ли узел
+		/// Сасворенный ли узел
 		/// </summary>
 		public bool Collapsed 
 		{
@@ -331,7 +331,7 @@ namespace dalreNor.Controls.fenlerenView
 			set {_collapsed = value;}
 		}
 		/// <summary>
-		/// «апрещен ли узел
+		/// Запрещен ли узел
 		/// </summary>
 		public bool Disable 
 		{
@@ -345,7 +345,7 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		/// ¬идимый ли узел
+		/// Видимый ли узел
 		/// </summary>
 		public bool RVisible
 		{
@@ -378,7 +378,7 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>	
-		/// ќтфильтрован ли узел
+		/// Отфильтрован ли узел
 		/// </summary>
 		public bool Filtered 
 		{
@@ -392,7 +392,7 @@ namespace dalreNor.Controls.fenlerenView
 			}
 		}
 		/// <summary>
-		///  оличество дочерних узлов дл€ отображени€ (View)
+		/// Количество дочерних узлов для отображения (View)
 		/// </summary>
 		public int VisibleChildCount 
 		{
@@ -404,19 +404,19 @@ namespace dalreNor.Controls.fenlerenView
 		}
 		#endregion
 
-		#region —пис очерних узлов
+		#region Спис очерних узлов
 		/// <summary>
-		/// ¬сего узлов у этого узла свойства 
+		/// Всего узлов у этого узла свойства 
 		/// </summary>
 		public int ChildCount = 0;
 		/// <summary>
-		/// —писок узлов
+		/// Список узлов
 		/// </summary>
 		public fenlerenViewTreeNodesCollection Nodes = new fenlerenViewTreeNodesCollection();
 		/// <summary>
-		/// ƒобавить новый дочерний узел
+		/// Добавить новый дочерний узел
 		/// </summary>
-		/// <param name="node">«начение</param>
+		/// <param name="node">Значение</param>
 		public void Add(fenlerenViewTreeNode node) 
 		{
 			// HasChild stays true from now on.
@@ -430,20 +430,20 @@ namespace dalreNor.Controls.fenlerenView
 			Nodes.parent.cache_bad = true;
 		}
 		/// <summary>
-		/// ”ровень узла в дереве (0,1,2 ...)
+		/// Уровень узла в дереве (0,1,2 ...)
 		/// </summary>
 		public int Level = 0;
 		#endregion
 
-		#region —в€зи
+		#region Связи
 		/// <summary>
-		/// –одитель узла
+		/// Родитель узла
 		/// </summary>
 		public fenlerenViewTreeNode parent;
 		#endregion
-		#region —клеивание с инфо-классом
+		#region Склеивание с инфо-классом
 		/// <summary>
-		/// —клеиванием с инфо-классом
+		/// Склеиванием с инфо-классом
 		/// </summary>
 		public fenlerenViewTreeNodesCollection owner;
 		#endregion

@@ -4,7 +4,7 @@ using System.Collections;
 namespace dalreNor.Controls.fenlerenView
 {
     /// <summary>
-    /// —писок узлов
+    /// Список узлов
     /// </summary>
     public class fenlerenViewTreeNodesCollection
     {
@@ -16,14 +16,14 @@ namespace dalreNor.Controls.fenlerenView
         public bool DisableSorting = false;
         public fenlerenViewNodeCollection parent;
         /// <summary>
-        /// ”далить все узлы из списка
+        /// Удалить все узлы из списка
         /// </summary>
         public void Clear()
         {
             _selems.Clear();
         }
         /// <summary>
-        /// ќбщее число узлов
+        /// Общее число узлов
         /// </summary>
         public int Count
         {
@@ -33,10 +33,10 @@ namespace dalreNor.Controls.fenlerenView
             }
         }
         /// <summary>
-        /// ѕолучить индекс узла
+        /// Получить индекс узла
         /// </summary>
-        /// <param name="node">—ам узел</param>
-        /// <returns>»ндекс</returns>
+        /// <param name="node">Сам узел</param>
+        /// <returns>Индекс</returns>
         public int GetIndex(fenlerenViewTreeNode node)
         {
             // A child is looked up in its parent's list, so the result is an index among its
@@ -70,13 +70,13 @@ namespace dalreNor.Controls.fenlerenView
             }
         }
         /// <summary>
-        /// Ќайти узел по заголовку
+        /// Найти узел по заголовку
         /// </summary>
-        /// <param name="caption">«аголовок</param>
-        /// <param name="isGroup">‘лаг - группа или контакт
+        /// <param name="caption">Заголовок</param>
+        /// <param name="isGroup">Флаг - группа или контакт
         /// True значит ищем группу
         /// </param>
-        /// <returns>Ќайденный узел или null</returns>
+        /// <returns>Найденный узел или null</returns>
         public fenlerenViewTreeNode FindByCaption(string caption, bool isGroup)
         {
             // Exact, case-sensitive match; the first in key order wins.
@@ -104,9 +104,9 @@ namespace dalreNor.Controls.fenlerenView
             }
         }
         /// <summary>
-        /// ƒобавить новый узел
+        /// Добавить новый узел
         /// </summary>
-        /// <param name="node">∆елаемый к добавлению узел</param>
+        /// <param name="node">Желаемый к добавлению узел</param>
         public void Add(fenlerenViewTreeNode node)
         {
             fenlerenViewTree owner = parent.owner;
@@ -165,7 +165,7 @@ namespace dalreNor.Controls.fenlerenView
             if (!ret_val)
             {
                 string idkey = node.IDKey;
-                // ¬ключи в SortedList идентификатор узла, так что ищем просто его
+                // Включи в SortedList идентификатор узла, так что ищем просто его
                 IList klist = this._selems.GetKeyList();
                 foreach (string key in klist)
                 {
