@@ -121,17 +121,17 @@ namespace dalreNor.Controls.fenlerenView
         /// </summary>
         void fenlerenViewToolbar_OnAfterRefreshItems(object sender, EventArgs e)
         {
-            int secondblockwidth = 0;
+            int buttonswidth = 0;
             for (int i = 0; i < blocks.Count; i++)
             {
-                secondblockwidth += blocks[i].ClientRectangle.Width;
+                buttonswidth += blocks[i].ClientRectangle.Width;
             }
 
-            if (secondblockwidth < Width)
+            if (buttonswidth < Width)
             {
                 fenlerenViewBlock tBlock = new fenlerenViewBlock();
                 tBlock.Type = fenlerenViewBlockType.Image;
-                tBlock.ClientRectangle = new Rectangle(secondblockwidth, 0, Width - secondblockwidth, Height);
+                tBlock.ClientRectangle = new Rectangle(buttonswidth, 0, Width - buttonswidth, Height);
 
                 // Icon size and its source rectangle in the image strip scale with VGA mode.
                 int icoSize = Global.Config.settings_vgamode ? 32 : 16;
