@@ -152,8 +152,8 @@ namespace dalreNor.Core {
 				// leaves "dalreNor CDB v.2" as the first line, which Load checks.
 				str=" dalreNor CDB v.2\r" + str;
 				byte[] fw=System.Text.Encoding.Unicode.GetBytes(str);
-				fw[0]=(byte)0xff;
-				fw[1]=(byte)0xfe;
+				fw[0]=0xff;
+				fw[1]=0xfe;
 				try {
 					fs.Write(fw,0,fw.Length);
 				} finally {
@@ -202,7 +202,7 @@ namespace dalreNor.Core {
 							item.grouptag = Convert.ToUInt64(data[3]);
 							if (data.Length >= 5)
 							{
-								item.invList = (data[4]=="1" ? true : false);
+								item.invList = data[4]=="1";
 							}
 							if (data.Length >= 6)
 							{
@@ -222,9 +222,8 @@ namespace dalreNor.Core {
 								Global.Config.settings_max_contact_id=item.grouptag;
 							}
 							item.status=dalreNorProtocolStatus.Offline;
-							string key=data[1];
 							// A repeated uin throws and is skipped, so the first line wins.
-							result.Add(key,item);
+							result.Add(data[1],item);
 						}
 					}
 					catch
@@ -239,14 +238,14 @@ namespace dalreNor.Core {
 		/// <summary>
 		/// Rebuilds the tree and the group table from scratch, with refresh locked until the end.
 		/// </summary>
-		public void Load(fenlerenViewTree tn,bool HideOffline,bool SetFocusAfterAdd) { 
-            tn.LockRefresh = true;
+		public void Load(fenlerenViewTree tree,bool HideOffline,bool SetFocusAfterAdd) { 
+            tree.LockRefresh = true;
 			bool ShowIcq=Global.Config.ReadBoolValue("interface_show_clientico",false);
 			bool ShowxStatus=Global.Config.ReadBoolValue("interface_show_xstatus",true);
 			bool DisableXStatus=Global.Config.ReadBoolValue("interface_override_status_by_xstatus",false);
 			bool XStatusAndClient=Global.Config.ReadBoolValue("interface_show_xstatus_and_client",false);
 			bool DisableGroups=Global.Config.ReadBoolValue("interface_disablegroups",true);
-			tn.Nodes.Clear();
+			tree.Nodes.Clear();
 			this.Groups.Clear();
 			GroupNode currentgroup=null;
 			foreach(ContactItem citem in this.contacts.Values) {
@@ -267,7 +266,7 @@ namespace dalreNor.Core {
 							currentgroup.gtag=(ulong)citem.options.AsInt("ServerGrpID");
 							currentgroup.tn.Tag=citem;
 							currentgroup.Key=citem.options["GroupName"];
-							tn.Nodes.Add(currentgroup.tn);
+							tree.Nodes.Add(currentgroup.tn);
 							this.Groups.Add(citem.options["GroupName"],currentgroup);
 						}
 					}
@@ -300,7 +299,7 @@ namespace dalreNor.Core {
 								ci.group_node.Online=ci.group_node.Online+1;
 							currentgroup.Total=currentgroup.Total+1;
 						} else {
-							tn.Nodes.Add(node);
+							tree.Nodes.Add(node);
 						}
 						ci.node=node;
 						ci.Visible=node.Visible;
@@ -332,9 +331,9 @@ namespace dalreNor.Core {
 				}
 			}
 			
-			tn.LockRefresh=false;
-			tn.ForceRefreshItems();
-			if (SetFocusAfterAdd) tn.Focus();
+			tree.LockRefresh=false;
+			tree.ForceRefreshItems();
+			if (SetFocusAfterAdd) tree.Focus();
 		}
 
 		/// <summary>
@@ -345,13 +344,13 @@ namespace dalreNor.Core {
             // A per-protocol offset (default 16) is the base of the status icons, and the status
             // index is offset plus the status value. IPrefix overrides the protocol for the offset
             // lookup.
-            int proto = Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["Proto"] + "_offset", "16"));
+            int statusOffset = Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["Proto"] + "_offset", "16"));
 			if (ci.options["IPrefix"]!=string.Empty) {
-				proto=Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["IPrefix"] + "_offset", "16"));
+				statusOffset=Convert.ToInt32(Global.Config.ReadConfigValue("interface_status_" + ci.options["IPrefix"] + "_offset", "16"));
 			}
 			int client=-1;
 			int xstatus=-1;
-			int status=proto + (int)ci.status;
+			int status=statusOffset + (int)ci.status;
 			int StatusIndex=-1;
 			int ClientIndex=-1;
 			int XStatusIndex=-1;

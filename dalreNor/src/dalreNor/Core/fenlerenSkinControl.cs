@@ -32,7 +32,7 @@ namespace dalreNor.Core
             // The folder name comes from the screen size, e.g. 240x320 gives "240_320".
             image_folder = Screen.PrimaryScreen.Bounds.Width.ToString() + "_" + Screen.PrimaryScreen.Bounds.Height.ToString();
             skin_folder = Global.Config.settings_apppath + skin_folder + skin_name;
-            screen_mode = (Global.Config.settings_vgamode == true) ? "VGA" : "QVGA";
+            screen_mode = Global.Config.settings_vgamode ? "VGA" : "QVGA";
             // If the config is missing, values stays empty and every lookup returns an empty
             // string.
             LoadSkinFromFile(skin_folder + "\\" + "skin.config");
@@ -166,7 +166,7 @@ namespace dalreNor.Core
             if (value == string.Empty)
                 return Color.White;
 
-            return Utils.ColorFromString(this[keyname]);
+            return Utils.ColorFromString(value);
         }
 
         public Color getColor(string keyname, Color DefColor)
@@ -176,7 +176,7 @@ namespace dalreNor.Core
             if (value == string.Empty)
                 return DefColor;
 
-            return Utils.ColorFromString(this[keyname]);
+            return Utils.ColorFromString(value);
         }
 
         public Font getFont(string keyname)
@@ -322,7 +322,7 @@ namespace dalreNor.Core
         /// <summary>
         /// При инициализации читает манифест
         /// </summary>
-        public void LoadSkinFromFile(string skin_name)
+        public void LoadSkinFromFile(string filename)
         {
             values.Clear();
             StreamReader sr;
@@ -331,7 +331,7 @@ namespace dalreNor.Core
             {
                 // The file is read as UTF-16. If it cannot be opened, values stays cleared and
                 // OnLoadSkin is not raised.
-                sr = new StreamReader(skin_name, Encoding.Unicode);
+                sr = new StreamReader(filename, Encoding.Unicode);
                 s = sr.ReadLine();
             }
             catch (Exception)

@@ -23,17 +23,17 @@ namespace dalreNor.Controls.fenlerenView
 				((fenlerenViewItemNodesCollection)items).NodeFirstSpace = value;
 			}
 		}
-		private EventHandler ae;
-		private EventHandler af;
+		private EventHandler _OnSelectedNodeChanged;
+		private EventHandler _OnNodeClick;
 		public event EventHandler OnSelectedNodeChanged
 		{
-			add {ae += value;}
-			remove {ae -= value;}
+			add {_OnSelectedNodeChanged += value;}
+			remove {_OnSelectedNodeChanged -= value;}
 		}
 		public event EventHandler OnNodeClick
 		{
-			add {af += value;}
-			remove {af -= value;}
+			add {_OnNodeClick += value;}
+			remove {_OnNodeClick -= value;}
 		}
 		public bool HideEmptyGroup
 		{
@@ -196,7 +196,7 @@ namespace dalreNor.Controls.fenlerenView
 			if (eventdata.BlockID==-1 | eventdata.block==null) 
 			{
 				this.SelectedNode = null;
-				if (ae!=null) ae(this,new EventArgs());
+				if (_OnSelectedNodeChanged!=null) _OnSelectedNodeChanged(this,new EventArgs());
 				return;
 			}
 			object owner = eventdata.block.owner;
@@ -213,9 +213,9 @@ namespace dalreNor.Controls.fenlerenView
 			this.SelectedNode = nd;
 			_SelectedIndex = Nodes.GetIndex(nd);
 			// Selection-changed fires only for a different node. Node-click fires on every click.
-			if (raise_event & ae!=null) ae(this,new EventArgs());
-			if (af!=null)
-				af(this,new EventArgs());
+			if (raise_event & _OnSelectedNodeChanged!=null) _OnSelectedNodeChanged(this,new EventArgs());
+			if (_OnNodeClick!=null)
+				_OnNodeClick(this,new EventArgs());
 			try 
 			{
 				if (eventdata.block.Type==fenlerenViewBlockType.Text) 
@@ -372,7 +372,7 @@ namespace dalreNor.Controls.fenlerenView
 		/// </summary>
 		private fenlerenViewTreeNode NextVisible(fenlerenViewTreeNode node1) 
 		{
-			int i = Nodes.GetIndex(node1); // Ид€ем по всем, а не только по видимым
+			int i = Nodes.GetIndex(node1); // Идяем по всем, а не только по видимым
 			fenlerenViewTreeNode node = node1;
 			int count = Nodes.Count;
 			if (node.parent!=null) count = node.parent.Nodes.Count;
@@ -426,15 +426,15 @@ namespace dalreNor.Controls.fenlerenView
 		/// </summary>
 		private int GetColumn(fenlerenViewTreeNode node) 
 		{
-			int row = 0;
-			int row0 = 0;
+			int hoffset = 0;
+			int left = 0;
 			if (node.blocks.Count>0) 
 			{
-				row = node.blocks[node.blocks.Count-1].HOffset;
-				row0 = node.blocks[0].ClientRectangle.Left;
+				hoffset = node.blocks[node.blocks.Count-1].HOffset;
+				left = node.blocks[0].ClientRectangle.Left;
 			}
-			int column = (row>0)?2:1;
-			if (row0==0 | row0==((fenlerenViewItemNodesCollection)items).NodeFirstSpace) column = 1;
+			int column = (hoffset>0)?2:1;
+			if (left==0 | left==((fenlerenViewItemNodesCollection)items).NodeFirstSpace) column = 1;
 			return column;
 		}
 
@@ -477,11 +477,11 @@ namespace dalreNor.Controls.fenlerenView
 				if (this.repeat_timer!=null) this.repeat_timer.Enabled = false;
 			}
 			else IsTimerCall = false;
-			bool granode = false;
+			bool isgroup = false;
 			bool nodecollapsed = true;
 			if (_SelectedNode!=null) 
 			{
-				granode = _SelectedNode.IsGroup;
+				isgroup = _SelectedNode.IsGroup;
 				nodecollapsed = _SelectedNode.Collapsed;
 			}
 			else return;
@@ -491,12 +491,12 @@ namespace dalreNor.Controls.fenlerenView
 			
 			// Left and Right first collapse or expand a group. Selection moves only when the group
 			// is already in that state.
-			if (e.KeyCode==Keys.Left & granode & !nodecollapsed) 
+			if (e.KeyCode==Keys.Left & isgroup & !nodecollapsed) 
 			{
 				SetCollapsedStatus(true);
 				return;
 			}
-			else if (e.KeyCode==Keys.Right & granode & nodecollapsed) 
+			else if (e.KeyCode==Keys.Right & isgroup & nodecollapsed) 
 			{
 				SetCollapsedStatus(false);
 				return;
@@ -589,7 +589,7 @@ namespace dalreNor.Controls.fenlerenView
 		}
 		
 		
-		#region —писок узлов
+		#region Список узлов
 		public fenlerenViewTreeNodesCollection Nodes 
 		{
 			get 
