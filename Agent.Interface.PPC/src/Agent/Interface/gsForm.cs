@@ -76,7 +76,7 @@ namespace Agent.Interface
         // Context menu
         public ContextMenu    clMenu;
 
-        private object icqEvLock = new object();
+        private object captionLock = new object();
 
         private Queue eventdata = new Queue();
 
@@ -552,7 +552,7 @@ namespace Agent.Interface
                 // by each matching branch in turn.
                 if (param is ContactItem) changeContactStatus(param);
                 if (param is dalreNorMessage) receiveMessage(param);
-                if (param is dalreNorProtocolStatusMessage) icqNotify(param);
+                if (param is dalreNorProtocolStatusMessage) protocolNotify(param);
                 if (param is dalreNorNetworkErrorMessage) dalreNorNetworkError(param);
                 if (param is EvtetoEvent) EvtetoOtherEvents(param);
             }
@@ -1053,47 +1053,47 @@ namespace Agent.Interface
         /// sets the first tab caption, and a local status change goes to changeStatus. The other
         /// notices set the caption from packet counters or the message text.
         /// </summary>
-        private void icqNotify(object param)
+        private void protocolNotify(object param)
         {
-            dalreNorProtocolStatusMessage icqdata = (dalreNorProtocolStatusMessage)param;
+            dalreNorProtocolStatusMessage notice = (dalreNorProtocolStatusMessage)param;
 
-            if (icqdata.status == dalreNorProtocolState.ContactListUpdatedEvent)
+            if (notice.status == dalreNorProtocolState.ContactListUpdatedEvent)
             {
-                icqNotify_refreshlist(icqdata.protocol);
+                protocolNotify_refreshlist(notice.protocol);
                 return;
             }
 
-            if (icqdata.status == dalreNorProtocolState.UpdateUserNotification)
+            if (notice.status == dalreNorProtocolState.UpdateUserNotification)
             {
-                // icqEvLock serialises writes to the first tab caption.
-                lock (icqEvLock)
+                // captionLock serialises writes to the first tab caption.
+                lock (captionLock)
                 {
-                    if (icqdata.message != "#clear")
-                        tabControl.GetItem(0).Text = icqdata.message;
+                    if (notice.message != "#clear")
+                        tabControl.GetItem(0).Text = notice.message;
                     else if (!Global.Config.ReadBoolValue("interface_view_pck_stat", false))
                         tabControl.GetItem(0).Text = Global.Config.GetLangValue("[tab]Contacts");
                 }
                 return;
             }
 
-            if (icqdata.status == dalreNorProtocolState.ChangeLocalStatus)
+            if (notice.status == dalreNorProtocolState.ChangeLocalStatus)
             {
-                changeStatus(icqdata.data, icqdata.protocol);
+                changeStatus(notice.data, notice.protocol);
             }
 
-            if (icqdata.protocol == "ICQ")
+            if (notice.protocol == "ICQ")
             {
-                lock (icqEvLock)
+                lock (captionLock)
                 {
                     if (Global.Config.ReadBoolValue("interface_view_pck_stat", false))
                     {
                         // With packet stats on, the caption is the first counter, followed by the
                         // second padded to two digits when it is not zero. For example, {12, 5}
                         // gives "12/05" and {12, 0} gives "12".
-                        string txt = icqdata.idata[0].ToString();
-                        if (icqdata.idata[1] != 0)
+                        string txt = notice.idata[0].ToString();
+                        if (notice.idata[1] != 0)
                         {
-                            string str2 = icqdata.idata[1].ToString();
+                            string str2 = notice.idata[1].ToString();
                             if (str2.Length < 2) str2 = "0" + str2;
                             txt = txt + "/" + str2;
                         }
@@ -1104,12 +1104,12 @@ namespace Agent.Interface
                 }
             }
 
-            lock (icqEvLock)
+            lock (captionLock)
             {
                 if (!Global.Config.ReadBoolValue("interface_view_pck_stat", false))
                 {
-                    if (icqdata.message != string.Empty)
-                        tabControl.GetItem(0).Text = icqdata.message;
+                    if (notice.message != string.Empty)
+                        tabControl.GetItem(0).Text = notice.message;
                     else
                         tabControl.GetItem(0).Text = Global.Config.GetLangValue("[tab]Contacts");
                 }
@@ -1120,7 +1120,7 @@ namespace Agent.Interface
         /// Reloads the tree from the contact store and saves the store. INTERNAL requests only
         /// repaint. Nothing happens once shutdown has started.
         /// </summary>
-        private void icqNotify_refreshlist(string protocol)
+        private void protocolNotify_refreshlist(string protocol)
         {
             if (this._dalrenor_stopping) return;
 
@@ -3978,7 +3978,7 @@ namespace Agent.Interface
             bool l_dn = disable_notify;
             disable_notify = true;
             Global.Contacts.SetStatus(protocol,dalreNorProtocolStatus.Offline);
-            icqNotify_refreshlist(protocol);
+            protocolNotify_refreshlist(protocol);
             for (int i = 1; i < tabControl.ItemsCount(); i++)
             {
                 fenlerenTabItem owner = tabControl.GetItem(i);
