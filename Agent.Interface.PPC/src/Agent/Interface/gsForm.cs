@@ -1214,8 +1214,8 @@ namespace Agent.Interface
         private void Check_Orient_Before_Draw()
         {
             string mode;
-            int rect = Screen.PrimaryScreen.Bounds.Width;
-            mode = rect.ToString() + "x" + Screen.PrimaryScreen.Bounds.Height.ToString();
+            int width = Screen.PrimaryScreen.Bounds.Width;
+            mode = width.ToString() + "x" + Screen.PrimaryScreen.Bounds.Height.ToString();
             if (mode != last_mode)
             {
                 if (well_scr != null)
@@ -1253,12 +1253,12 @@ namespace Agent.Interface
         /// </summary>
         private void gsForm_Paint(object sender, PaintEventArgs e)
         {
-            int rect = Screen.PrimaryScreen.Bounds.Width;
+            int width = Screen.PrimaryScreen.Bounds.Width;
 
-            if (_lastX != rect)
+            if (_lastX != width)
             {
                 gsForm_Resize(sender, e);
-                _lastX = rect;
+                _lastX = width;
             }
         }
         #endregion
@@ -2748,24 +2748,24 @@ namespace Agent.Interface
         /// shown, and the box and send button are placed at the bottom. A tab whose caption is the
         /// localised "[stb]caption" is left as it is.
         /// </summary>
-        private void ResizeLogPage(fenlerenTabItem owner1)
+        private void ResizeLogPage(fenlerenTabItem page)
         {
             bool vsb = false;
 
             try
             {
-                if (owner1.Text == Global.Config.GetLangValue("[stb]caption")) return;
+                if (page.Text == Global.Config.GetLangValue("[stb]caption")) return;
             }
             catch { return; }
 
-            if (owner1.Tag.GetType() != typeof(ContactItem)) return;
-            ContactItem contactItem = (ContactItem)owner1.Tag;
+            if (page.Tag.GetType() != typeof(ContactItem)) return;
+            ContactItem contactItem = (ContactItem)page.Tag;
             ContactIFace iface = (ContactIFace)contactItem["interface"];
 
             int device_mod = Global.Config.settings_vgamode ? 2 : 1;
 
             
-            Panel sheet = owner1.tabsheet;
+            Panel sheet = page.tabsheet;
 
             int i = 0;
             int h = 0;
