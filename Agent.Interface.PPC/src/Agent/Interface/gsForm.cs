@@ -2221,14 +2221,14 @@ namespace Agent.Interface
 
             this.Controls.Add(cp);
             
-            TextBox cpbox11 = new TextBox();
-            cTextBox = cpbox11;
+            TextBox textbox = new TextBox();
+            cTextBox = textbox;
 
-            cpbox11.Text = ""; // Кому шлем
-            cpbox11.Location = new Point(0, 0);
-            cpbox11.Width = cp.ClientRectangle.Width;
-            cpbox11.Height = cpbox11.Height * device_mod;
-            cp.Controls.Add(cpbox11);
+            textbox.Text = ""; // Кому шлем
+            textbox.Location = new Point(0, 0);
+            textbox.Width = cp.ClientRectangle.Width;
+            textbox.Height = textbox.Height * device_mod;
+            cp.Controls.Add(textbox);
 
             proto = new ComboBox();
             foreach (dalreNorProtocolPlugin plug in Global.InstalledProtocols.Values)
@@ -2237,7 +2237,7 @@ namespace Agent.Interface
                 proto.Items.Add(plug.GetProtocolID());
                 proto.Text = plug.GetProtocolID();
             }
-            proto.Location = new Point(0, cpbox11.Height + 2);
+            proto.Location = new Point(0, textbox.Height + 2);
             proto.Width = cp.ClientRectangle.Width;
             proto.Height = proto.Height * device_mod;
             cp.Controls.Add(proto);
@@ -2245,7 +2245,7 @@ namespace Agent.Interface
             cPanel = cp;
             // The input panel is raised so the ID can be typed at once.
             iPanel.Enabled = true;
-            cpbox11.Focus();
+            textbox.Focus();
 
             SetButtons((int)dalreNorToolBarSituation.Settings);
 
@@ -2271,14 +2271,14 @@ namespace Agent.Interface
 
             int height = 0;
 
-            TextBox cpbox11 = new TextBox();
-            cTextBox = cpbox11;
-            cpbox11.Text = pretext;
-            cpbox11.Location = new Point(0, 0);
-            cpbox11.Width = cp.ClientRectangle.Width;
-            cpbox11.Height = cpbox11.Height * device_mod;
-            height += cpbox11.Height + 2;
-            cp.Controls.Add(cpbox11);
+            TextBox textbox = new TextBox();
+            cTextBox = textbox;
+            textbox.Text = pretext;
+            textbox.Location = new Point(0, 0);
+            textbox.Width = cp.ClientRectangle.Width;
+            textbox.Height = textbox.Height * device_mod;
+            height += textbox.Height + 2;
+            cp.Controls.Add(textbox);
 
             proto = new ComboBox();
 
@@ -2303,7 +2303,7 @@ namespace Agent.Interface
 
             cPanel = cp;
             iPanel.Enabled = true;
-            cpbox11.Focus();
+            textbox.Focus();
 
             SetButtons((int)dalreNorToolBarSituation.Settings);
 
@@ -3892,9 +3892,8 @@ namespace Agent.Interface
         /// </summary>
         private void addcontact_button_Click(object sender, EventArgs e)
         {
-            TextBox cpbox11 = cTextBox;
             ContactItem cid = new ContactItem();
-            cid.ID = cpbox11.Text.ToLower();
+            cid.ID = cTextBox.Text.ToLower();
             cid.options["Proto"] = proto.Text;
             cid.owner = (dalreNorProtocolPlugin)Global.InstalledProtocols[proto.Text];   
             
