@@ -1548,14 +1548,14 @@ namespace Agent.Interface
                 mi.Enabled = true;
             }
             
-            TextBox cb_pass = (TextBox)wizard_controls["tb_password"];
+            TextBox tb_password = (TextBox)wizard_controls["tb_password"];
             ComboBox cb = (ComboBox)wizard_controls["cb_accounts"];
-            CheckBox chb1 = (CheckBox)wizard_controls["chb_viewpass"];
-            CheckBox chb2 = (CheckBox)wizard_controls["chb_savepass"];
-            CheckBox chb3 = (CheckBox)wizard_controls["chb_autoconnect"];
-            CheckBox chb4 = (CheckBox)wizard_controls["chb_useproxy"];
-            TextBox tb1 = (TextBox)wizard_controls["tb_proxyaddr"];
-            TextBox tb2 = (TextBox)wizard_controls["tb_proxyport"];
+            CheckBox chb_viewpass = (CheckBox)wizard_controls["chb_viewpass"];
+            CheckBox chb_savepass = (CheckBox)wizard_controls["chb_savepass"];
+            CheckBox chb_autoconnect = (CheckBox)wizard_controls["chb_autoconnect"];
+            CheckBox chb_useproxy = (CheckBox)wizard_controls["chb_useproxy"];
+            TextBox tb_proxyaddr = (TextBox)wizard_controls["tb_proxyaddr"];
+            TextBox tb_proxyport = (TextBox)wizard_controls["tb_proxyport"];
 
             // An empty account box means one of three things. With an account selected, it asks to
             // delete that account. On step two it finishes. On step one it restores the remembered
@@ -1573,7 +1573,7 @@ namespace Agent.Interface
                             cb.Items.Remove(cb.Items[cb_accounts_current_index]);
                             cb_accounts_current_index = -1;
                             cb.Text = string.Empty;
-                            cb_pass.Text = string.Empty;
+                            tb_password.Text = string.Empty;
                             
                             // Setting the keys to null removes every stored per-account value of
                             // the deleted account.
@@ -1605,10 +1605,10 @@ namespace Agent.Interface
                     else
                     {
                         cb.Text = string.Empty;
-                        cb_pass.Text = string.Empty;
-                        chb4.Checked = true;
-                        chb1.Checked = false;
-                        chb2.Checked = true;
+                        tb_password.Text = string.Empty;
+                        chb_useproxy.Checked = true;
+                        chb_viewpass.Checked = false;
+                        chb_savepass.Checked = true;
                         return;
                     }
                 }
@@ -1622,19 +1622,19 @@ namespace Agent.Interface
             if (proto == "ICQ")
             {
                 Global.Config["icq_uin"] = cb.Text;
-                Global.Config["icq_password"] = cb_pass.Text;
-                Global.Config["icq_autoconnect"] = chb3.Checked.ToString();
+                Global.Config["icq_password"] = tb_password.Text;
+                Global.Config["icq_autoconnect"] = chb_autoconnect.Checked.ToString();
                 // The ICQ plugin reads its proxy under these keys.
-                Global.Config["icq_connectviaproxy"] = (!chb4.Checked).ToString();
-                Global.Config["icq_proxy_address"] = tb1.Text;
-                Global.Config["icq_proxy_port"] = tb2.Text;
+                Global.Config["icq_connectviaproxy"] = (!chb_useproxy.Checked).ToString();
+                Global.Config["icq_proxy_address"] = tb_proxyaddr.Text;
+                Global.Config["icq_proxy_port"] = tb_proxyport.Text;
             }
 
             if (proto == "MMP")
             {
                 Global.Config["mmp_uin"] = cb.Text;
-                Global.Config["mmp_password"] = cb_pass.Text;
-                Global.Config["mmp_autoconnect"] = chb3.Checked.ToString();
+                Global.Config["mmp_password"] = tb_password.Text;
+                Global.Config["mmp_autoconnect"] = chb_autoconnect.Checked.ToString();
             }
 
             bool inlist = false;
@@ -1654,13 +1654,13 @@ namespace Agent.Interface
 
             // A password the user chose not to save is kept for this session only, under a "!"
             // key, which the config file never gets.
-            Global.Config["account_" + cb.Text + "_password"] = chb2.Checked ? cb_pass.Text : null;
-            Global.Config["!account_" + cb.Text + "_password"] = cb_pass.Text;
-            Global.Config["account_" + cb.Text + "_savepass"] = chb2.Checked.ToString();
-            Global.Config["account_" + cb.Text + "_autoconnect"] = chb3.Checked.ToString();
-            Global.Config["account_" + cb.Text + "_useproxy"] = chb4.Checked.ToString();
-            Global.Config["account_" + cb.Text + "_proxyaddr"] = tb1.Text;
-            Global.Config["account_" + cb.Text + "_proxyport"] = tb2.Text;
+            Global.Config["account_" + cb.Text + "_password"] = chb_savepass.Checked ? tb_password.Text : null;
+            Global.Config["!account_" + cb.Text + "_password"] = tb_password.Text;
+            Global.Config["account_" + cb.Text + "_savepass"] = chb_savepass.Checked.ToString();
+            Global.Config["account_" + cb.Text + "_autoconnect"] = chb_autoconnect.Checked.ToString();
+            Global.Config["account_" + cb.Text + "_useproxy"] = chb_useproxy.Checked.ToString();
+            Global.Config["account_" + cb.Text + "_proxyaddr"] = tb_proxyaddr.Text;
+            Global.Config["account_" + cb.Text + "_proxyport"] = tb_proxyport.Text;
 
             Global.Config["account_lastvalue"] = cb.Text;
 
@@ -1681,10 +1681,10 @@ namespace Agent.Interface
             else
             {
                 cb.Text = string.Empty;
-                cb_pass.Text = string.Empty;
-                chb4.Checked = true;
-                chb1.Checked = false;
-                chb2.Checked = true;
+                tb_password.Text = string.Empty;
+                chb_useproxy.Checked = true;
+                chb_viewpass.Checked = false;
+                chb_savepass.Checked = true;
                 return;
             }
 
@@ -1702,9 +1702,9 @@ namespace Agent.Interface
 
         private void chb_viewpass_CheckStateChanged(object sender, EventArgs e)
         {
-            TextBox tb1 = (TextBox)wizard_controls["tb_password"];
+            TextBox tb_password = (TextBox)wizard_controls["tb_password"];
             // '\0' turns masking off and shows the password as plain text.
-            tb1.PasswordChar = (sender as CheckBox).Checked ? '\0' : '*';
+            tb_password.PasswordChar = (sender as CheckBox).Checked ? '\0' : '*';
         }
 
         /// <summary>
@@ -1719,19 +1719,19 @@ namespace Agent.Interface
             TextBox tb = (TextBox)wizard_controls["tb_password"];
             tb.Text = pass;
 
-            CheckBox chb2 = (CheckBox)wizard_controls["chb_savepass"];
-            CheckBox chb1 = (CheckBox)wizard_controls["chb_viewpass"];
-            CheckBox chb3 = (CheckBox)wizard_controls["chb_autoconnect"];
-            CheckBox chb4 = (CheckBox)wizard_controls["chb_useproxy"];
-            TextBox tb1 = (TextBox)wizard_controls["tb_proxyaddr"];
-            TextBox tb2 = (TextBox)wizard_controls["tb_proxyport"];
+            CheckBox chb_savepass = (CheckBox)wizard_controls["chb_savepass"];
+            CheckBox chb_viewpass = (CheckBox)wizard_controls["chb_viewpass"];
+            CheckBox chb_autoconnect = (CheckBox)wizard_controls["chb_autoconnect"];
+            CheckBox chb_useproxy = (CheckBox)wizard_controls["chb_useproxy"];
+            TextBox tb_proxyaddr = (TextBox)wizard_controls["tb_proxyaddr"];
+            TextBox tb_proxyport = (TextBox)wizard_controls["tb_proxyport"];
 
-            chb3.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_autoconnect", false);
-            chb2.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_savepass", false);
-            chb1.Checked = false;
-            chb4.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_useproxy", true);
-            tb1.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyaddr", string.Empty);
-            tb2.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyport", string.Empty);
+            chb_autoconnect.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_autoconnect", false);
+            chb_savepass.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_savepass", false);
+            chb_viewpass.Checked = false;
+            chb_useproxy.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_useproxy", true);
+            tb_proxyaddr.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyaddr", string.Empty);
+            tb_proxyport.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyport", string.Empty);
             // The index is kept so an emptied box on Next can offer to delete that account.
             cb_accounts_current_index = cb.SelectedIndex;
             return;
