@@ -1355,14 +1355,14 @@ namespace Agent.Interface
             this.wizard_controls.Add("label2", lbl);
             this.Controls.Add(lbl);
 
-            TextBox cb2 = new TextBox();
-            cb2.Top = h;
-            cb2.Left = lbl_wdth;
-            cb2.Width = cntrl_wdth;
-            cb2.Height = lbl.Height;
-            cb2.PasswordChar = '*';
-            this.Controls.Add(cb2);
-            this.wizard_controls.Add("tb_password", cb2);
+            TextBox tb = new TextBox();
+            tb.Top = h;
+            tb.Left = lbl_wdth;
+            tb.Width = cntrl_wdth;
+            tb.Height = lbl.Height;
+            tb.PasswordChar = '*';
+            this.Controls.Add(tb);
+            this.wizard_controls.Add("tb_password", tb);
 
             h += lbl.Height + 2 * device_mod;
 
@@ -1452,14 +1452,14 @@ namespace Agent.Interface
             this.wizard_controls.Add("label5", lbl);
             this.Controls.Add(lbl);
 
-            cb2 = new TextBox();
-            cb2.Top = h;
-            cb2.Left = lbl_wdth;
-            cb2.Width = cntrl_wdth;
-            cb2.Height = lbl.Height;
-            cb2.Enabled = false;
-            this.Controls.Add(cb2);
-            this.wizard_controls.Add("tb_proxyaddr", cb2);
+            tb = new TextBox();
+            tb.Top = h;
+            tb.Left = lbl_wdth;
+            tb.Width = cntrl_wdth;
+            tb.Height = lbl.Height;
+            tb.Enabled = false;
+            this.Controls.Add(tb);
+            this.wizard_controls.Add("tb_proxyaddr", tb);
 
             h += lbl.Height + 2 * device_mod;
 
@@ -1474,14 +1474,14 @@ namespace Agent.Interface
             this.wizard_controls.Add("label6", lbl);
             this.Controls.Add(lbl);
 
-            cb2 = new TextBox();
-            cb2.Top = h;
-            cb2.Left = lbl_wdth;
-            cb2.Width = cntrl_wdth / 2;
-            cb2.Height = lbl.Height;
-            cb2.Enabled = false;
-            this.Controls.Add(cb2);
-            this.wizard_controls.Add("tb_proxyport", cb2);
+            tb = new TextBox();
+            tb.Top = h;
+            tb.Left = lbl_wdth;
+            tb.Width = cntrl_wdth / 2;
+            tb.Height = lbl.Height;
+            tb.Enabled = false;
+            this.Controls.Add(tb);
+            this.wizard_controls.Add("tb_proxyport", tb);
 
             h += lbl.Height + 2 * device_mod;
 
