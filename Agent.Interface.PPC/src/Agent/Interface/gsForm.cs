@@ -763,8 +763,8 @@ namespace Agent.Interface
             this.treeView.LockRefresh = true;
 
             object lastStatus = ci["LastNotifyStatus"];
-            dalreNorProtocolStatus Laststatus = dalreNorProtocolStatus.Offline;
-            if (lastStatus != null) Laststatus = (dalreNorProtocolStatus)lastStatus;
+            dalreNorProtocolStatus prevStatus = dalreNorProtocolStatus.Offline;
+            if (lastStatus != null) prevStatus = (dalreNorProtocolStatus)lastStatus;
 
             // The online counter is shown only when counters are on and groups are enabled. It is
             // recounted from the group's children each time.
@@ -847,7 +847,7 @@ namespace Agent.Interface
             }
 
             // The sound plays only on the transition into Online, not on repeated Online notices.
-            if ((ci.status == dalreNorProtocolStatus.Online) & (ci.status != Laststatus))
+            if ((ci.status == dalreNorProtocolStatus.Online) & (ci.status != prevStatus))
             {
                 bool p = Global.Config.ReadBoolValue("interface_playsound_gotonline", false);
                 if (p) dalreNor.Core.Sound.Play(Global.Config.settings_apppath+this.interface_sounds_gotonline);
@@ -866,7 +866,7 @@ namespace Agent.Interface
                             ContactItem tab_contact = (ContactItem)tabControl.GetItem(n).Tag;
                             if (tab_contact.ID == ci.ID)
                             {
-                                if (Laststatus == ci.status) break;
+                                if (prevStatus == ci.status) break;
                                 ci["LastNotifyStatus"] = ci.status;
                                 break;
                             }
@@ -874,7 +874,7 @@ namespace Agent.Interface
                     }
                 }
                 else
-                    if (Laststatus != ci.status & !Global.Config.ReadBoolValue("interface_disableallnotify", false))
+                    if (prevStatus != ci.status & !Global.Config.ReadBoolValue("interface_disableallnotify", false))
                     {
                         ci["LastNotifyStatus"] = ci.status;
                     }
@@ -2318,8 +2318,8 @@ namespace Agent.Interface
             {
                 string smiley = eventdata.block.Text.Replace("*IMG", "");
                 string[] coord = smiley.Split(',');
-                int MmpSmileyCode = int.Parse(coord[0]) + int.Parse(coord[1]) * 16;
-                base.onSelectImage(MmpSmileyCode);
+                int code = int.Parse(coord[0]) + int.Parse(coord[1]) * 16;
+                base.onSelectImage(code);
             }
             catch (Exception ex) { dalreNor.Core.Global.Config.LogException("gsForm.view_BlockClick", ex); }
         }
@@ -3092,9 +3092,9 @@ namespace Agent.Interface
             if (tabControl.Selected.Tag.GetType() == typeof(ContactItem))
             {
                 ContactItem ci = (ContactItem)tabControl.Selected.Tag;
-                fenlerenEvtetoConnector smp = new fenlerenEvtetoConnector(interface_evteto_login, interface_evteto_pass);
-                smp.OnEvteto += new dalreNorEvent(connector_OnEvteto);
-                smp.StoreURL(text, ci);
+                fenlerenEvtetoConnector connector = new fenlerenEvtetoConnector(interface_evteto_login, interface_evteto_pass);
+                connector.OnEvteto += new dalreNorEvent(connector_OnEvteto);
+                connector.StoreURL(text, ci);
             }
         }
 
@@ -3181,12 +3181,12 @@ namespace Agent.Interface
                 msg.frommsg = new ContactItem();
                 msg.frommsg.DisplayName = Global.Config.ReadConfigValue("interface_logname", "You");
                 msg.msgtext = data;
-                string tsfc = "";
+                string time = "";
                 if (Global.Config.ReadBoolValue("interface_showtime", true))
                 {
-                    tsfc = DateTime.Now.ToShortTimeString();
+                    time = DateTime.Now.ToShortTimeString();
                 }
-                msg.msgtime = tsfc;
+                msg.msgtime = time;
                 msg.direction = dalreNorMessageDirection.Outgoing;
                 Global.NotifyQueue.onSendingMessage(msg);
                 iface.stb.Focus();
@@ -4005,8 +4005,8 @@ namespace Agent.Interface
         void CreateGroup()
         {
             string gname = cTextBox.Text;
-            object gini = Global.Contacts.Groups[gname];
-            if (gini != null)
+            object existing = Global.Contacts.Groups[gname];
+            if (existing != null)
             {
                 MessageBox.Show("exist");
                 return;
