@@ -403,7 +403,7 @@ namespace Agent.Interface
 
             clMenu.Popup += new EventHandler(clMenu_Popup);
 
-            fenlerenDefaultDialogCreator ddc = new fenlerenDefaultDialogCreator();
+            new fenlerenDefaultDialogCreator();
 
             SplashText("Load plugins....");
             Global.Plugins.LoadPlugins();
@@ -699,8 +699,7 @@ namespace Agent.Interface
                     byte[] connectResponseData = new byte[webResponse.ContentLength];
                     connectStream.Read(connectResponseData, 0, connectResponseData.Length);
                     string connectResponse = Encoding.ASCII.GetString(connectResponseData, 0, connectResponseData.Length);
-                    string con = connectResponse;
-                    string[] versinfo = con.Split('|');
+                    string[] versinfo = connectResponse.Split('|');
                     if (versinfo.Length == 2)
                     {
                         Global.Config["update_id"] = versinfo[0];
@@ -849,8 +848,7 @@ namespace Agent.Interface
             // The sound plays only on the transition into Online, not on repeated Online notices.
             if ((ci.status == dalreNorProtocolStatus.Online) & (ci.status != prevStatus))
             {
-                bool p = Global.Config.ReadBoolValue("interface_playsound_gotonline", false);
-                if (p) dalreNor.Core.Sound.Play(Global.Config.settings_apppath+this.interface_sounds_gotonline);
+                if (Global.Config.ReadBoolValue("interface_playsound_gotonline", false)) dalreNor.Core.Sound.Play(Global.Config.settings_apppath+this.interface_sounds_gotonline);
             }
 
             if (Global.Config.ReadBoolValue("interface_enablestatusnotify", false) & !Global.Config.ReadBoolValue("interface_disableallnotify", false))
@@ -1858,7 +1856,6 @@ namespace Agent.Interface
             tabControl.SelectedIndexChanged += new SelectedHandler(tabControl_SelectedIndexChanged);
             tabControl.BeforeSelectedIndexChanged += new SelectedHandler(tabControl_BeforeSelectedIndexChanged);
 
-            ContextMenu cm = new ContextMenu();
             
              interface_not_ready = false;
         }
@@ -2556,7 +2553,6 @@ namespace Agent.Interface
 
 
             bool show_tray_icon = (Global.Config.ReadConfigValue("interface_show_tray_icon", "False") == "True") ? true : false;
-            bool l_vga = Global.Config.settings_vgamode;
             Convert.ToInt32(Global.Config.ReadConfigValue("interface_taskbar_icon_position", "100"));
 
             CloseSettings();
@@ -2681,8 +2677,8 @@ namespace Agent.Interface
                     h = this.ClientRectangle.Height - this.ipHeight - top;
                 else
                     h = this.ClientRectangle.Height - top;
-                ((Control)tb).Size = new Size(w, h);
-                ((Control)tb).Invalidate();
+                tb.Size = new Size(w, h);
+                tb.Invalidate();
             }
             catch { }
         }
@@ -2958,8 +2954,7 @@ namespace Agent.Interface
                     object mmp = Global.InstalledProtocols["MMP"];
                     if (mmp != null)
                     {
-                        dalreNorProtocolPlugin mmp_plugin = (dalreNorProtocolPlugin)mmp;
-                        mmp_plugin.ProcessCommand(response);
+                        ((dalreNorProtocolPlugin)mmp).ProcessCommand(response);
                     }
                     break;
                 default:
@@ -3389,8 +3384,7 @@ namespace Agent.Interface
                     }
                 }
             }
-            int cur = tabControl.SelectedIndex;
-            tabControl.RemoveItem(cur);
+            tabControl.RemoveItem(tabControl.SelectedIndex);
         }
 
         private void PasteTextToSendTB()
@@ -3984,10 +3978,9 @@ namespace Agent.Interface
                 if (owner.Tag != null && owner.Tag.GetType() == typeof(ContactItem))
                 {
                     ContactItem ci = (ContactItem)owner.Tag;
-                    object ciface = ci["interface"];
-                    if (ciface != null)
+                    ContactIFace iface = (ContactIFace)ci["interface"];
+                    if (iface != null)
                     {
-                        ContactIFace iface = (ContactIFace)ciface;
                         if (iface.node != null)
                             owner.ImageIndex = iface.node.ImageIndex;
                     }
@@ -4115,8 +4108,7 @@ namespace Agent.Interface
                         fenlerenTabItem page = tabControl.GetItem(tabControl.SelectedIndex);
                         if (page.Tag == null) return null;
                         if (page.Tag.GetType() != typeof(ContactItem)) return null;
-                        ContactItem ci = (ContactItem)page.Tag;
-                        return ci; 
+                        return (ContactItem)page.Tag;
                     }
                     else return null;
                 }
