@@ -448,7 +448,7 @@ namespace Agent.Interface
             // The Create Group item follows the Move To Group item, which stays disabled while
             // groups are turned off.
             CreateGroupMI.Enabled = MoveToGroupMI.Enabled;
-            SetButtons(0);
+            SetButtons((int)dalreNorToolBarSituation.Normal);
             
             if (FormStatus == fenlerenInterfaceStatus.Normal) treeView.Focus();
             
@@ -661,7 +661,7 @@ namespace Agent.Interface
                         tabControl.SelectedIndex = 0;
                         tabControl.Visible = false;
                         show_contactlist = false;
-                        SetButtons(0);
+                        SetButtons((int)dalreNorToolBarSituation.Normal);
                         DrawConnectStatus(Global.Config.GetLangValue("[cs]taptoconnect"));
                     }
                 }
