@@ -112,11 +112,11 @@ namespace Agent.Interface
             }
         }
 
-        private void AddMessage(string msg, Color ForeColor, Color BackColor)
+        private void AddMessage(string msg, Color BackColor, Color ForeColor)
         {
             bool scrl = PositionIsEnd;
 
-            _view.AddItem(msg, 0, BackColor, ForeColor);
+            _view.AddItem(msg, 0, ForeColor, BackColor);
 
             if (_view.ChangePositionAfterLastScroll == false || scrl == true)
                 _view.ForceScrollToEnd(true);

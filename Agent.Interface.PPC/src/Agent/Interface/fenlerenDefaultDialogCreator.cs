@@ -10,18 +10,16 @@ namespace Agent.Interface
     {
         public fenlerenDefaultDialogCreator()
         {
-            dalreNorDialogInfo mrim = new dalreNorDialogInfo();
+            dalreNorDialogInfo info = new dalreNorDialogInfo();
 
-            mrim.DialogCreator = new fenlerenDialogCreate(this.OnNewDialogCreate);
+            info.DialogCreator = new fenlerenDialogCreate(this.OnNewDialogCreate);
 
-            Global.RegisteredDialogs.Add("default", mrim);
+            Global.RegisteredDialogs.Add("default", info);
         }
 
         public ImgsChatDialogControl OnNewDialogCreate(ContactItem owner)
         {
-            fenlerenDefaultDialog mirc = new fenlerenDefaultDialog();
-
-            return mirc;
+            return new fenlerenDefaultDialog();
         }
     }
 }
