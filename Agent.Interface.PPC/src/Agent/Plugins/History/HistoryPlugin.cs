@@ -660,7 +660,7 @@ namespace Agent.Plugins.History
 			LogMess(false, msg.tomsg, msg.msgtext);
 		}
 
-		private void LogMess(bool direct, ContactItem ci, string msg)
+		private void LogMess(bool incoming, ContactItem ci, string msg)
 		{
 			if (_write == false)	return;
 
@@ -668,7 +668,7 @@ namespace Agent.Plugins.History
 			// message and ">" a sent one. LoadHistoryIntoDialog depends on exactly these two
 			// characters.
 			string direction = ">";
-			if (direct)
+			if (incoming)
 				direction = "<";
 
 			FileStream fs = null;

@@ -127,11 +127,11 @@ namespace Agent.Plugins.PluginSelector
                     {
                         if (names[i].Length > 0)
                         {
-                            string sha = names[i].Trim(' ');
-                            string pn = GetPluginName(spn, sha);
+                            string dllname = names[i].Trim(' ');
+                            string pn = GetPluginName(spn, dllname);
 
                             // Keyed by module name, so duplicate names collapse into one row.
-                            _plugins[sha] = pn;
+                            _plugins[dllname] = pn;
                         }
                     }
                 }
@@ -144,7 +144,7 @@ namespace Agent.Plugins.PluginSelector
                 int vtop = 2;
 
                 // On VGA, the 50-pixel label area is doubled unless QVGA mode is forced.
-                int qVGAMode=(Global.Config.settings_vgamode & !Global.Config.ReadBoolValue("interface_force_qvgamode", false)) ? 2 : 1;
+                int vgazoom=(Global.Config.settings_vgamode & !Global.Config.ReadBoolValue("interface_force_qvgamode", false)) ? 2 : 1;
 
                 // Create LIST
                 VScrollBar sb = new VScrollBar();
@@ -157,7 +157,7 @@ namespace Agent.Plugins.PluginSelector
                 _list.Left = 2;
                 _list.Top = vtop;
                 _list.Width = tp.tabsheet.ClientRectangle.Width - 4;
-                _list.Height = tp.tabsheet.ClientRectangle.Height - 50*qVGAMode;
+                _list.Height = tp.tabsheet.ClientRectangle.Height - 50*vgazoom;
                     
                 _list.Activation = ItemActivation.TwoClick;
                 _list.CheckBoxes = true;
@@ -198,7 +198,7 @@ namespace Agent.Plugins.PluginSelector
                 _label.Left = 2;
                 _label.Top = vtop + _list.Height;
                 _label.Width = tp.tabsheet.ClientRectangle.Width - 4;
-                _label.Height = 50*qVGAMode;
+                _label.Height = 50*vgazoom;
                 _label.Text=Global.Config.GetLangValue("[plug.selector]labelname");
             }
             catch (Exception ex)
