@@ -327,7 +327,7 @@ namespace dalreNor.CfgView
 			{
 				for (int i = 0; i <  nodecollection.Values.Count; i++)
 				{
-					dalreNor.Controls.fenlerenView.fenlerenViewTreeNode node = (dalreNor.Controls.fenlerenView.fenlerenViewTreeNode)nodecollection.Values[i];
+					dalreNor.Controls.fenlerenView.fenlerenViewTreeNode node = nodecollection.Values[i];
 					if (node.IsGroup)
 					{
 						R_ReadConfig(node.Nodes);

@@ -64,7 +64,7 @@ namespace dalreNor.Interface
 			// higher-density screen.
 			int itemheight = (Global.Config.settings_vgamode)?32:16;
 			tree = new dalreNor.Controls.fenlerenView.fenlerenViewTree(new Rectangle(0,0,this.Width, this.Height), itemheight);
-			((dalreNor.Controls.fenlerenView.fenlerenViewTemplateStringSmileys)(tree.templates[0] as dalreNor.Controls.fenlerenView.fenlerenViewTemplateColumn)).ImagesHeight=itemheight;
+			(tree.templates[0] as dalreNor.Controls.fenlerenView.fenlerenViewTemplateColumn).ImagesHeight=itemheight;
 			(tree.items as dalreNor.Controls.fenlerenView.fenlerenViewItemNodesCollection).ColumnCount=1;
 			tree.HideEmptyGroup = false;
 
@@ -254,8 +254,7 @@ namespace dalreNor.Interface
 		{
 			item._parent = _tree;
 			_tree.Add(null, item._node);
-			int index = _elems.Add(item);
-			return index;
+			return _elems.Add(item);
 		}
 		public void Remove(int pos)
 		{

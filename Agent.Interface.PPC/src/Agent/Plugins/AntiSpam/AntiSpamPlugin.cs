@@ -99,9 +99,7 @@ namespace Agent.Plugins.AntiSpam
 
         public fenlerenViewTreeSettings_Section MinimalConfig()
         {
-            fenlerenViewTreeSettings_Section _sect = new fenlerenViewTreeSettings_Section();
-
-            return _sect;
+            return new fenlerenViewTreeSettings_Section();
         }
 
         public void ReadConfig()

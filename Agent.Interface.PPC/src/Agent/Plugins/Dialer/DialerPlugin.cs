@@ -124,7 +124,6 @@ namespace Agent.Plugins.Dialer
                 else
                 {
                     DestinationInfoCollection dests = man.EnumDestinations();
-                    DestinationInfo sel_dest = new DestinationInfo();
                     // Destinations are matched by description, the same text the settings list
                     // offers. If none match, nothing is dialed. If several match, each is dialed
                     // and the last is remembered.
@@ -132,9 +131,8 @@ namespace Agent.Plugins.Dialer
                     {
                         if (dest.description == _connection)
                         {
-                            sel_dest = dest;
-                            selected_dest = sel_dest;
-                            man.Connect(sel_dest.guid, false, ConnectionMode.Asynchronous);
+                            selected_dest = dest;
+                            man.Connect(dest.guid, false, ConnectionMode.Asynchronous);
                         }
                     }
                 }
@@ -189,9 +187,7 @@ namespace Agent.Plugins.Dialer
 
         public fenlerenViewTreeSettings_Section MinimalConfig()
         {
-            fenlerenViewTreeSettings_Section _sect = new fenlerenViewTreeSettings_Section();
-
-            return _sect;
+            return new fenlerenViewTreeSettings_Section();
         }
 
         public void ReadConfig()

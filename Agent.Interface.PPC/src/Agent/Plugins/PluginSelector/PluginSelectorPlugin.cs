@@ -212,8 +212,7 @@ namespace Agent.Plugins.PluginSelector
         }
         public fenlerenViewTreeSettings_Section MinimalConfig()
         {
-            fenlerenViewTreeSettings_Section sect = new fenlerenViewTreeSettings_Section();
-            return sect;
+            return new fenlerenViewTreeSettings_Section();
         }
         /// <summary>
         /// Nothing is written unless at least one checkbox differs from its starting state.

@@ -238,8 +238,6 @@ namespace Agent.Plugins.SelectSmileys
                         ContactIFace cf = (ContactIFace)ci["interface"];
                         if (cf == null)
                             return;
-                        string ss = cf.stb.Text;
-                        int indStart = cf.stb.SelectionStart;
 
                         // The text is padded with a space on each side and always appended at the
                         // end of the input, not at the caret.

@@ -78,8 +78,7 @@ namespace Agent.Plugins.Vibrate
         }
         public fenlerenViewTreeSettings_Section MinimalConfig()
         {
-            fenlerenViewTreeSettings_Section sect = new fenlerenViewTreeSettings_Section();
-            return sect;
+            return new fenlerenViewTreeSettings_Section();
         }
         public void ReadConfig()
         {
