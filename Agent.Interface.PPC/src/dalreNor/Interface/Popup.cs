@@ -188,25 +188,25 @@ namespace dalreNor.Interface
 	public class fenlerenMenuItem 
 	{
 		public dalreNor.Controls.fenlerenView.fenlerenViewTreeNode _node;
-		event EventHandler c;
+		event EventHandler click;
 		public event EventHandler OnClick 
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				c+=value;
+				click+=value;
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				c-=value;
+				click-=value;
 			}
 		}
 		public object Tag;
 		public void Click()
 		{
-			if (c!=null)
-				c(this, new EventArgs());
+			if (click!=null)
+				click(this, new EventArgs());
 		}
 		public dalreNor.Controls.fenlerenView.fenlerenViewTree _parent;
 

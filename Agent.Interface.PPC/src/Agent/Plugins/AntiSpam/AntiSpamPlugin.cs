@@ -55,17 +55,17 @@ namespace Agent.Plugins.AntiSpam
 
             // Matches are collected first and removed afterwards, so Global.Contacts is not
             // changed while its Items are being enumerated.
-            Hashtable ld = new Hashtable();
+            Hashtable blocked = new Hashtable();
 
             foreach (ContactItem item in Global.Contacts.Items.Values)
             {
                 if (item.options.AsBool("AntiSpamBlock"))
                 {
-                    ld.Add(item, item);
+                    blocked.Add(item, item);
                 }
             }
 
-            foreach(ContactItem cont in ld.Values)
+            foreach(ContactItem cont in blocked.Values)
             {
                 Global.Contacts.Remove(cont);
             }
