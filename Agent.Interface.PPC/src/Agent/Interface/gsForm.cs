@@ -76,7 +76,7 @@ namespace Agent.Interface
         // Context menu
         public ContextMenu    clMenu;
 
-        private object icqEvLock = new object();
+        private object captionLock = new object();
 
         private Queue eventdata = new Queue();
 
@@ -403,7 +403,7 @@ namespace Agent.Interface
 
             clMenu.Popup += new EventHandler(clMenu_Popup);
 
-            fenlerenDefaultDialogCreator ddc = new fenlerenDefaultDialogCreator();
+            new fenlerenDefaultDialogCreator();
 
             SplashText("Load plugins....");
             Global.Plugins.LoadPlugins();
@@ -448,7 +448,7 @@ namespace Agent.Interface
             // The Create Group item follows the Move To Group item, which stays disabled while
             // groups are turned off.
             CreateGroupMI.Enabled = MoveToGroupMI.Enabled;
-            SetButtons(0);
+            SetButtons((int)dalreNorToolBarSituation.Normal);
             
             if (FormStatus == fenlerenInterfaceStatus.Normal) treeView.Focus();
             
@@ -552,7 +552,7 @@ namespace Agent.Interface
                 // by each matching branch in turn.
                 if (param is ContactItem) changeContactStatus(param);
                 if (param is dalreNorMessage) receiveMessage(param);
-                if (param is dalreNorProtocolStatusMessage) icqNotify(param);
+                if (param is dalreNorProtocolStatusMessage) protocolNotify(param);
                 if (param is dalreNorNetworkErrorMessage) dalreNorNetworkError(param);
                 if (param is EvtetoEvent) EvtetoOtherEvents(param);
             }
@@ -661,7 +661,7 @@ namespace Agent.Interface
                         tabControl.SelectedIndex = 0;
                         tabControl.Visible = false;
                         show_contactlist = false;
-                        SetButtons(0);
+                        SetButtons((int)dalreNorToolBarSituation.Normal);
                         DrawConnectStatus(Global.Config.GetLangValue("[cs]taptoconnect"));
                     }
                 }
@@ -699,8 +699,7 @@ namespace Agent.Interface
                     byte[] connectResponseData = new byte[webResponse.ContentLength];
                     connectStream.Read(connectResponseData, 0, connectResponseData.Length);
                     string connectResponse = Encoding.ASCII.GetString(connectResponseData, 0, connectResponseData.Length);
-                    string con = connectResponse;
-                    string[] versinfo = con.Split('|');
+                    string[] versinfo = connectResponse.Split('|');
                     if (versinfo.Length == 2)
                     {
                         Global.Config["update_id"] = versinfo[0];
@@ -763,8 +762,8 @@ namespace Agent.Interface
             this.treeView.LockRefresh = true;
 
             object lastStatus = ci["LastNotifyStatus"];
-            dalreNorProtocolStatus Laststatus = dalreNorProtocolStatus.Offline;
-            if (lastStatus != null) Laststatus = (dalreNorProtocolStatus)lastStatus;
+            dalreNorProtocolStatus prevStatus = dalreNorProtocolStatus.Offline;
+            if (lastStatus != null) prevStatus = (dalreNorProtocolStatus)lastStatus;
 
             // The online counter is shown only when counters are on and groups are enabled. It is
             // recounted from the group's children each time.
@@ -847,10 +846,9 @@ namespace Agent.Interface
             }
 
             // The sound plays only on the transition into Online, not on repeated Online notices.
-            if ((ci.status == dalreNorProtocolStatus.Online) & (ci.status != Laststatus))
+            if ((ci.status == dalreNorProtocolStatus.Online) & (ci.status != prevStatus))
             {
-                bool p = Global.Config.ReadBoolValue("interface_playsound_gotonline", false);
-                if (p) dalreNor.Core.Sound.Play(Global.Config.settings_apppath+this.interface_sounds_gotonline);
+                if (Global.Config.ReadBoolValue("interface_playsound_gotonline", false)) dalreNor.Core.Sound.Play(Global.Config.settings_apppath+this.interface_sounds_gotonline);
             }
 
             if (Global.Config.ReadBoolValue("interface_enablestatusnotify", false) & !Global.Config.ReadBoolValue("interface_disableallnotify", false))
@@ -866,7 +864,7 @@ namespace Agent.Interface
                             ContactItem tab_contact = (ContactItem)tabControl.GetItem(n).Tag;
                             if (tab_contact.ID == ci.ID)
                             {
-                                if (Laststatus == ci.status) break;
+                                if (prevStatus == ci.status) break;
                                 ci["LastNotifyStatus"] = ci.status;
                                 break;
                             }
@@ -874,7 +872,7 @@ namespace Agent.Interface
                     }
                 }
                 else
-                    if (Laststatus != ci.status & !Global.Config.ReadBoolValue("interface_disableallnotify", false))
+                    if (prevStatus != ci.status & !Global.Config.ReadBoolValue("interface_disableallnotify", false))
                     {
                         ci["LastNotifyStatus"] = ci.status;
                     }
@@ -1053,47 +1051,47 @@ namespace Agent.Interface
         /// sets the first tab caption, and a local status change goes to changeStatus. The other
         /// notices set the caption from packet counters or the message text.
         /// </summary>
-        private void icqNotify(object param)
+        private void protocolNotify(object param)
         {
-            dalreNorProtocolStatusMessage icqdata = (dalreNorProtocolStatusMessage)param;
+            dalreNorProtocolStatusMessage notice = (dalreNorProtocolStatusMessage)param;
 
-            if (icqdata.status == dalreNorProtocolState.ContactListUpdatedEvent)
+            if (notice.status == dalreNorProtocolState.ContactListUpdatedEvent)
             {
-                icqNotify_refreshlist(icqdata.protocol);
+                protocolNotify_refreshlist(notice.protocol);
                 return;
             }
 
-            if (icqdata.status == dalreNorProtocolState.UpdateUserNotification)
+            if (notice.status == dalreNorProtocolState.UpdateUserNotification)
             {
-                // icqEvLock serialises writes to the first tab caption.
-                lock (icqEvLock)
+                // captionLock serialises writes to the first tab caption.
+                lock (captionLock)
                 {
-                    if (icqdata.message != "#clear")
-                        tabControl.GetItem(0).Text = icqdata.message;
+                    if (notice.message != "#clear")
+                        tabControl.GetItem(0).Text = notice.message;
                     else if (!Global.Config.ReadBoolValue("interface_view_pck_stat", false))
                         tabControl.GetItem(0).Text = Global.Config.GetLangValue("[tab]Contacts");
                 }
                 return;
             }
 
-            if (icqdata.status == dalreNorProtocolState.ChangeLocalStatus)
+            if (notice.status == dalreNorProtocolState.ChangeLocalStatus)
             {
-                changeStatus(icqdata.data, icqdata.protocol);
+                changeStatus(notice.data, notice.protocol);
             }
 
-            if (icqdata.protocol == "ICQ")
+            if (notice.protocol == "ICQ")
             {
-                lock (icqEvLock)
+                lock (captionLock)
                 {
                     if (Global.Config.ReadBoolValue("interface_view_pck_stat", false))
                     {
                         // With packet stats on, the caption is the first counter, followed by the
                         // second padded to two digits when it is not zero. For example, {12, 5}
                         // gives "12/05" and {12, 0} gives "12".
-                        string txt = icqdata.idata[0].ToString();
-                        if (icqdata.idata[1] != 0)
+                        string txt = notice.idata[0].ToString();
+                        if (notice.idata[1] != 0)
                         {
-                            string str2 = icqdata.idata[1].ToString();
+                            string str2 = notice.idata[1].ToString();
                             if (str2.Length < 2) str2 = "0" + str2;
                             txt = txt + "/" + str2;
                         }
@@ -1104,12 +1102,12 @@ namespace Agent.Interface
                 }
             }
 
-            lock (icqEvLock)
+            lock (captionLock)
             {
                 if (!Global.Config.ReadBoolValue("interface_view_pck_stat", false))
                 {
-                    if (icqdata.message != string.Empty)
-                        tabControl.GetItem(0).Text = icqdata.message;
+                    if (notice.message != string.Empty)
+                        tabControl.GetItem(0).Text = notice.message;
                     else
                         tabControl.GetItem(0).Text = Global.Config.GetLangValue("[tab]Contacts");
                 }
@@ -1120,7 +1118,7 @@ namespace Agent.Interface
         /// Reloads the tree from the contact store and saves the store. INTERNAL requests only
         /// repaint. Nothing happens once shutdown has started.
         /// </summary>
-        private void icqNotify_refreshlist(string protocol)
+        private void protocolNotify_refreshlist(string protocol)
         {
             if (this._dalrenor_stopping) return;
 
@@ -1214,8 +1212,8 @@ namespace Agent.Interface
         private void Check_Orient_Before_Draw()
         {
             string mode;
-            int rect = Screen.PrimaryScreen.Bounds.Width;
-            mode = rect.ToString() + "x" + Screen.PrimaryScreen.Bounds.Height.ToString();
+            int width = Screen.PrimaryScreen.Bounds.Width;
+            mode = width.ToString() + "x" + Screen.PrimaryScreen.Bounds.Height.ToString();
             if (mode != last_mode)
             {
                 if (well_scr != null)
@@ -1253,12 +1251,12 @@ namespace Agent.Interface
         /// </summary>
         private void gsForm_Paint(object sender, PaintEventArgs e)
         {
-            int rect = Screen.PrimaryScreen.Bounds.Width;
+            int width = Screen.PrimaryScreen.Bounds.Width;
 
-            if (_lastX != rect)
+            if (_lastX != width)
             {
                 gsForm_Resize(sender, e);
-                _lastX = rect;
+                _lastX = width;
             }
         }
         #endregion
@@ -1355,14 +1353,14 @@ namespace Agent.Interface
             this.wizard_controls.Add("label2", lbl);
             this.Controls.Add(lbl);
 
-            TextBox cb2 = new TextBox();
-            cb2.Top = h;
-            cb2.Left = lbl_wdth;
-            cb2.Width = cntrl_wdth;
-            cb2.Height = lbl.Height;
-            cb2.PasswordChar = '*';
-            this.Controls.Add(cb2);
-            this.wizard_controls.Add("tb_password", cb2);
+            TextBox tb = new TextBox();
+            tb.Top = h;
+            tb.Left = lbl_wdth;
+            tb.Width = cntrl_wdth;
+            tb.Height = lbl.Height;
+            tb.PasswordChar = '*';
+            this.Controls.Add(tb);
+            this.wizard_controls.Add("tb_password", tb);
 
             h += lbl.Height + 2 * device_mod;
 
@@ -1452,14 +1450,14 @@ namespace Agent.Interface
             this.wizard_controls.Add("label5", lbl);
             this.Controls.Add(lbl);
 
-            cb2 = new TextBox();
-            cb2.Top = h;
-            cb2.Left = lbl_wdth;
-            cb2.Width = cntrl_wdth;
-            cb2.Height = lbl.Height;
-            cb2.Enabled = false;
-            this.Controls.Add(cb2);
-            this.wizard_controls.Add("tb_proxyaddr", cb2);
+            tb = new TextBox();
+            tb.Top = h;
+            tb.Left = lbl_wdth;
+            tb.Width = cntrl_wdth;
+            tb.Height = lbl.Height;
+            tb.Enabled = false;
+            this.Controls.Add(tb);
+            this.wizard_controls.Add("tb_proxyaddr", tb);
 
             h += lbl.Height + 2 * device_mod;
 
@@ -1474,14 +1472,14 @@ namespace Agent.Interface
             this.wizard_controls.Add("label6", lbl);
             this.Controls.Add(lbl);
 
-            cb2 = new TextBox();
-            cb2.Top = h;
-            cb2.Left = lbl_wdth;
-            cb2.Width = cntrl_wdth / 2;
-            cb2.Height = lbl.Height;
-            cb2.Enabled = false;
-            this.Controls.Add(cb2);
-            this.wizard_controls.Add("tb_proxyport", cb2);
+            tb = new TextBox();
+            tb.Top = h;
+            tb.Left = lbl_wdth;
+            tb.Width = cntrl_wdth / 2;
+            tb.Height = lbl.Height;
+            tb.Enabled = false;
+            this.Controls.Add(tb);
+            this.wizard_controls.Add("tb_proxyport", tb);
 
             h += lbl.Height + 2 * device_mod;
 
@@ -1548,14 +1546,14 @@ namespace Agent.Interface
                 mi.Enabled = true;
             }
             
-            TextBox cb_pass = (TextBox)wizard_controls["tb_password"];
+            TextBox tb_password = (TextBox)wizard_controls["tb_password"];
             ComboBox cb = (ComboBox)wizard_controls["cb_accounts"];
-            CheckBox chb1 = (CheckBox)wizard_controls["chb_viewpass"];
-            CheckBox chb2 = (CheckBox)wizard_controls["chb_savepass"];
-            CheckBox chb3 = (CheckBox)wizard_controls["chb_autoconnect"];
-            CheckBox chb4 = (CheckBox)wizard_controls["chb_useproxy"];
-            TextBox tb1 = (TextBox)wizard_controls["tb_proxyaddr"];
-            TextBox tb2 = (TextBox)wizard_controls["tb_proxyport"];
+            CheckBox chb_viewpass = (CheckBox)wizard_controls["chb_viewpass"];
+            CheckBox chb_savepass = (CheckBox)wizard_controls["chb_savepass"];
+            CheckBox chb_autoconnect = (CheckBox)wizard_controls["chb_autoconnect"];
+            CheckBox chb_useproxy = (CheckBox)wizard_controls["chb_useproxy"];
+            TextBox tb_proxyaddr = (TextBox)wizard_controls["tb_proxyaddr"];
+            TextBox tb_proxyport = (TextBox)wizard_controls["tb_proxyport"];
 
             // An empty account box means one of three things. With an account selected, it asks to
             // delete that account. On step two it finishes. On step one it restores the remembered
@@ -1573,7 +1571,7 @@ namespace Agent.Interface
                             cb.Items.Remove(cb.Items[cb_accounts_current_index]);
                             cb_accounts_current_index = -1;
                             cb.Text = string.Empty;
-                            cb_pass.Text = string.Empty;
+                            tb_password.Text = string.Empty;
                             
                             // Setting the keys to null removes every stored per-account value of
                             // the deleted account.
@@ -1605,10 +1603,10 @@ namespace Agent.Interface
                     else
                     {
                         cb.Text = string.Empty;
-                        cb_pass.Text = string.Empty;
-                        chb4.Checked = true;
-                        chb1.Checked = false;
-                        chb2.Checked = true;
+                        tb_password.Text = string.Empty;
+                        chb_useproxy.Checked = true;
+                        chb_viewpass.Checked = false;
+                        chb_savepass.Checked = true;
                         return;
                     }
                 }
@@ -1622,19 +1620,19 @@ namespace Agent.Interface
             if (proto == "ICQ")
             {
                 Global.Config["icq_uin"] = cb.Text;
-                Global.Config["icq_password"] = cb_pass.Text;
-                Global.Config["icq_autoconnect"] = chb3.Checked.ToString();
+                Global.Config["icq_password"] = tb_password.Text;
+                Global.Config["icq_autoconnect"] = chb_autoconnect.Checked.ToString();
                 // The ICQ plugin reads its proxy under these keys.
-                Global.Config["icq_connectviaproxy"] = (!chb4.Checked).ToString();
-                Global.Config["icq_proxy_address"] = tb1.Text;
-                Global.Config["icq_proxy_port"] = tb2.Text;
+                Global.Config["icq_connectviaproxy"] = (!chb_useproxy.Checked).ToString();
+                Global.Config["icq_proxy_address"] = tb_proxyaddr.Text;
+                Global.Config["icq_proxy_port"] = tb_proxyport.Text;
             }
 
             if (proto == "MMP")
             {
                 Global.Config["mmp_uin"] = cb.Text;
-                Global.Config["mmp_password"] = cb_pass.Text;
-                Global.Config["mmp_autoconnect"] = chb3.Checked.ToString();
+                Global.Config["mmp_password"] = tb_password.Text;
+                Global.Config["mmp_autoconnect"] = chb_autoconnect.Checked.ToString();
             }
 
             bool inlist = false;
@@ -1654,13 +1652,13 @@ namespace Agent.Interface
 
             // A password the user chose not to save is kept for this session only, under a "!"
             // key, which the config file never gets.
-            Global.Config["account_" + cb.Text + "_password"] = chb2.Checked ? cb_pass.Text : null;
-            Global.Config["!account_" + cb.Text + "_password"] = cb_pass.Text;
-            Global.Config["account_" + cb.Text + "_savepass"] = chb2.Checked.ToString();
-            Global.Config["account_" + cb.Text + "_autoconnect"] = chb3.Checked.ToString();
-            Global.Config["account_" + cb.Text + "_useproxy"] = chb4.Checked.ToString();
-            Global.Config["account_" + cb.Text + "_proxyaddr"] = tb1.Text;
-            Global.Config["account_" + cb.Text + "_proxyport"] = tb2.Text;
+            Global.Config["account_" + cb.Text + "_password"] = chb_savepass.Checked ? tb_password.Text : null;
+            Global.Config["!account_" + cb.Text + "_password"] = tb_password.Text;
+            Global.Config["account_" + cb.Text + "_savepass"] = chb_savepass.Checked.ToString();
+            Global.Config["account_" + cb.Text + "_autoconnect"] = chb_autoconnect.Checked.ToString();
+            Global.Config["account_" + cb.Text + "_useproxy"] = chb_useproxy.Checked.ToString();
+            Global.Config["account_" + cb.Text + "_proxyaddr"] = tb_proxyaddr.Text;
+            Global.Config["account_" + cb.Text + "_proxyport"] = tb_proxyport.Text;
 
             Global.Config["account_lastvalue"] = cb.Text;
 
@@ -1681,10 +1679,10 @@ namespace Agent.Interface
             else
             {
                 cb.Text = string.Empty;
-                cb_pass.Text = string.Empty;
-                chb4.Checked = true;
-                chb1.Checked = false;
-                chb2.Checked = true;
+                tb_password.Text = string.Empty;
+                chb_useproxy.Checked = true;
+                chb_viewpass.Checked = false;
+                chb_savepass.Checked = true;
                 return;
             }
 
@@ -1702,9 +1700,9 @@ namespace Agent.Interface
 
         private void chb_viewpass_CheckStateChanged(object sender, EventArgs e)
         {
-            TextBox tb1 = (TextBox)wizard_controls["tb_password"];
+            TextBox tb_password = (TextBox)wizard_controls["tb_password"];
             // '\0' turns masking off and shows the password as plain text.
-            tb1.PasswordChar = (sender as CheckBox).Checked ? '\0' : '*';
+            tb_password.PasswordChar = (sender as CheckBox).Checked ? '\0' : '*';
         }
 
         /// <summary>
@@ -1719,19 +1717,19 @@ namespace Agent.Interface
             TextBox tb = (TextBox)wizard_controls["tb_password"];
             tb.Text = pass;
 
-            CheckBox chb2 = (CheckBox)wizard_controls["chb_savepass"];
-            CheckBox chb1 = (CheckBox)wizard_controls["chb_viewpass"];
-            CheckBox chb3 = (CheckBox)wizard_controls["chb_autoconnect"];
-            CheckBox chb4 = (CheckBox)wizard_controls["chb_useproxy"];
-            TextBox tb1 = (TextBox)wizard_controls["tb_proxyaddr"];
-            TextBox tb2 = (TextBox)wizard_controls["tb_proxyport"];
+            CheckBox chb_savepass = (CheckBox)wizard_controls["chb_savepass"];
+            CheckBox chb_viewpass = (CheckBox)wizard_controls["chb_viewpass"];
+            CheckBox chb_autoconnect = (CheckBox)wizard_controls["chb_autoconnect"];
+            CheckBox chb_useproxy = (CheckBox)wizard_controls["chb_useproxy"];
+            TextBox tb_proxyaddr = (TextBox)wizard_controls["tb_proxyaddr"];
+            TextBox tb_proxyport = (TextBox)wizard_controls["tb_proxyport"];
 
-            chb3.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_autoconnect", false);
-            chb2.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_savepass", false);
-            chb1.Checked = false;
-            chb4.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_useproxy", true);
-            tb1.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyaddr", string.Empty);
-            tb2.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyport", string.Empty);
+            chb_autoconnect.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_autoconnect", false);
+            chb_savepass.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_savepass", false);
+            chb_viewpass.Checked = false;
+            chb_useproxy.Checked = Global.Config.ReadBoolValue("account_" + cb.Text + "_useproxy", true);
+            tb_proxyaddr.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyaddr", string.Empty);
+            tb_proxyport.Text = Global.Config.ReadConfigValue("account_" + cb.Text + "_proxyport", string.Empty);
             // The index is kept so an emptied box on Next can offer to delete that account.
             cb_accounts_current_index = cb.SelectedIndex;
             return;
@@ -1858,7 +1856,6 @@ namespace Agent.Interface
             tabControl.SelectedIndexChanged += new SelectedHandler(tabControl_SelectedIndexChanged);
             tabControl.BeforeSelectedIndexChanged += new SelectedHandler(tabControl_BeforeSelectedIndexChanged);
 
-            ContextMenu cm = new ContextMenu();
             
              interface_not_ready = false;
         }
@@ -2221,14 +2218,14 @@ namespace Agent.Interface
 
             this.Controls.Add(cp);
             
-            TextBox cpbox11 = new TextBox();
-            cTextBox = cpbox11;
+            TextBox textbox = new TextBox();
+            cTextBox = textbox;
 
-            cpbox11.Text = ""; // Кому шлем
-            cpbox11.Location = new Point(0, 0);
-            cpbox11.Width = cp.ClientRectangle.Width;
-            cpbox11.Height = cpbox11.Height * device_mod;
-            cp.Controls.Add(cpbox11);
+            textbox.Text = ""; // Кому шлем
+            textbox.Location = new Point(0, 0);
+            textbox.Width = cp.ClientRectangle.Width;
+            textbox.Height = textbox.Height * device_mod;
+            cp.Controls.Add(textbox);
 
             proto = new ComboBox();
             foreach (dalreNorProtocolPlugin plug in Global.InstalledProtocols.Values)
@@ -2237,7 +2234,7 @@ namespace Agent.Interface
                 proto.Items.Add(plug.GetProtocolID());
                 proto.Text = plug.GetProtocolID();
             }
-            proto.Location = new Point(0, cpbox11.Height + 2);
+            proto.Location = new Point(0, textbox.Height + 2);
             proto.Width = cp.ClientRectangle.Width;
             proto.Height = proto.Height * device_mod;
             cp.Controls.Add(proto);
@@ -2245,7 +2242,7 @@ namespace Agent.Interface
             cPanel = cp;
             // The input panel is raised so the ID can be typed at once.
             iPanel.Enabled = true;
-            cpbox11.Focus();
+            textbox.Focus();
 
             SetButtons((int)dalreNorToolBarSituation.Settings);
 
@@ -2271,14 +2268,14 @@ namespace Agent.Interface
 
             int height = 0;
 
-            TextBox cpbox11 = new TextBox();
-            cTextBox = cpbox11;
-            cpbox11.Text = pretext;
-            cpbox11.Location = new Point(0, 0);
-            cpbox11.Width = cp.ClientRectangle.Width;
-            cpbox11.Height = cpbox11.Height * device_mod;
-            height += cpbox11.Height + 2;
-            cp.Controls.Add(cpbox11);
+            TextBox textbox = new TextBox();
+            cTextBox = textbox;
+            textbox.Text = pretext;
+            textbox.Location = new Point(0, 0);
+            textbox.Width = cp.ClientRectangle.Width;
+            textbox.Height = textbox.Height * device_mod;
+            height += textbox.Height + 2;
+            cp.Controls.Add(textbox);
 
             proto = new ComboBox();
 
@@ -2303,7 +2300,7 @@ namespace Agent.Interface
 
             cPanel = cp;
             iPanel.Enabled = true;
-            cpbox11.Focus();
+            textbox.Focus();
 
             SetButtons((int)dalreNorToolBarSituation.Settings);
 
@@ -2318,8 +2315,8 @@ namespace Agent.Interface
             {
                 string smiley = eventdata.block.Text.Replace("*IMG", "");
                 string[] coord = smiley.Split(',');
-                int MmpSmileyCode = int.Parse(coord[0]) + int.Parse(coord[1]) * 16;
-                base.onSelectImage(MmpSmileyCode);
+                int code = int.Parse(coord[0]) + int.Parse(coord[1]) * 16;
+                base.onSelectImage(code);
             }
             catch (Exception ex) { dalreNor.Core.Global.Config.LogException("gsForm.view_BlockClick", ex); }
         }
@@ -2556,7 +2553,6 @@ namespace Agent.Interface
 
 
             bool show_tray_icon = (Global.Config.ReadConfigValue("interface_show_tray_icon", "False") == "True") ? true : false;
-            bool l_vga = Global.Config.settings_vgamode;
             Convert.ToInt32(Global.Config.ReadConfigValue("interface_taskbar_icon_position", "100"));
 
             CloseSettings();
@@ -2681,8 +2677,8 @@ namespace Agent.Interface
                     h = this.ClientRectangle.Height - this.ipHeight - top;
                 else
                     h = this.ClientRectangle.Height - top;
-                ((Control)tb).Size = new Size(w, h);
-                ((Control)tb).Invalidate();
+                tb.Size = new Size(w, h);
+                tb.Invalidate();
             }
             catch { }
         }
@@ -2748,24 +2744,24 @@ namespace Agent.Interface
         /// shown, and the box and send button are placed at the bottom. A tab whose caption is the
         /// localised "[stb]caption" is left as it is.
         /// </summary>
-        private void ResizeLogPage(fenlerenTabItem owner1)
+        private void ResizeLogPage(fenlerenTabItem page)
         {
             bool vsb = false;
 
             try
             {
-                if (owner1.Text == Global.Config.GetLangValue("[stb]caption")) return;
+                if (page.Text == Global.Config.GetLangValue("[stb]caption")) return;
             }
             catch { return; }
 
-            if (owner1.Tag.GetType() != typeof(ContactItem)) return;
-            ContactItem contactItem = (ContactItem)owner1.Tag;
+            if (page.Tag.GetType() != typeof(ContactItem)) return;
+            ContactItem contactItem = (ContactItem)page.Tag;
             ContactIFace iface = (ContactIFace)contactItem["interface"];
 
             int device_mod = Global.Config.settings_vgamode ? 2 : 1;
 
             
-            Panel sheet = owner1.tabsheet;
+            Panel sheet = page.tabsheet;
 
             int i = 0;
             int h = 0;
@@ -2958,8 +2954,7 @@ namespace Agent.Interface
                     object mmp = Global.InstalledProtocols["MMP"];
                     if (mmp != null)
                     {
-                        dalreNorProtocolPlugin mmp_plugin = (dalreNorProtocolPlugin)mmp;
-                        mmp_plugin.ProcessCommand(response);
+                        ((dalreNorProtocolPlugin)mmp).ProcessCommand(response);
                     }
                     break;
                 default:
@@ -3092,9 +3087,9 @@ namespace Agent.Interface
             if (tabControl.Selected.Tag.GetType() == typeof(ContactItem))
             {
                 ContactItem ci = (ContactItem)tabControl.Selected.Tag;
-                fenlerenEvtetoConnector smp = new fenlerenEvtetoConnector(interface_evteto_login, interface_evteto_pass);
-                smp.OnEvteto += new dalreNorEvent(connector_OnEvteto);
-                smp.StoreURL(text, ci);
+                fenlerenEvtetoConnector connector = new fenlerenEvtetoConnector(interface_evteto_login, interface_evteto_pass);
+                connector.OnEvteto += new dalreNorEvent(connector_OnEvteto);
+                connector.StoreURL(text, ci);
             }
         }
 
@@ -3181,12 +3176,12 @@ namespace Agent.Interface
                 msg.frommsg = new ContactItem();
                 msg.frommsg.DisplayName = Global.Config.ReadConfigValue("interface_logname", "You");
                 msg.msgtext = data;
-                string tsfc = "";
+                string time = "";
                 if (Global.Config.ReadBoolValue("interface_showtime", true))
                 {
-                    tsfc = DateTime.Now.ToShortTimeString();
+                    time = DateTime.Now.ToShortTimeString();
                 }
-                msg.msgtime = tsfc;
+                msg.msgtime = time;
                 msg.direction = dalreNorMessageDirection.Outgoing;
                 Global.NotifyQueue.onSendingMessage(msg);
                 iface.stb.Focus();
@@ -3389,8 +3384,7 @@ namespace Agent.Interface
                     }
                 }
             }
-            int cur = tabControl.SelectedIndex;
-            tabControl.RemoveItem(cur);
+            tabControl.RemoveItem(tabControl.SelectedIndex);
         }
 
         private void PasteTextToSendTB()
@@ -3892,9 +3886,8 @@ namespace Agent.Interface
         /// </summary>
         private void addcontact_button_Click(object sender, EventArgs e)
         {
-            TextBox cpbox11 = cTextBox;
             ContactItem cid = new ContactItem();
-            cid.ID = cpbox11.Text.ToLower();
+            cid.ID = cTextBox.Text.ToLower();
             cid.options["Proto"] = proto.Text;
             cid.owner = (dalreNorProtocolPlugin)Global.InstalledProtocols[proto.Text];   
             
@@ -3978,17 +3971,16 @@ namespace Agent.Interface
             bool l_dn = disable_notify;
             disable_notify = true;
             Global.Contacts.SetStatus(protocol,dalreNorProtocolStatus.Offline);
-            icqNotify_refreshlist(protocol);
+            protocolNotify_refreshlist(protocol);
             for (int i = 1; i < tabControl.ItemsCount(); i++)
             {
                 fenlerenTabItem owner = tabControl.GetItem(i);
                 if (owner.Tag != null && owner.Tag.GetType() == typeof(ContactItem))
                 {
                     ContactItem ci = (ContactItem)owner.Tag;
-                    object ciface = ci["interface"];
-                    if (ciface != null)
+                    ContactIFace iface = (ContactIFace)ci["interface"];
+                    if (iface != null)
                     {
-                        ContactIFace iface = (ContactIFace)ciface;
                         if (iface.node != null)
                             owner.ImageIndex = iface.node.ImageIndex;
                     }
@@ -4006,8 +3998,8 @@ namespace Agent.Interface
         void CreateGroup()
         {
             string gname = cTextBox.Text;
-            object gini = Global.Contacts.Groups[gname];
-            if (gini != null)
+            object existing = Global.Contacts.Groups[gname];
+            if (existing != null)
             {
                 MessageBox.Show("exist");
                 return;
@@ -4116,8 +4108,7 @@ namespace Agent.Interface
                         fenlerenTabItem page = tabControl.GetItem(tabControl.SelectedIndex);
                         if (page.Tag == null) return null;
                         if (page.Tag.GetType() != typeof(ContactItem)) return null;
-                        ContactItem ci = (ContactItem)page.Tag;
-                        return ci; 
+                        return (ContactItem)page.Tag;
                     }
                     else return null;
                 }
