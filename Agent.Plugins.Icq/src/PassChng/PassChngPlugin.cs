@@ -27,7 +27,7 @@ namespace Agent.Plugins.PassChng
 		{
 			if (bNExist)
 			{
-				dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins += new dalreNor.Core.dalreNorEvent(this.Aht_onProtocolNotify);
+				dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins += new dalreNor.Core.dalreNorEvent(this.NotifyQueue_OnAfterInitPlugins);
 				bNExist=false;
 			}
 		}
@@ -168,9 +168,9 @@ namespace Agent.Plugins.PassChng
 		/// <summary>
 		/// Unsubscribes first so that the menu is added only once, even if the event fires again.
 		/// </summary>
-		private void Aht_onProtocolNotify(object eventdata)
+		private void NotifyQueue_OnAfterInitPlugins(object eventdata)
 		{
-			dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins -= new dalreNor.Core.dalreNorEvent(this.Aht_onProtocolNotify);
+			dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins -= new dalreNor.Core.dalreNorEvent(this.NotifyQueue_OnAfterInitPlugins);
 
 			// Without an installed ICQ protocol no menu is added, and cl stays null, so StartChng
 			// returns early.

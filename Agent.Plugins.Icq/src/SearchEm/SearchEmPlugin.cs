@@ -31,7 +31,7 @@ namespace Agent.Plugins.SearchEm
 			// Guards against subscribing the init handler more than once if Start is called again.
 			if(bNExist)
 			{
-				Global.NotifyQueue.OnAfterInitPlugins += new dalreNorEvent(Aht_onProtocolNotify);
+				Global.NotifyQueue.OnAfterInitPlugins += new dalreNorEvent(NotifyQueue_OnAfterInitPlugins);
 				bNExist = false;
 			}
 		}
@@ -374,10 +374,10 @@ namespace Agent.Plugins.SearchEm
 			}
 		}
 
-		private void Aht_onProtocolNotify(object eventdata)
+		private void NotifyQueue_OnAfterInitPlugins(object eventdata)
 		{
 			// Remove protocol notify from the queue to avoid repeated calls
-			Global.NotifyQueue.OnAfterInitPlugins -= new dalreNorEvent(Aht_onProtocolNotify);
+			Global.NotifyQueue.OnAfterInitPlugins -= new dalreNorEvent(NotifyQueue_OnAfterInitPlugins);
 
 			object o = Global.InstalledProtocols["ICQ"];
 			if(o == null)
