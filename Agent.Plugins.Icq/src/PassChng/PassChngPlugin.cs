@@ -109,7 +109,7 @@ namespace Agent.Plugins.PassChng
 			// handled twice.
 			if (bInChng)
 			{
-				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.cl_OnIncomingPacket);
 				bInChng=false;
 			}
 
@@ -160,7 +160,7 @@ namespace Agent.Plugins.PassChng
 			// The flag and the subscription are set before sending so that a reply arriving
 			// during PacketSend is already matched.
 			bInChng=true;
-			cl.OnIncomingPacket += new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+			cl.OnIncomingPacket += new dalreNor.Core.dalreNorEvent(this.cl_OnIncomingPacket);
 			cl.PacketSend(pck);
 
 		}
@@ -182,7 +182,7 @@ namespace Agent.Plugins.PassChng
 			this.CreatePassChngMenu();
 		}
 		
-		private void Aht_OnIncomingPacket(object eventdata)																													 
+		private void cl_OnIncomingPacket(object eventdata)																													 
 		{
 			MemoryStream pck=(System.IO.MemoryStream)eventdata;
 			pck.Seek(0,SeekOrigin.Begin);
@@ -195,7 +195,7 @@ namespace Agent.Plugins.PassChng
 				bInChng=false;
 				if (cl==null)
 					return;
-				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.cl_OnIncomingPacket);
 				// A status byte other than 0x0A counts as failure, and the stored password is left
 				// unchanged.
 				if (pck.GetBuffer()[26]!=0x0A)

@@ -164,7 +164,7 @@ namespace Agent.Plugins.SearchEm
 			// Otherwise every reply would be handled twice.
 			if(bInSearch)
 			{
-				cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 				bInSearch = false;
 			}
 
@@ -346,7 +346,7 @@ namespace Agent.Plugins.SearchEm
 				// quickly is not missed.
 				bInSearch = true;
 				bFirst = true;
-				cl.OnIncomingPacket += new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket += new dalreNorEvent(cl_OnIncomingPacket);
 
 				cl.PacketSend(ms);
 			}
@@ -367,7 +367,7 @@ namespace Agent.Plugins.SearchEm
 				if(cl == null)
 					return;
 			
-				cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 				bInSearch = false;
 
 				MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]cancelsearch"));					
@@ -391,7 +391,7 @@ namespace Agent.Plugins.SearchEm
 		/// <summary>
 		/// Processes the incoming packets.
 		/// </summary>
-		private void Aht_OnIncomingPacket(object eventdata)
+		private void cl_OnIncomingPacket(object eventdata)
 		{
 			System.IO.MemoryStream ms = (System.IO.MemoryStream)eventdata;
 
@@ -443,7 +443,7 @@ namespace Agent.Plugins.SearchEm
 					if(cl == null)
 						return;
 			
-					cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+					cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 					return;
 				}
 				
@@ -544,7 +544,7 @@ namespace Agent.Plugins.SearchEm
 				if(cl == null)
 					return;
 
-				cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 				bInSearch = false;
 				
 				// A final packet without a result while bFirst is still set means no match came at
