@@ -13,7 +13,7 @@ namespace Agent.Plugins.PassChng
 
 	public class PassChngPlugin : dalreNor.Core.dalreNorPlugin
 	{
-		private bool bNExist=true;
+		private bool bFirstStart=true;
 		System.Collections.Hashtable controls=new System.Collections.Hashtable();
 		private bool bInChng;
 		private Agent.Plugins.Icq.icqClient cl;
@@ -25,10 +25,10 @@ namespace Agent.Plugins.PassChng
 		
 		public void Start()
 		{
-			if (bNExist)
+			if (bFirstStart)
 			{
 				dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins += new dalreNor.Core.dalreNorEvent(this.NotifyQueue_OnAfterInitPlugins);
-				bNExist=false;
+				bFirstStart=false;
 			}
 		}
 

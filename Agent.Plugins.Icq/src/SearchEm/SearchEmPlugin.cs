@@ -18,7 +18,7 @@ namespace Agent.Plugins.SearchEm
 
 		private icqClient cl = null;
 
-		private bool bNExist = true;
+		private bool bFirstStart = true;
 		private Hashtable controls = new Hashtable(); 
 		private bool bFirst = true;
 
@@ -29,10 +29,10 @@ namespace Agent.Plugins.SearchEm
 		public void Start()
 		{
 			// Guards against subscribing the init handler more than once if Start is called again.
-			if(bNExist)
+			if(bFirstStart)
 			{
 				Global.NotifyQueue.OnAfterInitPlugins += new dalreNorEvent(NotifyQueue_OnAfterInitPlugins);
-				bNExist = false;
+				bFirstStart = false;
 			}
 		}
 
