@@ -55,17 +55,17 @@ namespace Agent.Plugins.SearchEm
 		/// </summary>
 		private void CreateSearchEmMenu()
 		{
-			Menu.MenuItemCollection ic = null;
+			Menu.MenuItemCollection items = null;
 			
 			foreach(fenlerenToolbarButton tb in Global.MainToolBar.Items)
 			{
 				if((tb.ButtonType == dalreNorToolBarButtonType.Protocol) & (tb.FunctionName == "ICQ"))
 				{
-					ic = tb.DropDownMenu.MenuItems;
+					items = tb.DropDownMenu.MenuItems;
 					
 					// A separator is added only when the drop-down holds exactly 10 items, so the
 					// search entry is set apart from the existing entries.
-					if(ic.Count == 10)
+					if(items.Count == 10)
 					{
 						GSMenuItem mitem = new GSMenuItem();
 						mitem.Text = "-";
