@@ -420,9 +420,9 @@ namespace Agent.Plugins.SearchEm
 			dalreNor.common.bindata.ReadWord(ms);
 
 			ms.Seek(4, SeekOrigin.Current);
-			ushort SNAC = dalreNor.common.bindata.ReadWord(ms);
+			ushort MetaType = dalreNor.common.bindata.ReadWord(ms);
 			
-			if(SNAC != 0xDA07)
+			if(MetaType != 0xDA07)
 			{
 				ms.Seek(0, SeekOrigin.Begin);
 				return;
