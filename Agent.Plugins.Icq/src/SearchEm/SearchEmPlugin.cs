@@ -126,7 +126,7 @@ namespace Agent.Plugins.SearchEm
 		{
 			byte[] buf = new byte[uSize];
 
-			pck.Read(buf,0,(int)uSize);
+			pck.Read(buf,0,uSize);
 
 			// The reverse of WriteString: the bytes are decoded with the same configured code
 			// page.
@@ -221,7 +221,7 @@ namespace Agent.Plugins.SearchEm
 			// The size is written twice: big-endian here, then little-endian minus the two bytes
 			// of that second length word. Both must come from the same uSNACSize, so any new field
 			// has to be counted above as well as written below.
-			dalreNor.common.bindata.WriteWord(ms, (ushort)uSNACSize);
+			dalreNor.common.bindata.WriteWord(ms, uSNACSize);
 			
 			dalreNor.common.bindata.WriteRWord(ms,(ushort)(uSNACSize - 2));
 
@@ -493,7 +493,7 @@ namespace Agent.Plugins.SearchEm
 
 				ms.Seek(1, SeekOrigin.Current);	
 
-				res.sAuthFlag = ((int)(ms.ReadByte())).ToString();
+				res.sAuthFlag = ms.ReadByte().ToString();
 				switch(res.sAuthFlag)
 				{
 					case "0":
@@ -518,7 +518,7 @@ namespace Agent.Plugins.SearchEm
 						break;
 				}					
 
-				res.sGender = ((int)(ms.ReadByte())).ToString();
+				res.sGender = ms.ReadByte().ToString();
 				switch(res.sGender)
 				{
 					case "0":
@@ -596,7 +596,7 @@ namespace Agent.Plugins.SearchEm
 				ms.Seek(1, SeekOrigin.Current);	
 				
 				
-				res.sAuthFlag = ((int)(ms.ReadByte())).ToString();
+				res.sAuthFlag = ms.ReadByte().ToString();
 				switch(res.sAuthFlag)
 				{
 					case "0":
@@ -621,7 +621,7 @@ namespace Agent.Plugins.SearchEm
 						break;
 				}					
 
-				res.sGender = ((int)(ms.ReadByte())).ToString();
+				res.sGender = ms.ReadByte().ToString();
 				switch(res.sGender)
 				{
 					case "0":
