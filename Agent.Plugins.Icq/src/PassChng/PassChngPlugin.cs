@@ -138,8 +138,7 @@ namespace Agent.Plugins.PassChng
 			// Length counts the 15 fixed bytes that follow plus the password; an 8-character
 			// password gives 23.
 			ushort spackl=(ushort)(15+snewpass1.Length);
-			MemoryStream pck=new MemoryStream();
-			pck=cl.CreateFLAP(2);
+			MemoryStream pck=cl.CreateFLAP(2);
 			SNACAppend (pck,0x15,0x02);
 			bindata.WriteWord(pck, 0x01);
 			bindata.WriteWord(pck, spackl);

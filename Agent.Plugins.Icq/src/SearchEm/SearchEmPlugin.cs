@@ -213,9 +213,8 @@ namespace Agent.Plugins.SearchEm
 			if(bOnlSearch)    
 				uSNACSize = (ushort)(uSNACSize + 5);   
 
-			System.IO.MemoryStream ms = new System.IO.MemoryStream();
+			System.IO.MemoryStream ms = cl.CreateFLAP(0x02);
 			
-			ms = cl.CreateFLAP(0x02);
 			SNACAppend(ms, 0x15, 0x02);
 			dalreNor.common.bindata.WriteWord(ms,0x0001);
 			// The size is written twice: big-endian here, then little-endian minus the two bytes
