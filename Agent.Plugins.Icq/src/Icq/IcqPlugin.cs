@@ -1071,8 +1071,6 @@ namespace Agent.Plugins.Icq
 
 				newuin_tag.stage = 1;
 
-				Rectangle size_1 = new Rectangle(1, newuin_tag.top, newuin_tag.ctrl.ClientRectangle.Width-2, newuin_tag.ctrl.ClientRectangle.Height-newuin_tag.top-2);
-				Rectangle size_2 = new Rectangle(0, 0, captch_image.Width, captch_image.Height);
 
 				newuin_tag.pb.Image = captch_image;
 				newuin_tag.pb.Invalidate();
