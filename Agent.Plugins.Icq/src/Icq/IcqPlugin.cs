@@ -594,7 +594,7 @@ namespace Agent.Plugins.Icq
 
                 // Only the exact text "True" selects the short menu. "true" falls back to the full
                 // menu.
-                bool short_menu = (Global.Config.ReadConfigValue("icq_short_menu", "True") == "True") ? true : false;
+                bool short_menu = Global.Config.ReadConfigValue("icq_short_menu", "True") == "True";
                 
                 // Status menu
                 cm = new ContextMenu();
