@@ -454,7 +454,7 @@ namespace Agent.Plugins.Icq
             string messages = Global.Config.GetLangValue("[plug.icq]automsg");
             section.name = Global.Config.GetLangValue("ICQ");
             // server host
-            string configItem_server_host = Global.Config.ConstructCItem("03", "10", netsect, "icq_server", "[plug.icq]loginserver", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginServer.ToString());
+            string configItem_server_host = Global.Config.ConstructCItem("03", "10", netsect, "icq_server", "[plug.icq]loginserver", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginServer);
 
             // If an icqservers.txt file exists, the server field becomes a combo box. The current
             // server comes first, followed by each non-empty line of the file. A read failure is
@@ -491,8 +491,8 @@ namespace Agent.Plugins.Icq
 			{
 
 				// user
-                Global.Config.ConstructCItem("01", "01", usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginUIN.ToString()),
-				Global.Config.ConstructCItem("01", "02", usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass.ToString()), 
+                Global.Config.ConstructCItem("01", "01", usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginUIN),
+				Global.Config.ConstructCItem("01", "02", usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass), 
 
 				// protocol
 				Global.Config.ConstructCItem("02", "02", protsect, "icq_webaware", "[plug.icq]webaware", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.status_webaware.ToString()), 
@@ -511,16 +511,16 @@ namespace Agent.Plugins.Icq
 
 				// network 
 				Global.Config.ConstructCItem("03", "01", netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_connectviaproxy.ToString()), 
-                Global.Config.ConstructCItem("03", "02", netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyaddress.ToString()), 
-				Global.Config.ConstructCItem("03", "03", netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyport.ToString()), 
-				Global.Config.ConstructCItem("03", "04", netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.settings_proxypass.ToString()), 
-				Global.Config.ConstructCItem("03", "05", netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxylogin.ToString()), 
+                Global.Config.ConstructCItem("03", "02", netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyaddress), 
+				Global.Config.ConstructCItem("03", "03", netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxyport), 
+				Global.Config.ConstructCItem("03", "04", netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.settings_proxypass), 
+				Global.Config.ConstructCItem("03", "05", netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_proxylogin), 
 				Global.Config.ConstructCItem("03", "06", netsect, "icq_proxytype", "[plug.icq]proxytype", 30, fenlerenView.fenlerenViewControlTypes.Combobox, ic.settings_proxytype + "|socks5|http"), 
 
 				Global.Config.ConstructCItem("03", "07", netsect, "icq_autoreconnect", "[plug.icq]autoreconnect", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_autoreconnect.ToString()), 
 				Global.Config.ConstructCItem("03", "08", netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, fenlerenView.fenlerenViewControlTypes.Checkbox, ic.settings_enable_connect_timeout.ToString()), 
 				Global.Config.ConstructCItem("03", "09", netsect, "icq_connect_timeout", "[plug.icq]icq_connect_timeout", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.settings_connect_timeout.ToString()), 
-				Global.Config.ConstructCItem("03", "11", netsect, "icq_serverport", "[plug.icq]loginport", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginPort.ToString()), 
+				Global.Config.ConstructCItem("03", "11", netsect, "icq_serverport", "[plug.icq]loginport", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginPort), 
 				configItem_server_host,
 
                 // messages
@@ -564,8 +564,8 @@ namespace Agent.Plugins.Icq
 			{
 
 				// user
-				Global.Config.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass.ToString()), 
-				Global.Config.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginUIN.ToString()),
+				Global.Config.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, ic.loginPass), 
+				Global.Config.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, ic.loginUIN),
 			};
 
 
