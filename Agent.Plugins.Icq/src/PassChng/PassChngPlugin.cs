@@ -13,7 +13,7 @@ namespace Agent.Plugins.PassChng
 
 	public class PassChngPlugin : dalreNor.Core.dalreNorPlugin
 	{
-		private bool bNExist=true;
+		private bool bFirstStart=true;
 		System.Collections.Hashtable controls=new System.Collections.Hashtable();
 		private bool bInChng;
 		private Agent.Plugins.Icq.icqClient cl;
@@ -25,10 +25,10 @@ namespace Agent.Plugins.PassChng
 		
 		public void Start()
 		{
-			if (bNExist)
+			if (bFirstStart)
 			{
-				dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins += new dalreNor.Core.dalreNorEvent(this.Aht_onProtocolNotify);
-				bNExist=false;
+				dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins += new dalreNor.Core.dalreNorEvent(this.NotifyQueue_OnAfterInitPlugins);
+				bFirstStart=false;
 			}
 		}
 
@@ -109,7 +109,7 @@ namespace Agent.Plugins.PassChng
 			// handled twice.
 			if (bInChng)
 			{
-				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.cl_OnIncomingPacket);
 				bInChng=false;
 			}
 
@@ -138,8 +138,7 @@ namespace Agent.Plugins.PassChng
 			// Length counts the 15 fixed bytes that follow plus the password; an 8-character
 			// password gives 23.
 			ushort spackl=(ushort)(15+snewpass1.Length);
-			MemoryStream pck=new MemoryStream();
-			pck=cl.CreateFLAP(2);
+			MemoryStream pck=cl.CreateFLAP(2);
 			SNACAppend (pck,0x15,0x02);
 			bindata.WriteWord(pck, 0x01);
 			bindata.WriteWord(pck, spackl);
@@ -160,7 +159,7 @@ namespace Agent.Plugins.PassChng
 			// The flag and the subscription are set before sending so that a reply arriving
 			// during PacketSend is already matched.
 			bInChng=true;
-			cl.OnIncomingPacket += new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+			cl.OnIncomingPacket += new dalreNor.Core.dalreNorEvent(this.cl_OnIncomingPacket);
 			cl.PacketSend(pck);
 
 		}
@@ -168,9 +167,9 @@ namespace Agent.Plugins.PassChng
 		/// <summary>
 		/// Unsubscribes first so that the menu is added only once, even if the event fires again.
 		/// </summary>
-		private void Aht_onProtocolNotify(object eventdata)
+		private void NotifyQueue_OnAfterInitPlugins(object eventdata)
 		{
-			dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins -= new dalreNor.Core.dalreNorEvent(this.Aht_onProtocolNotify);
+			dalreNor.Core.Global.NotifyQueue.OnAfterInitPlugins -= new dalreNor.Core.dalreNorEvent(this.NotifyQueue_OnAfterInitPlugins);
 
 			// Without an installed ICQ protocol no menu is added, and cl stays null, so StartChng
 			// returns early.
@@ -182,7 +181,7 @@ namespace Agent.Plugins.PassChng
 			this.CreatePassChngMenu();
 		}
 		
-		private void Aht_OnIncomingPacket(object eventdata)																													 
+		private void cl_OnIncomingPacket(object eventdata)																													 
 		{
 			MemoryStream pck=(System.IO.MemoryStream)eventdata;
 			pck.Seek(0,SeekOrigin.Begin);
@@ -195,7 +194,7 @@ namespace Agent.Plugins.PassChng
 				bInChng=false;
 				if (cl==null)
 					return;
-				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNor.Core.dalreNorEvent(this.cl_OnIncomingPacket);
 				// A status byte other than 0x0A counts as failure, and the stored password is left
 				// unchanged.
 				if (pck.GetBuffer()[26]!=0x0A)

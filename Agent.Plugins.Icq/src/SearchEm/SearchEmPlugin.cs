@@ -18,7 +18,7 @@ namespace Agent.Plugins.SearchEm
 
 		private icqClient cl = null;
 
-		private bool bNExist = true;
+		private bool bFirstStart = true;
 		private Hashtable controls = new Hashtable(); 
 		private bool bFirst = true;
 
@@ -29,10 +29,10 @@ namespace Agent.Plugins.SearchEm
 		public void Start()
 		{
 			// Guards against subscribing the init handler more than once if Start is called again.
-			if(bNExist)
+			if(bFirstStart)
 			{
-				Global.NotifyQueue.OnAfterInitPlugins += new dalreNorEvent(Aht_onProtocolNotify);
-				bNExist = false;
+				Global.NotifyQueue.OnAfterInitPlugins += new dalreNorEvent(NotifyQueue_OnAfterInitPlugins);
+				bFirstStart = false;
 			}
 		}
 
@@ -55,17 +55,17 @@ namespace Agent.Plugins.SearchEm
 		/// </summary>
 		private void CreateSearchEmMenu()
 		{
-			Menu.MenuItemCollection ic = null;
+			Menu.MenuItemCollection items = null;
 			
 			foreach(fenlerenToolbarButton tb in Global.MainToolBar.Items)
 			{
 				if((tb.ButtonType == dalreNorToolBarButtonType.Protocol) & (tb.FunctionName == "ICQ"))
 				{
-					ic = tb.DropDownMenu.MenuItems;
+					items = tb.DropDownMenu.MenuItems;
 					
 					// A separator is added only when the drop-down holds exactly 10 items, so the
 					// search entry is set apart from the existing entries.
-					if(ic.Count == 10)
+					if(items.Count == 10)
 					{
 						GSMenuItem mitem = new GSMenuItem();
 						mitem.Text = "-";
@@ -126,7 +126,7 @@ namespace Agent.Plugins.SearchEm
 		{
 			byte[] buf = new byte[uSize];
 
-			pck.Read(buf,0,(int)uSize);
+			pck.Read(buf,0,uSize);
 
 			// The reverse of WriteString: the bytes are decoded with the same configured code
 			// page.
@@ -164,7 +164,7 @@ namespace Agent.Plugins.SearchEm
 			// Otherwise every reply would be handled twice.
 			if(bInSearch)
 			{
-				cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 				bInSearch = false;
 			}
 
@@ -213,15 +213,14 @@ namespace Agent.Plugins.SearchEm
 			if(bOnlSearch)    
 				uSNACSize = (ushort)(uSNACSize + 5);   
 
-			System.IO.MemoryStream ms = new System.IO.MemoryStream();
+			System.IO.MemoryStream ms = cl.CreateFLAP(0x02);
 			
-			ms = cl.CreateFLAP(0x02);
 			SNACAppend(ms, 0x15, 0x02);
 			dalreNor.common.bindata.WriteWord(ms,0x0001);
 			// The size is written twice: big-endian here, then little-endian minus the two bytes
 			// of that second length word. Both must come from the same uSNACSize, so any new field
 			// has to be counted above as well as written below.
-			dalreNor.common.bindata.WriteWord(ms, (ushort)uSNACSize);
+			dalreNor.common.bindata.WriteWord(ms, uSNACSize);
 			
 			dalreNor.common.bindata.WriteRWord(ms,(ushort)(uSNACSize - 2));
 
@@ -346,7 +345,7 @@ namespace Agent.Plugins.SearchEm
 				// quickly is not missed.
 				bInSearch = true;
 				bFirst = true;
-				cl.OnIncomingPacket += new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket += new dalreNorEvent(cl_OnIncomingPacket);
 
 				cl.PacketSend(ms);
 			}
@@ -367,17 +366,17 @@ namespace Agent.Plugins.SearchEm
 				if(cl == null)
 					return;
 			
-				cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 				bInSearch = false;
 
 				MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]cancelsearch"));					
 			}
 		}
 
-		private void Aht_onProtocolNotify(object eventdata)
+		private void NotifyQueue_OnAfterInitPlugins(object eventdata)
 		{
 			// Remove protocol notify from the queue to avoid repeated calls
-			Global.NotifyQueue.OnAfterInitPlugins -= new dalreNorEvent(Aht_onProtocolNotify);
+			Global.NotifyQueue.OnAfterInitPlugins -= new dalreNorEvent(NotifyQueue_OnAfterInitPlugins);
 
 			object o = Global.InstalledProtocols["ICQ"];
 			if(o == null)
@@ -391,7 +390,7 @@ namespace Agent.Plugins.SearchEm
 		/// <summary>
 		/// Processes the incoming packets.
 		/// </summary>
-		private void Aht_OnIncomingPacket(object eventdata)
+		private void cl_OnIncomingPacket(object eventdata)
 		{
 			System.IO.MemoryStream ms = (System.IO.MemoryStream)eventdata;
 
@@ -420,9 +419,9 @@ namespace Agent.Plugins.SearchEm
 			dalreNor.common.bindata.ReadWord(ms);
 
 			ms.Seek(4, SeekOrigin.Current);
-			ushort SNAC = dalreNor.common.bindata.ReadWord(ms);
+			ushort MetaType = dalreNor.common.bindata.ReadWord(ms);
 			
-			if(SNAC != 0xDA07)
+			if(MetaType != 0xDA07)
 			{
 				ms.Seek(0, SeekOrigin.Begin);
 				return;
@@ -443,7 +442,7 @@ namespace Agent.Plugins.SearchEm
 					if(cl == null)
 						return;
 			
-					cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+					cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 					return;
 				}
 				
@@ -493,7 +492,7 @@ namespace Agent.Plugins.SearchEm
 
 				ms.Seek(1, SeekOrigin.Current);	
 
-				res.sAuthFlag = ((int)(ms.ReadByte())).ToString();
+				res.sAuthFlag = ms.ReadByte().ToString();
 				switch(res.sAuthFlag)
 				{
 					case "0":
@@ -518,7 +517,7 @@ namespace Agent.Plugins.SearchEm
 						break;
 				}					
 
-				res.sGender = ((int)(ms.ReadByte())).ToString();
+				res.sGender = ms.ReadByte().ToString();
 				switch(res.sGender)
 				{
 					case "0":
@@ -544,7 +543,7 @@ namespace Agent.Plugins.SearchEm
 				if(cl == null)
 					return;
 
-				cl.OnIncomingPacket -= new dalreNorEvent(Aht_OnIncomingPacket);
+				cl.OnIncomingPacket -= new dalreNorEvent(cl_OnIncomingPacket);
 				bInSearch = false;
 				
 				// A final packet without a result while bFirst is still set means no match came at
@@ -596,7 +595,7 @@ namespace Agent.Plugins.SearchEm
 				ms.Seek(1, SeekOrigin.Current);	
 				
 				
-				res.sAuthFlag = ((int)(ms.ReadByte())).ToString();
+				res.sAuthFlag = ms.ReadByte().ToString();
 				switch(res.sAuthFlag)
 				{
 					case "0":
@@ -621,7 +620,7 @@ namespace Agent.Plugins.SearchEm
 						break;
 				}					
 
-				res.sGender = ((int)(ms.ReadByte())).ToString();
+				res.sGender = ms.ReadByte().ToString();
 				switch(res.sGender)
 				{
 					case "0":
