@@ -172,9 +172,9 @@ namespace Agent.Plugins.MMP
 
             _requeststring = request;
             _requestthread = new Thread(new ThreadStart(Threaded_SendRequest));
+            Threaded_WaitResponse = true;
             _requestthread.Start();
 
-            Threaded_WaitResponse = true;
             while (Threaded_WaitResponse)
             {
                 if (!Global.ApplicationWait())
