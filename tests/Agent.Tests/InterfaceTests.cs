@@ -186,6 +186,29 @@ namespace Agent.Tests
             Assert.Equal("me@mail.ru|123456", Global.Config["accounts_list"]);
             Assert.Equal("Normal", w.Status);
             Assert.True(w.Form.tabControl.Visible);
+            // The protocol plugins now log in with the accounts the wizard saved.
+            Assert.Equal("123456", ((Agent.Plugins.Icq.IcqPlugin)Global.InstalledProtocols["ICQ"]).ic.loginUIN);
+            Assert.Equal("me@mail.ru", ((Agent.Plugins.MMP.MMPPlugin)Global.InstalledProtocols["MMP"]).mc._username);
+        }
+
+        [Fact]
+        public void WizardKeepsTheAccountWhenItsDeleteIsRefused()
+        {
+            // A uin without a password still shows the wizard.
+            Global.Config["icq_uin"] = "123456";
+            Global.Config["icq_password"] = "";
+            Global.Config["mmp_uin"] = "";
+            Global.Config["accounts_list"] = "123456";
+            Start();
+            Hashtable c = (Hashtable)w.Field("wizard_controls");
+            ComboBox cb = (ComboBox)c["cb_accounts"];
+            w.Run(delegate { cb.SelectedIndex = 0; });
+            w.Run(delegate { cb.Text = ""; });
+            w.Answer(DialogResult.No);
+            w.Call("item_wizard_next_Click", c["menu_prev"], EventArgs.Empty);
+            Assert.StartsWith("Удалить данные аккаунта 123456", w.Answered);
+            Assert.Equal("123456", Global.Config["icq_uin"]);
+            Assert.Equal("123456", (string)cb.Items[0]);
         }
 
         [Fact]

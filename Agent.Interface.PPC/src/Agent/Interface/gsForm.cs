@@ -1581,9 +1581,8 @@ namespace Agent.Interface
                             Global.Config["account_" + cur_account + "_proxyaddr"] = null;
                             Global.Config["account_" + cur_account + "_proxyport"] = null;
                             if (Global.Config["account_lastvalue"] != null && Global.Config["account_lastvalue"] == cur_account) Global.Config["account_lastvalue"] = null;
-                            
-                            return;
                         }
+                        return;
                     }
                 }
                 else
@@ -1754,6 +1753,12 @@ namespace Agent.Interface
             }
 
             Global.Config["accounts_list"] = acccs;
+
+            // The protocol plugins read the accounts the wizard saved, as after the settings screen.
+            foreach (dalreNorProtocolPlugin plug in Global.InstalledProtocols.Values)
+            {
+                if (plug is dalreNorConfigControlPlugin) ((dalreNorConfigControlPlugin)plug).ReadConfig();
+            }
 
             foreach (object tc in this.wizard_controls.Values)
             {
