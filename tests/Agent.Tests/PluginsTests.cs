@@ -508,6 +508,12 @@ namespace Agent.Tests
             Assert.NotNull(picker);
             Assert.Null(w.Answered);
             Assert.False(w.Form.iPanel.Enabled);
+            // It stands where it is put, with its bottom on the toolbar's, and every cell it lays
+            // out is on it.
+            Assert.Equal(new System.Drawing.Point(0, Global.MainToolBar.Bounds.Bottom - picker.Height), picker.Location);
+            int size = (int)Get(picker, "_smWH");
+            Assert.True((int)Get(picker, "_scLeft") + (int)Get(picker, "_cols") * size + 1 <= picker.ClientSize.Width);
+            Assert.True((int)Get(picker, "_rows") * size + 2 <= picker.ClientSize.Height);
 
             // Cell 1 of the strip is ":-)", the first text settings_smileys gives it.
             TapSmiley(picker, 1, 0);
@@ -537,11 +543,17 @@ namespace Agent.Tests
             SmileyButton();
             Form picker = (Form)Get(Plugin("SelectSmileys"), "_smilesForm");
             ScrollBar bar = (ScrollBar)Get(picker, "vScrollBar");
+            // Its own scroll bar taking the focus leaves it open.
+            w.Run(delegate { bar.Focus(); });
+            Assert.Same(picker, Get(Plugin("SelectSmileys"), "_smilesForm"));
             w.Run(delegate { bar.Value = bar.Maximum; });
             // Scrolled to the end, the bottom of the 3 rows shown is row 4, where cell 30, the
             // last, is in column 2.
             TapSmiley(picker, 2, 2);
             Assert.Equal(" *YAHOO* ", iface.stb.Text);
+            // A tap outside then takes the focus from the bar and closes it.
+            w.Run(delegate { iface.stb.Focus(); });
+            Assert.Null(Get(Plugin("SelectSmileys"), "_smilesForm"));
         }
 
         [Fact]

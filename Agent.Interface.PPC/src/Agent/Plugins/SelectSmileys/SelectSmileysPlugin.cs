@@ -55,6 +55,11 @@ namespace Agent.Plugins.SelectSmileys
                     SmilesForm fm = new SmilesForm();
                     fm.ci = c;
                     fm.FormBorderStyle = FormBorderStyle.None;
+                    // The host places a form itself unless it is placed by hand. The picker is as
+                    // wide as the main form's client area its layout uses, and the resize snaps
+                    // its height to ActualHeight.
+                    fm.StartPosition = FormStartPosition.Manual;
+                    fm.Width = Global.MainForm.ClientRectangle.Width;
                     fm.Left = 0;
                     // ActualHeight lays the form out, and Top puts the form's bottom edge at the
                     // toolbar's bottom edge.
@@ -83,6 +88,8 @@ namespace Agent.Plugins.SelectSmileys
         /// </summary>
         private void frm_LostFocus(object sender, EventArgs e)
         {
+            // The picker's own scroll bar taking the focus leaves it open.
+            if (_smilesForm != null && _smilesForm.ContainsFocus) return;
             if (_smilesForm != null)
                 _smilesForm.Close();
             if(_iPanel!=null)

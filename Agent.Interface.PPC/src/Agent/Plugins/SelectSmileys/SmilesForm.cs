@@ -129,6 +129,7 @@ namespace Agent.Plugins.SelectSmileys
                         vScrollBar = new VScrollBar();
                         
                         vScrollBar.ValueChanged += new EventHandler(vScrollBar_ValueChanged);
+                        vScrollBar.LostFocus += new EventHandler(vScrollBar_LostFocus);
                         vScrollBar.Minimum = 0;
                         vScrollBar.LargeChange = 1;
                         vScrollBar.Value = 0;
@@ -148,6 +149,14 @@ namespace Agent.Plugins.SelectSmileys
         {
             _vvalue = vScrollBar.Value;
             Invalidate();
+        }
+        /// <summary>
+        /// Once the scroll bar has the focus, a tap outside the picker takes it from the bar, not
+        /// from the form, so the form's LostFocus is raised here.
+        /// </summary>
+        void vScrollBar_LostFocus(object sender, EventArgs e)
+        {
+            if (!ContainsFocus) OnLostFocus(e);
         }
 
         /// <summary>
