@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -382,6 +383,18 @@ namespace Agent.Tests
         public void ChatTabOpensByDoubleClickEnterAndMenuInDefaultDialog()
         {
             Start();
+            // A double-click below the last contact hits no node: the first click clears the
+            // selection, and nothing opens.
+            Select("Alice");
+            MouseEventArgs below = new MouseEventArgs(MouseButtons.Left, 1, 5, w.Form.treeView.Height - 2, 0);
+            w.Run(delegate
+            {
+                typeof(fenlerenView).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w.Form.treeView, new object[] { below });
+                typeof(fenlerenView).GetMethod("OnMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w.Form.treeView, new object[] { below });
+            });
+            Assert.Null(w.Form.treeView.SelectedNode);
+            Assert.Equal(1, w.Form.tabControl.Count);
+
             Select("Alice");
             w.Call("treeView_OnDoubleClick", w.Form.treeView, null);
             Assert.Same(Find("Alice"), w.Form.tabControl.Selected.Tag);

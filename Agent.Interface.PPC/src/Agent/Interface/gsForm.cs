@@ -1937,7 +1937,7 @@ namespace Agent.Interface
 
         void treeView_OnDoubleClick(object sender, fenlerenViewClickData eventdata)
         {
-            if (!treeView.SelectedNode.IsGroup)
+            if (treeView.SelectedNode != null && !treeView.SelectedNode.IsGroup)
                 OpenTab(treeView.SelectedNode);
         }
 
