@@ -755,12 +755,12 @@ namespace Agent.Plugins.MMP
             mail_refresh_exit = false;
             mail_refresh = new Thread(new ThreadStart(mail_refresh_thread));
             mail_refresh.Start();
-            // The UI thread keeps pumping messages until either the worker sets the flag or the
-            // cancel button aborts it. The cache clear and folder redraw below run in both cases.
+            // The UI thread keeps pumping messages until either the worker or the cancel button
+            // sets the flag. The cache clear and folder redraw below run in both cases.
             while (!mail_refresh_exit)
                 mGlobal.ApplicationWait();
-            // The cache and session are reset only after the worker has finished or been aborted,
-            // so they are not cleared while UpdateFoldersData may still be using them.
+            // The cache and session are reset only after the worker has finished or its request was
+            // cancelled, so they are not cleared while UpdateFoldersData may still be using them.
             _mcache.ClearCache();
             postman.ResetSession();
             // only_interface is true because the worker thread has already reloaded the folder
@@ -781,9 +781,9 @@ namespace Agent.Plugins.MMP
 
         void mail_refresh_cancel_handler(object sender, EventArgs e)
         {
-            // Aborting the worker thread never sets the flag from the worker side, so the flag is
-            // set here to end the wait loop.
-            mail_refresh.Abort();
+            // The postman's pending request is cancelled, so UpdateFoldersData returns with no
+            // result and clears its own state; the flag is set here to end the wait loop at once.
+            postman.CancelRequest();
             mail_refresh_exit = true;
         }
 
@@ -1258,7 +1258,7 @@ namespace Agent.Plugins.MMP
         {
             CloseWaitForm();
             // The form is closed before the cancel handler runs; for mail refresh, that handler
-            // aborts the worker thread.
+            // cancels the postman's request.
             if (_OnCancelHandler != null) _OnCancelHandler(sender, e);
         }
     }

@@ -43,6 +43,7 @@ namespace Agent.Plugins.MMP
 
         string _requeststring = string.Empty;
         Thread _requestthread = null;
+        WebRequest _request = null;
         string _thread_result = string.Empty;
 
         Hashtable _headers = new Hashtable();
@@ -146,6 +147,9 @@ namespace Agent.Plugins.MMP
         {
             if (_requestthread != null)
             {
+                // The request itself is aborted as well: a request whose thread alone is aborted
+                // keeps its connection, and the host's few connections run out.
+                if (_request != null) _request.Abort();
                 _requestthread.Abort();
                 _thread_result = null;
                 Threaded_WaitResponse = false;
@@ -193,7 +197,7 @@ namespace Agent.Plugins.MMP
             string url = srv_addr + _requeststring;
             string response = string.Empty;
 
-            WebRequest request = WebRequest.Create(url);
+            WebRequest request = _request = WebRequest.Create(url);
             request.Headers.Add("Accept-Charset", "windows-1251");
             request.Headers.Add("Cookie", auth_cookie);
 

@@ -429,6 +429,60 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void MailRefreshCancelledWhileServerHoldsTheAnswerLeavesTheNextRefreshWorking()
+        {
+            // The mail tab of a main window started as the program starts it; the window's own
+            // core state is put back afterwards for the other tests.
+            dalreNorNotifyQueue queue = Global.NotifyQueue;
+            Hashtable protocols = Global.InstalledProtocols;
+            string cdb = Path.GetTempFileName();
+            new ContactList2().Save(cdb, true);
+            MainWindow w = new MainWindow(cdb);
+            try
+            {
+                object mmpPlugin = Global.InstalledProtocols["MMP"];
+                w.Button("INTF_POSTMAN");
+                // The refresh goes to a server that holds its answer; Отмена is pressed while it waits.
+                TcpListener hang = new TcpListener(IPAddress.Loopback, 0);
+                hang.Start();
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)hang.LocalEndpoint).Port + "/");
+                Socket held = null;
+                Thread cancel = new Thread(delegate ()
+                {
+                    held = hang.AcceptSocket();
+                    // The folder redraw after the cancel goes to the stand-in again.
+                    WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + httpPort + "/");
+                    Form wait = (Form)typeof(MMPPlugin).GetField("wait_form", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mmpPlugin);
+                    wait.BeginInvoke(new MethodInvoker(((Button)wait.Controls[1]).PerformClick));
+                });
+                cancel.Start();
+                w.Button("INTF_POSTMANREFRESH");
+                cancel.Join();
+                // The cancelled request lets go of its connection: the client closes it.
+                held.ReceiveTimeout = 5000;
+                while (held.Receive(new byte[4096]) > 0) { }
+                held.Close();
+                hang.Stop();
+
+                // A letter arrives; the next refresh fetches the folders and shows it.
+                int before = ((fenlerenPostmanFolder)Folder(typeof(MMPPlugin).GetField("postman", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mmpPlugin), "Входящие")).Messages;
+                MainWindow.OnUiThread(delegate { Assert.True(((fenlerenPostman)Mailbox("m5")).SendMessage("m5" + Domain, "me" + Domain, "after cancel", "b", "0")); });
+                Thread again = new Thread(delegate () { w.Button("INTF_POSTMANREFRESH"); });
+                again.Start();
+                Assert.True(again.Join(10000));
+                ComboBox box = (ComboBox)((Hashtable)typeof(MMPPlugin).GetField("mail_controls", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mmpPlugin))["folders"];
+                Assert.Equal("Входящие(" + (before + 1) + ")", box.Text);
+            }
+            finally
+            {
+                w.Dispose();
+                Global.NotifyQueue = queue;
+                Global.InstalledProtocols = protocols;
+                File.Delete(cdb);
+            }
+        }
+
+        [Fact]
         public void DoubleClickOnEmptyPartOfMailListOpensNothing()
         {
             MainWindow.OnUiThread(delegate
