@@ -109,9 +109,10 @@ namespace Agent.Tests
             });
         }
 
+        /// <summary>Whether the box with that text came up, on the main form's thread.</summary>
         private bool Answered(string key)
         {
-            return Wait(() => w.Answered == Global.Config.GetLangValue(key));
+            return Wait(() => w.Answered == Global.Config.GetLangValue(key)) && w.AnsweredOnUiThread;
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace Agent.Tests
         private static DialogResult answer = DialogResult.None;
         private static int answers = 0;
         private static string answered = null;
+        private static bool answeredOnUi = false;
         private static bool open = false;
 
         public gsForm Form;
@@ -144,6 +145,12 @@ namespace Agent.Tests
             get { return answered; }
         }
 
+        /// <summary>Whether the last box answered was shown on the window's own (UI) thread.</summary>
+        public bool AnsweredOnUiThread
+        {
+            get { return answeredOnUi; }
+        }
+
         /// <summary>
         /// Clicks the toolbar button of that function, as the toolbar's ButtonClick does.
         /// </summary>
@@ -178,6 +185,7 @@ namespace Agent.Tests
             {
                 if (f.GetType().Name != "MessageBoxForm") continue;
                 answered = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                answeredOnUi = !f.InvokeRequired;
                 foreach (Control c in f.Controls)
                 {
                     // Mono's message box buttons carry their result as their text.

@@ -267,15 +267,15 @@ namespace Agent.Plugins.Icq
 
         /// <summary>
         /// Runs the handler on the main form's thread; this control never gets a window handle
-        /// of its own to Invoke on.
+        /// of its own to Invoke on. The search and password tabs show their boxes through it.
         /// </summary>
-        void UIInvoke(EventHandler handler)
+        internal static void UIInvoke(EventHandler handler)
         {
             Control ui = Global.MainForm;
             if (ui != null && ui.InvokeRequired)
                 ui.Invoke(handler);
             else
-                handler(this, EventArgs.Empty);
+                handler(null, EventArgs.Empty);
         }
 
         private void MenuInvoke(object sender, EventArgs args)

@@ -199,11 +199,11 @@ namespace Agent.Plugins.PassChng
 				// unchanged.
 				if (pck.GetBuffer()[26]!=0x0A)
 				{
-					MessageBox.Show(Global.Config.GetLangValue("[plug.PassChng]Chngerror"));
+					IcqPlugin.UIInvoke(delegate { MessageBox.Show(Global.Config.GetLangValue("[plug.PassChng]Chngerror")); });
 					return;
 				}
 
-				MessageBox.Show(Global.Config.GetLangValue("[plug.PassChng]Chngcomplete"));
+				IcqPlugin.UIInvoke(delegate { MessageBox.Show(Global.Config.GetLangValue("[plug.PassChng]Chngcomplete")); });
 				// The new password is saved before the protocol restart so that the reconnect logs
 				// in with it.
 				Global.Config["icq_password"]=snewpass1;

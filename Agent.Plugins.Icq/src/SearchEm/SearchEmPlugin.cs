@@ -550,13 +550,13 @@ namespace Agent.Plugins.SearchEm
 				// all.
 				if(bFirst & !((ms.GetBuffer())[26] == 0x0A))
 				{
-					MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]notfound"));
+					IcqPlugin.UIInvoke(delegate { MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]notfound")); });
 					return;
 				}
 
 				if((ms.GetBuffer())[26] != 0x0A)
 				{
-					MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]cancelerror"));					
+					IcqPlugin.UIInvoke(delegate { MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]cancelerror")); });					
 					return;
 				}
 
@@ -638,7 +638,7 @@ namespace Agent.Plugins.SearchEm
 
 				ms.Seek(0, SeekOrigin.Begin);
 				SendResults(res);
-				MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]searchcomplete"));
+				IcqPlugin.UIInvoke(delegate { MessageBox.Show(Global.Config.GetLangValue("[plug.SearchEm]searchcomplete")); });
 			}
 						
 		}
