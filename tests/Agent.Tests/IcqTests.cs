@@ -515,7 +515,9 @@ namespace Agent.Tests
             btn.PerformClick();
             Assert.True(Wait(() => Find<PictureBox>(form.Area).Image != null));
             tb.Text = "wrong";
-            btn.PerformClick();
+            // Clicked on a UI thread that owns the form, as in the program: the server's answer,
+            // handed over by Invoke, is handled after the click.
+            MainWindow.OnUiThread(delegate { IntPtr h = form.Handle; btn.PerformClick(); });
             Label label = Find<Label>(form.Area);
             Wait(() => label.Text == Global.Config.GetLangValue("icq_get_uin_error"));
             Assert.Equal(Global.Config.GetLangValue("icq_get_uin_error"), label.Text);
